@@ -1,0 +1,9 @@
+namespace RenreLin.Application.Extraction;
+
+public enum ExtractionDirection
+{
+    Horizontal,
+    Vertical,
+    GlobalRegex,
+    Barcode,
+}

@@ -1,0 +1,8 @@
+namespace RenreLin.Application.Services;
+
+public enum BackupType
+{
+    Full,
+    SelectedProjects,
+    DatabaseOnly
+}

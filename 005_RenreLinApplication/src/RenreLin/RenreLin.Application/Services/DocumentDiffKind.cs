@@ -1,0 +1,9 @@
+namespace RenreLin.Application.Services;
+
+public enum DocumentDiffKind
+{
+    Unchanged,
+    Resized,
+    Created,
+    Archived
+}

@@ -1,0 +1,15 @@
+namespace RenreLin.Application.Services;
+
+public enum ScanFolderAfterImport
+{
+    Keep,
+    MoveToProcessed,
+    Delete
+}
+
+public enum ScanFolderGrouping
+{
+    PerFile,
+    PerJob,
+    PerSession
+}

@@ -1,0 +1,7 @@
+namespace RenreLin.Application.Services;
+
+public enum ScannerSetupState
+{
+    Ready,
+    NoDevice
+}

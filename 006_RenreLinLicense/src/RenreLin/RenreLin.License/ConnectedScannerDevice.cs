@@ -1,0 +1,4 @@
+namespace RenreLin.License;
+
+
+public record ConnectedScannerDevice(string Name, string Manufacturer, string PnpDeviceId, string SerialNumber);

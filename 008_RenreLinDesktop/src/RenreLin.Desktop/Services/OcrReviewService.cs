@@ -1,0 +1,4 @@
+namespace RenreLin.Services
+{
+    public enum OcrReviewSeverity { Warning, Critical }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace RenreLin.Services
+{
+    public enum AppUiScale
+    {
+        Small,
+        Medium,
+        Large
+    }
+}

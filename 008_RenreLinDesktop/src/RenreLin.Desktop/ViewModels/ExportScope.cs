@@ -1,0 +1,10 @@
+namespace RenreLin.ViewModels
+{
+    public enum ExportScope
+    {
+        AllPages,
+        SelectedPages,
+        CurrentDocument,
+        CustomRange,
+    }
+}

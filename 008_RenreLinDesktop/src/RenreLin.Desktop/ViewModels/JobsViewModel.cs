@@ -1,0 +1,10 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RenreLin.ViewModels;
+
+public class JobsViewModel : ObservableObject
+{
+    public JobsViewModel()
+    {
+    }
+}

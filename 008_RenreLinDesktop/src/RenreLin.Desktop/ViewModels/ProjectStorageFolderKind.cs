@@ -1,0 +1,10 @@
+namespace RenreLin.ViewModels
+{
+    public enum ProjectStorageFolderKind
+    {
+        Active,
+        Inactive,
+        Deleted,
+        Orphan
+    }
+}

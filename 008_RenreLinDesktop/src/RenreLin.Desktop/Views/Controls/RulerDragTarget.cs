@@ -1,0 +1,9 @@
+namespace RenreLin.Views.Controls
+{
+    public enum RulerDragTarget
+    {
+        None,
+        MarginStart,
+        MarginEnd
+    }
+}

@@ -1,0 +1,129 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using RenreLin.Domain.Entities;
+
+namespace RenreLin.ViewModels;
+
+public partial class ScanWorkspaceViewModel : ObservableObject
+{
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(OcrDrawerGridLength))]
+    private double _ocrDrawerWidth = 340;
+    [ObservableProperty] private int _selectedDrawerTabIndex;
+    [ObservableProperty] private string _extractionEngineBadgeText = "—";
+    [ObservableProperty] private string _extractionEngineBadgeTooltip = string.Empty;
+    [ObservableProperty] private string _extractionEngineBadgeAppearance = RenreLin.UI.Theme.AppearanceBadgeNeutral;
+
+    [ObservableProperty] private bool _hasExtractionOutcome;
+
+    /// <summary>Cập nhật chỉ báo engine đọc OCR: nhãn, tooltip, và role-theme của chip.</summary>
+    private void UpdateExtractionEngineBadge()
+    {
+        string config = _settings.CurrentSettings.OcrEngineConfig.ToLowerInvariant();
+        string engine = config switch
+        {
+            "paddle" or "paddle_tesseract" => "PaddleOCR",
+            "tesseract" => "Tesseract",
+            "auto" or "" => "Tự động",
+            _ => System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(config)
+        };
+
+        ExtractionEngineBadgeText = engine;
+        ExtractionEngineBadgeAppearance = engine switch
+        {
+            "PaddleOCR" => RenreLin.UI.Theme.AppearanceBadgeSuccess,
+            "Auto" or "Tự động" => RenreLin.UI.Theme.AppearanceBadgeWarning,
+            _ => RenreLin.UI.Theme.AppearanceBadgeNeutral
+        };
+
+        ExtractionEngineBadgeTooltip = $"Engine OCR đang đọc: {engine} (cơ sở dữ liệu cục bộ). Mở Cài đặt trang chính để thay đổi.";
+    }
+    [ObservableProperty] private ObservableCollection<MetadataTemplate> _metadataTemplates = new();
+    [ObservableProperty] private MetadataTemplate? _selectedMetadataTemplate;
+    [ObservableProperty] private ObservableCollection<DynamicMetadataField> _metadataFields = new();
+    [ObservableProperty] private ObservableCollection<string> _validationErrors = new();
+    [ObservableProperty] private bool _hasValidationErrors;
+    [ObservableProperty] private bool _isSpecialDocument;
+    [ObservableProperty] private bool _isSavingMetadata;
+    [ObservableProperty] private ObservableCollection<MetadataVisualBadge> _metadataVisualBadges = new();
+
+    [ObservableProperty] private bool _isMetadataVisualOverlayVisible;
+
+    partial void OnSelectedMetadataTemplateChanged(MetadataTemplate? value)
+    {
+        if (value != null && value.RequiresQrFlag && !_licenseManager.IsFeatureAllowed("Barcode"))
+        {
+            string message = _licenseManager.GetFeatureLockReason("Barcode");
+            System.Windows.MessageBox.Show(message, "Giấy phép & Bản quyền", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            StatusText = message;
+
+            // Fall back to the first template that does not require QR
+            var fallback = MetadataTemplates.FirstOrDefault(t => !t.RequiresQrFlag);
+            if (fallback != null)
+            {
+                _selectedMetadataTemplate = fallback;
+                OnPropertyChanged(nameof(SelectedMetadataTemplate));
+            }
+            return;
+        }
+
+        BuildMetadataFields(value);
+        ValidateMetadataFields();
+        if (ActiveBatch != null)
+        {
+            ScanRows = GetFilteredScanRows(ActiveBatch);
+        }
+    }
+
+    [ObservableProperty] private bool _applyNamingModeToExistingPages;
+    [ObservableProperty] private double _pageOrderHeaderRatio = 0.16;
+    [ObservableProperty] private double _pageOrderFooterRatio = 0.16;
+    [ObservableProperty] private double _pageOrderMinDetectedRatio = 0.5;
+    [ObservableProperty] private double _pageOrderMinConfidence = 0.6;
+    [ObservableProperty] private bool _pageOrderRequireIsolated = true;
+    [ObservableProperty] private double _pageOrderProgress;
+    [ObservableProperty] private bool _isPageOrderAnalysisRunning;
+    [ObservableProperty] private string _pageOrderPreviewSummary = "Chưa có dữ liệu bản xem trước./No preview data available.";
+    [ObservableProperty] private bool _isShortcutOverlayVisible;
+
+    // ===== Chip điểm ngắt tài liệu (DocumentBreakOverlay) =====
+    partial void OnIsAutoDocumentBreakEnabledChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsBreakPointChipVisible));
+        OnPropertyChanged(nameof(BreakMethodShortText));
+        OnPropertyChanged(nameof(IsBreakQrKeyMissing));
+        OnPropertyChanged(nameof(BreakQrKeyWarningText));
+        if (!_isLoadingBreakProfile)
+        {
+            SaveAppSettingAsync("AutoDocumentBreakEnabled", value ? "True" : "False", "Scan", "Bật/tắt tự động tách tài liệu theo điểm ngắt");
+        }
+    }
+    partial void OnIsBreakByQrSeparatorEnabledChanged(bool value) { if (value && !_licenseManager.IsFeatureAllowed("Barcode")) { IsBreakByQrSeparatorEnabled = false; if (!_isLoadingBreakProfile) { var lockMsg = _licenseManager.GetFeatureLockReason("Barcode"); StatusText = lockMsg; System.Windows.MessageBox.Show(lockMsg, RenreLin.Application.Services.LocalizationService.Instance["Bp.S057"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); RefreshBreakPresetFromFlags(); } return; } NotifyBreakMethodChanged(); }
+    partial void OnIsBreakByPatchCodeEnabledChanged(bool value) { if (value && !_licenseManager.IsFeatureAllowed("Barcode")) { IsBreakByPatchCodeEnabled = false; if (!_isLoadingBreakProfile) { var lockMsg = _licenseManager.GetFeatureLockReason("Barcode"); StatusText = lockMsg; System.Windows.MessageBox.Show(lockMsg, RenreLin.Application.Services.LocalizationService.Instance["Bp.S057"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); RefreshBreakPresetFromFlags(); } return; } NotifyBreakMethodChanged(); }
+    partial void OnIsBreakByBarcodeRuleEnabledChanged(bool value) { if (value && !_licenseManager.IsFeatureAllowed("Barcode")) { IsBreakByBarcodeRuleEnabled = false; if (!_isLoadingBreakProfile) { var lockMsg = _licenseManager.GetFeatureLockReason("Barcode"); StatusText = lockMsg; System.Windows.MessageBox.Show(lockMsg, RenreLin.Application.Services.LocalizationService.Instance["Bp.S057"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); RefreshBreakPresetFromFlags(); } return; } NotifyBreakMethodChanged(); }
+    partial void OnIsBreakByTextRuleEnabledChanged(bool value) => NotifyBreakMethodChanged();
+    partial void OnIsBreakByBlankPageEnabledChanged(bool value) => NotifyBreakMethodChanged();
+    partial void OnIsBreakByFixedCountEnabledChanged(bool value) => NotifyBreakMethodChanged();
+    partial void OnBreakBlankPageConsecutiveCountChanged(int value) => NotifyBreakMethodChanged();
+    partial void OnBreakBlankPageDuplexGuardChanged(bool value) => NotifyBreakMethodChanged();
+    partial void OnBreakAutoSplitThresholdChanged(double value) => MarkBreakSettingsDirty();
+    partial void OnBreakAutoKeepThresholdChanged(double value) => MarkBreakSettingsDirty();
+    partial void OnBreakMaxPagesPerDocumentChanged(int value) => MarkBreakSettingsDirty();
+    partial void OnBreakMinPagesPerDocumentChanged(int value) => MarkBreakSettingsDirty();
+    partial void OnBreakFixedPageCountChanged(int value) => NotifyBreakMethodChanged();
+    partial void OnBreakBarcodePatternChanged(string value) => MarkBreakSettingsDirty();
+
+    partial void OnBreakDocumentCountChanged(int value)
+    {
+        OnPropertyChanged(nameof(BreakSummaryText));
+        OnPropertyChanged(nameof(IsBreakPointChipVisible));
+    }
+    partial void OnBreakPendingReviewCountChanged(int value)
+    {
+        OnPropertyChanged(nameof(HasBreakPointsNeedingReview));
+        OnPropertyChanged(nameof(BreakReviewInfoText));
+        OnPropertyChanged(nameof(IsBreakPointChipVisible));
+    }
+}

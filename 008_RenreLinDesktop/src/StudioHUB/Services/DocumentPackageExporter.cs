@@ -1,0 +1,3 @@
+namespace RenreLin.ViewModels;
+
+public sealed record ExportPackageResult(string ZipPath, int DocumentCount, int FileCount);

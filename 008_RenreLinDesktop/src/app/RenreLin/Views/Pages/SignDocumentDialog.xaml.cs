@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using RenreLin.ViewModels;
+
+namespace RenreLin.Views.Pages;
+
+public partial class SignDocumentDialog : UserControl
+{
+    public SignDocumentDialogViewModel ViewModel { get; }
+
+    public SignDocumentDialog(SignDocumentDialogViewModel viewModel)
+    {
+        InitializeComponent();
+        ViewModel = viewModel;
+        DataContext = viewModel;
+    }
+}

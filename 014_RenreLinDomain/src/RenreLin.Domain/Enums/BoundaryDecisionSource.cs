@@ -1,0 +1,15 @@
+namespace RenreLin.Domain.Enums;
+
+/// <summary>
+/// Source of a boundary decision — determines if user can change it.
+/// </summary>
+public enum BoundaryDecisionSource
+{
+    System,             // Default (model)
+    PhysicalSeparator,  // General blank, TrangTiepNhan, QR -> LOCKED
+    HardRule,           // Explicit pattern match (BARCODE/PATCHCODE/STRUCTURED) -> LOCKED
+    SoftSignalAggregation, // Calculated from signals
+    SecondaryAnalysis,  // Deep analysis scan
+    Operator,           // User manual override
+    AiModel             // AI/Neural network decision
+}

@@ -1,0 +1,10 @@
+namespace RenreLin.Shared.Enums;
+
+/// <summary>
+/// Betriebsmodus der Anwendung.
+/// </summary>
+public enum OperationMode
+{
+    Standalone = 0,
+    Centralized = 1
+}
