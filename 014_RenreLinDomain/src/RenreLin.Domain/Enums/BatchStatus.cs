@@ -12,7 +12,8 @@ public enum BatchStatus
     Qc = 4,
     Approved = 5,
     Exported = 6,
-    Completed = 7
+    Completed = 7,
+    Draft = New
 }
 
 /// <summary>

@@ -34,7 +34,8 @@ public enum PageLimitMode
 {
     All,
     Single,
-    Custom
+    Custom,
+    None = All
 }
 
 /// <summary>Page naming mode for scanning.</summary>
@@ -42,7 +43,8 @@ public enum PageNamingMode
 {
     Sequence,
     Custom,
-    AutoMetadata
+    AutoMetadata,
+    Auto = Sequence
 }
 
 /// <summary>Capture status for scan sessions.</summary>
@@ -52,7 +54,8 @@ public enum CaptureStatus
     Capturing,
     PendingQC,
     Rejected,
-    Approved
+    Approved,
+    NotStarted = New
 }
 
 /// <summary>Confidence of a document classification.</summary>
@@ -145,7 +148,8 @@ public enum ProcessingStatus
     MetadataCompleted,
     PendingQC,
     Rejected,
-    Approved
+    Approved,
+    NotStarted = New
 }
 
 /// <summary>Project status.</summary>
@@ -164,7 +168,8 @@ public enum QcStatus
     Pending,
     NeedsReview,
     Approved,
-    Rejected
+    Rejected,
+    NotChecked = Pending
 }
 
 /// <summary>Scan session status for two-phase scan-to-existing.</summary>
@@ -176,7 +181,8 @@ public enum ScanSessionStatus
     Committing,   // user pressed Done; writing to repo
     Completed,    // commit succeeded
     Failed,
-    Recovered
+    Recovered,
+    Started = Scanning
 }
 
 /// <summary>Structure journal operation types for atomic undo/redo.</summary>
@@ -198,7 +204,8 @@ public enum BoundaryStatus
     NeedsMoreEvidence = 3,
     NeedsReview = 4,
     ConfirmedByOperator = 5,
-    SeparatorConfirmed = 6
+    SeparatorConfirmed = 6,
+    UncertainPending = Pending
 }
 
 /// <summary>Method used for document separation.</summary>
@@ -207,7 +214,8 @@ public enum SeparationMethodType
     None = 0,
     PhysicalSeparatorOnly = 1,
     RulesOnly = 2,
-    Hybrid = 3
+    Hybrid = 3,
+    SeparatorSheet = PhysicalSeparatorOnly
 }
 
 /// <summary>Tentative document status for batch pages before commit.</summary>
@@ -216,7 +224,8 @@ public enum TentativeDocumentStatus
     Forming = 0,
     Ready = 1,
     Committed = 2,
-    Cancelled = 3
+    Cancelled = 3,
+    Draft = Forming
 }
 
 /// <summary>Boundary signal type enum for evidence-based splitting.</summary>
@@ -267,7 +276,8 @@ public enum SeparatorDisposition
     Exclude = 0,
     AttachBefore = 1,
     AttachAfter = 2,
-    KeepSeparate = 3
+    KeepSeparate = 3,
+    Discard = Exclude
 }
 
 /// <summary>Strategy for detecting breaks in a stream.</summary>
@@ -304,7 +314,8 @@ public enum ReleaseChannel
 {
     Stable = 0,
     Beta = 1,
-    Internal = 2
+    Internal = 2,
+    Test = 3
 }
 
 /// <summary>Repository status lifecycle.</summary>
@@ -312,7 +323,8 @@ public enum RepositoryStatus
 {
     None = 0,
     Published = 1,
-    Archived = 2
+    Archived = 2,
+    Draft = None
 }
 
 /// <summary>Release package type (Velopack artifact kind).</summary>
@@ -383,4 +395,4 @@ public enum IncidentStatus
 }
 
 /// <summary>The device activation lifecycle state.</summary>
-public enum DeviceActivationStatus { Activated = 0, Deactivated = 1, Blocked = 2 }
+public enum DeviceActivationStatus { Activated = 0, Deactivated = 1, Blocked = 2, Active = Activated }

@@ -9,7 +9,8 @@ public enum ScanStatisticsStatus
     Running,
     Completed,
     Cancelled,
-    Failed
+    Failed,
+    Unknown
 }
 
 /// <summary>
