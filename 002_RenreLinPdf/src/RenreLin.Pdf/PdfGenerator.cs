@@ -6,6 +6,7 @@ using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Fonts;
+using SixLabors.ImageSharp;
 using RenreLin.Ocr.Abstractions;
 
 namespace RenreLin.Pdf;

@@ -1,16 +1,5 @@
 namespace RenreLin.License;
 
-public enum LicenseStatus
-{
-    Unlicensed,
-    Valid,
-    Expired,
-    MachineMismatch,
-    InvalidSignature,
-    TrialValid,
-    TrialExpired
-}
-
 public static class LicenseEdition
 {
     public const string Trial = "Trial";

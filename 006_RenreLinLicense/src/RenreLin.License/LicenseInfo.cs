@@ -17,7 +17,12 @@ public enum LicenseStatus
     TrialExpired = 4,
     MachineMismatch = 5,
     InvalidSignature = 6,
-    TrialIneligible = 7
+    TrialIneligible = 7,
+    Unlicensed = None,
+    NoLicenseFile = None,
+    Trial = TrialValid,
+    Invalid = InvalidSignature,
+    HardwareMismatch = MachineMismatch
 }
 
 /// <summary>

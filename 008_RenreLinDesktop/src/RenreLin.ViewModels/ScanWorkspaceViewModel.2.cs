@@ -154,7 +154,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 {
                     string docxOutPath = Path.Combine(exportPath, cleanFileName + ".docx");
                     StatusText = LocalizationService.Instance["export.S008"];
-                    await Task.Run(() => _pdfGenerator.GenerateWordDocument(pageOcrResults, docxOutPath, cleanFileName));
+                    await Task.Run(() => _wordGenerator.GenerateDocxFromPdfWorkflowAsync(pageOcrResults.Select(p => (p.Path, p.Result, p.Result?.FullText, p.Rotation)).ToList(), docxOutPath, cleanFileName));
                     if (targetPages.Any()) outputPaths[targetPages[0].Id] = docxOutPath;
                     break;
                 }
@@ -166,7 +166,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         var (doc, docFileName, docPages, docOcrResults) = docGroups[d];
                         string docxOutPath = Path.Combine(exportPath, docFileName + ".docx");
                         StatusText = LocalizationService.Instance.Format("sexpI.T010", d + 1, docGroups.Count);
-                        await Task.Run(() => _pdfGenerator.GenerateWordDocument(docOcrResults, docxOutPath, docFileName));
+                        await Task.Run(() => _wordGenerator.GenerateDocxFromPdfWorkflowAsync(docOcrResults.Select(p => (p.Path, p.Result, p.Result?.FullText, p.Rotation)).ToList(), docxOutPath, docFileName));
                         if (docPages.Any()) outputPaths[docPages[0].Id] = docxOutPath;
                     }
                     break;
@@ -180,7 +180,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         string pageFileName = ResolvePageFileName(page, i, targetPages.Count);
                         string docxOutPath = Path.Combine(exportPath, pageFileName + ".docx");
                         var singlePageOcrData = new List<(string Path, OcrResult? Result, int Rotation)> { pageOcrResults[i] };
-                        await Task.Run(() => _pdfGenerator.GenerateWordDocument(singlePageOcrData, docxOutPath, pageFileName));
+                        await Task.Run(() => _wordGenerator.GenerateDocxFromPdfWorkflowAsync(singlePageOcrData.Select(p => (p.Path, p.Result, p.Result?.FullText, p.Rotation)).ToList(), docxOutPath, pageFileName));
                         outputPaths[page.Id] = docxOutPath;
                     }
                     break;

@@ -198,25 +198,7 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         return query;
     }
 
-    [RelayCommand]
-    private async Task PrevPageAsync()
-    {
-        if (CanGoPrevPage)
-        {
-            CurrentPage--;
-            await LoadDocumentsAsync();
-        }
-    }
 
-    [RelayCommand]
-    private async Task NextPageAsync()
-    {
-        if (CanGoNextPage)
-        {
-            CurrentPage++;
-            await LoadDocumentsAsync();
-        }
-    }
 
     [RelayCommand]
     private async Task FirstPageAsync()
@@ -238,16 +220,6 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         }
     }
 
-    [RelayCommand]
-    private void ToggleSelectAll()
-    {
-        if (Documents == null || Documents.Count == 0)
-        {
-            return;
-        }
-
-        IsAllSelected = !IsAllSelected;
-    }
 
     [RelayCommand]
     private void SelectAll()

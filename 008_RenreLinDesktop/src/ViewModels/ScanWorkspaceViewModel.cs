@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using RenreLin.Application.Dtos;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
@@ -189,11 +188,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         UpdateSelectedProcessingPagesState();
     }
 
-    /// <summary>
-    /// Pages of the currently selected document node, or null when none is selected.
-    /// </summary>
-    public ObservableCollection<PageViewModel>? SelectedDocumentPages
-        => SelectedDocumentNode?.Pages;
 
     public string SelectedDocumentTitle
         => SelectedDocumentNode?.Document.Title ?? SelectedDocument?.Title ?? LocalizationService.Instance["Scv.S017"];

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using RenreLin.Application.Interfaces;
 using RenreLin.Domain.Common;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
@@ -13,8 +12,6 @@ using RenreLin.Views;
 using Wpf.Ui.Controls;
 using System.Windows;
 using WpfApplication = System.Windows.Application;
-using RenreLin.Domain.Settings;
-using RenreLin.Domain.Payloads;
 
 namespace RenreLin.ViewModels;
 
@@ -92,15 +89,7 @@ public partial class ProjectListViewModel : ObservableObject
         }
     }
 
-    partial void OnProjectDialogStoragePathChanged(string value)
-    {
-        ValidateDialogStoragePath();
-    }
 
-    partial void OnIsBatchDialogOpenChanged(bool value)
-    {
-        _activeSessionService.SetModalState("ProjectList.BatchDialog", value);
-    }
 
     partial void OnProjectSearchTextChanged(string value) => ApplyProjectFilters();
     partial void OnSelectedProjectStatusFilterChanged(ProjectStatus? value) => ApplyProjectFilters();
@@ -151,35 +140,10 @@ public partial class ProjectListViewModel : ObservableObject
         ApplyProjectFilters();
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasProjectDateFilter))]
-    [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
-    private DateTime? _projectDateTo;
 
-    [RelayCommand]
-    private void ResetProjectFilters()
-    {
-        _isAdjustingDate = true;
-        ProjectSearchText = string.Empty;
-        SelectedProjectStatusFilter = null;
-        SelectedClientFilter = null;
-        ProjectDateFrom = null;
-        _isAdjustingDate = false;
-        ProjectDateTo = null;
-        ApplyProjectFilters();
-    }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
-    private string _batchSearchText = string.Empty;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
-    private BatchStatus? _selectedBatchStatusFilter;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
-    private bool _filterOnlyRescanNeeded;
 
     partial void OnBatchSearchTextChanged(string value) => ApplyBatchFilters();
     partial void OnSelectedBatchStatusFilterChanged(BatchStatus? value) => ApplyBatchFilters();
@@ -188,15 +152,7 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private ObservableCollection<string> _clientFilters = new();
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasBatchDateFilter))]
-    [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
-    private DateTime? _batchDateFrom;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasBatchDateFilter))]
-    [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
-    private DateTime? _batchDateTo;
 
     partial void OnBatchDateFromChanged(DateTime? value)
     {
@@ -244,19 +200,9 @@ public partial class ProjectListViewModel : ObservableObject
         ApplyBatchFilters();
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BatchSortSymbol))]
-    [NotifyPropertyChangedFor(nameof(BatchSortText))]
-    [NotifyPropertyChangedFor(nameof(BatchSortTooltip))]
-    private bool _isBatchSortDescending = true;
 
     partial void OnIsBatchSortDescendingChanged(bool value) => ApplyBatchFilters();
 
-    [RelayCommand]
-    private void ToggleBatchSort()
-    {
-        IsBatchSortDescending = !IsBatchSortDescending;
-    }
 
     [RelayCommand]
     private void ResetBatchFilters()
@@ -284,9 +230,5 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasNoFilteredBatches;
 
-    [RelayCommand]
-    private void LoadMoreProjects() => LoadMore();
 
-    [RelayCommand]
-    private void LoadMoreBatches() => LoadMoreBatchesInternal();
 }

@@ -10,9 +10,6 @@ namespace RenreLin.Scanner.Twain;
 /// </summary>
 public partial class WiaScannerDevice : IScannerDevice, IDisposable
 {
-    // WIA property IDs
-    private const int WIA_DPS_DOCUMENT_HANDLING_STATUS = 3087;
-
     /// <summary>
     /// Reads WIA_DPS_DOCUMENT_HANDLING_STATUS from the scanner item properties enumerable.
     /// </summary>

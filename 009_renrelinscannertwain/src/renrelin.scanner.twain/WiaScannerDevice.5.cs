@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Channels;
 using RenreLin.Scanner.Abstractions;
@@ -12,6 +13,47 @@ namespace RenreLin.Scanner.Twain;
 public partial class WiaScannerDevice : IScannerDevice, IDisposable
 {
     #region Scan Operations
+
+    /// <summary>
+    /// Runs <see cref="ConnectAndScan"/> on its own STA thread (WIA COM needs one) and yields the
+    /// pages it writes to the channel. When the caller stops early the scan is cancelled and the
+    /// temp files of pages nobody read are deleted.
+    /// </summary>
+    private async IAsyncEnumerable<ScannedPage> ScanAsync_Iterator([EnumeratorCancellation] CancellationToken ct)
+    {
+        var channel = Channel.CreateUnbounded<ScannedPage>();
+        using var teardown = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var consumerDisconnected = new int[1];
+        var staThread = new Thread(() => ConnectAndScan(channel, teardown.Token, ref consumerDisconnected[0]))
+        {
+            IsBackground = true,
+            Name = "WIA-ScanThread"
+        };
+        staThread.SetApartmentState(ApartmentState.STA);
+        staThread.Start();
+
+        try
+        {
+            await foreach (var page in channel.Reader.ReadAllAsync())
+            {
+                yield return page;
+            }
+        }
+        finally
+        {
+            Volatile.Write(ref consumerDisconnected[0], 1);
+            try { teardown.Cancel(); } catch { }
+            await Task.Run(() => WaitForStaThreadExit(staThread));
+
+            while (channel.Reader.TryRead(out var leftover))
+            {
+                if (!string.IsNullOrEmpty(leftover.FilePath) && File.Exists(leftover.FilePath))
+                {
+                    try { File.Delete(leftover.FilePath); } catch { }
+                }
+            }
+        }
+    }
 
     private void ConnectAndScan(
         Channel<ScannedPage> channel,
@@ -40,7 +82,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
             wiaManager = Activator.CreateInstance(managerType)!;
             
             deviceInfo = wiaManager.DeviceInfos;
-            var target = ResolveTargetDeviceInfo(deviceInfo, Info, out var availableDevices);
+            var target = ResolveTargetDeviceInfo((object)deviceInfo, Info, out var availableDevices);
             
             if (target is { } resolvedTarget)
             {
@@ -50,7 +92,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
             if (deviceIdRef == null)
             {
                 var availableNames = availableDevices.Count > 0
-                    ? string.Join("; ", availableDevices.Select(d => $"{d.Name} (ID: {d.Id})"))
+                    ? string.Join("; ", availableDevices.Select(d => $"{d.Name} (ID: {d.DeviceId})"))
                     : "(không có thiết bị quét nào)";
                 var notFoundEx = new InvalidOperationException(
                     $"Không tìm thấy scanner '{Info.Name}' (ID: {Info.Id}). " +
@@ -110,7 +152,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
             var tempDir = Path.Combine(Path.GetTempPath(), "RenreLin_WIA");
             Directory.CreateDirectory(tempDir);
 
-            var useFeeder = _currentProfile?.Source != ScanSourceMode.Flatbed;
+            var useFeeder = _currentProfile?.Source != ScanSource.Flatbed;
             var betweenPageDelayMs = useFeeder ? 0 : (_currentProfile?.InterPageDelayMs ?? 1000);
 
             var pageLimitMode = _currentProfile?.PageLimitMode ?? PageLimitMode.AllPages;
@@ -211,7 +253,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
 
                     if (errorCode == WIA_ERROR_PAPER_EMPTY)
                     {
-                        if (TryReadFeederHasPages(device, scanItem, out var fedReady) && fedReady)
+                        if (TryReadFeederHasPages(device, scanItem, out bool fedReady) && fedReady)
                         {
                             MarkFeederSensorStuckTrue();
                         }
@@ -229,7 +271,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
                         }
                         else
                         {
-                            if (TryReadFeederHasPages(device, scanItem, out var hasPages) && hasPages)
+                            if (TryReadFeederHasPages(device, scanItem, out bool hasPages) && hasPages)
                             {
                                 MarkFeederSensorStuckTrue();
                             }

@@ -16,4 +16,5 @@ public enum PatchCodeType
     Patch4,
     Patch6,
     PatchT,
+    None = Unknown,
 }

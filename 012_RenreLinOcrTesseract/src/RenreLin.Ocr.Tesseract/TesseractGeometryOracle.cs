@@ -389,7 +389,7 @@ namespace RenreLin.Ocr.Tesseract
                 }
 
                 var (angleV, skewConfV, skewEvV) = MeasureSkew(chosen!);
-                int otherGoodWords = chosenRotation == baseRotation ? (second?.GoodWords ?? -1) : first!.GoodWords;
+                int otherGoodWords = chosenRotation == baseRotation ? (second?.GoodWords ?? -1) : first?.GoodWords ?? -1;
                 return new PageGeometryHint
                 {
                     Rotation = chosenRotation,

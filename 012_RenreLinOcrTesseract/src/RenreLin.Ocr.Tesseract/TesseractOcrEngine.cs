@@ -13,6 +13,8 @@ public class TesseractOcrEngine : IOcrEngine
     private string _dataPath = string.Empty;
     private TesseractEngine? _engine;
     private string _currentLanguages = string.Empty;
+    private int _currentEngineMode;
+    private string? _currentWhitelist;
     private readonly object _gate = new();
 
     public string EngineName => "Tesseract 5.x";
@@ -243,7 +245,8 @@ public class TesseractOcrEngine : IOcrEngine
     private void EnsureEngine(OcrProfile profile)
     {
         var languages = ResolveEffectiveLanguages(profile.Languages);
-        if (_engine != null && _currentLanguages == languages)
+        if (_engine != null && _currentLanguages == languages
+            && _currentEngineMode == profile.OcrEngineMode && _currentWhitelist == profile.CharacterWhitelist)
         {
             return;
         }
@@ -251,6 +254,8 @@ public class TesseractOcrEngine : IOcrEngine
         _engine?.Dispose();
         _engine = new TesseractEngine(_dataPath, languages, (EngineMode)profile.OcrEngineMode);
         _currentLanguages = languages;
+        _currentEngineMode = profile.OcrEngineMode;
+        _currentWhitelist = profile.CharacterWhitelist;
 
         _engine.SetVariable("tessedit_char_whitelist", profile.CharacterWhitelist ?? string.Empty);
         _engine.SetVariable("textord_tabfind_vertical_text", "0");

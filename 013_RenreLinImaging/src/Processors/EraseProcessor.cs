@@ -117,12 +117,12 @@ namespace RenreLin.Imaging.Processors
                             using var bgr = new Mat();
                             Cv2.CvtColor(input, bgr, ColorConversionCodes.BGRA2BGR);
                             using var inpaintedBgr = new Mat();
-                            Cv2.Inpaint(bgr, mask, inpaintedBgr, 3, InpaintMethod.Telea);
+                            Cv2.Inpaint(bgr, mask, inpaintedBgr, 3, InpaintTypes.Telea);
                             Cv2.CvtColor(inpaintedBgr, result, ColorConversionCodes.BGR2BGRA);
                         }
                         else
                         {
-                            Cv2.Inpaint(input, mask, result, 3, InpaintMethod.Telea);
+                            Cv2.Inpaint(input, mask, result, 3, InpaintTypes.Telea);
                         }
                         break;
 

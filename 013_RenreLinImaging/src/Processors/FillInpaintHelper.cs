@@ -27,7 +27,7 @@ internal static class FillInpaintHelper
             bool tooLarge = maskPixels > (long)((long)image.Rows * image.Cols * MaxInpaintAreaRatio);
             if (image.Channels() == 3 && !tooLarge)
             {
-                Cv2.Inpaint(image, mask, image, 5, InpaintMethod.Telea);
+                Cv2.Inpaint(image, mask, image, 5, InpaintTypes.Telea);
             }
             else
             {

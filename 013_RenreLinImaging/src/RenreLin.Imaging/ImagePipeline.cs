@@ -523,7 +523,7 @@ public class ImagePipeline
                 // Text orientation detection
                 if (result.DetectedRotation == null)
                 {
-                    var orientationProc = new OrientationDetector(dpi, minConfidence: 0.85, GeometryOracle);
+                    var orientationProc = new OrientationDetector(dpi, minConfidenceToRotate: 0.85, GeometryOracle);
                     using var procCheck = orientationProc.Process(mat.Clone());
                     result.RotationAngle ??= orientationProc.LastResult.RotationAngle;
                     result.RotationConfidence ??= orientationProc.LastResult.RotationConfidence;
@@ -867,7 +867,7 @@ public class ImagePipeline
                 return new RemoveBorderProcessor();
 
             case "autoenhance":
-                return new AutoEnhanceProcessor(alpha: 2.0);
+                return new AutoEnhanceProcessor(clipLimit: 2.0);
 
             case "autofix":
                 var autoDpi = GetIntParam(op.Parameters, "Dpi", 300);
@@ -950,7 +950,7 @@ public class ImagePipeline
 
             case "autocolor":
             case "autocolorzone":
-                return new AutoColorZoneProcessor(tolerance: 15.0);
+                return new AutoColorZoneProcessor(colorThreshold: 15.0);
 
             default:
                 return null;

@@ -55,6 +55,38 @@ public class SystemFontResolver : IFontResolver, IFontResolverMarker
         }
         catch { }
 
+        var systemPath = FindInSystemFonts(faceName) ?? FindInSystemFonts("arial.ttf");
+        return systemPath != null ? File.ReadAllBytes(systemPath) : null;
+    }
+
+    // Metric-compatible twins of the Windows faces, as shipped by Linux distributions (fonts-liberation)
+    private static readonly Dictionary<string, string> MetricTwins = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["arial.ttf"] = "LiberationSans-Regular.ttf", ["arialbd.ttf"] = "LiberationSans-Bold.ttf",
+        ["ariali.ttf"] = "LiberationSans-Italic.ttf", ["arialbi.ttf"] = "LiberationSans-BoldItalic.ttf",
+        ["times.ttf"] = "LiberationSerif-Regular.ttf", ["timesbd.ttf"] = "LiberationSerif-Bold.ttf",
+        ["timesi.ttf"] = "LiberationSerif-Italic.ttf", ["timesbi.ttf"] = "LiberationSerif-BoldItalic.ttf",
+        ["cour.ttf"] = "LiberationMono-Regular.ttf", ["courbd.ttf"] = "LiberationMono-Bold.ttf",
+        ["couri.ttf"] = "LiberationMono-Italic.ttf", ["courbi.ttf"] = "LiberationMono-BoldItalic.ttf",
+    };
+
+    private static string? FindInSystemFonts(string faceName)
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string[] folders = ["/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(home, ".fonts"), Path.Combine(home, ".local/share/fonts"), "/Library/Fonts", "/System/Library/Fonts"];
+        var options = new EnumerationOptions { RecurseSubdirectories = true, MatchCasing = MatchCasing.CaseInsensitive, IgnoreInaccessible = true };
+        var names = MetricTwins.TryGetValue(faceName, out var twin) ? new[] { faceName, twin } : new[] { faceName };
+
+        foreach (var name in names)
+        {
+            foreach (var folder in folders.Where(Directory.Exists))
+            {
+                var match = Directory.EnumerateFiles(folder, name, options).FirstOrDefault();
+                if (match != null)
+                    return match;
+            }
+        }
+
         return null;
     }
 }

@@ -14,12 +14,20 @@ public partial class LocalizationService : INotifyPropertyChanged
     public const string EnglishLanguage = "en-US";
 
     private static readonly object SyncLock = new();
-    private static readonly List<LanguageInfo> _supportedLanguages;
+    private static readonly List<LanguageInfo> _supportedLanguages = new()
+    {
+        new LanguageInfo(DefaultLanguage, "Tiếng Việt", "Vietnamese"),
+        new LanguageInfo(EnglishLanguage, "English", "English")
+    };
     
-    private static readonly Dictionary<string, Dictionary<string, string>> Dictionaries;
-    private static string _sharedLanguage;
-    private static readonly Dictionary<string, string> EnglishDictionary;
-    private static readonly Dictionary<string, string> VietnameseDictionary;
+    private static readonly Dictionary<string, Dictionary<string, string>> Dictionaries = new(StringComparer.OrdinalIgnoreCase)
+    {
+        [DefaultLanguage] = new(StringComparer.Ordinal),
+        [EnglishLanguage] = new(StringComparer.Ordinal)
+    };
+    private static string _sharedLanguage = DefaultLanguage;
+    private static readonly Dictionary<string, string> EnglishDictionary = Dictionaries[EnglishLanguage];
+    private static readonly Dictionary<string, string> VietnameseDictionary = Dictionaries[DefaultLanguage];
 
     public static IReadOnlyList<LanguageInfo> SupportedLanguages
     {

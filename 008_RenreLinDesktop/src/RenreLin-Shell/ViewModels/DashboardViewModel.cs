@@ -9,8 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Infrastructure.Data;
-using RenreLin.Infrastructure.Persistence;
 using RenreLin.Persistence;
 using RenreLin.Application.Services;
 
@@ -18,179 +16,67 @@ namespace RenreLin.ViewModels
 {
     public partial class DashboardViewModel : ObservableObject, IDisposable
     {
-        private readonly RenreLinDbContext _context;
-        private readonly DashboardStatisticsService _pageStatistics;
 
-        [ObservableProperty]
-        private int _totalProjects;
 
-        [ObservableProperty]
-        private int _activeProjects;
 
-        [ObservableProperty]
-        private int _totalBatches;
 
-        [ObservableProperty]
-        private int _totalDocuments;
 
-        [ObservableProperty]
-        private int _totalPages;
 
-        [ObservableProperty]
-        private int _qcApproved;
 
-        [ObservableProperty]
-        private int _qcNeedsReview;
 
-        [ObservableProperty]
-        private int _qcRejected;
 
-        [ObservableProperty]
-        private int _qcPending;
 
-        [ObservableProperty]
-        private int _qcTotal;
 
-        [ObservableProperty]
-        private double _qcApprovedPercent;
 
-        [ObservableProperty]
-        private double _qcNeedsReviewPercent;
 
-        [ObservableProperty]
-        private double _qcRejectedPercent;
 
-        [ObservableProperty]
-        private GridLength _qcApprovedGridLength;
 
-        [ObservableProperty]
-        private GridLength _qcNeedsReviewGridLength;
 
-        [ObservableProperty]
-        private GridLength _qcRejectedGridLength;
 
-        [ObservableProperty]
-        private int _ocrCompleted;
 
-        [ObservableProperty]
-        private int _ocrPending;
 
-        [ObservableProperty]
-        private int _ocrFailed;
 
-        [ObservableProperty]
-        private int _ocrNone;
 
-        [ObservableProperty]
-        private double _ocrCompletedPercent;
 
-        [ObservableProperty]
-        private double _ocrPendingPercent;
 
-        [ObservableProperty]
-        private double _ocrOtherPercent;
 
-        [ObservableProperty]
-        private GridLength _ocrCompletedGridLength;
 
-        [ObservableProperty]
-        private GridLength _ocrPendingGridLength;
 
-        [ObservableProperty]
-        private GridLength _ocrOtherGridLength;
 
-        [ObservableProperty]
-        private int _exportedBatchesCount;
 
-        [ObservableProperty]
-        private int _archivedDocumentsCount;
 
-        [ObservableProperty]
-        private int _unarchivedDocumentsCount;
 
-        [ObservableProperty]
-        private int _unexportedBatchesCount;
 
-        [ObservableProperty]
-        private int _inProgressBatches;
 
-        [ObservableProperty]
-        private double _avgPagesPerDoc;
 
-        [ObservableProperty]
-        private string _totalStorageFormatted = "";
 
-        [ObservableProperty]
-        private int _scanningBatchesCount;
 
-        [ObservableProperty]
-        private int _newBatchesCount;
 
-        [ObservableProperty]
-        private int _unexportedProjectsCount;
 
-        [ObservableProperty]
-        private double _unexportedBatchesPercent;
 
-        [ObservableProperty]
-        private double _archivedDocumentsPercent;
 
-        [ObservableProperty]
-        private int _pipelineScanningCount;
 
-        [ObservableProperty]
-        private int _pipelineOcrCount;
 
-        [ObservableProperty]
-        private int _pipelineQcCount;
 
-        [ObservableProperty]
-        private int _pipelineArchivedCount;
 
-        [ObservableProperty]
-        private bool _hasProjects;
 
-        [ObservableProperty]
-        private int _todayPagesCount;
 
-        [ObservableProperty]
-        private int _todayDocumentsCount;
 
-        [ObservableProperty]
-        private int _sevenDayPagesCount;
 
-        [ObservableProperty]
-        private double _sevenDayAvgPages;
 
-        [ObservableProperty]
-        private ObservableCollection<DailyThroughputChartItem> _dailyThroughputItems = new();
 
-        [ObservableProperty]
-        private ObservableCollection<DashboardProjectItem> _recentProjects = new();
 
-        [ObservableProperty]
-        private int _signedDocumentsCount;
 
-        [ObservableProperty]
-        private ObservableCollection<RecentBatchItem> _recentBatches = new();
 
-        [ObservableProperty]
-        private bool _hasRecentBatches;
 
         [ObservableProperty]
         private ObservableCollection<Project> _projectFilterOptions = new();
 
-        [ObservableProperty]
-        private Project? _selectedProjectFilter;
 
         [ObservableProperty]
         private int _ocrCompletedPagesCount;
 
-        [ObservableProperty]
-        private int _totalOcrPagesCount;
 
-        [ObservableProperty]
-        private int _totalQcEvaluatedCount;
 
         partial void OnTotalPagesChanged(int value)
         {
@@ -202,10 +88,6 @@ namespace RenreLin.ViewModels
             NotifySummaryProperties();
         }
 
-        partial void OnSelectedProjectFilterChanged(Project? value)
-        {
-            _ = LoadDashboardDataAsync();
-        }
 
         public DashboardViewModel(RenreLinDbContext context, DashboardStatisticsService pageStatistics)
         {
@@ -213,12 +95,6 @@ namespace RenreLin.ViewModels
             _pageStatistics = pageStatistics;
         }
 
-        public void NotifySummaryProperties()
-        {
-            OnPropertyChanged(nameof(AvgPagesPerDocText));
-            OnPropertyChanged(nameof(SignedDocumentsCountText));
-            OnPropertyChanged(nameof(TotalStorageFormatted));
-        }
 
         public async Task LoadDashboardDataAsync()
         {

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Interfaces;
-using RenreLin.Infrastructure.Repositories;
 using RenreLin.Domain.Enums;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;

@@ -9,7 +9,6 @@ using RenreLin.Domain.Entities;
 using RenreLin.Persistence;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Domain.Enums;
-using RenreLin.App.Services;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Persistence.Repositories;
 using RenreLin.Shared.Enums;

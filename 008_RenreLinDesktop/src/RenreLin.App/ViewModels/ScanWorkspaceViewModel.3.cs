@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using RenreLin.Application.Dtos.Ocr;
 using RenreLin.Application.Services;
 using Task = System.Threading.Tasks.Task;
 using WpfApp = System.Windows.Application;

@@ -9,13 +9,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using RenreLin.Application.Services;
-using RenreLin.Infrastructure.Services;
 using RenreLin.Scanner.Abstractions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
-using RenreLin.Application.Services.PageProcessing;
 using RenreLin.Shared.Helpers;
 using RenreLin.License;
 using RenreLin.Shared;
@@ -244,11 +242,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     public bool IsAutoScanActive => IsAutoScanEnabled && IsScanning;
 
-    [RelayCommand]
-    private void ToggleAutoScan()
-    {
-        IsAutoScanEnabled = !IsAutoScanEnabled;
-    }
 
     /// <summary>
     /// Apaga el escaneo automático antes de salir de la pantalla.
@@ -409,11 +402,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         _ => LocalizationService.Instance["Scv.S013"],
     };
 
-    [RelayCommand]
-    private void ToggleFolderWatch()
-    {
-        IsFolderWatchEnabled = !IsFolderWatchEnabled;
-    }
 
     [RelayCommand]
     private void BrowseFolderWatchPath()

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenreLin.Application.Services;
-using RenreLin.Shared.Models;
 using System.Collections.ObjectModel;
 using System.Windows;
 

@@ -11,9 +11,7 @@ using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Shared;
-using RenreLin.Shared.Common;
 using RenreLin.Shared.Helpers;
-using RenreLin.Shared.Messaging;
 using Wpf.Ui.Controls;
 
 namespace RenreLin.ViewModels;
@@ -308,12 +306,6 @@ public partial class ProjectListViewModel : ObservableObject
         }
     }
 
-    [RelayCommand]
-    private void ClearProjectDateFilter()
-    {
-        ProjectDateFrom = null;
-        ProjectDateTo = null;
-    }
 
     [RelayCommand]
     private void ResetProjectFilters()
@@ -341,22 +333,7 @@ public partial class ProjectListViewModel : ObservableObject
         IsBatchSortDescending = !IsBatchSortDescending;
     }
 
-    [RelayCommand]
-    private void ClearBatchDateFilter()
-    {
-        BatchDateFrom = null;
-        BatchDateTo = null;
-    }
 
-    [RelayCommand]
-    private void ResetBatchFilters()
-    {
-        BatchSearchText = string.Empty;
-        SelectedBatchStatusFilter = null;
-        FilterOnlyRescanNeeded = false;
-        BatchDateFrom = null;
-        BatchDateTo = null;
-    }
 
     [RelayCommand]
     private void LoadMoreProjects()

@@ -18,7 +18,6 @@ using System.Windows.Interop;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using RenreLin.Application.Interfaces;
 using RenreLin.Application.Services;
 using RenreLin.Barcode;
 using RenreLin.Domain.Entities;
@@ -28,7 +27,6 @@ using RenreLin.Imaging;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Scanner.Abstractions;
-using RenreLin.Shared.Localization;
 
 namespace RenreLin.ViewModels;
 

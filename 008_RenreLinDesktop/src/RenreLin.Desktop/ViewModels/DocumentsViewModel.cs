@@ -10,18 +10,15 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Collections.Generic;
-using RenreLin.Application.Abstractions;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.Ocr.Tesseract;
 using RenreLin.License;
 using WpfApplication = System.Windows.Application;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using RenreLin.Application.Models;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Shared;
 
@@ -29,41 +26,9 @@ namespace RenreLin.ViewModels
 {
     public partial class DocumentsViewModel : ObservableObject, IDisposable
     {
-        [ObservableProperty]
-        private ObservableCollection<DocumentViewModelItem> _documents = new();
 
-        [ObservableProperty]
-        private bool _isConvertingToWord;
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsNotPublished))]
-        [NotifyPropertyChangedFor(nameof(IsPublished))]
-        [NotifyPropertyChangedFor(nameof(HasTargetDocuments))]
-        [NotifyPropertyChangedFor(nameof(CanApproveQc))]
-        [NotifyPropertyChangedFor(nameof(CanPublish))]
-        [NotifyPropertyChangedFor(nameof(IsInspectorOpen))]
-        [NotifyPropertyChangedFor(nameof(EffectiveTableWidth))]
-        [NotifyPropertyChangedFor(nameof(ColIndexVisible))]
-        [NotifyPropertyChangedFor(nameof(ColProjectVisible))]
-        [NotifyPropertyChangedFor(nameof(ColPageVisible))]
-        [NotifyPropertyChangedFor(nameof(ColOcrVisible))]
-        [NotifyPropertyChangedFor(nameof(ColQcVisible))]
-        [NotifyPropertyChangedFor(nameof(QuickFilterButtonsVisibility))]
-        [NotifyPropertyChangedFor(nameof(QuickFilterComboVisibility))]
-        [NotifyPropertyChangedFor(nameof(DatePickersVisibility))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelOcr))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelPublish))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelQc))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelExport))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelDelete))]
-        [NotifyPropertyChangedFor(nameof(IsFilterCompact))]
-        [NotifyPropertyChangedFor(nameof(ScopeExtraFiltersVisibility))]
-        [NotifyPropertyChangedFor(nameof(CompactFilterRow2Visibility))]
-        [NotifyPropertyChangedFor(nameof(BulkLabelReset))]
-        private DocumentViewModelItem? _selectedDocument;
 
-        [ObservableProperty]
-        private ObservableCollection<Project> _projects = new();
 
         [RelayCommand]
         private async Task PreviewVersionFileAsync(object parameter)

@@ -253,14 +253,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private bool _isFitToView = true;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSinglePageView))]
-    [NotifyPropertyChangedFor(nameof(IsTwoPagesView))]
-    [NotifyPropertyChangedFor(nameof(IsContinuousFlowView))]
-    [NotifyPropertyChangedFor(nameof(IsSingleOrTwoPagesView))]
-    [NotifyPropertyChangedFor(nameof(PageViewWidth))]
-    [NotifyPropertyChangedFor(nameof(PageViewHeight))]
-    private DocumentViewMode _viewMode = DocumentViewMode.BookSpread;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedPageColumn))]
@@ -500,8 +492,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private double _canvasDisplayHeight = 1150.0;
 
-    [ObservableProperty]
-    private ObservableCollection<DocumentLayerViewModel> _currentPageLayers = new();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(OcrDrawerGridLength))]

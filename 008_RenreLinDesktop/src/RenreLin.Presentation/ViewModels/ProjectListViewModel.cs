@@ -29,28 +29,11 @@ namespace RenreLin.ViewModels
         private readonly INavigationService _navigationService;
         private readonly LocalizationService _localizationService;
 
-        [ObservableProperty] private ObservableCollection<Project> _projects = new();
-        [ObservableProperty] private ObservableCollection<Batch> _batches = new();
         [ObservableProperty] private string _selectedProjectBatchesSummary = string.Empty;
         [ObservableProperty] private string _selectedProjectDocumentsSummary = string.Empty;
         [ObservableProperty] private string _selectedProjectPagesSummary = string.Empty;
         [ObservableProperty] private string _selectedProjectProgressSummary = string.Empty;
         public ObservableCollection<Project> DeletedProjects { get; } = new();
-        [ObservableProperty] private Project? _selectedProject;
-        [ObservableProperty] private Batch? _selectedBatch;
-        [ObservableProperty] private bool _isLoading;
-        [ObservableProperty] private int _selectedProjectBatchCount;
-        [ObservableProperty] private int _selectedProjectDocumentCount;
-        [ObservableProperty] private int _totalProjectsCount;
-        [ObservableProperty] private int _selectedProjectPageCount;
-        [ObservableProperty] private int _selectedProjectCompletedBatchCount;
-        [ObservableProperty] private int _selectedProjectExportedBatchCount;
-        [ObservableProperty] private int _selectedProjectUnexportedBatchCount;
-        [ObservableProperty] private int _selectedProjectArchivedDocumentCount;
-        [ObservableProperty] private int _selectedProjectUnarchivedDocumentCount;
-        [ObservableProperty] private int _selectedProjectQcApprovedPageCount;
-        [ObservableProperty] private double _selectedProjectProgressPercentage;
-        [ObservableProperty] private bool _isProjectDialogOpen;
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(ProjectDialogIcon))]
@@ -80,17 +63,7 @@ namespace RenreLin.ViewModels
         [NotifyPropertyChangedFor(nameof(ProjectStorageModeBadgeText))]
         private string _projectDialogCode = string.Empty;
 
-        [ObservableProperty] private string _projectDialogName = string.Empty;
-        [ObservableProperty] private string? _projectDialogClient;
-        [ObservableProperty] private string? _projectDialogManager;
-        [ObservableProperty] private ProjectStatus _projectDialogStatus;
-        [ObservableProperty] private DateTime? _projectDialogStartDate;
-        [ObservableProperty] private DateTime? _projectDialogEndDate;
-        [ObservableProperty] private string? _projectDialogDescription;
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsProjectStoragePathChanged))]
-        private Project? _currentEditingProject;
 
         private string? _customStorageBasePath;
         private string _defaultStorageRoot = AppPaths.DataRoot;
@@ -110,15 +83,8 @@ namespace RenreLin.ViewModels
         [NotifyPropertyChangedFor(nameof(SaveBatchButtonVisibility))]
         private bool _isNewBatchMode = true;
 
-        [ObservableProperty] private bool _isBatchDialogOpen;
         [ObservableProperty] private string _batchDialogTitle = string.Empty;
-        [ObservableProperty] private string? _batchDialogDescription;
         [ObservableProperty] private string _batchDialogCode = string.Empty;
-        [ObservableProperty] private int _batchDialogExpectedDocuments;
-        [ObservableProperty] private int _batchDialogExpectedPages;
-        [ObservableProperty] private string? _batchDialogCreatedBy;
-        [ObservableProperty] private BatchStatus _batchDialogStatus;
-        [ObservableProperty] private Batch? _currentEditingBatch;
 
         private List<Project> _allProjects = new();
         private List<Batch> _allBatches = new();
@@ -128,16 +94,11 @@ namespace RenreLin.ViewModels
         private const int ProjectPageSize = 15;
         private const int BatchPageSize = 20;
 
-        [ObservableProperty] private bool _hasMoreProjects;
-        [ObservableProperty] private bool _isLoadingMoreProjects;
-        [ObservableProperty] private bool _hasMoreBatches;
-        [ObservableProperty] private bool _isLoadingMoreBatches;
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
         private string _projectSearchText = string.Empty;
 
-        [ObservableProperty] private ObservableCollection<string> _clientFilters = new();
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
@@ -193,10 +154,6 @@ namespace RenreLin.ViewModels
         [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
         private DateTime? _batchDateTo;
 
-        [ObservableProperty] private bool _hasNoProjectsInSystem;
-        [ObservableProperty] private bool _hasNoFilteredProjects;
-        [ObservableProperty] private bool _hasNoBatchesInProject;
-        [ObservableProperty] private bool _hasNoFilteredBatches;
 
         private Task? _loadBatchesTask;
         private bool _isAdjustingDate;

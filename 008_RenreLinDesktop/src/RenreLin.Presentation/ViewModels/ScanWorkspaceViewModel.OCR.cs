@@ -11,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Infrastructure.Data;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Ocr.Tesseract;

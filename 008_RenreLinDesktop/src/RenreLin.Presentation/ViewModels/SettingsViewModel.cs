@@ -24,44 +24,20 @@ public partial class SettingsViewModel : ObservableObject
 
     // === License Display ===
 
-    [ObservableProperty]
-    private string? _machineId;
 
-    [ObservableProperty]
-    private string? _productKey;
 
-    [ObservableProperty]
-    private string? _customerNameText;
 
-    [ObservableProperty]
-    private string? _licenseStatusText;
 
-    [ObservableProperty]
-    private SymbolRegular _licenseStatusIcon;
 
-    [ObservableProperty]
-    private string? _editionText;
 
-    [ObservableProperty]
-    private string? _skuCodeText;
 
-    [ObservableProperty]
-    private string? _activeLicenseCodeText;
 
-    [ObservableProperty]
-    private string? _activatedAtText;
 
     [ObservableProperty]
     private bool _hasEditionBadge;
 
-    [ObservableProperty]
-    private string? _expirationDateText;
 
-    [ObservableProperty]
-    private string? _timeRemainingText;
 
-    [ObservableProperty]
-    private string _timeRemainingFormatted;
 
     [ObservableProperty]
     private int _daysRemaining;
@@ -69,25 +45,15 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private double _timeRemainingPercent;
 
-    [ObservableProperty]
-    private string? _featuresText;
 
-    // Server Connection Card
-    [ObservableProperty]
-    private string? _licenseServerUrl;
 
     [ObservableProperty]
     private bool _isLicensed;
 
-    [ObservableProperty]
-    private bool _isNotLicensed;
 
     [ObservableProperty]
     private bool _isTrialActive;
 
-    // === Validity Flags (UI State) ===
-    [ObservableProperty]
-    private bool _canActivateTrial;
 
     [ObservableProperty]
     private bool _canDeactivateLicense;
@@ -95,15 +61,8 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _canRefreshOnlineLicense;
 
-    [ObservableProperty]
-    private string? _statusBadgeBrush;
 
-    // === Scanner Binding Display ===
-    [ObservableProperty]
-    private string? _scannerSerialInput;
 
-    [ObservableProperty]
-    private string? _boundScannerInfoText;
 
     [ObservableProperty]
     private bool _isScannerBundled;
@@ -112,14 +71,8 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasLicenseActionMessage;
 
-    [ObservableProperty]
-    private string? _licenseActionMessage;
 
-    [ObservableProperty]
-    private string? _licenseActionBrush;
 
-    [ObservableProperty]
-    private string? _statusMessage;
 
     #endregion
 
@@ -127,29 +80,15 @@ public partial class SettingsViewModel : ObservableObject
 
     private readonly RenreLin.Application.Services.BackupService _backupService;
 
-    [ObservableProperty]
-    private string? _defaultStoragePath;
 
-    [ObservableProperty]
-    private StorageOverview? _storageOverview;
 
-    [ObservableProperty]
-    private ObservableCollection<ProjectStorageInfo> _projectStorageInfos;
 
-    [ObservableProperty]
-    private ObservableCollection<StorageSuggestion> _storageSuggestions;
 
     [ObservableProperty]
     private bool _isStorageAnalyzing;
 
-    [ObservableProperty]
-    private string _storageAnalysisStatus;
 
-    [ObservableProperty]
-    private ObservableCollection<ProjectStorageFolderItem> _projectStorageFolders;
 
-    [ObservableProperty]
-    private string? _projectStorageFoldersSummary;
 
     [ObservableProperty]
     private bool _hasProjectStorageFolders;
@@ -169,14 +108,8 @@ public partial class SettingsViewModel : ObservableObject
     private bool _projectStorageFoldersScanned;
     private bool _isUpdatingProjectStorageSelection;
 
-    [ObservableProperty]
-    private ObservableCollection<string> _connectionProtocols;
 
-    [ObservableProperty]
-    private string? _selectedConnectionProtocol;
 
-    [ObservableProperty]
-    private bool _includeOfflineScanners;
 
     #endregion
 
@@ -187,8 +120,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string? _selectedLanguage;
 
-    [ObservableProperty]
-    private bool _isVietnameseLanguageSelected;
 
     [ObservableProperty]
     private bool _isEnglishLanguageSelected;
@@ -199,8 +130,6 @@ public partial class SettingsViewModel : ObservableObject
 
     private readonly ThemeService _themeService;
 
-    [ObservableProperty]
-    private ObservableCollection<string> _themeModes;
 
     [ObservableProperty]
     private string? _selectedThemeMode;
@@ -211,8 +140,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _isLightThemeSelected;
 
-    [ObservableProperty]
-    private bool _isSystemThemeSelected;
 
     private bool _isLoadingTheme = false;
     private bool _isLoadingSettings = false;
@@ -249,20 +176,10 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _isCentralizedMode;
 
-    [ObservableProperty]
-    private string? _serverUrl;
 
-    [ObservableProperty]
-    private string? _apiKey;
 
-    [ObservableProperty]
-    private string? _workstationName;
 
-    [ObservableProperty]
-    private string _serverConnectionStatusText;
 
-    [ObservableProperty]
-    private string _serverConnectionBadgeBrush;
 
     [ObservableProperty]
     private int _pendingSyncCount;
@@ -653,8 +570,6 @@ public partial class SettingsViewModel : ObservableObject
 
     private readonly UpdateService _updateService;
 
-    [ObservableProperty]
-    private string? _currentAppVersion;
 
     [ObservableProperty]
     private bool _isCheckingForUpdates;
@@ -668,11 +583,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasPendingRelease;
 
-    [ObservableProperty]
-    private string? _pendingReleaseVersion;
 
-    [ObservableProperty]
-    private string? _pendingReleaseNotesText;
 
     [ObservableProperty]
     private bool _canDownloadUpdate;
@@ -683,17 +594,11 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private int _updateDownloadProgress;
 
-    [ObservableProperty]
-    private string? _updateStatusDescription;
 
-    [ObservableProperty]
-    private string? _availableVersion;
 
     [ObservableProperty]
     private bool _isMandatoryUpdate;
 
-    [ObservableProperty]
-    private string? _releaseNotesText;
 
     private string _releaseChannel = "stable";
     private UpdateInfo? _latestVelopackUpdate;

@@ -6,9 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Persistence;
-using RenreLin.Persistence.Contexts;
 using System.Linq;
-using RenreLin.Persistence.Seeders;
 using RenreLin.Application.Services;
 
 namespace RenreLin.ViewModels;

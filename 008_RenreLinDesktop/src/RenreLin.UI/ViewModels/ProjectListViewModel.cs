@@ -58,17 +58,9 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private int _selectedProjectQcApprovedPageCount;
 
-    [ObservableProperty]
-    private string _selectedProjectBatchesSummary = "--";
 
-    [ObservableProperty]
-    private string _selectedProjectDocumentsSummary = "--";
 
-    [ObservableProperty]
-    private string _selectedProjectPagesSummary = "--";
 
-    [ObservableProperty]
-    private string _selectedProjectProgressSummary = "--";
 
     [ObservableProperty]
     private double _selectedProjectProgressPercentage;
@@ -76,34 +68,10 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private bool _isProjectDialogOpen;
 
-    [ObservableProperty]
-    private bool _isDeletedProjectsDialogOpen;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasDeletedProjects))]
-    [NotifyPropertyChangedFor(nameof(HasNoDeletedProjects))]
-    private int _deletedProjectsCount;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ProjectDialogIcon))]
-    [NotifyPropertyChangedFor(nameof(ProjectDialogSubtitle))]
-    [NotifyPropertyChangedFor(nameof(ProjectDialogCodeEnabled))]
-    [NotifyPropertyChangedFor(nameof(ProjectStatusFieldVisibility))]
-    [NotifyPropertyChangedFor(nameof(CreateProjectModeVisibility))]
-    [NotifyPropertyChangedFor(nameof(EditProjectModeVisibility))]
-    [NotifyPropertyChangedFor(nameof(IsProjectStoragePathChanged))]
-    [NotifyPropertyChangedFor(nameof(IsUsingCustomStoragePath))]
-    [NotifyPropertyChangedFor(nameof(ProjectStorageModeBadgeText))]
-    private bool _isNewProjectMode;
 
-    [ObservableProperty]
-    private string _projectDialogTitle = "Create New Project";
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProjectStoragePathChanged))]
-    [NotifyPropertyChangedFor(nameof(IsUsingCustomStoragePath))]
-    [NotifyPropertyChangedFor(nameof(ProjectStorageModeBadgeText))]
-    private string _projectDialogCode = string.Empty;
 
     [ObservableProperty]
     private string _projectDialogName = string.Empty;

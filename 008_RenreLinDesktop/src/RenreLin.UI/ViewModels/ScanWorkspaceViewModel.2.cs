@@ -9,15 +9,8 @@ using Microsoft.Extensions.Logging;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
-using RenreLin.Infrastructure.Configuration;
-using RenreLin.Infrastructure.Debugging;
-using RenreLin.Persistence.Database;
 using RenreLin.Scanner.Abstractions;
 using RenreLin.Scanner.Twain;
-using RenreLin.UI.Logging;
-using RenreLin.UI.Services;
-using RenreLin.UI.Services.Export;
-using RenreLin.UI.Behavior;
 using WpfApplication = System.Windows.Application;
 
 namespace RenreLin.ViewModels;
@@ -116,11 +109,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty]
-    private bool _isAutoDocumentBreakEnabled = true;
 
-    [ObservableProperty]
-    private bool _isBreakByQrSeparatorEnabled = true;
 
     [ObservableProperty]
     private bool _isBreakByPatchCodeEnabled = true;
@@ -137,35 +126,17 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private bool _isBreakByFixedCountEnabled;
 
-    [ObservableProperty]
-    private int _breakBlankPageConsecutiveCount = 2;
 
-    [ObservableProperty]
-    private bool _breakBlankPageDuplexGuard;
 
-    [ObservableProperty]
-    private double _breakAutoSplitThreshold = 60;
 
-    [ObservableProperty]
-    private double _breakAutoKeepThreshold = 40;
 
-    [ObservableProperty]
-    private int _breakMaxPagesPerDocument;
 
-    [ObservableProperty]
-    private int _breakMinPagesPerDocument = 2;
 
     [ObservableProperty]
     private int _breakFixedPageCount = 2;
 
-    [ObservableProperty]
-    private string _breakBarcodePattern = "^(DOC|FILE)";
 
-    [ObservableProperty]
-    private string _breakProfileSourceText = "Aktif ayar";
 
-    [ObservableProperty]
-    private string _breakProgressText = "Kurallar dusuk kaliteli OCR veya bozuk QR sonuclarinda sessiz bir fallback ile devreye girer.";
 
     [ObservableProperty]
     private int _breakDocumentCount;
@@ -173,9 +144,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private int _breakPendingReviewCount;
 
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(UndoDocumentStructureCommand))]
-    private bool _canUndoDocumentStructure;
 
     [ObservableProperty]
     private BreakPresetOption? _selectedBreakPreset;

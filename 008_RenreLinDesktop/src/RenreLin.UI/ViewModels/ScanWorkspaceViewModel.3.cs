@@ -8,15 +8,7 @@ namespace RenreLin.ViewModels;
 
 public partial class ScanWorkspaceViewModel : ObservableObject
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(OcrDrawerGridLength))]
-    private double _ocrDrawerWidth = 340;
-    [ObservableProperty] private int _selectedDrawerTabIndex;
-    [ObservableProperty] private string _extractionEngineBadgeText = "—";
-    [ObservableProperty] private string _extractionEngineBadgeTooltip = string.Empty;
-    [ObservableProperty] private string _extractionEngineBadgeAppearance = RenreLin.UI.Theme.AppearanceBadgeNeutral;
 
-    [ObservableProperty] private bool _hasExtractionOutcome;
 
     /// <summary>Cập nhật chỉ báo engine đọc OCR: nhãn, tooltip, và role-theme của chip.</summary>
     private void UpdateExtractionEngineBadge()
@@ -40,53 +32,9 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         ExtractionEngineBadgeTooltip = $"Engine OCR đang đọc: {engine} (cơ sở dữ liệu cục bộ). Mở Cài đặt trang chính để thay đổi.";
     }
-    [ObservableProperty] private ObservableCollection<MetadataTemplate> _metadataTemplates = new();
-    [ObservableProperty] private MetadataTemplate? _selectedMetadataTemplate;
-    [ObservableProperty] private ObservableCollection<DynamicMetadataField> _metadataFields = new();
-    [ObservableProperty] private ObservableCollection<string> _validationErrors = new();
-    [ObservableProperty] private bool _hasValidationErrors;
-    [ObservableProperty] private bool _isSpecialDocument;
-    [ObservableProperty] private bool _isSavingMetadata;
-    [ObservableProperty] private ObservableCollection<MetadataVisualBadge> _metadataVisualBadges = new();
 
-    [ObservableProperty] private bool _isMetadataVisualOverlayVisible;
 
-    partial void OnSelectedMetadataTemplateChanged(MetadataTemplate? value)
-    {
-        if (value != null && value.RequiresQrFlag && !_licenseManager.IsFeatureAllowed("Barcode"))
-        {
-            string message = _licenseManager.GetFeatureLockReason("Barcode");
-            System.Windows.MessageBox.Show(message, "Giấy phép & Bản quyền", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-            StatusText = message;
 
-            // Fall back to the first template that does not require QR
-            var fallback = MetadataTemplates.FirstOrDefault(t => !t.RequiresQrFlag);
-            if (fallback != null)
-            {
-                _selectedMetadataTemplate = fallback;
-                OnPropertyChanged(nameof(SelectedMetadataTemplate));
-            }
-            return;
-        }
-
-        BuildMetadataFields(value);
-        ValidateMetadataFields();
-        if (ActiveBatch != null)
-        {
-            ScanRows = GetFilteredScanRows(ActiveBatch);
-        }
-    }
-
-    [ObservableProperty] private bool _applyNamingModeToExistingPages;
-    [ObservableProperty] private double _pageOrderHeaderRatio = 0.16;
-    [ObservableProperty] private double _pageOrderFooterRatio = 0.16;
-    [ObservableProperty] private double _pageOrderMinDetectedRatio = 0.5;
-    [ObservableProperty] private double _pageOrderMinConfidence = 0.6;
-    [ObservableProperty] private bool _pageOrderRequireIsolated = true;
-    [ObservableProperty] private double _pageOrderProgress;
-    [ObservableProperty] private bool _isPageOrderAnalysisRunning;
-    [ObservableProperty] private string _pageOrderPreviewSummary = "Chưa có dữ liệu bản xem trước./No preview data available.";
-    [ObservableProperty] private bool _isShortcutOverlayVisible;
 
     // ===== Chip điểm ngắt tài liệu (DocumentBreakOverlay) =====
     partial void OnIsAutoDocumentBreakEnabledChanged(bool value)

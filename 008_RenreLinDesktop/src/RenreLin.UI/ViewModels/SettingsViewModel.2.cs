@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
-using RenreLin.Worker.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Velopack;
 using Wpf.Ui.Controls;
@@ -11,8 +10,6 @@ namespace RenreLin.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _isMandatoryUpdate = false;
 
     [ObservableProperty]
     private string _releaseNotesText = "Sedang memeriksa catatan rilis...";
@@ -44,8 +41,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _activatedAtText = "-";
 
-    [ObservableProperty]
-    private bool _hasEditionBadge;
 
     [ObservableProperty]
     private string _expirationDateText = "-";
@@ -56,32 +51,20 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _timeRemainingFormatted = "Belum tersedia.";
 
-    [ObservableProperty]
-    private int _daysRemaining;
 
-    [ObservableProperty]
-    private double _timeRemainingPercent;
 
     [ObservableProperty]
     private string _featuresText = "Belum ada fitur terbatas.";
 
-    [ObservableProperty]
-    private bool _isLicensed;
 
     [ObservableProperty]
     private bool _isNotLicensed = true;
 
-    [ObservableProperty]
-    private bool _isTrialActive;
 
     [ObservableProperty]
     private bool _canActivateTrial = true;
 
-    [ObservableProperty]
-    private bool _canDeactivateLicense;
 
-    [ObservableProperty]
-    private bool _canRefreshOnlineLicense;
 
     [ObservableProperty]
     private string _statusBadgeBrush = "SuccessFillColorDefaultBrush";
@@ -92,11 +75,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _boundScannerInfoText = "Belum ada scanner yang terikat.";
 
-    [ObservableProperty]
-    private bool _isScannerBundled;
 
-    [ObservableProperty]
-    private bool _hasLicenseActionMessage;
 
     [ObservableProperty]
     private string _licenseActionMessage = "";

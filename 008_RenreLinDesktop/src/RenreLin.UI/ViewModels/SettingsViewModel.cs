@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using RenreLin.Application.Services;
-using RenreLin.Application.Settings;
 using RenreLin.License;
 using RenreLin.Persistence.Repositories;
 using RenreLin.Scanner.Abstractions;

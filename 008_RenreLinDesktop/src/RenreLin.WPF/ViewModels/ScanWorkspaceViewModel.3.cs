@@ -17,19 +17,16 @@ using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Imaging;
-using RenreLin.Infrastructure.Services;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Pdf;
 using RenreLin.Sync;
 using RenreLin.Worker;
-using RenreLin.Worker.Jobs;
 using OcrResult = RenreLin.Ocr.Abstractions.OcrResult;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using RenreLin.Domain.Enums;
-using RenreLin.ViewModels.Messages;
 
 namespace RenreLin.ViewModels;
 

@@ -22,44 +22,10 @@ namespace RenreLin.ViewModels;
 
 public partial class ScanWorkspaceViewModel : ObservableObject
 {
-    private CancellationTokenSource? _reSplitDebounceCts;
-    private readonly IPageRepository _pageRepository;
-    private readonly IDocumentRepository _documentRepository;
-    private readonly IStorageService _storageService;
-    private readonly ScannerService _scannerService;
-    private CancellationTokenSource? _scanCts;
-    private CancellationTokenSource? _selectionCancellationSource;
-    private CancellationTokenSource _emergencyCts = new();
 
     public ObservableCollection<PageViewModel> SelectedDocumentPages { get; } = [];
     public bool IsBusy => IsOcrRunning || IsScanning || IsImportingFiles || IsExporting || IsImageProcessing;
     public bool CanEmergencyStop => IsBusy || HasActiveTool;
-    public bool IsAutoDocumentBreakEnabled { get; set; }
-    public Project? SelectedProject { get; set; }
-    public Batch? SelectedBatch { get; set; }
-    public ObservableCollection<PageViewModel> Pages { get; set; } = [];
-    public ObservableCollection<DocumentNode> Documents { get; set; } = [];
-    public Document? SelectedDocument { get; set; }
-    public DocumentNode? SelectedDocumentNode { get; set; }
-    public ScanProfile? SelectedScanProfile { get; set; }
-    public PageViewModel? SelectedPage { get; set; }
-    public string StatusText { get; set; } = LocalizationService.Instance["Scv.S064"];
-    public int DeletedPagesCount { get; set; }
-    public bool IsCropModeActive { get; set; }
-    public bool IsEraseModeActive { get; set; }
-    public bool IsSplitModeActive { get; set; }
-    public bool IsSelectorToolActive { get; set; }
-    public bool IsAutoScanEnabled { get; set; }
-    public bool IsScanning { get; set; }
-    public string ScanProgressText { get; set; } = string.Empty;
-    public bool IsExporting { get; set; }
-    public bool IsOcrRunning { get; set; }
-    public bool IsImportingFiles { get; set; }
-    public bool ImportOverlayIsIndeterminate { get; set; } = true;
-    public double ImportProgressPercent { get; set; }
-    public string ImportProgressText { get; set; } = string.Empty;
-    public bool IsImageProcessing { get; set; }
-    public string OcrProgressText { get; set; } = string.Empty;
 
     private async Task RefreshScannersCoreAsync(string? statusOverride)
     {

@@ -160,8 +160,8 @@ public static class OcrFlowDocumentBuilder
     private static Block BuildBlock(DocumentBlock block, double contentWidth)
         => block.Kind switch
         {
-            DocumentBlockKind.HeaderTable => BuildTwoColumnTable(block.Left, block.Right, isHeader: true, contentWidth),
-            DocumentBlockKind.TailTable   => BuildTwoColumnTable(block.Left, block.Right, isHeader: false, contentWidth),
+            DocumentBlockKind.Header2Columns => BuildTwoColumnTable(block.Left, block.Right, isHeader: true, contentWidth),
+            DocumentBlockKind.Footer2Columns => BuildTwoColumnTable(block.Left, block.Right, isHeader: false, contentWidth),
             DocumentBlockKind.Title       => BuildTitle(block.Text, block.Subject),
             DocumentBlockKind.Preamble    => BuildPreamble(block.Text),
             DocumentBlockKind.Heading     => BuildHeading(block.Text),

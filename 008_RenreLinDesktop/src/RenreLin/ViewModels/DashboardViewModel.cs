@@ -10,14 +10,12 @@ using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Infrastructure.Data;
 using RenreLin.License;
 using RenreLin.Scanner.Abstractions;
 using RenreLin.Signing;
 using RenreLin.ViewModels;
 using RenreLin.Worker;
 using RenreLin.Ocr.Tesseract;
-using RenreLin.Sync.Abstractions;
 using RenreLin.Sync.Models;
 using Wpf.Ui.Controls;
 
@@ -25,8 +23,6 @@ namespace RenreLin.ViewModels;
 
 public partial class DashboardViewModel
 {
-    [RelayCommand]
-    private void ViewReports() => MainNavigationService.Instance.NavigateToReports();
 
     private async Task RefreshScannerStatusAsync()
     {

@@ -6,12 +6,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using RenreLin.Application.DTOs.Search;
-using RenreLin.Application.Interfaces;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Persistence.Contexts;
 using RenreLin.Pdf;
 using RenreLin.Shared;
 

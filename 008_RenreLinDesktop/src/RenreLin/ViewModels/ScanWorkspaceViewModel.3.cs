@@ -14,8 +14,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private double _selectedPageOcrConfidence;
 
-    [ObservableProperty]
-    private string _selectedPageOcrDuration = "0 ms";
 
     [ObservableProperty]
     private int _ocrCompletedPagesCount;
@@ -29,60 +27,28 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private bool _isAutoMetadataEnabled = true;
 
-    [ObservableProperty]
-    private bool _isQuickCreateOpen;
 
     [ObservableProperty]
     private bool _isWorkspaceScopePopupOpen;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanCloneQuickCreateConfig))]
-    [NotifyPropertyChangedFor(nameof(QuickCreateCloneHint))]
-    private Batch? _quickCreateReferenceBatch;
 
-    [ObservableProperty]
-    private bool _quickCreateCloneFromPrevious;
 
-    [ObservableProperty]
-    private string _quickCreateProjectName = "New Batch";
 
-    [ObservableProperty]
-    private string _quickCreateBatchCode = string.Empty;
 
     [ObservableProperty]
     private string _quickCreateNote = string.Empty;
 
-    [ObservableProperty]
-    private string _quickCreateStoragePath = string.Empty;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseQuickCreate))]
-    private bool _isQuickCreateBusy;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(QuickCreateHasError))]
     private string _quickCreateError = string.Empty;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowScannerSetupHint))]
-    private bool _isScannerSetupHintDismissed;
 
-    [ObservableProperty]
-    private bool _isAdvancedOptionsOpen;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasEmptyDocuments))]
-    [NotifyPropertyChangedFor(nameof(CleanupEmptyDocumentsText))]
-    private int _emptyDocumentCount;
 
-    [ObservableProperty]
-    private bool _isPageInfoVisible;
 
-    [ObservableProperty]
-    private double _canvasDisplayWidth;
 
-    [ObservableProperty]
-    private double _canvasDisplayHeight;
 
     /// <summary>
     /// Document layers belonging to the selected page.

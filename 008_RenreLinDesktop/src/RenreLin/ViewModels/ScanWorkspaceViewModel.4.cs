@@ -15,7 +15,6 @@ using RenreLin.Scanner.Abstractions;
 using RenreLin.Scanner.Twain;
 using RenreLin.Services;
 using RenreLin.Signing.Abstractions;
-using RenreLin.Worker.Workers;
 
 namespace RenreLin.ViewModels;
 

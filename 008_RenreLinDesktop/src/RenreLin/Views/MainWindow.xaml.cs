@@ -8,7 +8,6 @@ using RenreLin.License;
 using RenreLin.ViewModels;
 using RenreLin.Services;
 using RenreLin.Persistence;
-using RenreLin.Persistence.Entities;
 using RenreLin.Persistence.Repositories;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Interfaces;

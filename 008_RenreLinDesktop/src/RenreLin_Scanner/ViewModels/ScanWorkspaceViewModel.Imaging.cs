@@ -14,7 +14,6 @@ using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Imaging;
 using RenreLin.Imaging.Processors;
-using RenreLin.Scanner.Controls;
 
 namespace RenreLin.ViewModels;
 

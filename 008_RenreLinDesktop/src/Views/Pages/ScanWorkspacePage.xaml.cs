@@ -20,7 +20,6 @@ namespace RenreLin.Views.Pages
     /// </summary>
     public partial class ScanWorkspacePage
     {
-        private enum SelectorDragMode { NewBox, Move, TopLeft, TopRight, BottomLeft, BottomRight, Top, Bottom, Left, Right }
 
         private void EraseCanvas_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {

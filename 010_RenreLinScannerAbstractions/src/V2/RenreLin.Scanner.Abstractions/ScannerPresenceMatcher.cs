@@ -15,7 +15,12 @@ public enum ScannerPresenceMatch
     SameVendor = 1,
 
     /// <summary>Printer port or bridged WIA/TWAIN name is defensibly the same device.</summary>
-    Strong = 2
+    Strong = 2,
+
+    ExactOrNormalized = Strong,
+
+    /// <summary>The names match only once parenthetical suffixes are dropped.</summary>
+    NormalizedBeyondParentheticals = 3
 }
 
 /// <summary>How a TWAIN/WIA source is attached. Used to avoid fake Network matches from Print PnP IDs.</summary>

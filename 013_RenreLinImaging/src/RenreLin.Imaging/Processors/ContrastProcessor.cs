@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using OpenCvSharp;
-using RenreLin.Domain.Services;
 
 namespace RenreLin.Imaging.Processors;
 

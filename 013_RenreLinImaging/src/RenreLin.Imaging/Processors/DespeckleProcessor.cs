@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using OpenCvSharp;
-using RenreLin.Domain.Services;
 
 namespace RenreLin.Imaging.Processors;
 
@@ -301,7 +300,7 @@ public class DespeckleProcessor : IImageProcessingStep
 			}
 			using Mat labelRoi = new Mat(labels, inter);
 			using Mat hit = new Mat();
-			Cv2.Compare(labelRoi, label, hit, CmpType.EQ);
+			Cv2.Compare(labelRoi, label, hit, CmpTypes.EQ);
 			using Mat dst = new Mat(mask, inter);
 			Cv2.BitwiseOr(dst, hit, dst);
 		}

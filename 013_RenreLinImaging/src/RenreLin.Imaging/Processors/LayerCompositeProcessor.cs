@@ -238,7 +238,7 @@ namespace RenreLin.Imaging.Processors
                             Cv2.Multiply(tmpInv1, tmpInv2, highProd, 2.0 / 255.0);
                             Cv2.Subtract(oneF, highProd, wHigh); // 255 - ...
                         }
-                        Cv2.Compare(baseF, twos, winter, CmpType.LT); // base<128
+                        Cv2.Compare(baseF, twos, winter, CmpTypes.LT); // base<128
                         wHigh.CopyTo(blended);
                         wLow.CopyTo(blended, winter);
                     }

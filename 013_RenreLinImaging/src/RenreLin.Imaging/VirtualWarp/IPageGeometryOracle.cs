@@ -12,5 +12,5 @@ public enum PageAxisHint
 public interface IPageGeometryOracle
 {
     bool IsAvailable { get; }
-    PageGeometryHint Analyze(Func<int, byte[]> rotationPng, PageAxisHint axis = PageAxisHint.Unknown);
+    PageGeometryHint? Analyze(Func<int, byte[]?> rotationPng, PageAxisHint axis = PageAxisHint.Unknown);
 }

@@ -6,5 +6,8 @@ namespace RenreLin.Shared.Enums;
 public enum OperationMode
 {
     Standalone = 0,
-    Centralized = 1
+    Centralized = 1,
+    Local = Standalone,
+    LocalOnly = Standalone,
+    LocalWithSync = Centralized
 }

@@ -9,5 +9,6 @@ public enum SyncStatus
     Uploading = 1,
     Synced = 2,
     Failed = 3,
-    Conflict = 4
+    Conflict = 4,
+    Syncing = Uploading
 }

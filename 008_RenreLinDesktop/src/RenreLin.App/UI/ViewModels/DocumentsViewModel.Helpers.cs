@@ -1,17 +1,12 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenreLin.Application.Documents;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Imaging.Rendering;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 using System.Windows.Threading;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
-using RenreLin.ViewModels.Messages;
-using RenreLin.ViewModels.Utilities;
-using RenreLin.Extensions;
 
 namespace RenreLin.ViewModels;
 
@@ -19,31 +14,6 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 {
     #region Properties
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsXsLayout))]
-    [NotifyPropertyChangedFor(nameof(IsSmLayout))]
-    [NotifyPropertyChangedFor(nameof(IsSmOrLarger))]
-    [NotifyPropertyChangedFor(nameof(IsMdOrLarger))]
-    [NotifyPropertyChangedFor(nameof(KpiGridColumns))]
-    [NotifyPropertyChangedFor(nameof(EffectiveTableWidth))]
-    [NotifyPropertyChangedFor(nameof(QuickFilterButtonsVisibility))]
-    [NotifyPropertyChangedFor(nameof(QuickFilterComboVisibility))]
-    [NotifyPropertyChangedFor(nameof(DatePickersVisibility))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelOcr))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelPublish))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelQc))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelExport))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelDelete))]
-    [NotifyPropertyChangedFor(nameof(ColPageVisible))]
-    [NotifyPropertyChangedFor(nameof(ColOcrVisible))]
-    [NotifyPropertyChangedFor(nameof(ColQcVisible))]
-    [NotifyPropertyChangedFor(nameof(ColIndexVisible))]
-    [NotifyPropertyChangedFor(nameof(ColProjectVisible))]
-    [NotifyPropertyChangedFor(nameof(IsFilterCompact))]
-    [NotifyPropertyChangedFor(nameof(ScopeExtraFiltersVisibility))]
-    [NotifyPropertyChangedFor(nameof(CompactFilterRow2Visibility))]
-    [NotifyPropertyChangedFor(nameof(BulkLabelReset))]
-    private double _actualWindowWidth = 1280;
 
     #endregion
     #region Partial Methods

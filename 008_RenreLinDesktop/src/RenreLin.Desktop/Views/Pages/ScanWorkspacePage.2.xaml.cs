@@ -1,4 +1,3 @@
-using RenreLin.Infrastructure.Services;
 using RenreLin.Shared;
 
 using System;

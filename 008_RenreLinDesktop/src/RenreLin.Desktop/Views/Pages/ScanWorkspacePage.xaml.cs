@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
 using RenreLin.Domain.Enums;
-using RenreLin.Domain.Models;
 using RenreLin.Imaging.Processors;
 using RenreLin.ViewModels;
 using Wpf.Ui;

@@ -16,10 +16,6 @@ namespace RenreLin.Views.Pages;
 public partial class ScanWorkspacePage : Page
 {
     // ─── CROP RECT STATE (relative 0.0 → 1.0 khung hình thật) ──────────────────
-    private enum CropDragHandle
-    {
-        None, Move, NewBox, TopLeft, Top, TopRight, Left, Right, BottomLeft, Bottom, BottomRight
-    }
 
     private void CropCanvas_PreviewMouseMove(object sender, MouseEventArgs e)
     {

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
-using RenreLin.Imaging.Services;
 using RenreLin.ViewModels;
 using RenreLin.Views.Controls;
 using RenreLin.Worker;

@@ -494,7 +494,6 @@ namespace RenreLin.Views.Pages
             }
         }
 
-        private enum CropDragHandle { None, NewBox, TopLeft, TopRight, BottomLeft, BottomRight, Top, Bottom, Left, Right, Move }
 
         private CropDragHandle HitTestCropHandle(System.Windows.Point p, Rect imgRect)
         {

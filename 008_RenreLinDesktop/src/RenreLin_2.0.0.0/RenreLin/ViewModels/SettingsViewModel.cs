@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenreLin.Infrastructure.Services;
-using RenreLin.Infrastructure.Auth;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.License;
@@ -454,15 +452,8 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _licenseServerUrl = string.Empty;
 
     [ObservableProperty] private string _currentAppVersion = "2.0.0.0";
-    [ObservableProperty] private bool _isCheckingForUpdates;
-    [ObservableProperty] private bool _hasCheckedForUpdates;
-    [ObservableProperty] private bool _isUpdateAvailable;
-    [ObservableProperty] private bool _hasPendingRelease;
     [ObservableProperty] private string _pendingReleaseVersion = string.Empty;
     [ObservableProperty] private string _pendingReleaseNotesText = string.Empty;
-    [ObservableProperty] private bool _canDownloadUpdate;
-    [ObservableProperty] private bool _isDownloadingUpdate;
-    [ObservableProperty] private int _updateDownloadProgress;
     [ObservableProperty] private string _updateStatusDescription = string.Empty;
     [ObservableProperty] private string _availableVersion = string.Empty;
 }

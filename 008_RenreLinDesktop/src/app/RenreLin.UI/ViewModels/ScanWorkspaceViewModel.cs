@@ -13,10 +13,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RenreLin.Services;
 using RenreLin.Application.Services;
-using RenreLin.Application.Abstractions;
 using RenreLin.Imaging;
 using OpenCvSharp;
-using RenreLin.Imaging.OpenCv;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Ocr.Tesseract;
 using RenreLin.Scanner.Twain;
@@ -35,12 +33,8 @@ using SixLabors.ImageSharp.PixelFormats;
 using System.Collections.Generic;
 using System.Net.Http;
 using Microsoft.Extensions.Hosting;
-using RenreLin.Scanner.ScannerPortal;
 using System.Data.Common;
-using RenreLin.Signing.Software;
-using RenreLin.Signing.Sliding;
 using RenreLin.Sync;
-using RenreLin.UI.Services;
 using RenreLin.Signing.Abstractions;
 using System.Security.Cryptography;
 using SigningPoint = RenreLin.Signing.Point;
@@ -60,7 +54,6 @@ using DataObject = System.Windows.DataObject;
 using BrightConnectCertificate = RenreLin.Windows.UI.Converters.BrightConnectCertificate;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.License;
-using RenreLin.Signing.Pkcs11;
 using RenreLin.Scanner.Abstractions;
 
 namespace RenreLin.ViewModels
@@ -326,17 +319,6 @@ namespace RenreLin.ViewModels
             }, System.Windows.Threading.DispatcherPriority.Background);
         }
 
-        private void RebuildOcrFormattedDocument()
-        {
-            var dispatcher = System.Windows.Application.Current?.Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
-            {
-                RebuildOcrFormattedDocumentCore();
-                return;
-            }
-
-            dispatcher.Invoke(RebuildOcrFormattedDocumentCore);
-        }
 
         public async Task LoadProjectsAsync()
         {
@@ -517,42 +499,6 @@ namespace RenreLin.ViewModels
             RefreshScannersAsync();
         }
 
-        private async Task LoadBatchesAsync(Guid projectId)
-        {
-            if (projectId == Guid.Empty)
-            {
-                Batches = new System.Collections.ObjectModel.ObservableCollection<RenreLin.Domain.Entities.Batch>();
-                return;
-            }
-
-            var batches = await _batchService.GetBatchesByProjectAsync(projectId);
-            var orderedList = batches.OrderByDescending(b => b.CreatedAt).ToList();
-            Batches = new System.Collections.ObjectModel.ObservableCollection<RenreLin.Domain.Entities.Batch>(orderedList);
-
-            RenreLin.Domain.Entities.Batch? target = null;
-
-            // Always prefer persisted batch selection unless active session already set for this project
-            var persistedBatchIdStr = await _projectService.GetSettingValueAsync(projectId, "SelectedBatchId");
-            if (Guid.TryParse(persistedBatchIdStr, out var persistedBatchId))
-            {
-                target = orderedList.FirstOrDefault(b => b.Id == persistedBatchId);
-            }
-
-            if (target == null)
-            {
-                target = _activeSessionService.CurrentBatch ?? SelectedBatch;
-                if (target != null && target.ProjectId == projectId && orderedList.Any(b => b.Id == target.Id))
-                {
-                    // keep target
-                }
-                else
-                {
-                    target = orderedList.Count > 0 ? orderedList[0] : null;
-                }
-            }
-
-            SelectedBatch = target;
-        }
 
         private void ClearStaleEntityTracking()
         {

@@ -17,16 +17,9 @@ using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Imaging.Processors;
-using RenreLin.Imaging.Services;
-using RenreLin.LicenseUX.Services;
-using RenreLin.OcrService;
 using RenreLin.Persistence;
-using RenreLin.Scanning;
-using RenreLin.Scanning.Abstractions;
 using RenreLin.Services;
 using RenreLin.Signing;
-using RenreLin.Worker.Models;
-using RenreLin.Worker.Services;
 using RenreLin.License;
 
 namespace RenreLin.ViewModels;

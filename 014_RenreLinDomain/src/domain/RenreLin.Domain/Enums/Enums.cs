@@ -12,7 +12,9 @@ public enum ColorMode
 {
     Color,
     Grayscale,
-    BlackAndWhite
+    BlackAndWhite,
+    Bitonal = BlackAndWhite,
+    BlackWhite = BlackAndWhite
 }
 
 /// <summary>Paper size for scanning.</summary>
@@ -26,7 +28,9 @@ public enum PaperSize
     Legal,
     B4,
     B5,
-    Custom = 99
+    Custom = 99,
+    Largo = B4,
+    Executivo = B5
 }
 
 /// <summary>Page limit mode for scanning.</summary>
@@ -35,7 +39,13 @@ public enum PageLimitMode
     All,
     Single,
     Custom,
-    None = All
+    None = All,
+    Unlimited = All,
+    SinglePage = Single,
+    CustomLimit = Custom,
+    AllPages = All,
+    OnePage = Single,
+    NPages = Custom
 }
 
 /// <summary>Page naming mode for scanning.</summary>
@@ -85,7 +95,10 @@ public enum ImageProcessingStep
     QualityAnalysis = 512,
     HolePunchRemoval = 1024,
     Despeckle = 2048,
-    All = 4095
+    All = 4095,
+    DetectOrientation = OrientationDetection,
+    Contrast = ContrastEnhancement,
+    Quality = QualityAnalysis
 }
 
 /// <summary>Document view mode.</summary>
@@ -267,7 +280,12 @@ public enum SeparatorAction
     DocStart = 0,
     DocType = 1,
     Metadata = 2,
-    Control = 3
+    Control = 3,
+    StartDocument = DocStart,
+    StartDocumentWithType = DocType,
+    BeginRecord = Metadata,
+    ControlCommand = Control,
+    NewDocument = DocStart
 }
 
 /// <summary>Disposition for the separator page.</summary>

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Enums;
 using RenreLin.ViewModels;
-using RenreLin.Views.Windows;
 
 namespace RenreLin.Views.Pages;
 

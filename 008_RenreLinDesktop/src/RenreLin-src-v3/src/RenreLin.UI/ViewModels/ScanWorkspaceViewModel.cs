@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.NetworkInformation;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -11,11 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using WpfApp = System.Windows.Application;
-using RenreLin.Application.Common;
-using RenreLin.Application.DTOs;
-using RenreLin.Application.Interfaces;
 using RenreLin.Application.Services;
-using RenreLin.Domain.Constants;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.ValueObjects;

@@ -39,28 +39,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private CancellationTokenSource? _reSplitDebounceCts;
     private const int ReSplitDebounceMs = 700;
 
-    [ObservableProperty] private bool _isBreakByPatchCodeEnabled;
-    [ObservableProperty] private bool _isBreakByBarcodeRuleEnabled;
-    [ObservableProperty] private bool _isBreakByTextRuleEnabled;
-    [ObservableProperty] private bool _isBreakByBlankPageEnabled;
-    [ObservableProperty] private bool _isBreakByFixedCountEnabled;
-    [ObservableProperty] private int _breakFixedPageCount;
-    [ObservableProperty] private int _breakDocumentCount;
-    [ObservableProperty] private int _breakPendingReviewCount;
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(UndoDocumentStructureCommand))]
     private bool _canUndoDocumentStructure;
 
-    [ObservableProperty] private BreakPresetOption? _selectedBreakPreset;
-    [ObservableProperty] private bool _isAdvancedBreakConfigExpanded;
     private bool _suppressPresetHandler;
     private bool _isLoadingBreakProfile;
     private bool _hasLoadedAutoDocumentBreakSetting;
 
     // ── Separation Profiles per Batch ─────────────────────────────────────────
 
-    [ObservableProperty] private SeparationProfileListItem? _selectedSeparationProfileForSession;
-    [ObservableProperty] private bool _isLoadingSeparationProfiles;
     private bool _suppressProfileSelectionHandler;
 
     [ObservableProperty] private ScanProfile? _selectedScanProfile;
@@ -203,7 +191,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     // ── Phase 4: Page list + statistics ──────────────────────────────────
 
     [ObservableProperty] private int _totalPages;
-    [ObservableProperty] private int _pendingPagesCount;
     [ObservableProperty] private int _needsReviewPagesCount;
     [ObservableProperty] private int _approvedPagesCount;
     [ObservableProperty] private int _rejectedPagesCount;
@@ -216,7 +203,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     // ── Phase 5: Image Tools Preview State ────────────────────────────────
 
-    [ObservableProperty] private double _toolBrightness;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CombinedPreviewRotation))]
     private double _toolRotateAngle;
@@ -329,27 +315,17 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private double _importProgressPercent;
     [ObservableProperty] private bool _isImageProcessing;
 
-    [ObservableProperty] private double _selectedPageOcrConfidence;
-    [ObservableProperty] private int _ocrCompletedPagesCount;
-    [ObservableProperty] private int _ocrPendingPagesCount;
 
-    [ObservableProperty] private bool _isAutoOcrEnabled;
-    [ObservableProperty] private bool _isAutoMetadataEnabled;
 
     // --- Workspace Scope & Quick Create state ---
     [ObservableProperty] private bool _isQuickCreateOpen;
-    [ObservableProperty] private bool _isWorkspaceScopePopupOpen;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCloneQuickCreateConfig))]
     [NotifyPropertyChangedFor(nameof(QuickCreateCloneHint))]
     private Batch? _quickCreateReferenceBatch;
-    [ObservableProperty] private string _quickCreateNote = string.Empty;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanUseQuickCreate))]
     private bool _isQuickCreateBusy;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(QuickCreateHasError))]
-    private string? _quickCreateError;
 
     // --- Scanner setup hint ---
     [ObservableProperty]
@@ -380,26 +356,9 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     // --- ThirdPanel layout (Page Info / Layers / OCR drawers) ---
     [ObservableProperty] private bool _isPageInfoVisible;
-    [ObservableProperty] private DocumentLayerViewModel? _selectedLayer;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(OcrDrawerGridLength))]
-    [NotifyPropertyChangedFor(nameof(IsRightDrawerOpen))]
-    [NotifyPropertyChangedFor(nameof(IsLayersTabActive))]
-    [NotifyPropertyChangedFor(nameof(IsOcrTabActive))]
-    private bool _isLayersDrawerOpen;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLayersTabActive))]
-    [NotifyPropertyChangedFor(nameof(IsOcrTabActive))]
-    private int _selectedRightPanelTab;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(OcrDrawerGridLength))]
-    [NotifyPropertyChangedFor(nameof(IsRightDrawerOpen))]
-    [NotifyPropertyChangedFor(nameof(IsLayersTabActive))]
-    [NotifyPropertyChangedFor(nameof(IsOcrTabActive))]
-    private bool _isOcrDrawerOpen;
 
     // --- ThirdPanel (Layers / OCR / Metadata drawer) state ---
     [ObservableProperty] private int _selectedDrawerTabIndex;

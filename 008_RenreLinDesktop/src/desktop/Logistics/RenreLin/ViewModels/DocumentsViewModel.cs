@@ -6,11 +6,9 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using RenreLin.Application.Services;
-using RenreLin.Application.Services.Pipeline;
 using RenreLin.Domain.Common;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
-using RenreLin.Infrastructure.Data;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Persistence.Repositories;
@@ -98,7 +96,7 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 
                         if (imagePages.Count > 0)
                         {
-                            await _wordGenerator.GenerateDocxFromPdfWorkflowAsync(imagePages, fileName, doc.Title ?? doc.Code, includeOriginalPdf: false);
+                            await _wordGenerator.GenerateDocxFromPdfWorkflowAsync(imagePages, fileName, doc.Title ?? doc.Code, includeOriginalImages: false);
                             converted = File.Exists(fileName) && new FileInfo(fileName).Length > 0;
                         }
                     }

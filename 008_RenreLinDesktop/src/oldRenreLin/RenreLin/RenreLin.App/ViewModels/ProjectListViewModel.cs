@@ -4,14 +4,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
-using RenreLin.Application.Interfaces;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using Wpf.Ui.Controls;
 using Microsoft.Win32;
-using RenreLin.Application.Models;
 using RenreLin.Application.Services;
-using RenreLin.Shared.Paths;
 using System.Windows;
 
 namespace RenreLin.ViewModels;
@@ -33,27 +30,10 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     public partial DateTime? ProjectDialogStartDate { get; set; }
 
-    partial void OnProjectDialogStartDateChanged(DateTime? value)
-    {
-        // If end date is before new start date, adjust it
-        if (value.HasValue && ProjectDialogEndDate.HasValue && ProjectDialogEndDate.Value < value.Value)
-        {
-            ProjectDialogEndDate = value.Value;
-        }
-    }
 
     [ObservableProperty]
     public partial DateTime? ProjectDialogEndDate { get; set; }
 
-    partial void OnProjectDialogEndDateChanged(DateTime? value)
-    {
-        // If start date is after new end date, revert the end date to the start date
-        if (value.HasValue && ProjectDialogStartDate.HasValue && ProjectDialogStartDate.Value > value.Value)
-        {
-            OnPropertyChanged(nameof(ProjectDialogEndDate)); // Notify UI to refresh back to correct value
-            ProjectDialogEndDate = ProjectDialogStartDate;
-        }
-    }
 
     [ObservableProperty]
     public partial string ProjectDialogDescription { get; set; }
@@ -65,13 +45,6 @@ public partial class ProjectListViewModel : ObservableObject
     public partial Project? CurrentEditingProject { get; set; }
 
 
-    // B-13: Project Storage Location
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProjectStoragePathChanged))]
-    [NotifyPropertyChangedFor(nameof(IsUsingCustomStoragePath))]
-    [NotifyPropertyChangedFor(nameof(ProjectStorageModeBadgeText))]
-    [NotifyPropertyChangedFor(nameof(ProjectDialogStoragePathDisplay))]
-    public partial string ProjectDialogStoragePath { get; set; }
 
     // Notification when Root Path changes
     partial void OnProjectDialogStoragePathChanged(string value)
@@ -80,12 +53,7 @@ public partial class ProjectListViewModel : ObservableObject
         OnPropertyChanged(nameof(ProjectStorageModeBadgeText));
     }
 
-    [ObservableProperty]
-    public partial bool ProjectDialogMoveExistingData { get; set; } = false;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasProjectDialogStorageError))]
-    public partial string? ProjectDialogStorageError { get; set; }
 
 
     // Batch Dialog
@@ -101,20 +69,9 @@ public partial class ProjectListViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BatchDialogIcon))]
-    [NotifyPropertyChangedFor(nameof(BatchDialogCodeEnabled))]
-    [NotifyPropertyChangedFor(nameof(BatchStatusFieldVisibility))]
-    [NotifyPropertyChangedFor(nameof(CreateBatchButtonVisibility))]
-    [NotifyPropertyChangedFor(nameof(SaveBatchButtonVisibility))]
-    public partial bool IsNewBatchMode { get; set; }
-
-    [ObservableProperty]
-    public partial string BatchDialogTitle { get; set; }
 
 
-    [ObservableProperty]
-    public partial string BatchDialogCode { get; set; }
+
 
 
     [ObservableProperty]
@@ -156,40 +113,11 @@ public partial class ProjectListViewModel : ObservableObject
 
     // US-B22: Search and Filter
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
-    public partial string ProjectSearchText { get; set; } = "";
 
-    partial void OnProjectSearchTextChanged(string value)
-    {
-        _ = LoadPageAsync();
-    }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
-    public partial ProjectStatus? SelectedProjectStatusFilter { get; set; }
 
-    partial void OnSelectedProjectStatusFilterChanged(ProjectStatus? value)
-    {
-        _ = LoadPageAsync();
-    }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
-    public partial string? SelectedClientFilter { get; set; }
 
-    partial void OnSelectedClientFilterChanged(string? value)
-    {
-        _ = LoadPageAsync();
-    }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasProjectDateFilter))]
-    [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
-    public partial DateTime? ProjectDateFrom { get; set; }
 
-    partial void OnProjectDateFromChanged(DateTime? value)
-    {
-        _ = LoadPageAsync();
-    }
 }

@@ -10,12 +10,12 @@ using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
-using RenreLin.Infrastructure.Data;
 
 namespace RenreLin.ViewModels
 {
     public partial class DocumentsViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject, IDisposable
     {
+        [CommunityToolkit.Mvvm.Input.RelayCommand]
         [UnconditionalSuppressMessage("Trimming", "IL2026:Members annotated with RequiresUnreferencedCodeAttribute are not compatible with trimming", Justification = "WPF binding over view model properties is used; this desktop app does not trim.")]
         [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "WPF binding over view model properties is used; this desktop app is not compiled with Native AOT.")]
         public async Task SaveChangesAsync()

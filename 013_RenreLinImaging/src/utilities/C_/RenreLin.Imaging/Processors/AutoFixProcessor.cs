@@ -30,7 +30,7 @@ public class AutoFixProcessor : IImageProcessingStep
             IImageProcessingStep[] steps =
             {
                 new AutoCropProcessor(),
-                new BlankPageDetector(scannerMinPercent: 97, docMinPercent: 98.5, dpi: _dpi),
+                new BlankPageDetector(threshold: 97, deleteThreshold: 98.5, dpi: _dpi),
                 new OrientationDetector(_dpi, oracle: _oracle),
                 new DeskewProcessor(oracle: _oracle),
                 new HolePunchRemovalProcessor(dpi: _dpi),
