@@ -1,10 +1,8 @@
 using RenreLin.Domain.Enums;
 using RenreLin.Scanner.Abstractions;
-using NTwain.Data;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Management;
 using System.Runtime.InteropServices;
 
 namespace RenreLin.Scanner.Twain;

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Management;
 using RenreLin.Scanner.Abstractions;
 
 namespace RenreLin.Scanner.Twain;

@@ -127,7 +127,7 @@ public sealed class AutoScanCoordinator
                 sensorBroken = true;
             }
 
-            Raise(AutoScanState.BatchComplete,
+            Raise(AutoScanState.BatchCompleted,
                 pagesInBatch > 0
                     ? $"Scan tự động: khay thứ {batchNumber} xong ({pagesInBatch} trang)."
                     : "Scan tự động: khay trống, chưa có trang nào.",

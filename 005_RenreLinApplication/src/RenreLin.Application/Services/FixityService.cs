@@ -90,7 +90,7 @@ public class FixityService : IFixityService
     }
 
     public async Task<IReadOnlyList<FixityCheckLog>> CheckBatchFixityAsync(
-        IEnumerable<(string TargetIdentifier, string FilePath, string ExpectedSha256)> items,
+        IEnumerable<(string targetIdentifier, string filePath, string expectedSha256)> items,
         string checkedBy,
         CancellationToken ct = default)
     {
@@ -99,7 +99,7 @@ public class FixityService : IFixityService
         foreach (var item in items)
         {
             ct.ThrowIfCancellationRequested();
-            var log = await CheckFixityAsync(item.TargetIdentifier, item.FilePath, item.ExpectedSha256, checkedBy, ct);
+            var log = await CheckFixityAsync(item.targetIdentifier, item.filePath, item.expectedSha256, checkedBy, ct);
             results.Add(log);
         }
 

@@ -385,7 +385,7 @@ public partial class LocalizationService : INotifyPropertyChanged
             {
                 Domain.Enums.CaptureStatus.New => "New",
                 Domain.Enums.CaptureStatus.Capturing => "Capturing",
-                Domain.Enums.CaptureStatus.PendingQc => "Pending QC",
+                Domain.Enums.CaptureStatus.PendingQC => "Pending QC",
                 Domain.Enums.CaptureStatus.Rejected => "Rejected",
                 Domain.Enums.CaptureStatus.Approved => "Approved",
                 _ => cs.ToString()
@@ -393,7 +393,7 @@ public partial class LocalizationService : INotifyPropertyChanged
             {
                 Domain.Enums.CaptureStatus.New => "Mới tạo",
                 Domain.Enums.CaptureStatus.Capturing => "Đang quét/nhập",
-                Domain.Enums.CaptureStatus.PendingQc => "Chờ duyệt",
+                Domain.Enums.CaptureStatus.PendingQC => "Chờ duyệt",
                 Domain.Enums.CaptureStatus.Rejected => "Từ chối",
                 Domain.Enums.CaptureStatus.Approved => "Đã duyệt",
                 _ => cs.ToString()
@@ -410,7 +410,7 @@ public partial class LocalizationService : INotifyPropertyChanged
                 Domain.Enums.ProcessingStatus.OcrFailed => "OCR Failed",
                 Domain.Enums.ProcessingStatus.Extracting => "Extracting",
                 Domain.Enums.ProcessingStatus.Extracted => "Extracted",
-                Domain.Enums.ProcessingStatus.PendingQc => "Pending QC",
+                Domain.Enums.ProcessingStatus.PendingQC => "Pending QC",
                 Domain.Enums.ProcessingStatus.QcRejected => "QC Rejected",
                 Domain.Enums.ProcessingStatus.Completed => "Completed",
                 _ => ps2.ToString()
@@ -423,7 +423,7 @@ public partial class LocalizationService : INotifyPropertyChanged
                 Domain.Enums.ProcessingStatus.OcrFailed => "OCR lỗi",
                 Domain.Enums.ProcessingStatus.Extracting => "Đang trích xuất",
                 Domain.Enums.ProcessingStatus.Extracted => "Đã bóc tách",
-                Domain.Enums.ProcessingStatus.PendingQc => "Chờ duyệt",
+                Domain.Enums.ProcessingStatus.PendingQC => "Chờ duyệt",
                 Domain.Enums.ProcessingStatus.QcRejected => "Từ chối QC",
                 Domain.Enums.ProcessingStatus.Completed => "Hoàn tất",
                 _ => ps2.ToString()
@@ -437,7 +437,7 @@ public partial class LocalizationService : INotifyPropertyChanged
                 Domain.Enums.OcrStatus.Pending => "Pending",
                 Domain.Enums.OcrStatus.Processing => "Processing",
                 Domain.Enums.OcrStatus.Completed => "Completed",
-                Domain.Enums.OcrStatus.Error => "OCR Error",
+                Domain.Enums.OcrStatus.Failed => "OCR Error",
                 _ => os.ToString()
             } : os switch
             {
@@ -445,7 +445,7 @@ public partial class LocalizationService : INotifyPropertyChanged
                 Domain.Enums.OcrStatus.Pending => "Đang chờ",
                 Domain.Enums.OcrStatus.Processing => "Đang xử lý",
                 Domain.Enums.OcrStatus.Completed => "Hoàn thành",
-                Domain.Enums.OcrStatus.Error => "Lỗi OCR",
+                Domain.Enums.OcrStatus.Failed => "Lỗi OCR",
                 _ => os.ToString()
             };
         }

@@ -74,7 +74,7 @@ public class OcrService
 
         if (ocrResult.Success)
         {
-            page.OcrStatus = OcrStatus.Success;
+            page.OcrStatus = OcrStatus.Completed;
             page.OcrConfidence = Math.Round(ocrResult.MeanConfidence, 1);
 
             // Index search
@@ -110,7 +110,7 @@ public class OcrService
 
             if (ocrResult.MeanConfidence < profile.ConfidenceThreshold)
             {
-                page.QcStatus = QcStatus.Warning;
+                page.QcStatus = QcStatus.NeedsReview;
             }
         }
         else
@@ -393,7 +393,7 @@ public class OcrService
         var pageEntity = await _pageRepository.GetByIdAsync(page.Id, ct);
         if (pageEntity != null)
         {
-            pageEntity.OcrStatus = OcrStatus.Success;
+            pageEntity.OcrStatus = OcrStatus.Completed;
             await _pageRepository.UpdateAsync(pageEntity, ct);
         }
     }

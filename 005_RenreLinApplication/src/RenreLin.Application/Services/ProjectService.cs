@@ -73,7 +73,7 @@ public class ProjectService
             Client = client,
             Description = description,
             StoragePath = createdPath,
-            Status = ProjectStatus.Setup,
+            Status = ProjectStatus.Draft,
             StartDate = DateTime.UtcNow
         };
 

@@ -358,7 +358,7 @@ public class RepositoryService
         }
 
         // Kiểm tra tài liệu hoặc trang nào đã OCR xong để tạo PDF có lớp văn bản
-        bool hasOcr = doc.OcrStatus == OcrStatus.Done || pages.Any(p => p.OcrStatus == OcrStatus.Done);
+        bool hasOcr = doc.OcrStatus == OcrStatus.Completed || pages.Any(p => p.OcrStatus == OcrStatus.Completed);
         if (hasOcr)
         {
             var ocrResults = new List<RenreLin.Ocr.Abstractions.OcrResult>();

@@ -26,7 +26,7 @@ public class ScannerService
     public async Task<ScannerSetupInfo> GetSetupInfoAsync(CancellationToken ct = default)
     {
         var discovery = await DiscoverScannersAsync(ct);
-        var state = discovery.Scanners.Count > 0 ? ScannerSetupState.Ready : ScannerSetupState.NotInstalled;
+        var state = discovery.Scanners.Count > 0 ? ScannerSetupState.Ready : ScannerSetupState.NoDevice;
         return new ScannerSetupInfo(state, discovery.Scanners.Count, discovery.Note, discovery.Warnings ?? Array.Empty<string>());
     }
 

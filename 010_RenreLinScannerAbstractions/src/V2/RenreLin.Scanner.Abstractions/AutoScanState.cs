@@ -7,5 +7,6 @@ public enum AutoScanState
     Scanning = 2,
     BatchCompleted = 3,
     Completed = 4,
-    Stopped = 5
+    Stopped = 5,
+    TimedOut = 6
 }

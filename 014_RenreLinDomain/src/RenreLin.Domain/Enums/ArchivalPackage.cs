@@ -18,7 +18,8 @@ public enum ArchivalPackageStatus
     Draft = 1,
     Validated = 2,
     Archived = 3,
-    Preserved = 4
+    Preserved = 4,
+    Packaged = 5
 }
 
 /// <summary>

@@ -13,7 +13,11 @@ public enum BatchStatus
     Approved = 5,
     Exported = 6,
     Completed = 7,
-    Draft = New
+    Draft = New,
+    OcrProcessing = Ocr,
+    QcChecking = Qc,
+    Created = New,
+    QcApproved = Approved
 }
 
 /// <summary>
@@ -23,5 +27,6 @@ public enum BlankPageAction
 {
     Keep = 0,
     Flag = 1,
-    AutoDelete = 2
+    AutoDelete = 2,
+    Delete = AutoDelete
 }

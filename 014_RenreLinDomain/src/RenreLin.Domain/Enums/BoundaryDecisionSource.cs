@@ -11,5 +11,10 @@ public enum BoundaryDecisionSource
     SoftSignalAggregation, // Calculated from signals
     SecondaryAnalysis,  // Deep analysis scan
     Operator,           // User manual override
-    AiModel             // AI/Neural network decision
+    AiModel,            // AI/Neural network decision
+    ReviewerOverride = Operator,
+    SystemPrediction = System,
+    SeparatorSheetFront = PhysicalSeparator,
+    Separator = PhysicalSeparator,
+    Barcode = HardRule
 }

@@ -27,10 +27,10 @@ public class OnnxLayoutExtractionEngine : IExtractionEngine
 
     public ExtractionEngineRequirements Requirements { get; } = new(
         MinRamGb: 8,
-        RecommendedRamGb: 4,
+        MinCpuCores: 4,
         RequiresGpu: false,
         RequiresNetwork: false,
-        RequiresModelFile: true,
+        RequiresModelWeights: true,
         ModelWeightFileName: "layout_kie.onnx"
     );
 

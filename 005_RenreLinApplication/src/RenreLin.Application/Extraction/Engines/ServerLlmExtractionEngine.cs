@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Interfaces;
@@ -16,7 +17,7 @@ namespace RenreLin.Application.Extraction.Engines;
 /// </summary>
 public class ServerLlmExtractionEngine : IExtractionEngine
 {
-    private readonly IAppSettingsService _appSettingsService;
+    private readonly IServiceScopeFactory _scopeFactory;
     private readonly HttpClient _httpClient;
     private readonly ILogger<ServerLlmExtractionEngine>? _logger;
 
@@ -30,18 +31,18 @@ public class ServerLlmExtractionEngine : IExtractionEngine
 
     public ExtractionEngineRequirements Requirements { get; } = new(
         MinRamGb: 2,
-        RecommendedRamGb: 2,
+        MinCpuCores: 2,
         RequiresGpu: false,
         RequiresNetwork: true,
-        RequiresModelFile: false
+        RequiresModelWeights: false
     );
 
     public ServerLlmExtractionEngine(
-        IAppSettingsService appSettingsService,
+        IServiceScopeFactory scopeFactory,
         HttpClient? httpClient = null,
         ILogger<ServerLlmExtractionEngine>? logger = null)
     {
-        _appSettingsService = appSettingsService;
+        _scopeFactory = scopeFactory;
         _httpClient = httpClient ?? new HttpClient();
         _logger = logger;
     }
@@ -69,8 +70,11 @@ public class ServerLlmExtractionEngine : IExtractionEngine
         };
 
         // Cấu hình địa chỉ máy chủ AI
-        string? serverUrl = await _appSettingsService.GetValueAsync("ExtractionServerUrl").ConfigureAwait(false);
-        string urlStr = serverUrl ?? "http://localhost:11434/api/generate";
+        using var scope = _scopeFactory.CreateScope();
+        var appSettingsService = scope.ServiceProvider.GetRequiredService<IAppSettingsService>();
+        string? serverUrl = await appSettingsService.GetValueAsync("ExtractionServerUrl").ConfigureAwait(false);
+        string urlStr = (serverUrl ?? LocalAiManager.DefaultOllamaUrl).Trim().TrimEnd('/') + "/api/generate";
+        string model = await appSettingsService.GetValueAsync("ExtractionServerModel").ConfigureAwait(false) ?? "qwen2.5:7b";
 
         // Giới hạn thời gian yêu cầu mạng máy chủ = 15s
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -81,7 +85,7 @@ public class ServerLlmExtractionEngine : IExtractionEngine
             var prompt = BuildPrompt(context);
             var payload = new
             {
-                model = "qwen2.5:7b",
+                model = model,
                 prompt = prompt,
                 stream = false,
                 format = "json"

@@ -359,9 +359,6 @@ public class PageAnalyzer
     private static string ComputeLayoutHash(Image<Rgba32> image) => ComputeBlankAndLayout(image).LayoutHash;
 }
 
-/// <summary>Thông tin 1 Token đặt tên trang.</summary>
-public sealed record PageNameTokenInfo(string Token, string Description, string Sample);
-
 /// <summary>Context cho Page Renaming Engine.</summary>
 public sealed class PageNamingContext
 {

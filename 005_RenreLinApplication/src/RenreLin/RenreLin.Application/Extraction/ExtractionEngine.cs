@@ -4,7 +4,9 @@ public enum ExtractionTier
 {
     LightweightFast = 1,
     LocalAI = 2,
-    CloudServer = 3
+    CloudServer = 3,
+    Tier3_Privacy = LocalAI,
+    Tier4_Cloud = CloudServer
 }
 
 public interface IExtractionEngine

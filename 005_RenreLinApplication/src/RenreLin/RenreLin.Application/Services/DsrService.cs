@@ -92,7 +92,7 @@ public class DsrService : IDsrService
         return request;
     }
 
-    public async Task<(bool success, string message, bool legalHoldPrevented)> ExecuteErasureAsync(
+    public async Task<(bool success, string message, bool deferredByLegalHold)> ExecuteErasureAsync(
         Guid requestId,
         string subjectId,
         string processedBy,
@@ -111,7 +111,7 @@ public class DsrService : IDsrService
         // Kiểm tra Cờ Legal Hold (Luật Lưu trữ 33/2024/QH15 Điều 16 khoản 2)
         bool hasLegalHold = await _dbContext.ArchivalMetadatas
             .AnyAsync(m => m.SubjectHeading.Contains(subjectId) && 
-                (m.HasLegalHold || m.StorageDuration == StorageDuration.Permanent), ct);
+                (m.HasLegalHold || m.StorageDuration == StorageDurationType.Permanent), ct);
 
         if (hasLegalHold)
         {

@@ -4,7 +4,8 @@ public enum ScanFolderAfterImport
 {
     Keep,
     MoveToProcessed,
-    Delete
+    Delete,
+    Ignore
 }
 
 public enum ScanFolderGrouping

@@ -209,7 +209,7 @@ public sealed class ScanFolderInbox : IDisposable
                 if (group.Files.Count == 0) { _groups.Remove(key); continue; }
 
                 bool due = force
-                    || _options.Grouping == ScanFolderGroupingMode.None
+                    || _options.Grouping == ScanFolderGrouping.PerFile
                     || (nowUtc - group.LastAddedUtc).TotalMilliseconds >= Math.Max(0, _options.JobQuietPeriodMs);
                 if (!due) continue;
 

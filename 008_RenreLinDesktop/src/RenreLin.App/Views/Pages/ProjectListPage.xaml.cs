@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using RenreLin.Domain.Entities;
 using RenreLin.ViewModels;
+using Page = System.Windows.Controls.Page;
 
 namespace RenreLin.Views.Pages;
 

@@ -65,7 +65,8 @@ public enum CaptureStatus
     PendingQC,
     Rejected,
     Approved,
-    NotStarted = New
+    NotStarted = New,
+    Completed
 }
 
 /// <summary>Confidence of a document classification.</summary>
@@ -75,7 +76,9 @@ public enum ClassificationConfidence
     High = 1,
     Low = 2,
     Confirmed = 3,
-    Unclassified = 4
+    Unclassified = 4,
+    Unknown = Unclassified,
+    Medium = 5
 }
 
 /// <summary>Image processing pipeline steps.</summary>
@@ -98,7 +101,10 @@ public enum ImageProcessingStep
     All = 4095,
     DetectOrientation = OrientationDetection,
     Contrast = ContrastEnhancement,
-    Quality = QualityAnalysis
+    Quality = QualityAnalysis,
+    QualityCheck = QualityAnalysis,
+    AutoRotate = OrientationDetection,
+    Binarize = Binarization
 }
 
 /// <summary>Document view mode.</summary>
@@ -129,7 +135,9 @@ public enum OcrStatus
     Pending,
     Processing,
     Completed,
-    Failed
+    Failed,
+    NotOcrd = None,
+    PartialCompleted
 }
 
 /// <summary>Metadata field type.</summary>
@@ -146,7 +154,8 @@ public enum MetadataFieldType
     MultiSelect,
     Barcode,
     AutoNumber,
-    Reference
+    Reference,
+    Currency
 }
 
 /// <summary>Batch processing status enum.</summary>
@@ -162,7 +171,13 @@ public enum ProcessingStatus
     PendingQC,
     Rejected,
     Approved,
-    NotStarted = New
+    NotStarted = New,
+    Unprocessed = New,
+    OcrProcessing = OcrRunning,
+    Extracted = MetadataCompleted,
+    QcRejected = Rejected,
+    Queued = OcrPending,
+    Completed
 }
 
 /// <summary>Project status.</summary>
@@ -195,7 +210,12 @@ public enum ScanSessionStatus
     Completed,    // commit succeeded
     Failed,
     Recovered,
-    Started = Scanning
+    Started = Scanning,
+    Running = Scanning,
+    WaitingForSeparationReview = PendingReview,
+    Faulted = Failed,
+    Committed = Completed,
+    Scanned
 }
 
 /// <summary>Structure journal operation types for atomic undo/redo.</summary>
@@ -218,7 +238,21 @@ public enum BoundaryStatus
     NeedsReview = 4,
     ConfirmedByOperator = 5,
     SeparatorConfirmed = 6,
-    UncertainPending = Pending
+    UncertainPending = Pending,
+    Uncertain = Pending,
+    Review = NeedsReview,
+    ManualOverride = ConfirmedByOperator,
+    Confirmed = SeparatorConfirmed,
+    SeparatorSplit = SeparatorConfirmed,
+    SeparatorSheet = SeparatorConfirmed,
+    Separate = AutoSplit,
+    Join = AutoSame,
+    AutoAccept = AutoSplit,
+    AutoReject = AutoSame,
+    SuggestedSplit = 7,
+    Suspect = 8,
+    SeparatorLike = 9,
+    HighConfidence = 10
 }
 
 /// <summary>Method used for document separation.</summary>
@@ -238,7 +272,8 @@ public enum TentativeDocumentStatus
     Ready = 1,
     Committed = 2,
     Cancelled = 3,
-    Draft = Forming
+    Draft = Forming,
+    Tentative = Forming
 }
 
 /// <summary>Boundary signal type enum for evidence-based splitting.</summary>
@@ -271,7 +306,12 @@ public enum SignalDecision
     HardSplit = 0,
     HardKeep = 1,
     SoftSignal = 2,
-    Review = 3
+    Review = 3,
+    Break = HardSplit,
+    Split = HardSplit,
+    Accept = HardSplit,
+    TreatAsStrongBreak = HardSplit,
+    TreatAsContent = HardKeep
 }
 
 /// <summary>Action for a separator sheet.</summary>
@@ -295,7 +335,9 @@ public enum SeparatorDisposition
     AttachBefore = 1,
     AttachAfter = 2,
     KeepSeparate = 3,
-    Discard = Exclude
+    Discard = Exclude,
+    Embedded = Exclude,
+    IgnoreForGrouping = Exclude
 }
 
 /// <summary>Strategy for detecting breaks in a stream.</summary>
@@ -306,7 +348,8 @@ public enum BreakDetectionTier
     IdentityChange = 2,
     Structural = 3,
     AiModel = 4,
-    Operator = 5
+    Operator = 5,
+    Ocr = StructuredText
 }
 
 /// <summary>Archival storage durations.</summary>
@@ -342,7 +385,10 @@ public enum RepositoryStatus
     None = 0,
     Published = 1,
     Archived = 2,
-    Draft = None
+    Draft = None,
+    Unpublished = None,
+    SentToRepository = 3,
+    Returned = 4
 }
 
 /// <summary>Release package type (Velopack artifact kind).</summary>
@@ -395,7 +441,8 @@ public enum DsrRequestStatus
     Approved = 2,
     InProgress = 3,
     Completed = 4,
-    Rejected = 5
+    Rejected = 5,
+    Fulfilled = Completed
 }
 
 /// <summary>Overall incident severity, informing the 72-hour authority-notification deadline.</summary>
@@ -409,7 +456,8 @@ public enum IncidentStatus
     Contained = 3,
     ReportedToAuthorities = 4,
     Resolved = 5,
-    Closed = 6
+    Closed = 6,
+    Reported = ReportedToAuthorities
 }
 
 /// <summary>The device activation lifecycle state.</summary>

@@ -10,7 +10,8 @@ public enum ScanStatisticsStatus
     Completed,
     Cancelled,
     Failed,
-    Unknown
+    Unknown,
+    InProgress = Running
 }
 
 /// <summary>
@@ -20,7 +21,7 @@ public enum ScanStatisticsStatus
 /// </summary>
 public sealed record ScanStatisticsSnapshot
 {
-    public Guid? Id { get; init; }
+    public Guid Id { get; init; }
     public Guid? BatchId { get; init; }
     public Guid? ScannerDeviceProfileId { get; init; }
     public Guid? ProcessingProfileId { get; init; }
@@ -63,6 +64,64 @@ public sealed record ScanStatisticsSnapshot
     public string? AcquisitionSettingsJson { get; init; }
     public string? QualityThresholdsJson { get; init; }
     public string? Errors { get; init; }
+
+    // Mirror of the ScanStatisticsSession / ScanStatisticsPage entities
+    public Guid? ScanSessionId { get; init; }
+    public Guid? ProjectId { get; init; }
+    public string? ProjectCode { get; init; }
+    public string? BatchCode { get; init; }
+    public string? ScannerName { get; init; }
+    public bool IsDuplex { get; init; }
+    public int Dpi { get; init; }
+    public DateTime? ScanCompletedAt { get; init; }
+    public DateTime? ProcessingCompletedAt { get; init; }
+    public DateTime? OcrCompletedAt { get; init; }
+    public long ScanDurationMs { get; init; }
+    public long ProcessingDurationMs { get; init; }
+    public long OcrDurationMs { get; init; }
+    public long PrepareDurationMs { get; init; }
+    public long ProcessingTailDurationMs { get; init; }
+    public long OtherDurationMs { get; init; }
+    public long AnalysisDurationMs { get; init; }
+    public long ReSplitDurationMs { get; init; }
+    public long QueueWaitTotalMs { get; init; }
+    public long ProcessingPageMsTotal { get; init; }
+    public long OcrPageMsTotal { get; init; }
+    public int PagesReceived { get; init; }
+    public int PagesProcessed { get; init; }
+    public int PagesFailed { get; init; }
+    public int PagesBlank { get; init; }
+    public int PagesOcrCompleted { get; init; }
+    public int PagesOcrFailed { get; init; }
+    public double? AverageOcrConfidence { get; init; }
+    public string? ErrorSummary { get; init; }
+    public IReadOnlyList<ScanPageStatistics> Pages { get; init; } = [];
+    public IReadOnlyList<ScanStepStatistics> Steps { get; init; } = [];
+}
+
+/// <summary>Per-page timings of a scan run (mirrors ScanStatisticsPage).</summary>
+public sealed class ScanPageStatistics
+{
+    public int Sequence { get; set; }
+    public Guid? PageId { get; set; }
+    public int? PageNumber { get; set; }
+    public long ScanDurationMs { get; set; }
+    public long QueueWaitMs { get; set; }
+    public long ProcessingDurationMs { get; set; }
+    public long OcrDurationMs { get; set; }
+    public bool? ProcessingSucceeded { get; set; }
+    public bool? OcrSucceeded { get; set; }
+    public double? OcrConfidence { get; set; }
+    public bool IsBlank { get; set; }
+    public string? FailureStage { get; set; }
+}
+
+/// <summary>Total time spent in one image-processing step over a scan run.</summary>
+public sealed class ScanStepStatistics
+{
+    public string StepName { get; set; } = string.Empty;
+    public int Count { get; set; }
+    public long TotalMs { get; set; }
 }
 
 /// <summary>Filter for querying scan statistics.</summary>
@@ -73,6 +132,9 @@ public sealed record ScanStatisticsFilter
     public Guid? BatchId { get; init; }
     public ScanStatisticsStatus? Status { get; init; }
     public string? SearchText { get; init; }
+    public Guid? ProjectId { get; init; }
+    public string? ScannerName { get; init; }
+    public int Limit { get; init; } = 100;
 }
 
 /// <summary>Lightweight row returned by filter queries.</summary>
@@ -91,6 +153,24 @@ public sealed record ScanStatisticsSummary
     public double? Contrast { get; init; }
     public double? Dust { get; init; }
     public ScanStatisticsStatus Status { get; init; }
+    public Guid? ProjectId { get; init; }
+    public string? ProjectCode { get; init; }
+    public string? BatchCode { get; init; }
+    public string? ScannerName { get; init; }
+    public bool IsDuplex { get; init; }
+    public int Dpi { get; init; }
+    public DateTime? FinishedAt { get; init; }
+    public long ScanDurationMs { get; init; }
+    public long ProcessingDurationMs { get; init; }
+    public long OcrDurationMs { get; init; }
+    public int PagesReceived { get; init; }
+    public int PagesProcessed { get; init; }
+    public int PagesFailed { get; init; }
+    public int PagesBlank { get; init; }
+    public int PagesOcrCompleted { get; init; }
+    public double? AverageOcrConfidence { get; init; }
+    public long ProcessingPageMsTotal { get; init; }
+    public long OcrPageMsTotal { get; init; }
 }
 
 /// <summary>Aggregated rollup over a filter window.</summary>
@@ -105,4 +185,12 @@ public sealed record ScanStatisticsAggregate
     public double AvgDust { get; init; }
     public long TotalDurationMs { get; init; }
     public IReadOnlyList<(Guid BatchId, string Label, int Accepted)> TopBatches { get; init; } = [];
+    public int PageCount { get; init; }
+    public int FailedPageCount { get; init; }
+    public long TotalScanMs { get; init; }
+    public long TotalProcessingMs { get; init; }
+    public long TotalOcrMs { get; init; }
+    public long TotalProcessingPageMs { get; init; }
+    public long TotalOcrPageMs { get; init; }
+    public double? AverageOcrConfidence { get; init; }
 }

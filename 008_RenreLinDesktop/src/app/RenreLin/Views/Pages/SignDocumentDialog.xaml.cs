@@ -14,4 +14,10 @@ public partial class SignDocumentDialog : UserControl
         ViewModel = viewModel;
         DataContext = viewModel;
     }
+
+    private void Sign_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.Validate() && Window.GetWindow(this) is Window window)
+            window.DialogResult = true;
+    }
 }

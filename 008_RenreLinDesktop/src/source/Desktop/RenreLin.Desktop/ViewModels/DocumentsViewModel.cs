@@ -160,7 +160,7 @@ namespace RenreLin.ViewModels
                     dialogLoggerFactory.CreateLogger<SignDocumentDialogViewModel>());
                 await signVm.InitializeAsync();
 
-                var dialog = new Views.SignDocumentDialog(signVm) { Owner = System.Windows.Application.Current.MainWindow };
+                var dialog = new System.Windows.Window { Content = new Views.Pages.SignDocumentDialog(signVm), SizeToContent = System.Windows.SizeToContent.WidthAndHeight, Owner = System.Windows.Application.Current.MainWindow };
                 if (dialog.ShowDialog() != true) return;
 
                 IsLoading = true;

@@ -258,9 +258,9 @@ namespace RenreLin.Application.Services
             int movedIn = newPages.Count(p => !oldSet.Contains(p));
             int movedOut = oldPages.Count(p => !newSet.Contains(p));
 
-            var kind = chosen is null ? DocumentDiffKind.New
+            var kind = chosen is null ? DocumentDiffKind.Created
                 : movedIn == 0 && movedOut == 0 ? DocumentDiffKind.Unchanged
-                : DocumentDiffKind.Updated;
+                : DocumentDiffKind.Resized;
 
             return new DocumentDiff
             {

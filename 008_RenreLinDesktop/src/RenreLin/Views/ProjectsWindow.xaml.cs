@@ -1,0 +1,9 @@
+namespace RenreLin.Views;
+
+public partial class ProjectsWindow : Wpf.Ui.Controls.FluentWindow
+{
+    public ProjectsWindow()
+    {
+        InitializeComponent();
+    }
+}
