@@ -9,5 +9,5 @@ public interface ILocalSigningConfigProvider
     /// Zwraca konfigurację dla wskazanego dostawcy.
     /// </summary>
     /// <param name="providerName">Nazwa dostawcy, np. "Certum"</param>
-    Task<LocalSigningConfig> GetConfigAsync(string providerName, CancellationToken ct = default);
+    Task<LocalSigningConfig?> GetConfigAsync(string providerName, CancellationToken ct = default);
 }

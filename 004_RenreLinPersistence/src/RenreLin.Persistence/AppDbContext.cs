@@ -29,6 +29,7 @@ public class AppDbContext : DbContext
     public DbSet<SignatureRecord> SignatureRecords => Set<SignatureRecord>();
     public DbSet<ArchivalPackage> ArchivalPackages => Set<ArchivalPackage>();
     public DbSet<ArchivalMetadata> ArchivalMetadatas => Set<ArchivalMetadata>();
+    public DbSet<DisposalRecord> DisposalRecords => Set<DisposalRecord>();
     public DbSet<FixityCheckLog> FixityCheckLogs => Set<FixityCheckLog>();
     public DbSet<AppSetting> AppSettings => Set<AppSetting>();
     public DbSet<ActivityLog> ActivityLogs => Set<ActivityLog>();

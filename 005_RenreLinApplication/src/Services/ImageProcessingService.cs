@@ -199,7 +199,7 @@ namespace RenreLin.Application.Services
                 if (!string.IsNullOrWhiteSpace(sourcePath))
                 {
                     string? directThumbPath = null;
-                    var directResult = _pipeline.ApplyDirectTransform(sourcePath, processedPath, operations[^1], page.ColorMode, thumbsDir, ref directThumbPath, 200);
+                    var directResult = _pipeline.ApplyDirectTransform(sourcePath, processedPath, operations[^1], page.ColorMode, thumbsDir, out directThumbPath, 200);
                     LogPageTiming(page, directResult);
                     if (directResult.Success)
                     {
@@ -453,6 +453,22 @@ namespace RenreLin.Application.Services
             }
         }
 
+
+        /// <summary>
+        /// Applies an edit to many pages. Each page already carries its steps (the edit last) in ProcessingStepsJson:
+        /// rotate/flip transform the stored picture, other edits rebuild it from the original.
+        /// </summary>
+        public static void ApplyLosslessOperationsBatch(IReadOnlyList<Page> pages, IReadOnlyList<PipelineOperation> operations, string storagePath, string batchCode, ImageProcessingService service, CancellationToken ct = default)
+        {
+            var profile = new ProcessingProfile();
+            foreach (var page in pages)
+            {
+                ct.ThrowIfCancellationRequested();
+                if (string.IsNullOrEmpty(page.ProcessingStepsJson))
+                    page.ProcessingStepsJson = JsonSerializer.Serialize(operations);
+                service.ProcessPageAsync(page, storagePath, batchCode, profile, runQc: false, ct, allowDirectLastStep: true).GetAwaiter().GetResult();
+            }
+        }
 
         public async Task<IReadOnlyList<PipelineResult>> ProcessBatchAsync(IReadOnlyList<Page> pages, string projectPath, string batchCode, ProcessingProfile profile, IProgress<(int Current, int Total, string Message)>? progress = null, CancellationToken ct = default)
         {

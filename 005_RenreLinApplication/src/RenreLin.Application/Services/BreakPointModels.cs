@@ -1,4 +1,4 @@
-using RenreLin.Domain.Entities;
+using RenreLin.Application.Services.DocumentFlow;
 using RenreLin.Domain.Enums;
 
 namespace RenreLin.Application.Services;
@@ -54,5 +54,5 @@ public class BoundaryResolvedEventArgs : EventArgs
     public double SplitProbability { get; set; }
     public BoundaryDecisionSource DecisionSource { get; set; }
     public string Reason { get; set; } = string.Empty;
-    public object? Signals { get; set; }
+    public IReadOnlyList<BoundarySignal> Signals { get; set; } = [];
 }

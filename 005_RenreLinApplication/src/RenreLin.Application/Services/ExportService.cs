@@ -2,6 +2,7 @@ using RenreLin.Domain.Entities;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Pdf;
+using SixLabors.ImageSharp;
 
 namespace RenreLin.Application.Services;
 

@@ -69,21 +69,21 @@ public class FixityService : IFixityService
         if (!log.IsPassed)
         {
             await _auditService.LogAsync(
-                moduleCode: "Fixity",
+                category: "Fixity",
                 action: "FixityCheckFailed",
-                details: $"CẢNH BÁO TOÀN VẸN: {log.FailureReason}",
+                description: $"CẢNH BÁO TOÀN VẸN: {log.FailureReason}",
                 entityId: log.Id,
                 entityType: "FixityCheckLog",
-                metadata: new
+                additionalData: new
                 {
                     TargetId = targetIdentifier,
                     FilePath = filePath,
                     Expected = expectedSha256,
                     Actual = log.ActualSha256
                 },
-                severity: "Critical",
-                username: checkedBy,
-                cancellationToken: ct);
+                level: "Critical",
+                actor: checkedBy,
+                ct: ct);
         }
 
         return log;

@@ -57,7 +57,7 @@ public class OcrService
                         break;
                 }
                 using var ms = new MemoryStream();
-                await img.SaveAsync(ms, img.Metadata.DecodedImageFormat ?? PngFormat.Instance, ct);
+                await img.SaveAsync(ms, Image.DetectFormat(filePath) ?? PngFormat.Instance, ct);
                 var imageBytes = ms.ToArray();
                 ocrResult = await _ocrEngine.RecognizeAsync(imageBytes, profile, ct);
             }

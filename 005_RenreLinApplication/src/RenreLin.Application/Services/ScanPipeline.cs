@@ -272,7 +272,7 @@ public class ScanPipeline : IDisposable
                 input.ImageFilePath,
                 _currentProfile,
                 _projectCode,
-                isDuplex: true,
+                textBreakCandidate: true,
                 ct: ct);
         }
         catch (Exception)

@@ -407,7 +407,7 @@ WHERE p.IsDeleted = 0
   AND ($lastId IS NULL OR p.Id > $lastId)
 ORDER BY p.Id
 LIMIT $limit;";
-        AddParameter(command, "$completed", (int)OcrStatus.Completed);
+        AddParameter(command, "$completed", (int)RenreLin.Domain.Enums.OcrStatus.Completed);
         AddParameter(command, "$lastId", string.IsNullOrEmpty(lastId) ? DBNull.Value : lastId);
         AddParameter(command, "$limit", limit);
 

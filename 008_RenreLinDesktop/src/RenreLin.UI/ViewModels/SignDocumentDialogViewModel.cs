@@ -249,8 +249,8 @@ public partial class SignDocumentDialogViewModel : ObservableObject
         SignatureVisibilityMode visibilityMode = SelectedVisibilityIndex switch
         {
             1 => SignatureVisibilityMode.Invisible,
-            2 => SignatureVisibilityMode.CustomVisible,
-            _ => SignatureVisibilityMode.DefaultVisible
+            2 => SignatureVisibilityMode.VisibleCustom,
+            _ => SignatureVisibilityMode.VisibleDefault
         };
 
         int? pageNumber = SelectedPageIndex switch

@@ -593,7 +593,7 @@ namespace RenreLin.ViewModels
                                     // Chèn DPI của trang cho các thao tác phụ thuộc DPI
                                     ApplyDpiDependentParameters(op, pagesWithImages.FirstOrDefault() ?? new RenreLin.Domain.Entities.Page(), procProfile);
 
-                                    RenreLin.Imaging.ImagePipeline.ApplyLosslessOperationsBatch(pagesWithImages, new[] { op }, storagePath, batchCode, imgService, imgCt);
+                                    RenreLin.Application.Services.ImageProcessingService.ApplyLosslessOperationsBatch(pagesWithImages, new[] { op }, storagePath, batchCode, imgService, imgCt);
                                 }
                             }
                         }

@@ -107,7 +107,7 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 
         // Pre-cargar última configuración usada (proveedor + teléfono + apariencia + imagen por defecto)
         var defaultProviderName = await _settingsService.GetValueAsync("DigitalSigning:Provider");
-        viewModel.SelectedProvider = providers.FirstOrDefault(p => p.Name == defaultProviderName)
+        viewModel.SelectedProvider = providers.FirstOrDefault(p => p.ProviderName == defaultProviderName)
                                      ?? providers.FirstOrDefault();
 
         var defaultPhone = await _settingsService.GetValueAsync("DigitalSigning:SignerPhone");

@@ -173,7 +173,7 @@ namespace RenreLin.Views.Pages
 
         private void EraseApply_Click(object sender, RoutedEventArgs e)
         {
-            _ = SafeDialogAsync(LocalizationService.Instance["swcs.S012"], async () =>
+            SafeDialogAsync(LocalizationService.Instance["swcs.S012"], async () =>
             {
                 if (!(DataContext is ScanWorkspaceViewModel vm)) return;
                 if (_activeEraseStrokes.Count == 0 && _activeEraseRects.Count == 0)
@@ -194,7 +194,7 @@ namespace RenreLin.Views.Pages
         // Split Tool Interactions
         private void ViewModel_RequestShowMergeDuplexDialog(object? sender, EventArgs e)
         {
-            _ = SafeDialogAsync(LocalizationService.Instance["swcs.S005"], async () =>
+            SafeDialogAsync(LocalizationService.Instance["swcs.S005"], async () =>
             {
                 if (!(DataContext is ScanWorkspaceViewModel viewModel) || viewModel.SelectedPage == null)
                     return;
@@ -461,6 +461,13 @@ namespace RenreLin.Views.Pages
             SelectorDimensionsBadge.Visibility = Visibility.Visible;
             Canvas.SetLeft(SelectorDimensionsBadge, Math.Clamp(vX, 10, SelectorCanvas.ActualWidth - 140));
             Canvas.SetTop(SelectorDimensionsBadge, Math.Max(8, vY - 26));
+        }
+
+        private static void aim(FrameworkElement handle, double x, double y)
+        {
+            handle.Visibility = Visibility.Visible;
+            Canvas.SetLeft(handle, x - (double.IsNaN(handle.Width) ? 0 : handle.Width / 2));
+            Canvas.SetTop(handle, y - (double.IsNaN(handle.Height) ? 0 : handle.Height / 2));
         }
 
         private SelectorDragMode HitTestSelectorHandle(Point p, Rect imgRect, ScanWorkspaceViewModel vm)

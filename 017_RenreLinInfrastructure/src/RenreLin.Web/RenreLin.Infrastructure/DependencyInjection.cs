@@ -117,7 +117,7 @@ public static class DependencyInjection
         
         // License manager
         services.AddSingleton<LicenseManager>(sp =>
-            new LicenseManager(logger: sp.GetService<ILogger<LicenseManager>>()));
+            new LicenseManager(null, logger: sp.GetService<ILogger<LicenseManager>>()));
 
         // Admin & Operations
         services.AddScoped<ExportService>();

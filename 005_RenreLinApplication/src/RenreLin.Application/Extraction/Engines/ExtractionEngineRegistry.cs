@@ -54,6 +54,7 @@ public class ExtractionEngineRegistry
         if (preferred != null) candidates.Insert(0, preferred);
 
         var reasons = new List<string>();
+        bool fellBack = false;
         ExtractionResult? last = null;
         foreach (var engine in candidates)
         {
@@ -61,6 +62,7 @@ public class ExtractionEngineRegistry
             if (!engine.IsSupportedOnCurrentMachine(profile, out var reason))
             {
                 reasons.Add($"{engine.DisplayName}: {reason}");
+                fellBack |= engine == preferred;
                 continue;
             }
 
@@ -81,10 +83,11 @@ public class ExtractionEngineRegistry
             }
 
             reasons.Add($"{engine.DisplayName}: {(last.Warnings.Count > 0 ? string.Join("; ", last.Warnings) : "không trích xuất được trường nào")}");
+            fellBack = true;
         }
 
         last ??= new ExtractionResult { EngineId = preferred?.EngineId ?? string.Empty, EngineTier = topTier };
-        if (reasons.Count > 0)
+        if (fellBack)
         {
             last.IsFallback = true;
             last.FallbackReason = string.Join(" → ", reasons);

@@ -53,17 +53,17 @@ public class ConsentService : IConsentService
         await _dbContext.SaveChangesAsync(ct);
 
         await _auditService.LogAsync(
-            module: "Consent",
+            category: "Consent",
             action: "RecordConsent",
-            detail: $"Ghi nhận sự đồng ý của chủ thể {subjectId} (phiên bản chính sách: {policyVersion})",
+            description: $"Ghi nhận sự đồng ý của chủ thể {subjectId} (phiên bản chính sách: {policyVersion})",
             entityId: record.Id,
             entityType: nameof(ConsentRecord),
-            newValue: new { subjectId, purposeList },
+            additionalData: new { subjectId, purposeList },
             level: "Info",
-            performedBy: recordedBy,
+            actor: recordedBy,
             ipAddress: ipAddress,
             deviceName: deviceName,
-            cancellationToken: ct);
+            ct: ct);
 
         return record;
     }
@@ -89,14 +89,14 @@ public class ConsentService : IConsentService
         await _dbContext.SaveChangesAsync(ct);
 
         await _auditService.LogAsync(
-            module: "Consent",
+            category: "Consent",
             action: "WithdrawConsent",
-            detail: $"Chủ thể {record.SubjectId} rút lại sự đồng ý. Lý do: {reason}",
+            description: $"Chủ thể {record.SubjectId} rút lại sự đồng ý. Lý do: {reason}",
             entityId: record.Id,
             entityType: nameof(ConsentRecord),
             level: "Info",
-            performedBy: withdrawnBy,
-            cancellationToken: ct);
+            actor: withdrawnBy,
+            ct: ct);
 
         return true;
     }

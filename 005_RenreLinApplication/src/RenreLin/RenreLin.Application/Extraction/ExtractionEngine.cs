@@ -18,7 +18,7 @@ public interface IExtractionEngine
     ExtractionTier Tier { get; }
     ExtractionEngineRequirements Requirements { get; }
 
-    bool IsSupportedOnCurrentMachine(HardwareProfile profile, out string reasonIfNotSupported);
+    bool IsSupportedOnCurrentMachine(HardwareProfile profile, out string? reasonIfNotSupported);
 
     Task<ExtractionResult> ExtractAsync(ExtractionContext context, CancellationToken ct = default);
 }

@@ -44,12 +44,12 @@ public class DsrService : IDsrService
         await _dbContext.DsrRequests.AddAsync(request, ct);
         await _dbContext.SaveChangesAsync(ct);
         await _auditService.LogAsync(
-            module: "DSR",
+            category: "DSR",
             action: "SubmitRequest",
-            details: $"Tiếp nhận yêu cầu quyền DSR {type} từ chủ thể {subjectId}",
+            description: $"Tiếp nhận yêu cầu quyền DSR {type} từ chủ thể {subjectId}",
             entityId: request.Id,
             entityType: nameof(DsrRequest),
-            newValues: new { subjectId, type = type.ToString(), request.DueAtUtc },
+            additionalData: new { subjectId, type = type.ToString(), request.DueAtUtc },
             ct: ct);
         return request;
     }
@@ -81,13 +81,13 @@ public class DsrService : IDsrService
 
         await _dbContext.SaveChangesAsync(ct);
         await _auditService.LogAsync(
-            module: "DSR",
+            category: "DSR",
             action: "ProcessRequest",
-            details: $"Cập nhật trạng thái yêu cầu DSR {requestId} thành {newStatus}",
+            description: $"Cập nhật trạng thái yêu cầu DSR {requestId} thành {newStatus}",
             entityId: request.Id,
             entityType: nameof(DsrRequest),
-            newValues: new { status = newStatus.ToString(), resolutionNotes },
-            performedBy: processedBy,
+            additionalData: new { status = newStatus.ToString(), resolutionNotes },
+            actor: processedBy,
             ct: ct);
         return request;
     }
@@ -124,14 +124,14 @@ public class DsrService : IDsrService
 
             await _dbContext.SaveChangesAsync(ct);
             await _auditService.LogAsync(
-                module: "DSR",
+                category: "DSR",
                 action: "ErasureBlockedByLegalHold",
-                details: $"Ngăn chặn xóa dữ liệu chủ thể {subjectId} do ràng buộc Legal Hold / Luật Lưu trữ",
+                description: $"Ngăn chặn xóa dữ liệu chủ thể {subjectId} do ràng buộc Legal Hold / Luật Lưu trữ",
                 entityId: request.Id,
                 entityType: nameof(DsrRequest),
-                newValues: null,
+                additionalData: null,
                 "Warning",
-                performedBy: processedBy,
+                actor: processedBy,
                 ct: ct);
 
             return (false, request.ResolutionNotes, true);
@@ -159,12 +159,12 @@ public class DsrService : IDsrService
 
         await _dbContext.SaveChangesAsync(ct);
         await _auditService.LogAsync(
-            module: "DSR",
+            category: "DSR",
             action: "ExecuteErasure",
-            details: $"Hoàn tất quyền xóa dữ liệu cho chủ thể {subjectId}",
+            description: $"Hoàn tất quyền xóa dữ liệu cho chủ thể {subjectId}",
             entityId: request.Id,
             entityType: nameof(DsrRequest),
-            performedBy: processedBy,
+            actor: processedBy,
             ct: ct);
 
         return (true, "Đã thực hiện xóa dữ liệu thành công.", false);
@@ -237,9 +237,9 @@ public class DsrService : IDsrService
         }
 
         await _auditService.LogAsync(
-            module: "DSR",
+            category: "DSR",
             action: "ExportSubjectData",
-            details: $"Xuất dữ liệu cá nhân theo quyền Data Portability cho chủ thể {subjectId}",
+            description: $"Xuất dữ liệu cá nhân theo quyền Data Portability cho chủ thể {subjectId}",
             entityId: request?.Id,
             entityType: nameof(DsrRequest),
             ct: ct);

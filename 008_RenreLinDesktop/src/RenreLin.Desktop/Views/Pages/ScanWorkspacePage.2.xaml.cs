@@ -497,4 +497,19 @@ public partial class ScanWorkspacePage
             toggle.IsChecked = false;
         }
     }
+
+    private static Wpf.Ui.Controls.NumberBox AddNumberField(Panel panel, string label, double value, double minimum, double maximum)
+    {
+        panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 12, 0, 4) });
+        var box = new Wpf.Ui.Controls.NumberBox { Minimum = minimum, Maximum = maximum, SmallChange = 1, Value = Math.Round(value, 1) };
+        panel.Children.Add(box);
+        return box;
+    }
+
+    private void FocusQuickCreateInput()
+    {
+        QuickCreateProjectNameTextBox.Focus();
+        System.Windows.Input.Keyboard.Focus(QuickCreateProjectNameTextBox);
+        QuickCreateProjectNameTextBox.SelectAll();
+    }
 }

@@ -172,7 +172,7 @@ public partial class ScanWorkspacePage
 
         // Draw from the bottom of the list upwards so the top layer ends up on top
         foreach (var layer in vm.CurrentPageLayers
-                     .Where(l => l.LayerType != LayerType.Page && l.IsVisible)
+                     .Where(l => l.LayerType != LayerType.Background && l.IsVisible)
                      .Reverse()
                      .ToList())
         {
@@ -263,7 +263,7 @@ public partial class ScanWorkspacePage
         }
 
         var selected = vm.SelectedLayer;
-        if (selected != null && selected.LayerType != LayerType.Page && selected.IsVisible)
+        if (selected != null && selected.LayerType != LayerType.Background && selected.IsVisible)
         {
             LayerTransformCanvas.Visibility = Visibility.Visible;
 
@@ -339,7 +339,7 @@ public partial class ScanWorkspacePage
         if (_activeLayerDragMode == LayerDragMode.None)
         {
             var targetLayer = vm.CurrentPageLayers
-                .Where(l => l.LayerType != LayerType.Page && l.IsVisible)
+                .Where(l => l.LayerType != LayerType.Background && l.IsVisible)
                 .FirstOrDefault(l =>
                 {
                     var pt = curPos;
@@ -480,7 +480,7 @@ public partial class ScanWorkspacePage
         var clickPoint = e.GetPosition(LayersCanvas);
 
         var targetLayer = vm.CurrentPageLayers
-            .Where(l => l.LayerType != LayerType.Page && l.IsVisible)
+            .Where(l => l.LayerType != LayerType.Background && l.IsVisible)
             .FirstOrDefault(l =>
             {
                 var pt = clickPoint;
@@ -610,7 +610,7 @@ public partial class ScanWorkspacePage
                 handled = true;
                 break;
             case Key.Delete:
-                if (vm.SelectedLayer.LayerType != LayerType.Page)
+                if (vm.SelectedLayer.LayerType != LayerType.Background)
                 {
                     vm.DeleteLayerCommand.Execute(null);
                     handled = true;

@@ -2,6 +2,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
@@ -184,7 +186,9 @@ namespace RenreLin.Views.Pages
             root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             // Header command bar
-            FillFlyout(AdvancedOptionsPopup, NamingTemplateTextBox);
+            var namingTokens = new ItemsControl { ItemTemplate = NamingTokenChipTemplate() };
+            namingTokens.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("NamingTokens"));
+            FillFlyout(AdvancedOptionsPopup, NamingTemplateTextBox, namingTokens);
             AddChildren(HeaderCommandBar,
                 WorkspaceScopeToggle, WorkspaceScopePopup,
                 AdvancedOptionsToggle, AdvancedOptionsPopup,
@@ -202,6 +206,10 @@ namespace RenreLin.Views.Pages
             DocumentsTreeView.PreviewMouseLeftButtonDown += DocumentsTreeView_PreviewMouseLeftButtonDown;
             DocumentsTreeView.PreviewMouseWheel += DocumentsTreeView_PreviewMouseWheel;
             DocumentsTreeView.MouseMove += DocumentsTreeView_MouseMove;
+            DocumentsTreeView.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Documents"));
+            DocumentsTreeView.ItemTemplate = DocumentNodeTemplate();
+            DocumentsTreeView.ItemContainerStyle = ContainerStyle(typeof(TreeViewItem),
+                (PreviewMouseRightButtonDownEvent, new MouseButtonEventHandler(TreeViewItem_PreviewMouseRightButtonDown)));
 
             var documentTreePanel = new DockPanel();
             DockPanel.SetDock(AddDocumentOrPageMenuButton, Dock.Top);
@@ -353,6 +361,10 @@ namespace RenreLin.Views.Pages
             AddChildren(pagesPanel, ImageWrapperGrid, companionPage);
             SingleAndTwoPagesContainer.Children.Add(pagesPanel);
 
+            var continuousFlowPages = new ItemsControl { ItemTemplate = ContinuousFlowPageCardTemplate() };
+            continuousFlowPages.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("SelectedDocumentPages"));
+            ContinuousFlowContainer.Children.Add(continuousFlowPages);
+
             var viewerContent = new Grid();
             AddChildren(viewerContent, SingleAndTwoPagesContainer, ContinuousFlowContainer);
             ImageScrollViewer.Content = viewerContent;
@@ -376,6 +388,12 @@ namespace RenreLin.Views.Pages
             AddChildren(viewerGrid, viewerToolbar, CornerUnitButton, TopRuler, LeftRuler, ImageScrollViewer);
             Grid.SetRow(viewerGrid, 1);
             Grid.SetColumn(viewerGrid, 2);
+
+            // OCR drawer over the right side of the viewer
+            var ocrDrawer = new OcrDataDrawerControl { Width = 380, HorizontalAlignment = HorizontalAlignment.Right };
+            ocrDrawer.SetBinding(VisibilityProperty, new Binding("IsOcrDrawerOpen") { Converter = new BooleanToVisibilityConverter() });
+            Grid.SetRow(ocrDrawer, 1);
+            Grid.SetColumn(ocrDrawer, 2);
 
             // Tool palette
             ToolPaletteScrollViewer.ScrollChanged += ToolPaletteScrollViewer_ScrollChanged;
@@ -419,6 +437,13 @@ namespace RenreLin.Views.Pages
             ThumbnailsListBox.DragOver += ThumbnailsListBox_DragOver;
             ThumbnailsListBox.DragLeave += ThumbnailsListBox_DragLeave;
             ThumbnailsListBox.Drop += ThumbnailsListBox_Drop;
+            ThumbnailsListBox.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("SelectedDocumentPages"));
+            ThumbnailsListBox.SetBinding(Selector.SelectedItemProperty, new Binding("SelectedPage") { Mode = BindingMode.TwoWay });
+            ThumbnailsListBox.ItemTemplate = ThumbnailItemTemplate();
+            ThumbnailsListBox.ItemContainerStyle = ContainerStyle(typeof(ListBoxItem),
+                (PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ThumbnailItem_PreviewMouseLeftButtonDown)),
+                (PreviewMouseMoveEvent, new MouseEventHandler(ThumbnailItem_PreviewMouseMove)),
+                (PreviewMouseRightButtonDownEvent, new MouseButtonEventHandler(ThumbnailItem_PreviewMouseRightButtonDown)));
             ThumbnailStripBorder.Child = ThumbnailsListBox;
 
             var thumbnailPanel = new DockPanel();
@@ -446,10 +471,86 @@ namespace RenreLin.Views.Pages
 
             AddChildren(root,
                 HeaderCommandBar, DocumentTreePanelBorder, LeftGridSplitter,
-                viewerGrid, ToolPaletteScrollViewer, thumbnailPanel,
+                viewerGrid, ocrDrawer, ToolPaletteScrollViewer, thumbnailPanel,
                 quickCreateDialog, shortcutOverlay);
 
             Content = root;
+        }
+
+        private static Style ContainerStyle(System.Type itemType, params (RoutedEvent Event, System.Delegate Handler)[] handlers)
+        {
+            var style = new Style(itemType);
+            foreach (var (routedEvent, handler) in handlers)
+            {
+                style.Setters.Add(new EventSetter(routedEvent, handler));
+            }
+            return style;
+        }
+
+        private DataTemplate NamingTokenChipTemplate()
+        {
+            var chip = new FrameworkElementFactory(typeof(Button));
+            chip.SetBinding(ContentControl.ContentProperty, new Binding("Token"));
+            chip.SetBinding(FrameworkElement.TagProperty, new Binding("Token"));
+            chip.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(NamingTokenChip_Click));
+            return new DataTemplate { VisualTree = chip };
+        }
+
+        private DataTemplate DocumentNodeTemplate()
+        {
+            var pageCheckBox = new FrameworkElementFactory(typeof(CheckBox));
+            pageCheckBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsSelectedForProcessing"));
+            pageCheckBox.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(PageCheckBox_Click));
+            var pageName = new FrameworkElementFactory(typeof(TextBlock));
+            pageName.SetBinding(TextBlock.TextProperty, new Binding("DisplayName"));
+            var pageRow = new FrameworkElementFactory(typeof(StackPanel));
+            pageRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            pageRow.AppendChild(pageCheckBox);
+            pageRow.AppendChild(pageName);
+
+            var documentTitle = new FrameworkElementFactory(typeof(TextBlock));
+            documentTitle.SetBinding(TextBlock.TextProperty, new Binding("Document.Title"));
+            return new HierarchicalDataTemplate
+            {
+                ItemsSource = new Binding("Pages"),
+                VisualTree = documentTitle,
+                ItemTemplate = new DataTemplate { VisualTree = pageRow }
+            };
+        }
+
+        private DataTemplate ThumbnailItemTemplate()
+        {
+            var image = new FrameworkElementFactory(typeof(Image));
+            image.SetBinding(Image.SourceProperty, new Binding("ThumbnailImage"));
+            var name = new FrameworkElementFactory(typeof(TextBlock));
+            name.SetBinding(TextBlock.TextProperty, new Binding("DisplayName"));
+            name.AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(ThumbNameTextBlock_MouseLeftButtonDown));
+            var editor = new FrameworkElementFactory(typeof(TextBox));
+            editor.SetBinding(TextBox.TextProperty, new Binding("EditableName") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            editor.SetBinding(VisibilityProperty, new Binding("IsRenaming") { Converter = new BooleanToVisibilityConverter() });
+            editor.AddHandler(KeyDownEvent, new KeyEventHandler(ThumbNameEditor_KeyDown));
+            editor.AddHandler(LostKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(ThumbNameEditor_LostKeyboardFocus));
+            editor.AddHandler(LoadedEvent, new RoutedEventHandler((sender, _) =>
+            {
+                var box = (TextBox)sender;
+                box.IsVisibleChanged -= ThumbNameEditor_IsVisibleChanged;
+                box.IsVisibleChanged += ThumbNameEditor_IsVisibleChanged;
+            }));
+            var panel = new FrameworkElementFactory(typeof(StackPanel));
+            panel.AppendChild(image);
+            panel.AppendChild(name);
+            panel.AppendChild(editor);
+            return new DataTemplate { VisualTree = panel };
+        }
+
+        private DataTemplate ContinuousFlowPageCardTemplate()
+        {
+            var image = new FrameworkElementFactory(typeof(Image));
+            image.SetBinding(Image.SourceProperty, new Binding("ThumbnailImage"));
+            var card = new FrameworkElementFactory(typeof(Border));
+            card.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ContinuousFlowPageCard_PreviewMouseLeftButtonDown));
+            card.AppendChild(image);
+            return new DataTemplate { VisualTree = card };
         }
 
         private Wpf.Ui.Controls.Button CreateButton(RoutedEventHandler click)

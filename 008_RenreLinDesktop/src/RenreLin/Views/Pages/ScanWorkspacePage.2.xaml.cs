@@ -218,7 +218,7 @@ public partial class ScanWorkspacePage : Page
                     if (IsDescendantOfElement(LayersCanvas, e.OriginalSource)
                         && vm.SelectedLayer is { } sel
                         && !sel.IsLocked
-                        && sel.LayerType != OverlayLayerType.Image)
+                        && sel.LayerType != LayerType.Image)
                     {
                         // Let the canvas/toolbar/flyout Delete pass through
                     }

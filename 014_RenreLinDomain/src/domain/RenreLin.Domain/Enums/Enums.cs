@@ -4,7 +4,8 @@ namespace RenreLin.Domain.Enums;
 public enum ScanSource
 {
     Flatbed,
-    Adf
+    Adf,
+    Feeder = Adf
 }
 
 /// <summary>Color mode for scanning.</summary>
@@ -54,7 +55,8 @@ public enum PageNamingMode
     Sequence,
     Custom,
     AutoMetadata,
-    Auto = Sequence
+    Auto = Sequence,
+    FromOcrText = 3
 }
 
 /// <summary>Capture status for scan sessions.</summary>
@@ -66,7 +68,7 @@ public enum CaptureStatus
     Rejected,
     Approved,
     NotStarted = New,
-    Completed
+    Completed = 5
 }
 
 /// <summary>Confidence of a document classification.</summary>
@@ -137,7 +139,7 @@ public enum OcrStatus
     Completed,
     Failed,
     NotOcrd = None,
-    PartialCompleted
+    PartialCompleted = 5
 }
 
 /// <summary>Metadata field type.</summary>
@@ -177,7 +179,7 @@ public enum ProcessingStatus
     Extracted = MetadataCompleted,
     QcRejected = Rejected,
     Queued = OcrPending,
-    Completed
+    Completed = 10
 }
 
 /// <summary>Project status.</summary>
@@ -215,7 +217,8 @@ public enum ScanSessionStatus
     WaitingForSeparationReview = PendingReview,
     Faulted = Failed,
     Committed = Completed,
-    Scanned
+    Scanned = 7,
+    Pending = PendingReview
 }
 
 /// <summary>Structure journal operation types for atomic undo/redo.</summary>
@@ -252,7 +255,8 @@ public enum BoundaryStatus
     SuggestedSplit = 7,
     Suspect = 8,
     SeparatorLike = 9,
-    HighConfidence = 10
+    HighConfidence = 10,
+    UserModified = 11
 }
 
 /// <summary>Method used for document separation.</summary>

@@ -119,7 +119,7 @@ public class PdfDocumentSigner : IDocumentSigner
             {
                 using var image = XImage.FromFile(options.SignatureImagePath);
                 var imageWidth = Math.Min(rect.Width / 2, (rect.Height - 4) * image.PixelWidth / image.PixelHeight);
-                gfx.DrawImage(image, rect.X + 2, rect.Y + 2, imageWidth, rect.Height - 4);
+                gfx.DrawImage(image, rect.X + 2, rect.Y + 2, imageWidth, imageWidth * image.PixelHeight / image.PixelWidth);
                 textLeft += imageWidth;
             }
 
@@ -128,7 +128,7 @@ public class PdfDocumentSigner : IDocumentSigner
             if (options.ShowSignedDate) lines.Add(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
             if (!string.IsNullOrEmpty(options.Reason)) lines.Add(options.Reason);
             if (!string.IsNullOrEmpty(options.Location)) lines.Add(options.Location);
-            var font = new XFont("Arial", Math.Min(9, (rect.Height - 4) / lines.Count));
+            var font = new XFont("Arial", Math.Min(9, (rect.Height - 4) / lines.Count), XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode));
             for (var i = 0; i < lines.Count; i++)
                 gfx.DrawString(lines[i], font, XBrushes.DarkRed, new XRect(textLeft, rect.Y + 2 + i * font.Height, rect.Right - textLeft - 2, font.Height), XStringFormats.TopLeft);
         }
@@ -176,6 +176,7 @@ public class PdfDocumentSigner : IDocumentSigner
 
         public Task<byte[]> GetSignatureAsync(Stream stream)
         {
+            stream.Position = 0;
             Hash = SHA256.HashData(stream);
             return Task.FromResult(Array.Empty<byte>());
         }

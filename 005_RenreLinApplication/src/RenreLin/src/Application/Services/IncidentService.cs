@@ -48,14 +48,14 @@ public class IncidentService : IIncidentService
         await _dbContext.SaveChangesAsync(ct);
 
         await _auditService.LogAsync(
-            domain: "Incident",
+            category: "Incident",
             action: "ReportIncident",
-            details: $"Ghi nhận sự cố dữ liệu cá nhân: {incidentCode} - {title}. Hạn chót báo cáo A05: {incident.ReportDeadlineUtc:yyyy-MM-dd HH:mm:ss} UTC",
+            description: $"Ghi nhận sự cố dữ liệu cá nhân: {incidentCode} - {title}. Hạn chót báo cáo A05: {incident.ReportDeadlineUtc:yyyy-MM-dd HH:mm:ss} UTC",
             entityId: incident.Id,
             entityType: nameof(DataBreachIncident),
-            payload: new { incidentCode, severity = severity.ToString(), reportDeadlineUtc = incident.ReportDeadlineUtc },
+            additionalData: new { incidentCode, severity = severity.ToString(), reportDeadlineUtc = incident.ReportDeadlineUtc },
             level: severity >= IncidentSeverity.High ? "Critical" : "Warning",
-            userId: reportedBy,
+            actor: reportedBy,
             ct: ct);
 
         return incident;
@@ -90,14 +90,14 @@ public class IncidentService : IIncidentService
         await _dbContext.SaveChangesAsync(ct);
 
         await _auditService.LogAsync(
-            domain: "Incident",
+            category: "Incident",
             action: "UpdateIncidentStatus",
-            details: $"Cập nhật trạng thái sự cố {incident.IncidentCode} thành {status}",
+            description: $"Cập nhật trạng thái sự cố {incident.IncidentCode} thành {status}",
             entityId: incident.Id,
             entityType: nameof(DataBreachIncident),
-            payload: new { incidentCode = incident.IncidentCode, newStatus = status.ToString() },
+            additionalData: new { incidentCode = incident.IncidentCode, newStatus = status.ToString() },
             level: "Info",
-            userId: handledBy,
+            actor: handledBy,
             ct: ct);
 
         return true;
@@ -126,14 +126,14 @@ public class IncidentService : IIncidentService
         await _dbContext.SaveChangesAsync(ct);
 
         await _auditService.LogAsync(
-            domain: "Incident",
+            category: "Incident",
             action: "MarkReportedToA05",
-            details: $"Đã hoàn thành báo cáo sự cố {incident.IncidentCode} tới Cục A05 (Mã số: {a05Reference})",
+            description: $"Đã hoàn thành báo cáo sự cố {incident.IncidentCode} tới Cục A05 (Mã số: {a05Reference})",
             entityId: incident.Id,
             entityType: nameof(DataBreachIncident),
-            payload: new { incidentCode = incident.IncidentCode, a05Reference, reportedAtUtc = incident.ReportedToA05AtUtc },
+            additionalData: new { incidentCode = incident.IncidentCode, a05Reference, reportedAtUtc = incident.ReportedToA05AtUtc },
             level: "Info",
-            userId: handledBy,
+            actor: handledBy,
             ct: ct);
 
         return true;

@@ -449,13 +449,13 @@ public static class PageNumberDetector
         bool fromFooter)
     {
         return new PageNumberCandidate(
-            PageNumber: null,
+            Number: null,
             TotalPages: null,
             Confidence: 1.0,
             Kind: PageNumberEvidenceKind.None,
             Evidence: Truncate(evidence, 60),
-            IsFromHeader: fromHeader,
-            IsFromFooter: fromFooter)
+            FromHeader: fromHeader,
+            FromFooter: fromFooter)
         {
             SpreadNumbers = numbers.Distinct().OrderBy(n => n).ToList(),
         };
@@ -524,13 +524,13 @@ public static class PageNumberDetector
         }
 
         return new PageNumberCandidate(
-            PageNumber: number,
+            Number: number,
             TotalPages: totalPages,
             Confidence: Math.Clamp(confidence, 0.0, 1.0),
             Kind: kind,
             Evidence: Truncate(evidence, 60),
-            IsFromHeader: isHeader,
-            IsFromFooter: isFooter);
+            FromHeader: isHeader,
+            FromFooter: isFooter);
     }
 
     private static bool TryAccept(string raw, int maxPageNumber, out int number)

@@ -37,7 +37,7 @@ public partial class ScanWorkspacePage : Page
 
             var pt = e.GetPosition(LayersCanvas);
             var hit = viewModel.CurrentPageLayers
-                .Where(l => l.LayerType is not DocumentLayerType.Original && l.IsVisible)
+                .Where(l => l.LayerType is not LayerType.Background && l.IsVisible)
                 .FirstOrDefault(l =>
                 {
                     var testPt = pt;

@@ -145,9 +145,12 @@ public static class StoragePathValidator
         string? appDataRoot = null,
         string? defaultStorageRoot = null,
         IEnumerable<string?>? existingProjectPaths = null,
-        bool allowNetworkPath = true)
+        bool allowNetworkPath = true,
+        string? excludeProjectPath = null,
+        IEnumerable<string?>? existingProjectStoragePaths = null,
+        bool requireProjectRootPath = false)
     {
-        var result = Validate(candidatePath ?? string.Empty, allowNetworkPath);
+        var result = Validate(candidatePath ?? string.Empty, allowNetworkPath, requireProjectRootPath);
         if (!result.IsValid || string.IsNullOrEmpty(result.NormalizedPath)) return result;
 
         var norm = result.NormalizedPath;
@@ -183,12 +186,12 @@ public static class StoragePathValidator
         }
 
         // 2. Độc lập: Không bị chồng lấn (Overlap) với thư mục của các dự án khác
-        if (existingProjectPaths != null)
+        if (existingProjectPaths != null || existingProjectStoragePaths != null)
         {
-            foreach (var exPath in existingProjectPaths)
+            foreach (var exPath in (existingProjectPaths ?? []).Concat(existingProjectStoragePaths ?? []))
             {
                 var exNorm = NormalizePath(exPath);
-                if (string.IsNullOrEmpty(exNorm)) continue;
+                if (string.IsNullOrEmpty(exNorm) || NormalizedEquals(exNorm, excludeProjectPath)) continue;
 
                 if (string.Equals(norm, exNorm, StringComparison.OrdinalIgnoreCase))
                 {
@@ -208,7 +211,7 @@ public static class StoragePathValidator
     /// <summary>
     /// Validate a candidate storage path khi user chọn Thư mục lưu trữ dữ liệu / Thư mục dữ liệu Dự án.
     /// </summary>
-    public static StoragePathValidationResult Validate(string path, bool allowNetworkPath = true)
+    public static StoragePathValidationResult Validate(string path, bool allowNetworkPath = true, bool requireProjectRootPath = false)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
@@ -235,6 +238,17 @@ public static class StoragePathValidator
         if (IsRootDrive(normalized))
         {
             return new StoragePathValidationResult(StoragePathValidationLevel.Error, "Không được chọn thư mục gốc ổ đĩa (VD: C:\\, D:\\) làm thư mục lưu trữ. Vui lòng chọn hoặc tạo một thư mục con.", normalized);
+        }
+
+        // 2b. Thư mục dự án không được là thư mục gốc dữ liệu, thư mục 'projects' chung hay thư mục hệ thống của ứng dụng
+        if (requireProjectRootPath)
+        {
+            var dataRoot = NormalizePath(AppPaths.DataRoot);
+            if (NormalizedEquals(normalized, dataRoot) || NormalizedEquals(normalized, Path.Combine(dataRoot!, "projects")) ||
+                ReservedAppSubfolders.Any(sub => NormalizedEquals(normalized, Path.Combine(dataRoot!, sub)) || IsSubPathOf(normalized, Path.Combine(dataRoot!, sub))))
+            {
+                return new StoragePathValidationResult(StoragePathValidationLevel.Error, "Thư mục này không thể dùng làm thư mục của một dự án.", normalized);
+            }
         }
 
         // 3. Chặn thư mục hệ thống Windows & Program Files

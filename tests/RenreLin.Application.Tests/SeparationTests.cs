@@ -1,0 +1,306 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using RenreLin.Application.Services;
+using RenreLin.Barcode;
+using RenreLin.Domain.Entities;
+using RenreLin.Domain.Enums;
+using RenreLin.Domain.Interfaces;
+using RenreLin.License;
+using RenreLin.Persistence;
+using RenreLin.Persistence.Repositories;
+using RenreLin.Persistence.Services;
+using RenreLin.Stubs.LicenseServer;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using ZXing;
+using ZXing.Common;
+
+namespace RenreLin.Application.Tests;
+
+// BarcodeBreakRules.FeatureGate is static: the tests of this class run one after another.
+public class SeparationTests : IDisposable
+{
+    private static readonly string Key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "rl-separation-" + Guid.NewGuid().ToString("N"));
+    private readonly ServiceProvider _services;
+
+    public SeparationTests()
+    {
+        Directory.CreateDirectory(_dir);
+        var dbPath = Path.Combine(_dir, "digitization.db");
+
+        // The separation registrations of 017's DependencyInjection.AddRenreLinServices.
+        var services = new ServiceCollection();
+        services.AddSingleton<SqlitePragmaInterceptor>();
+        services.AddDbContext<AppDbContext>((sp, options) =>
+            options
+                .UseSqlite(SqliteConnectionFactory.Create(dbPath))
+                .AddInterceptors(sp.GetRequiredService<SqlitePragmaInterceptor>()),
+            contextLifetime: ServiceLifetime.Scoped,
+            optionsLifetime: ServiceLifetime.Scoped);
+        services.AddScoped<ISeparationProfileRepository, SeparationProfileRepository>();
+        services.AddScoped<IDocumentStructureJournalRepository, DocumentStructureJournalRepository>();
+        services.AddSingleton<BarcodeReader>();
+        services.AddSingleton<PatchCodeReader>();
+        services.AddScoped<SeparatorDetector>();
+        services.AddScoped<PageAnalyzer>();
+        services.AddSingleton<SeparationRuleEngine>();
+        services.AddScoped<SeparationProfileResolver>();
+        services.AddScoped<BreakPointPipeline>();
+        services.AddScoped<DocumentStructureService>();
+        _services = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });
+
+        using var scope = _services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
+    }
+
+    public void Dispose()
+    {
+        BarcodeBreakRules.FeatureGate = null;
+        _services.Dispose();
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private string Save(Image<L8> page, string name)
+    {
+        var path = Path.Combine(_dir, name + ".png");
+        page.SaveAsPng(path);
+        return path;
+    }
+
+    private static void Fill(Image<L8> image, int x, int y, int w, int h)
+    {
+        for (var iy = y; iy < y + h; iy++)
+            for (var ix = x; ix < x + w; ix++)
+                image[ix, iy] = new L8(0);
+    }
+
+    private string TextPage(string name)
+    {
+        using var page = new Image<L8>(620, 877, new L8(255));
+        for (var i = 0; i < 12; i++) Fill(page, 60, 120 + i * 55, 480, 14);
+        return Save(page, name);
+    }
+
+    private string BlankPage(string name)
+    {
+        using var page = new Image<L8>(620, 877, new L8(255));
+        return Save(page, name);
+    }
+
+    private string BarcodePage(string name, string value)
+    {
+        using var page = new Image<L8>(620, 877, new L8(255));
+        var matrix = new BarcodeWriterGeneric
+        {
+            Format = BarcodeFormat.CODE_128,
+            Options = new EncodingOptions { Width = 400, Height = 100, Margin = 10 }
+        }.Encode(value);
+        for (var y = 0; y < matrix.Height; y++)
+            for (var x = 0; x < matrix.Width; x++)
+                if (matrix[x, y]) page[100 + x, 60 + y] = new L8(0);
+        for (var i = 0; i < 10; i++) Fill(page, 60, 230 + i * 55, 480, 14);
+        return Save(page, name);
+    }
+
+    private Task<string> SeparatorSheet(string name) => SeparatorSheetRenderer.RenderToFileAsync(new SeparatorSheetRequest
+    {
+        ProjectCode = "PRJ",
+        Action = SeparatorAction.StartDocumentWithType,
+        DocumentType = "HO_SO",
+        HmacKey = Key,
+        Title = "TỜ PHÂN CÁCH",
+        Dpi = 150,
+    }, Path.Combine(_dir, name + ".png"));
+
+    private static SeparationProfile BarcodeProfile()
+    {
+        var profile = SeparationProfileResolver.CreateProjectDefaultProfile("Tách theo mã", Key);
+        profile.EnableStructuredBarcodeSeparator = true;
+        profile.StructuredBarcodeRulesJson = JsonSerializer.Serialize(new[]
+        {
+            new BarcodeBreakRule { Name = "Mã hồ sơ", Pattern = @"^SEP\|(?<code>[\w\-]+)", Priority = 100, KeepPageInDocument = true }
+        });
+        return profile;
+    }
+
+    private async Task<Batch> NewBatchAsync()
+    {
+        var batch = new Batch { Code = "B-001", Project = new Project { Code = "PRJ", Name = "Dự án" } };
+        using var scope = _services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.Add(batch);
+        await db.SaveChangesAsync();
+        return batch;
+    }
+
+    private async Task<(Guid BatchId, Guid SessionId)> ScanAsync(SeparationProfile profile, params string[] files)
+    {
+        var batch = await NewBatchAsync();
+        using var scope = _services.CreateScope();
+        var pipeline = scope.ServiceProvider.GetRequiredService<BreakPointPipeline>();
+        var session = await pipeline.StartSessionAsync(batch.Id, profile, "PRJ");
+        for (var i = 0; i < files.Length; i++)
+            await pipeline.EnqueueAsync(new PageIngestItem { PageId = Guid.NewGuid(), ImageFilePath = files[i], ScanSequence = i });
+        await pipeline.FinishAsync();
+        return (batch.Id, session.Id);
+    }
+
+    private async Task<T> WithStructureAsync<T>(Func<DocumentStructureService, Task<T>> action)
+    {
+        using var scope = _services.CreateScope();
+        return await action(scope.ServiceProvider.GetRequiredService<DocumentStructureService>());
+    }
+
+    /// <summary>The batch's current documents, each as its page file names in order.</summary>
+    private async Task<List<string[]>> DocumentsAsync(Guid batchId)
+    {
+        using var scope = _services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var docs = await db.Documents.Where(d => d.BatchId == batchId && !d.IsDeleted && !d.IsArchivedByResplit)
+            .OrderBy(d => d.SortOrder).ToListAsync();
+        var pages = await db.Pages.Where(p => !p.IsDeleted).ToListAsync();
+        return docs.Select(d => pages.Where(p => p.DocumentId == d.Id).OrderBy(p => p.PageNumber)
+            .Select(p => Path.GetFileNameWithoutExtension(p.OriginalFilePath)).ToArray()).ToList();
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Pipeline_breaks_at_separator_barcode_rule_blank_page_and_max_pages(bool blankAsSeparator)
+    {
+        using var licenseServer = new LicenseServerStub();
+        TrialTracker.ResetTrialForTesting();
+        var license = new LicenseManager(Path.Combine(_dir, "app.lic"));
+        Assert.True((await license.ActivateTrialAsync(7, licenseServer.Url)).Success);
+        BarcodeBreakRules.FeatureGate = license.IsFeatureAllowed;
+
+        var profile = BarcodeProfile();
+        profile.BlankPageAsSeparator = blankAsSeparator;
+        profile.MaxPagesPerDocument = 3;
+        var (batchId, sessionId) = await ScanAsync(profile,
+            TextPage("t1"), TextPage("t2"), TextPage("t3"), TextPage("t4"), await SeparatorSheet("sep"),
+            TextPage("t5"), BarcodePage("bc6", "SEP|HS-006"), TextPage("t7"), BlankPage("blank8"), TextPage("t9"));
+
+        var result = await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator"));
+
+        Assert.True(result.Success, result.Error);
+        string[][] expected = blankAsSeparator
+            ? [["t1", "t2", "t3"], ["t4"], ["t5"], ["bc6", "t7"], ["t9"]]
+            : [["t1", "t2", "t3"], ["t4"], ["t5"], ["bc6", "t7", "blank8"], ["t9"]];
+        Assert.Equal(expected, await DocumentsAsync(batchId));
+        using var scope = _services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal("HO_SO", (await db.Documents.SingleAsync(d => d.SortOrder == 3)).DocumentType);
+    }
+
+    [Fact]
+    public async Task Re_split_after_a_profile_change_is_undone_back_to_the_previous_documents()
+    {
+        var profile = SeparationProfileResolver.CreateProjectDefaultProfile("Mặc định", Key);
+        var (batchId, _) = await ScanAsync(profile, TextPage("p1"), TextPage("p2"), TextPage("p3"), TextPage("p4"));
+        Assert.True((await WithStructureAsync(s => s.ReSplitBatchAsync(batchId, profile, "operator"))).Success);
+        Assert.Equal([["p1", "p2", "p3", "p4"]], await DocumentsAsync(batchId));
+
+        profile.MaxPagesPerDocument = 2;
+        var split = await WithStructureAsync(s => s.ReSplitBatchAsync(batchId, profile, "operator"));
+        Assert.Equal((true, 1), (split.Success, split.DocumentsCreated));
+        Assert.Equal([["p1", "p2"], ["p3", "p4"]], await DocumentsAsync(batchId));
+
+        var undo = await WithStructureAsync(s => s.UndoLastAsync(batchId, "operator"));
+
+        Assert.True(undo.Success, undo.Error);
+        Assert.Equal([["p1", "p2", "p3", "p4"]], await DocumentsAsync(batchId));
+        var journals = await WithStructureAsync(s => s.GetRecentJournalsAsync(batchId, 5));
+        Assert.Equal([StructureOperationType.Undo, StructureOperationType.ReSplit, StructureOperationType.ReSplit],
+            journals.OrderByDescending(j => j.CreatedAt).Select(j => j.OperationType));
+    }
+
+    [Fact]
+    public async Task Manual_break_splits_where_the_operator_set_it_and_survives_a_re_split()
+    {
+        var profile = SeparationProfileResolver.CreateProjectDefaultProfile("Mặc định", Key);
+        var (batchId, sessionId) = await ScanAsync(profile, TextPage("p1"), TextPage("p2"), TextPage("p3"), TextPage("p4"));
+        await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator"));
+        Guid rawPageId;
+        using (var scope = _services.CreateScope())
+            rawPageId = (await scope.ServiceProvider.GetRequiredService<AppDbContext>().RawPages.SingleAsync(r => r.ScanSequence == 2)).Id;
+
+        var result = await WithStructureAsync(s => s.SetManualBreakAsync(sessionId, batchId, rawPageId, true, "operator", profile: profile));
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal([["p1", "p2"], ["p3", "p4"]], await DocumentsAsync(batchId));
+        Assert.True((await WithStructureAsync(s => s.ReSplitBatchAsync(batchId, profile, "operator"))).NoChanges);
+    }
+
+    [Fact]
+    public async Task Resolver_prefers_the_batch_override_over_the_project_default()
+    {
+        var projectProfile = new SeparationProfile { Name = "Dự án", MaxPagesPerDocument = 0, EnableQrSeparator = true };
+        var project = new Project { Code = "PRJ", Name = "Dự án", DefaultSeparationProfileId = projectProfile.Id };
+        var batch = new Batch { Code = "B-001", Project = project, SeparationOverrideJson = """{"MaxPagesPerDocument":5,"EnableQrSeparator":false}""" };
+        using (var scope = _services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.AddRange(projectProfile, batch);
+            await db.SaveChangesAsync();
+        }
+
+        using var resolveScope = _services.CreateScope();
+        var resolver = resolveScope.ServiceProvider.GetRequiredService<SeparationProfileResolver>();
+        var resolved = await resolver.ResolveAsync(project, batch, null);
+
+        Assert.True(resolved.BatchOverrideApplied);
+        Assert.Equal((projectProfile.Id, 5, false), (resolved.Profile.Id, resolved.Profile.MaxPagesPerDocument, resolved.Profile.EnableQrSeparator));
+
+        batch.SeparationOverrideJson = null;
+        var withoutOverride = await resolver.ResolveAsync(project, batch, null);
+        Assert.Equal((false, 0, true), (withoutOverride.BatchOverrideApplied, withoutOverride.Profile.MaxPagesPerDocument, withoutOverride.Profile.EnableQrSeparator));
+    }
+
+    [Fact]
+    public void Barcode_break_rules_are_refused_without_the_barcode_feature()
+    {
+        BarcodeBreakRules.FeatureGate = new LicenseManager(Path.Combine(_dir, "none.lic")).IsFeatureAllowed;
+        var profile = BarcodeProfile();
+
+        var detection = new SeparatorDetector(new BarcodeReader()).Detect(BarcodePage("bc", "SEP|HS-001"), profile, "PRJ");
+
+        Assert.Empty(BarcodeBreakRules.Parse(profile));
+        Assert.False(detection.ScanPerformed);
+        Assert.Empty(detection.BarcodeBreakMatches);
+        Assert.Null(detection.BarcodeBreakDecision);
+    }
+}
+
+public class SeparationRuleEngineTests
+{
+    [Theory]
+    [InlineData("review", BoundaryStatus.NeedsReview, null)]
+    [InlineData("accept", BoundaryStatus.AutoSplit, true)]
+    [InlineData("discard", BoundaryStatus.AutoSame, false)]
+    public void Hard_split_and_hard_keep_on_one_page_follow_the_conflict_policy(string policy, BoundaryStatus status, bool? isSplit)
+    {
+        var profile = new SeparationProfile
+        {
+            ConflictPolicy = policy,
+            HardSplitRulesJson = """{"ToTrinh":["TỜ TRÌNH"]}""",
+            HardKeepRulesJson = """{"TrangTiep":["TRANG 2"]}""",
+        };
+
+        var evaluation = new SeparationRuleEngine().Evaluate(new BoundaryEvaluationContext
+        {
+            LeftPage = new RawPage(),
+            RightPage = new RawPage { QuickOcrText = "Tờ trình số 5/TTr — trang 2" },
+            Profile = profile,
+            LeftAnalysis = new PageAnalysisResult(),
+            RightAnalysis = new PageAnalysisResult(),
+        });
+
+        Assert.Equal((status, isSplit), (evaluation.Status, evaluation.IsSplit));
+    }
+}
