@@ -110,24 +110,21 @@ public class ImportTests : IDisposable
         Assert.Contains(reason, prepared.FailureReason);
     }
 
-    private ScanFolderWatchOptions WatchOptions(string folder, ScanFolderGrouping grouping = ScanFolderGrouping.PerJob, int maxRetries = 3) => new()
-    {
-        Sources = new[] { new ScanFolderSource { Path = folder } },
-        Grouping = grouping,
-        FileStableDelayMs = 100,
-        JobQuietPeriodMs = 400,
-        PollIntervalMs = 100,
-        MaxRetries = maxRetries,
-    };
-
-    [Fact]
-    public async Task File_dropped_in_the_watch_folder_is_imported_and_moved_to_processed()
+    [Theory]
+    [InlineData(ScanFolderAfterImport.MoveToProcessed, "_da_xu_ly")]
+    [InlineData(ScanFolderAfterImport.Delete, "_da_xoa")]
+    [InlineData(ScanFolderAfterImport.Ignore, null)]
+    public async Task Files_dropped_in_the_watch_folder_are_imported_as_one_job_then_put_away(ScanFolderAfterImport afterImport, string? putAwayFolder)
     {
         var (_, batch, document) = await _host.CreateDocumentAsync();
         var folder = Directory.CreateDirectory(Path.Combine(_host.Dir, "inbox")).FullName;
         var imported = new TaskCompletionSource<ScanFolderBatch>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var inbox = new ScanFolderInbox();
-        inbox.Start(WatchOptions(folder), async (job, ct) =>
+        inbox.Start(new ScanFolderWatchOptions
+        {
+            Sources = new[] { new ScanFolderSource { Path = folder } }, AfterImport = afterImport,
+            FileStableDelayMs = 100, JobQuietPeriodMs = 1500, PollIntervalMs = 100,
+        }, async (job, ct) =>
         {
             await ImportAsync(batch, document, job.Files);
             imported.TrySetResult(job);
@@ -142,8 +139,16 @@ public class ImportTests : IDisposable
         Assert.Equal(new[] { "may_quet_001.png", "may_quet_002.png" }, job.Files.Select(Path.GetFileName));
         var pages = await _host.InScopeAsync(sp => sp.GetRequiredService<IPageRepository>().GetByDocumentIdAsync(document.Id));
         Assert.Equal(2, pages.Count);
-        Assert.Empty(Directory.GetFiles(folder));
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "_da_xu_ly"), "*.png", SearchOption.AllDirectories).Length);
+        if (putAwayFolder is null)
+        {
+            Assert.Equal(2, Directory.GetFiles(folder, "*.png").Length);
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, ".renrelin-ingested.txt")).Length);
+        }
+        else
+        {
+            Assert.Empty(Directory.GetFiles(folder, "*.png"));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, putAwayFolder), "*.png", SearchOption.AllDirectories).Length);
+        }
     }
 
     [Fact]
@@ -153,7 +158,11 @@ public class ImportTests : IDisposable
         await File.WriteAllBytesAsync(Path.Combine(folder, "hong.png"), ServicesTestHost.DrawPage("x"));
         var calls = 0;
         using var inbox = new ScanFolderInbox();
-        inbox.Start(WatchOptions(folder, ScanFolderGrouping.PerFile, maxRetries: 1), (_, _) =>
+        inbox.Start(new ScanFolderWatchOptions
+        {
+            Sources = new[] { new ScanFolderSource { Path = folder } }, Grouping = ScanFolderGrouping.PerFile,
+            FileStableDelayMs = 100, PollIntervalMs = 100, MaxRetries = 1,
+        }, (_, _) =>
         {
             Interlocked.Increment(ref calls);
             return Task.FromResult(ScanFolderBatchResult.Retry("máy chủ từ chối"));

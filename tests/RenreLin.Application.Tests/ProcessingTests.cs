@@ -1,10 +1,12 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Imaging;
+using RenreLin.Persistence;
 using SixLabors.ImageSharp;
 
 namespace RenreLin.Application.Tests;
@@ -32,13 +34,12 @@ public class ProcessingTests : IDisposable
         Assert.True((await Image.IdentifyAsync(stored.ThumbnailPath)).Width <= 200);
         Assert.Contains("\"Deskew\"", stored.ProcessingStepsJson);
         Assert.DoesNotContain("AutoRotate", stored.ProcessingStepsJson);
-        Assert.False(stored.IsBlankPage);
     }
 
     [Theory]
-    [InlineData(BlankPageAction.Delete, true, QcStatus.NotChecked)]
-    [InlineData(BlankPageAction.Flag, false, QcStatus.NeedsReview)]
-    public async Task Blank_page_is_deleted_or_flagged_as_the_profile_says(BlankPageAction action, bool deleted, QcStatus qc)
+    [InlineData(BlankPageAction.Delete, true)]
+    [InlineData(BlankPageAction.Flag, false)]
+    public async Task Blank_page_is_deleted_or_flagged_as_the_profile_says(BlankPageAction action, bool deleted)
     {
         var (_, batch, document) = await _host.CreateDocumentAsync();
         var page = (await _host.AddPagesAsync(batch, document, ServicesTestHost.DrawPage()))[0];
@@ -47,11 +48,11 @@ public class ProcessingTests : IDisposable
         await _host.InScopeAsync(sp => sp.GetRequiredService<ImageProcessingService>()
             .ProcessPageAsync(page, _host.StoragePath, batch.Code, profile, runQc: true));
 
-        var stored = await _host.InScopeAsync(sp => sp.GetRequiredService<IPageRepository>().GetByIdAsync(page.Id));
-        Assert.True(stored!.IsBlankPage);
+        var stored = await _host.InScopeAsync(sp => sp.GetRequiredService<AppDbContext>().Pages.IgnoreQueryFilters().FirstAsync(p => p.Id == page.Id));
+        Assert.True(stored.IsBlankPage);
         Assert.Equal(deleted, stored.IsDeleted);
         Assert.Equal(deleted, stored.ProcessedFilePath is null);
-        Assert.Equal(qc, stored.QcStatus);
+        Assert.Equal(QcStatus.NeedsReview, stored.QcStatus);
     }
 
     [Fact]

@@ -5,21 +5,20 @@ using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Imaging;
+using RenreLin.Infrastructure;
 using RenreLin.License;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Ocr.Tesseract;
-using RenreLin.Pdf;
 using RenreLin.Persistence;
-using RenreLin.Persistence.Repositories;
-using RenreLin.Persistence.Services;
+using RenreLin.Shared.Enums;
 using RenreLin.Stubs.LicenseServer;
 using SkiaSharp;
 
 namespace RenreLin.Application.Tests;
 
-// The registrations of 017's DependencyInjection.AddRenreLinServices for the page, OCR, search, export,
-// repository, report and statistics services, on a temp database and storage. Tesseract stands as the
-// IOcrEngine (017 routes to it through RoutingOcrEngine), initialised on Debian's tessdata as App.xaml.cs does.
+// The services as App.xaml.cs builds them (017's AddRenreLinServices) on a temp database and storage; the OCR
+// engine and the geometry oracle are pointed at Debian's tessdata as App.xaml.cs does. The oracle reads English
+// in its fast mode (the OcrGeometryFastMode setting) to keep the tests short.
 public sealed class ServicesTestHost : IDisposable
 {
     public const string Tessdata = "/usr/share/tesseract-ocr/5/tessdata";
@@ -39,47 +38,17 @@ public sealed class ServicesTestHost : IDisposable
         Directory.CreateDirectory(StoragePath);
         var databasePath = Path.Combine(Dir, "digitization.db");
 
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<SqlitePragmaInterceptor>();
-        services.AddDbContext<AppDbContext>((sp, options) =>
-            options
-                .UseSqlite(SqliteConnectionFactory.Create(databasePath))
-                .AddInterceptors(sp.GetRequiredService<SqlitePragmaInterceptor>()),
-            contextLifetime: ServiceLifetime.Scoped,
-            optionsLifetime: ServiceLifetime.Scoped);
-        services.AddScoped<IProjectRepository, ProjectRepository>();
-        services.AddScoped<IBatchRepository, BatchRepository>();
-        services.AddScoped<IDocumentRepository, DocumentRepository>();
-        services.AddScoped<IPageRepository, PageRepository>();
-        services.AddScoped<IDocumentMetadataValueRepository, DocumentMetadataValueRepository>();
-        services.AddScoped<IDocumentVersionRepository, DocumentVersionRepository>();
-        services.AddScoped<IStorageService, StorageService>();
-        services.AddScoped<IAppSettingsService, AppSettingsService>();
-        services.AddSingleton<IFileStorage>(new LocalFileStorage(StoragePath));
-
-        services.AddSingleton<ImagePipeline>();
-        services.AddScoped<ImageProcessingService>();
-        services.AddSingleton<TesseractOcrEngine>();
-        services.AddSingleton<IPageGeometryOracle>(new TesseractGeometryOracle { DataPath = Tessdata, Languages = "eng" });
-        services.AddSingleton<IOcrEngine>(sp => sp.GetRequiredService<TesseractOcrEngine>());
-        services.AddSingleton<PdfGenerator>();
-        services.AddSingleton<WordGenerator>();
-        services.AddScoped<OcrService>();
-        services.AddSingleton<OcrQueueService>();
-        services.AddScoped<PdfExportService>();
-        services.AddScoped<SearchService>();
-        services.AddScoped<RepositoryService>();
+        var services = new ServiceCollection().AddLogging();
+        DependencyInjection.AddRenreLinServices(services, databasePath, StoragePath, OperationMode.Local);
+        // The licence file of this host (the program keeps it under its data folder).
         services.AddSingleton<LicenseManager>(_ => new LicenseManager(Path.Combine(Dir, "app.lic")));
-        services.AddScoped<ExportService>();
-        services.AddScoped<ReportService>();
-        services.AddScoped<DashboardStatisticsService>();
-        services.AddScoped<IScanStatisticsService, ScanStatisticsService>();
         Services = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
 
         using var scope = Services.CreateScope();
         scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
         Services.GetRequiredService<IOcrEngine>().InitializeAsync(Tessdata).GetAwaiter().GetResult();
+        var oracle = (TesseractGeometryOracle)Services.GetRequiredService<IPageGeometryOracle>();
+        (oracle.DataPath, oracle.Languages, oracle.FastMode) = (Tessdata, "eng", true);
     }
 
     public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)

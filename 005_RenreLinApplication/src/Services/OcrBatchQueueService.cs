@@ -194,6 +194,8 @@ public class OcrQueueService
                     _isRunning = false;
                     return;
                 }
+                // Every queued page is done (the channel is never completed): finish the job.
+                if (_processedPages >= _totalPages) break;
                 token = _cts.Token;
             }
 

@@ -130,7 +130,7 @@ public sealed class ScanPerformanceRow
 
     private static string TranslateStatus(ScanStatisticsStatus status) => status switch
     {
-        ScanStatisticsStatus.Live => LocalizationService.Instance["ScanStats.Live"],
+        ScanStatisticsStatus.Running => LocalizationService.Instance["ScanStats.Live"],
         ScanStatisticsStatus.Completed => LocalizationService.Instance["ScanStats.Completed"],
         ScanStatisticsStatus.Cancelled => LocalizationService.Instance["ScanStats.Cancelled"],
         ScanStatisticsStatus.Failed => LocalizationService.Instance["ScanStats.Failed"],

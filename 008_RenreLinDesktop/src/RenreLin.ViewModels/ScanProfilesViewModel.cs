@@ -74,7 +74,7 @@ namespace RenreLin.ViewModels
         {
             nameof(ColorMode.Color),
             nameof(ColorMode.Grayscale),
-            nameof(ColorMode.BlackWhite)
+            nameof(ColorMode.BlackAndWhite)
         };
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace RenreLin.ViewModels
                     ProfileSource             = nameof(ScanSource.Adf);
                     ProfileDuplex             = true;
                     ProfileResolution         = 300;
-                    ProfileColorMode          = nameof(ColorMode.BlackWhite);
+                    ProfileColorMode          = nameof(ColorMode.BlackAndWhite);
                     ProfileAutoDeskew         = true;
                     ProfileAutoCrop           = true;
                     ProfileAutoRotate         = true;
@@ -592,7 +592,7 @@ namespace RenreLin.ViewModels
             // Restore preset highlight by matching current settings
             ActivePresetKey = (ProfileResolution, ProfileColorMode, ProfileBlankPageAction, ProfileAutoDeskew, ProfileDuplex) switch
             {
-                (300, nameof(ColorMode.BlackWhite), _, _, _)                                   => "text",
+                (300, nameof(ColorMode.BlackAndWhite), _, _, _)                                   => "text",
                 (300, nameof(ColorMode.Color),      nameof(BlankPageAction.Keep), false, _) when ProfileDuplex => "mixed",
                 (300, nameof(ColorMode.Color),      _, _, _)                                   => "color",
                 (400, nameof(ColorMode.Grayscale),  _, _, _)                                   => "faded",
@@ -732,7 +732,7 @@ namespace RenreLin.ViewModels
                 string selectedPath = dialog.FolderName;
 
                 // Validate path using StoragePathValidator
-                var validation = StoragePathValidator.Validate(selectedPath, allowUncPaths: true);
+                var validation = StoragePathValidator.Validate(selectedPath, allowNetworkPath: true);
                 if (!validation.IsValid)
                 {
                     System.Windows.MessageBox.Show(

@@ -78,7 +78,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     {
         switch (SelectedExportPackagingMode)
         {
-            case ExportPackagingMode.Combined:
+            case ExportPackagingMode.MergedSingleFile:
                 {
                     string pdfOutPath = Path.Combine(exportPath, cleanFileName + ".pdf");
                     StatusText = LocalizationService.Instance["export.S010"];
@@ -150,7 +150,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         switch (SelectedExportPackagingMode)
         {
-            case ExportPackagingMode.Combined:
+            case ExportPackagingMode.MergedSingleFile:
                 {
                     string docxOutPath = Path.Combine(exportPath, cleanFileName + ".docx");
                     StatusText = LocalizationService.Instance["export.S008"];
@@ -268,7 +268,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     {
         switch (SelectedExportPackagingMode)
         {
-            case ExportPackagingMode.Combined:
+            case ExportPackagingMode.MergedSingleFile:
                 {
                     string tiffOutPath = Path.Combine(exportPath, cleanFileName + ".tiff");
                     StatusText = LocalizationService.Instance["export.S009"];
@@ -331,7 +331,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         string cleanFileName,
         System.Threading.CancellationToken ct = default)
     {
-        if (SelectedExportPackagingMode == ExportPackagingMode.Combined)
+        if (SelectedExportPackagingMode == ExportPackagingMode.MergedSingleFile)
         {
             var sb = new System.Text.StringBuilder();
             for (int i = 0; i < targetPages.Count; i++)

@@ -198,7 +198,25 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         return query;
     }
 
+    [RelayCommand]
+    private async Task PrevPageAsync()
+    {
+        if (CanGoPrevPage)
+        {
+            CurrentPage--;
+            await LoadDocumentsAsync();
+        }
+    }
 
+    [RelayCommand]
+    private async Task NextPageAsync()
+    {
+        if (CanGoNextPage)
+        {
+            CurrentPage++;
+            await LoadDocumentsAsync();
+        }
+    }
 
     [RelayCommand]
     private async Task FirstPageAsync()
@@ -220,6 +238,16 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         }
     }
 
+    [RelayCommand]
+    private void ToggleSelectAll()
+    {
+        if (Documents == null || Documents.Count == 0)
+        {
+            return;
+        }
+
+        IsAllSelected = !IsAllSelected;
+    }
 
     [RelayCommand]
     private void SelectAll()

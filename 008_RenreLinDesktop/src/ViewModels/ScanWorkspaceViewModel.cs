@@ -593,7 +593,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     private void RefreshEffectiveViewMode()
     {
-        if (ViewMode == DocumentViewMode.Adaptive)
+        if (ViewMode == DocumentViewMode.AutoResponsive)
         {
             if (_lastViewportWidth >= 1150)
             {

@@ -165,8 +165,8 @@ public sealed class DashboardStatisticsService
 
     private static PageStatisticsSnapshot BuildSnapshot(IReadOnlyDictionary<(QcStatus Qc, OcrStatus Ocr), (long Count, long Bytes)> counts)
     {
-        var qcCounts = Enum.GetValues<QcStatus>().ToDictionary(s => s, _ => 0L);
-        var ocrCounts = Enum.GetValues<OcrStatus>().ToDictionary(s => s, _ => 0L);
+        var qcCounts = Enum.GetValues<QcStatus>().Distinct().ToDictionary(s => s, _ => 0L);
+        var ocrCounts = Enum.GetValues<OcrStatus>().Distinct().ToDictionary(s => s, _ => 0L);
         long total = 0, bytes = 0;
         foreach ((var key, var value) in counts)
         {

@@ -90,15 +90,16 @@ public partial class App : System.Windows.Application
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, TwainScannerProvider>();
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, WiaScannerProvider>();
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, IsisScannerProvider>();
-                services.AddSingleton<INavigationViewPageProvider, ServiceProviderPageProvider>();
+                services.AddSingleton(sp => sp.CreateScope());
+                services.AddSingleton<INavigationViewPageProvider>(sp => new ServiceProviderPageProvider(sp.GetRequiredService<IServiceScope>().ServiceProvider));
                 services.AddSingleton<INavigationService, NavigationService>();
                 services.AddSingleton<IContentDialogService, ContentDialogService>();
                 services.AddSingleton<ActiveSessionService>();
                 services.AddSingleton<ScannerStatusService>();
                 services.AddSingleton<TessdataInitializer>();
-                services.AddSingleton<UiScaleService>();
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<UiScaleService>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
                 services.AddSingleton<RenreLin.Application.Services.PaddlePackageService>();
-                services.AddSingleton<ThemeService>();
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<RenreLin.Services.ThemeService>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
                 services.AddSingleton<RenreLin.Services.UpdateService>();
                 services.AddSingleton<LocalizationService>(LocalizationService.Instance);
 
@@ -127,7 +128,7 @@ public partial class App : System.Windows.Application
                 services.AddTransient<ScanProfilesPage>();
                 services.AddTransient<SeparationProfilesPage>();
 
-                services.AddSingleton<MainWindow>();
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<MainWindow>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
             })
             .Build();
 

@@ -449,8 +449,8 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
             DocumentNode? defaultNode = null;
             if (SelectedTabIndex == 1) // Metadata
             {
-                defaultNode = Documents.FirstOrDefault(n => n.Document.QcStatus == RenreLin.Domain.Enums.QcStatus.InProgress ||
-                                                             n.Document.QcStatus == RenreLin.Domain.Enums.QcStatus.NotStarted) ?? Documents[0];
+                defaultNode = Documents.FirstOrDefault(n => n.Document.QcStatus == RenreLin.Domain.Enums.QcStatus.NeedsReview ||
+                                                             n.Document.QcStatus == RenreLin.Domain.Enums.QcStatus.Pending) ?? Documents[0];
             }
             else // OCR / General
             {
@@ -1075,7 +1075,7 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
             await _metadataService.SaveMetadataValuesAsync(SelectedDocument.Id, valuesDict);
 
             // Save Document Status
-            SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.ReadyForQC;
+            SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.PendingQC;
             SelectedDocument.QcStatus = RenreLin.Domain.Enums.QcStatus.Pending;
             using var scope = _scopeFactory.CreateScope();
             var docRepo = scope.ServiceProvider.GetRequiredService<IDocumentRepository>();
@@ -1142,7 +1142,7 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
             return;
         }
 
-        SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.ReadyForQC;
+        SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.PendingQC;
         SelectedDocument.QcStatus = RenreLin.Domain.Enums.QcStatus.Pending;
         using var scope = _scopeFactory.CreateScope();
         var docRepo = scope.ServiceProvider.GetRequiredService<IDocumentRepository>();
@@ -1173,8 +1173,8 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
     private async Task RejectProcessingAsync()
     {
         if (SelectedDocument == null) return;
-        SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.RecheckRequired;
-        SelectedDocument.QcStatus = RenreLin.Domain.Enums.QcStatus.NotPassed;
+        SelectedDocument.ProcessingStatus = RenreLin.Domain.Enums.ProcessingStatus.Rejected;
+        SelectedDocument.QcStatus = RenreLin.Domain.Enums.QcStatus.Rejected;
         using var scope = _scopeFactory.CreateScope();
         var docRepo = scope.ServiceProvider.GetRequiredService<IDocumentRepository>();
         var pageRepo = scope.ServiceProvider.GetRequiredService<IPageRepository>();
@@ -1182,7 +1182,7 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
         var pages = await pageRepo.GetByDocumentIdAsync(SelectedDocument.Id);
         foreach (var p in pages)
         {
-            p.QcStatus = RenreLin.Domain.Enums.QcStatus.NotPassed;
+            p.QcStatus = RenreLin.Domain.Enums.QcStatus.Rejected;
             await pageRepo.UpdateAsync(p);
         }
         await docRepo.UpdateAsync(SelectedDocument);
@@ -1272,10 +1272,10 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
             {
                 if (SelectedBatch != null)
                 {
-                    SelectedBatch.ExportStatus = RenreLin.Domain.Enums.BatchStatus.Published;
-                    if (SelectedBatch.Status < RenreLin.Domain.Enums.BatchStatus.Published)
+                    SelectedBatch.ExportStatus = RenreLin.Domain.Enums.BatchStatus.Exported;
+                    if (SelectedBatch.Status < RenreLin.Domain.Enums.BatchStatus.Exported)
                     {
-                        SelectedBatch.Status = RenreLin.Domain.Enums.BatchStatus.Published;
+                        SelectedBatch.Status = RenreLin.Domain.Enums.BatchStatus.Exported;
                     }
                     await _batchService.UpdateBatchAsync(SelectedBatch);
                 }

@@ -187,8 +187,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             page.ProcessedFilePath = null;
             page.ThumbnailPath = File.Exists(newThumbCandidate) ? newThumbCandidate : newFilePath;
             page.ColorMode = SelectedScanProfile?.ColorMode ?? page.ColorMode;
-            page.OcrStatus = OcrStatus.NotStarted;
-            page.QcStatus = QcStatus.NotStarted;
+            page.OcrStatus = OcrStatus.None;
+            page.QcStatus = QcStatus.Pending;
 
             await _pageRepository.UpdateAsync(page, CancellationToken.None);
 

@@ -89,7 +89,7 @@ namespace RenreLin.ViewModels
         }
 
 
-        public DashboardViewModel(RenreLinDbContext context, DashboardStatisticsService pageStatistics)
+        public DashboardViewModel(AppDbContext context, DashboardStatisticsService pageStatistics)
         {
             _context = context;
             _pageStatistics = pageStatistics;
@@ -106,7 +106,7 @@ namespace RenreLin.ViewModels
 
             TotalProjects = await projectsQuery.CountAsync();
             ActiveProjects = await projectsQuery.CountAsync(p => p.Status == ProjectStatus.Active);
-            UnexportedProjectsCount = await projectsQuery.CountAsync(p => p.Status != ProjectStatus.Exported);
+            UnexportedProjectsCount = await projectsQuery.CountAsync(p => p.Status != ProjectStatus.Archived);
             HasProjects = await _context.Projects.AnyAsync(p => !p.IsDeleted);
 
             var batchesQuery = _context.Batches.Where(b => !b.IsDeleted);
@@ -116,23 +116,23 @@ namespace RenreLin.ViewModels
             ExportedBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Exported || b.Status == BatchStatus.Archived || b.ExportStatus == BatchStatus.Exported);
             UnexportedBatchesCount = Math.Max(0, TotalBatches - ExportedBatchesCount);
             UnexportedBatchesPercent = TotalBatches > 0 ? Math.Round((double)UnexportedBatchesCount / TotalBatches * 100.0, 1) : 0;
-            InProgressBatches = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanned || b.Status == BatchStatus.Qucet || b.Status == BatchStatus.Qc || b.Status == BatchStatus.OcrCompleted);
+            InProgressBatches = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanning || b.Status == BatchStatus.Processing || b.Status == BatchStatus.Qc || b.Status == BatchStatus.Ocr);
 
             IQueryable<Document> documentsQuery = _context.Documents.ActiveDigitalDocuments();
             if (isFiltered) documentsQuery = documentsQuery.Where(d => d.Batch!.ProjectId == filterProjectId);
 
             TotalDocuments = await documentsQuery.CountAsync();
-            ArchivedDocumentsCount = await documentsQuery.CountAsync(d => d.RepositoryStatus == RepositoryStatus.Eaas || d.RepositoryStatus == RepositoryStatus.Fnet);
+            ArchivedDocumentsCount = await documentsQuery.CountAsync(d => d.RepositoryStatus == RepositoryStatus.Published || d.RepositoryStatus == RepositoryStatus.Archived);
             UnarchivedDocumentsCount = Math.Max(0, TotalDocuments - ArchivedDocumentsCount);
             ArchivedDocumentsPercent = TotalDocuments > 0 ? Math.Round((double)ArchivedDocumentsCount / TotalDocuments * 100.0, 1) : 0;
 
-            PipelineScanningCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanned || b.Status == BatchStatus.Pending);
-            NewBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Pending);
-            ScanningBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanned);
+            PipelineScanningCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanning || b.Status == BatchStatus.New);
+            NewBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.New);
+            ScanningBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanning);
 
-            PipelineProcessingCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Qucet);
+            PipelineProcessingCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Processing);
             PipelineOcrCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Qc);
-            PipelineQcCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.OcrCompleted);
+            PipelineQcCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Ocr);
             PipelineArchivedCount = ArchivedDocumentsCount;
 
             var statsSnap = await _pageStatistics.GetPageStatisticsAsync(isFiltered ? filterProjectId : null);
@@ -150,7 +150,7 @@ namespace RenreLin.ViewModels
             QcApproved = (int)statsSnap.Qc(QcStatus.Approved);
             QcNeedsReview = (int)statsSnap.Qc(QcStatus.NeedsReview);
             QcRejected = (int)statsSnap.Qc(QcStatus.Rejected);
-            QcPending = (int)statsSnap.Qc(QcStatus.None);
+            QcPending = (int)statsSnap.Qc(QcStatus.Pending);
             QcTotal = (int)statsSnap.TotalPages;
             var evaluated = QcApproved + QcNeedsReview + QcRejected;
             TotalQcEvaluatedCount = evaluated;
@@ -263,14 +263,14 @@ namespace RenreLin.ViewModels
                     p.Status,
                     p.CreatedAt,
                     BatchCount = p.Batches.Count(b => !b.IsDeleted),
-                    CompletedBatchCount = p.Batches.Count(b => !b.IsDeleted && (b.Status == BatchStatus.Archived || b.Status == BatchStatus.Exported || b.ProcessingStatus == BatchProcessingStatus.CompleteProcessing)),
+                    CompletedBatchCount = p.Batches.Count(b => !b.IsDeleted && (b.Status == BatchStatus.Archived || b.Status == BatchStatus.Exported || b.ProcessingStatus == ProcessingStatus.Completed)),
                     UnexportedBatchCount = p.Batches.Count(b => !b.IsDeleted && b.Status != BatchStatus.Archived && b.Status != BatchStatus.Exported),
                     DocumentCount = p.Batches.Where(b => !b.IsDeleted).SelectMany(b => b.Documents).Count(d => !d.IsDeleted && !d.IsArchivedByResplit),
                     ArchivedDocumentCount = p.Batches.Where(b => !b.IsDeleted)
                         .SelectMany(b => b.Documents)
                         .Count(d => !d.IsDeleted
                                     && !d.IsArchivedByResplit
-                                    && (d.RepositoryStatus == RepositoryStatus.Eaas || d.RepositoryStatus == RepositoryStatus.Fnet)),
+                                    && (d.RepositoryStatus == RepositoryStatus.Published || d.RepositoryStatus == RepositoryStatus.Archived)),
                     PageCount = p.Batches.Where(b => !b.IsDeleted).SelectMany(b => b.Documents).Where(d => !d.IsDeleted && !d.IsArchivedByResplit).SelectMany(d => d.Pages).Count(pg => !pg.IsDeleted),
                     QcApprovedPageCount = p.Batches.Where(b => !b.IsDeleted).SelectMany(b => b.Documents)
                         .Where(d => !d.IsDeleted && !d.IsArchivedByResplit).SelectMany(d => d.Pages)
@@ -278,7 +278,7 @@ namespace RenreLin.ViewModels
                 })
                 .ToListAsync();
             var maxProjectPages = recentProj.Select(x => x.PageCount).DefaultIfEmpty(0).Max();
-            var projTemp = recentProj.Select(x => DashboardStatisticsService.CreateDillItem((decimal)x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, (decimal)x.PageCount, (decimal)x.QcApprovedPageCount)).ToList();
+            var projTemp = recentProj.Select(x => CreateDillItem((decimal)x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, (decimal)x.PageCount, (decimal)x.QcApprovedPageCount)).ToList();
             RecentProjects = new ObservableCollection<DashboardProjectItem>(projTemp);
 
             var recentBat = await batchesQuery
@@ -303,5 +303,25 @@ namespace RenreLin.ViewModels
 
             NotifySummaryProperties();
         }
+
+        private static DashboardProjectItem CreateDillItem(decimal volume, int maxVolume, Guid id, string code, string name, string? client, ProjectStatus status, DateTime createdAt,
+            int batchCount, int completedBatchCount, int unexportedBatchCount, int documentCount, int archivedDocumentCount, decimal pageCount, decimal qcApprovedPageCount)
+            => new DashboardProjectItem
+            {
+                Id = id,
+                Code = code,
+                Name = name,
+                Client = client,
+                Status = status,
+                CreatedAt = createdAt,
+                BatchCount = batchCount,
+                CompletedBatchCount = completedBatchCount,
+                UnexportedBatchCount = unexportedBatchCount,
+                DocumentCount = documentCount,
+                ArchivedDocumentCount = archivedDocumentCount,
+                PageCount = (int)pageCount,
+                VolumeSharePercent = maxVolume > 0 ? Math.Round((double)volume / maxVolume * 100.0, 1) : 0,
+                ProgressPercent = pageCount > 0 ? Math.Round((double)(qcApprovedPageCount / pageCount) * 100.0, 1) : 0
+            };
     }
 }

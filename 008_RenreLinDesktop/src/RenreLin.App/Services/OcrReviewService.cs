@@ -117,7 +117,7 @@ public static class OcrReviewWordBuilder
                     SuggestedText: hasChange ? suggested : null,
                     Confidence: Math.Clamp(word.Confidence, 0, 100),
                     Occurrence: count,
-                    ReviewSeverity: word.Confidence < CriticalConfidence ? OcrReviewSeverity.Critical : OcrReviewSeverity.Low));
+                    ReviewSeverity: word.Confidence < CriticalConfidence ? OcrReviewSeverity.Critical : OcrReviewSeverity.Warning));
             }
         }
 

@@ -27,8 +27,8 @@ namespace RenreLin.ViewModels
                 var kpiQuery = _context.Documents.Where(d => !d.IsArchivedByResplit &&
                                                                 d.Batch != null && !d.Batch.IsDeleted &&
                                                                 d.Batch.Project != null && !d.Batch.Project.IsDeleted &&
-                                                                (d.RepositoryStatus == DocumentStatus.Published ||
-                                                                 d.RepositoryStatus == DocumentStatus.Indexed)).AsQueryable();
+                                                                (d.RepositoryStatus == RepositoryStatus.Published ||
+                                                                 d.RepositoryStatus == RepositoryStatus.Indexed)).AsQueryable();
                 if (SelectedProjectFilter != null && SelectedProjectFilter.Id != Guid.Empty)
                     kpiQuery = kpiQuery.Where(d => d.Batch!.ProjectId == SelectedProjectFilter.Id);
                 if (SelectedBatchFilter != null && SelectedBatchFilter.Id != Guid.Empty)

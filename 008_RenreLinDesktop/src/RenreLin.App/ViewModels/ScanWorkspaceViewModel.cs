@@ -155,10 +155,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         if (isActive)
         {
-            if (EffectiveViewMode != DocumentViewMode.OnePage && !_previousViewModeBeforeEdit.HasValue)
+            if (EffectiveViewMode != DocumentViewMode.SinglePage && !_previousViewModeBeforeEdit.HasValue)
             {
                 _previousViewModeBeforeEdit = ViewMode;
-                ViewMode = DocumentViewMode.OnePage;
+                ViewMode = DocumentViewMode.SinglePage;
             }
         }
         else

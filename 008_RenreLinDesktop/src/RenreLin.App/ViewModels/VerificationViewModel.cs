@@ -50,17 +50,17 @@ public partial class BreakPointMarker : ObservableObject
 
     public string Color => Status switch
     {
-        BoundaryStatus.ForcedCut    => "#2563EB",
-        BoundaryStatus.RuleSplit    => "#7C3AED",
-        BoundaryStatus.NormalKeep   => "#16A34A",
-        BoundaryStatus.Unknown      => "#9CA3AF",
-        BoundaryStatus.AmbiguousCut => "#F59E0B",
-        BoundaryStatus.ReviewCut    => "#F59E0B",
+        BoundaryStatus.ConfirmedByOperator => "#2563EB",
+        BoundaryStatus.AutoSplit    => "#7C3AED",
+        BoundaryStatus.AutoSame     => "#16A34A",
+        BoundaryStatus.Pending      => "#9CA3AF",
+        BoundaryStatus.NeedsMoreEvidence => "#F59E0B",
+        BoundaryStatus.NeedsReview    => "#F59E0B",
         _                           => "#9CA3AF",
     };
 
-    public bool NeedsOperatorAttention => Status is BoundaryStatus.ReviewCut
-        or BoundaryStatus.AmbiguousCut;
+    public bool NeedsOperatorAttention => Status is BoundaryStatus.NeedsReview
+        or BoundaryStatus.NeedsMoreEvidence;
 }
 
 public class BreakPresetOption

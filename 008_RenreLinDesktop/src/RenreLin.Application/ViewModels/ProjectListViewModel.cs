@@ -260,6 +260,24 @@ public partial class ProjectListViewModel : ObservableObject
         _ = UpdateProjectKpisAsync();
     }
 
+    [ObservableProperty]
+    private int _inProgressBatchesCount;
+
+    [ObservableProperty]
+    private int _waitingSyncBatchesCount;
+
+    [ObservableProperty]
+    private int _ownedBatchesCount;
+
+    [ObservableProperty]
+    private int _projectTotalImages;
+
+    [ObservableProperty]
+    private int _visibleBatchesCount;
+
+    [ObservableProperty]
+    private int _visibleImagesCount;
+
     private async Task UpdateProjectKpisAsync()
     {
         // Toan bo lo thuoc du an
@@ -439,7 +457,7 @@ public partial class ProjectListViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(ProjectDialogStoragePath))
         {
             ProjectDialogStorageError = null;
-            return new StoragePathValidationResult(StoragePathValidationLevel.NotAllowed, string.Empty, null);
+            return new StoragePathValidationResult(StoragePathValidationLevel.Error, string.Empty, null);
         }
 
         var projectCode = !string.IsNullOrWhiteSpace(ProjectDialogCode)
@@ -460,8 +478,7 @@ public partial class ProjectListViewModel : ObservableObject
             fullPath,
             AppPaths.DataRoot,
             _defaultStorageRoot,
-            usedPaths,
-            allowUnused: true);
+            usedPaths);
 
         ProjectDialogStorageError = result.IsValid ? null : result.Message;
         return result;
@@ -512,7 +529,7 @@ public partial class ProjectListViewModel : ObservableObject
                 validation.Message,
                 _localizationService["Dialog.Warning"],
                 MessageBoxButton.YesNo,
-                MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes)
         {
             _customStorageBasePath = previousBasePath;
             ProjectDialogStoragePath = previousPath;

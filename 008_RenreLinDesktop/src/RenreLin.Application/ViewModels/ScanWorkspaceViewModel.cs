@@ -156,7 +156,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         {
             Name = "Default",
             EnabledSteps = steps,
-            BlankPageAction = IsAutoBlankPageRemovalEnabled ? Domain.Enums.BlankPageAction.Remove : Domain.Enums.BlankPageAction.Keep,
+            BlankPageAction = IsAutoBlankPageRemovalEnabled ? Domain.Enums.BlankPageAction.AutoDelete : Domain.Enums.BlankPageAction.Keep,
             ScanDpi = SelectedScanProfile?.Resolution ?? 300,
             HoleScope = ResolveHoleScope()
         };
@@ -237,16 +237,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 // Fallback: mapping string action
                 profile.BlankPageAction = SelectedScanProfile.BlankPageAction switch
                 {
-                    "Remove" => Domain.Enums.BlankPageAction.Remove,
+                    "Remove" => Domain.Enums.BlankPageAction.AutoDelete,
                     "Keep" => Domain.Enums.BlankPageAction.Keep,
-                    _ => Domain.Enums.BlankPageAction.Annotate
+                    _ => Domain.Enums.BlankPageAction.Flag
                 };
             }
 
             // If auto blank page removal is active, override to Remove
             if (IsAutoBlankPageRemovalEnabled)
             {
-                profile.BlankPageAction = Domain.Enums.BlankPageAction.Remove;
+                profile.BlankPageAction = Domain.Enums.BlankPageAction.AutoDelete;
             }
         }
         catch
@@ -644,7 +644,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             return;
         }
 
-        var pagesToOcr = Pages.Where(p => p.OcrStatus == OcrStatus.NotStarted || p.OcrStatus == OcrStatus.Failed || p.OcrStatus == OcrStatus.Queued).ToList();
+        var pagesToOcr = Pages.Where(p => p.OcrStatus == OcrStatus.None || p.OcrStatus == OcrStatus.Failed || p.OcrStatus == OcrStatus.Pending).ToList();
         if (pagesToOcr.Count == 0)
         {
             StatusText = (RenreLin.Application.Services.LocalizationService.Instance["Scv.S113"]);
@@ -722,7 +722,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private async Task ExtractMetadataForDocumentAsync(RenreLin.Domain.Entities.Document doc, CancellationToken ct = default)
     {
         // Fetch pages of document to compile full OCR text
-        var pages = await _pageRepository.GetByDocumentIdAsync(doc.Id, cancellationToken: ct);
+        var pages = await _pageRepository.GetByDocumentIdAsync(doc.Id, ct: ct);
         if (pages.Count == 0) return;
 
         var fullTextBuilder = new StringBuilder();

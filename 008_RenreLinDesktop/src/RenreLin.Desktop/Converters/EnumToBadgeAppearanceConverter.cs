@@ -27,7 +27,7 @@ namespace RenreLin.Converters
                 return ps switch
                 {
                     ProjectStatus.Draft => ControlAppearance.Secondary,
-                    ProjectStatus.InProgress => ControlAppearance.Primary,
+                    ProjectStatus.Active => ControlAppearance.Primary,
                     ProjectStatus.InQc => ControlAppearance.Caution,
                     ProjectStatus.Completed => ControlAppearance.Success,
                     ProjectStatus.Archived => ControlAppearance.Secondary,
@@ -40,8 +40,8 @@ namespace RenreLin.Converters
                 {
                     BatchStatus.Created => ControlAppearance.Secondary,
                     BatchStatus.Scanning or BatchStatus.Ocr or BatchStatus.Indexing => ControlAppearance.Primary,
-                    BatchStatus.QualityCheck => ControlAppearance.Caution,
-                    BatchStatus.ReadyForExport or BatchStatus.Exported or BatchStatus.Synced => ControlAppearance.Success,
+                    BatchStatus.Qc => ControlAppearance.Caution,
+                    BatchStatus.Approved or BatchStatus.Exported or BatchStatus.Synced => ControlAppearance.Success,
                     _ => ControlAppearance.Secondary
                 };
             }
@@ -61,12 +61,12 @@ namespace RenreLin.Converters
             {
                 return ps2 switch
                 {
-                    ProcessingStatus.Pending => ControlAppearance.Secondary,
+                    ProcessingStatus.NotStarted => ControlAppearance.Secondary,
                     ProcessingStatus.Processing => ControlAppearance.Caution,
                     ProcessingStatus.Completed => ControlAppearance.Primary,
-                    ProcessingStatus.OcrQueued => ControlAppearance.Success,
+                    ProcessingStatus.Queued => ControlAppearance.Success,
                     ProcessingStatus.OcrProcessing => ControlAppearance.Danger,
-                    ProcessingStatus.OcrReady => ControlAppearance.Primary,
+                    ProcessingStatus.OcrCompleted => ControlAppearance.Primary,
                     ProcessingStatus.OcrFailed => ControlAppearance.Success,
                     ProcessingStatus.EditedAfterOcr => ControlAppearance.Caution,
                     ProcessingStatus.Reviewed => ControlAppearance.Danger,
@@ -78,10 +78,10 @@ namespace RenreLin.Converters
             {
                 return os switch
                 {
-                    OcrStatus.NotStarted => ControlAppearance.Secondary,
-                    OcrStatus.InProgress => ControlAppearance.Primary,
+                    OcrStatus.None => ControlAppearance.Secondary,
+                    OcrStatus.Processing => ControlAppearance.Primary,
                     OcrStatus.Completed => ControlAppearance.Success,
-                    OcrStatus.Error => ControlAppearance.Danger,
+                    OcrStatus.Failed => ControlAppearance.Danger,
                     OcrStatus.Disabled => ControlAppearance.Caution,
                     _ => ControlAppearance.Secondary
                 };
@@ -91,8 +91,8 @@ namespace RenreLin.Converters
                 return qs switch
                 {
                     QcStatus.Pending => ControlAppearance.Caution,
-                    QcStatus.Pass => ControlAppearance.Success,
-                    QcStatus.Fail => ControlAppearance.Danger,
+                    QcStatus.Approved => ControlAppearance.Success,
+                    QcStatus.Rejected => ControlAppearance.Danger,
                     QcStatus.ConditionalPass => ControlAppearance.Caution,
                     _ => ControlAppearance.Secondary
                 };

@@ -33,7 +33,7 @@ namespace RenreLin.Converters
             return value switch
             {
                 ProjectStatus.Draft => isCorner ? SlateCorner : SlateRibbon,
-                ProjectStatus.InProgress => isCorner ? BlueCorner : BlueRibbon,
+                ProjectStatus.Active => isCorner ? BlueCorner : BlueRibbon,
                 ProjectStatus.InQc => isCorner ? AmberCorner : AmberRibbon,
                 ProjectStatus.Completed => isCorner ? GreenCorner : GreenRibbon,
                 ProjectStatus.Archived => isCorner ? MutedCorner : MutedRibbon,
@@ -41,8 +41,8 @@ namespace RenreLin.Converters
                 BatchStatus.Created => isCorner ? SlateCorner : SlateRibbon,
                 BatchStatus.Scanning or BatchStatus.Ocr or BatchStatus.Indexing
                     => isCorner ? CyanCorner : CyanRibbon,
-                BatchStatus.QualityCheck => isCorner ? AmberCorner : AmberRibbon,
-                BatchStatus.ReadyForExport or BatchStatus.Exported or BatchStatus.Synced
+                BatchStatus.Qc => isCorner ? AmberCorner : AmberRibbon,
+                BatchStatus.Approved or BatchStatus.Exported or BatchStatus.Synced
                     => isCorner ? GreenCorner : GreenRibbon,
 
                 _ => isCorner ? SlateCorner : SlateRibbon,

@@ -246,7 +246,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     {
         NotifySummaryProperties();
         _ = LoadProjectFilterListAsync();
-        _ = CheckScannerStatusAsync();
+        _ = RefreshScannerStatusAsync();
         UpdateJobList();
         OnPropertyChanged(nameof(RecentProjects));
         OnPropertyChanged(nameof(RecentBatches));
@@ -383,9 +383,9 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                 await LoadProjectFilterListAsync();
             }
 
-            await LoadKpiAndEntitiesAsync();
+            await LoadDashboardDataAsync();
             await LoadRecentActivitiesAsync();
-            await CheckScannerStatusAsync();
+            await RefreshScannerStatusAsync();
             UpdateJobList();
         }
         catch (Exception)

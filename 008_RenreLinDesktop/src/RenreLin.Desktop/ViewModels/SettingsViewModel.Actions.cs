@@ -18,5 +18,6 @@ namespace RenreLin.ViewModels;
 
 public partial class SettingsViewModel
 {
+    private const string ContactWebsiteCore = "https://product.example";
     private static readonly string ContactWebsiteUrl = Uri.EscapeDataString(ContactWebsiteCore);
 }

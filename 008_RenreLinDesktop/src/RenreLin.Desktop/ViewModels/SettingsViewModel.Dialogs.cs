@@ -19,6 +19,9 @@ public partial class SettingsViewModel
 {
     // ── Dialog helpers ───────────────────────────────────────────────────
 
+    [ObservableProperty]
+    private bool _isAppLockDialogOpen;
+
     private void CloseAppLockDialog()
     {
         IsAppLockDialogOpen = false;

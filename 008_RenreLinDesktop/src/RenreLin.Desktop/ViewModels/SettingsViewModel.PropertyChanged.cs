@@ -75,7 +75,7 @@ public partial class SettingsViewModel
             return;
         }
 
-        _ = _appSettingsService.SetValueAsync("Scanner:AutoDeskew", value ? "true" : "false", section: "Scanner", description: LocalizationService.Instance["SetV.S125"]);
+        _ = _appSettingsService.SetValueAsync("Scanner:AutoDeskew", value ? "true" : "false", category: "Scanner", description: LocalizationService.Instance["SetV.S125"]);
     }
 
     partial void OnIsAutoCropEnabledChanged(bool value)
@@ -85,7 +85,7 @@ public partial class SettingsViewModel
             return;
         }
 
-        _ = _appSettingsService.SetValueAsync("Scanner:AutoCrop", value ? "true" : "false", section: "Scanner", description: LocalizationService.Instance["SetV.S124"]);
+        _ = _appSettingsService.SetValueAsync("Scanner:AutoCrop", value ? "true" : "false", category: "Scanner", description: LocalizationService.Instance["SetV.S124"]);
     }
 
     partial void OnIsBlankPageRemovalEnabledChanged(bool value)
@@ -95,7 +95,7 @@ public partial class SettingsViewModel
             return;
         }
 
-        _ = _appSettingsService.SetValueAsync("Scanner:BlankPageRemoval", value ? "true" : "false", section: "Scanner", description: LocalizationService.Instance["SetV.S072"]);
+        _ = _appSettingsService.SetValueAsync("Scanner:BlankPageRemoval", value ? "true" : "false", category: "Scanner", description: LocalizationService.Instance["SetV.S072"]);
     }
 
     partial void OnSelectedOcrEngineChanged(string value)

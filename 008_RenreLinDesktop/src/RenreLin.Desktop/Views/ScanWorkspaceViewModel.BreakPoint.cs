@@ -265,7 +265,7 @@ public partial class ScanWorkspaceViewModel
         }
     }
 
-    private async Task<int> CountBatchDocumentsAsync(Guid batchId, CancellationToken ct)
+    private async Task<int> CountBatchDocumentsAsync(Guid batchId, CancellationToken ct = default)
     {
         try
         {
@@ -291,7 +291,7 @@ public partial class ScanWorkspaceViewModel
             return false;
 
         var lines = new List<string>();
-        foreach (var diff in plan.Diffs.Where(d => d.Kind != DocumentDiffKind.Keep).Take(40))
+        foreach (var diff in plan.Diffs.Where(d => d.Kind != DocumentDiffKind.Unchanged).Take(40))
         {
             var kind = diff.Kind switch
             {
@@ -324,7 +324,7 @@ public partial class ScanWorkspaceViewModel
             });
         }
 
-        var remaining = plan.Diffs.Count(d => d.Kind != DocumentDiffKind.Keep) - 40;
+        var remaining = plan.Diffs.Count(d => d.Kind != DocumentDiffKind.Unchanged) - 40;
         if (remaining > 0)
             lines.Add(LocalizationService.Instance.Format("BpI.T021", remaining));
 
@@ -431,8 +431,8 @@ public partial class ScanWorkspaceViewModel
                 if (!result.NoChanges)
                 {
                     PushStructuralUndo(LocalizationService.Instance["ScanWorkspace.UndoActionReSplitDocuments"],
-                        undoAction: () => UndoDocumentStructureAsync(),
-                        redoAction: () => ReSplitDocumentsAsync());
+                        undo: () => UndoDocumentStructureAsync(),
+                        redo: () => ReSplitDocumentsAsync());
                 }
                 StatusText = result.NoChanges
                     ? LocalizationService.Instance["Bp.S009"]
@@ -464,14 +464,14 @@ public partial class ScanWorkspaceViewModel
         if (!plan.HasChanges)
             return false;
 
-        foreach (var diff in plan.Diffs.Where(d => d.Kind != DocumentDiffKind.Keep))
+        foreach (var diff in plan.Diffs.Where(d => d.Kind != DocumentDiffKind.Unchanged))
         {
             StructureDiffRows.Add(new StructureDiffRow
             {
                 DisplayName = diff.DisplayName,
                 KindText    = diff.Kind == DocumentDiffKind.Created  ? LocalizationService.Instance["Bp.S051"] :
                               diff.Kind == DocumentDiffKind.Archived ? LocalizationService.Instance["Bp.S028"] :
-                              diff.Kind == DocumentDiffKind.Updated  ? LocalizationService.Instance["Bp.S101"] : LocalizationService.Instance["Bp.S027"],
+                              diff.Kind == DocumentDiffKind.Resized  ? LocalizationService.Instance["Bp.S101"] : LocalizationService.Instance["Bp.S027"],
                 ChangeText  = diff.Kind == DocumentDiffKind.Created
                                  ? $"{diff.NewPageCount} trang"
                               : diff.Kind == DocumentDiffKind.Archived

@@ -20,13 +20,9 @@ using DomainDocument = RenreLin.Domain.Entities.Document;
 using DomainPage = RenreLin.Domain.Entities.Page;
 using DomainBatch = RenreLin.Domain.Entities.Batch;
 using DomainProject = RenreLin.Domain.Entities.Project;
-using DomainTag = RenreLin.Domain.Entities.Tag;
-using DomainDepartment = RenreLin.Domain.Entities.Department;
-using DomainBuilding = RenreLin.Domain.Entities.Building;
 using RenreLin.Domain.Entities;
 using RenreLin.ViewModels;
 using RenreLin.Domain.Enums;
-using DocumentStatus = RenreLin.Domain.Enums.DocumentStatus;
 using RenreLin.Domain.Interfaces;
 
 namespace RenreLin.ViewModels;

@@ -152,7 +152,7 @@ public partial class ScanWorkspaceViewModel
                 null,
                 SelectedPage?.Page?.Width ?? 0,
                 SelectedPage?.Page?.Height ?? 0,
-                template: effectiveTemplate);
+                preferredTemplate: effectiveTemplate);
 
             if (extractionOutcome.IsFallback)
             {
@@ -548,9 +548,9 @@ public partial class ScanWorkspaceViewModel
 
         // 1. Truy vấn box trực tiếp từ OCR theo đoạn text được chọn
         var fieldBox = MetadataService.FindBoundingBox(currentOcr, normalizedSelection);
-        if (fieldBox.HasValue && fieldBox.Value.width > 0 && fieldBox.Value.height > 0)
+        if (fieldBox.HasValue && fieldBox.Value.Width > 0 && fieldBox.Value.Height > 0)
         {
-            matchedBoxes.Add((fieldBox.Value.x, fieldBox.Value.y, fieldBox.Value.width, fieldBox.Value.height, normalizedSelection));
+            matchedBoxes.Add((fieldBox.Value.X, fieldBox.Value.Y, fieldBox.Value.Width, fieldBox.Value.Height, normalizedSelection));
         }
 
         foreach (var block in currentOcr.Blocks)

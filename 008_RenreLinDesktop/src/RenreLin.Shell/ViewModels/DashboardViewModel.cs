@@ -242,7 +242,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                 if (target == PipelineStepTarget.Ocr)
                 {
                     var batchWithOcrId = await _context.Pages
-                        .Where(p => p.Document.Batch.ProjectId == project.Id && (p.OcrStatus == RenreLin.Domain.Entities.PageOcrStatus.Completed || p.OcrStatus == RenreLin.Domain.Entities.PageOcrStatus.Processing))
+                        .Where(p => p.Document.Batch.ProjectId == project.Id && (p.OcrStatus == RenreLin.Domain.Enums.OcrStatus.Completed || p.OcrStatus == RenreLin.Domain.Enums.OcrStatus.Processing))
                         .Select(p => p.Document.BatchId)
                         .FirstOrDefaultAsync();
                     if (batchWithOcrId != Guid.Empty)
@@ -300,7 +300,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         {
             // Find the batch containing pages with completed OCR first
             var batchWithOcrId = await _context.Pages
-                .Where(p => p.OcrStatus == RenreLin.Domain.Entities.PageOcrStatus.Completed || p.OcrStatus == RenreLin.Domain.Entities.PageOcrStatus.Processing)
+                .Where(p => p.OcrStatus == RenreLin.Domain.Enums.OcrStatus.Completed || p.OcrStatus == RenreLin.Domain.Enums.OcrStatus.Processing)
                 .Select(p => p.Document.BatchId)
                 .FirstOrDefaultAsync();
 

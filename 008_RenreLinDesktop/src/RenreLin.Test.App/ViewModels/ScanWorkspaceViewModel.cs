@@ -47,7 +47,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             // Cập nhật thuộc tính Page trong bộ nhớ
             foreach (var target in targets)
             {
-                target.QcStatus = QcStatus.NeedsRescan;
+                target.QcStatus = QcStatus.Rejected;
                 affectedDocIds.Add(target.Page.DocumentId);
             }
 
@@ -176,7 +176,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             var affectedDocIds = new HashSet<Guid>();
             foreach (var target in targets)
             {
-                target.QcStatus = QcStatus.Unreviewed;
+                target.QcStatus = QcStatus.Pending;
                 affectedDocIds.Add(target.Page.DocumentId);
             }
 

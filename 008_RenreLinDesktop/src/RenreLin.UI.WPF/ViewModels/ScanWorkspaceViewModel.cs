@@ -60,7 +60,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         HasQcWarnings = QcWarningsList.Count > 0;
 
-        if (SelectedPage.QcStatus == QcStatus.Flagged)
+        if (SelectedPage.QcStatus == QcStatus.NeedsReview)
         {
             QcStatusDescription = LocalizationService.Instance["Scv.S039"];
         }
@@ -88,7 +88,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         foreach (var p in Pages)
         {
-            if (p.QcStatus == QcStatus.Flagged && !p.IsDeleted)
+            if (p.QcStatus == QcStatus.NeedsReview && !p.IsDeleted)
             {
                 QcFlaggedPages.Add(p);
             }
@@ -436,19 +436,19 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         if (pages.All(p => p.QcStatus == QcStatus.Approved))
         {
             docNode.Document.QcStatus = QcStatus.Approved;
-            docNode.Document.CaptureStatus = CaptureStatus.QcPassed;
+            docNode.Document.CaptureStatus = CaptureStatus.Approved;
             return;
         }
 
-        if (pages.Any(p => p.QcStatus == QcStatus.Flagged))
+        if (pages.Any(p => p.QcStatus == QcStatus.NeedsReview))
         {
-            docNode.Document.QcStatus = QcStatus.Flagged;
-            docNode.Document.CaptureStatus = CaptureStatus.Captured;
+            docNode.Document.QcStatus = QcStatus.NeedsReview;
+            docNode.Document.CaptureStatus = CaptureStatus.Completed;
             return;
         }
 
         docNode.Document.QcStatus = QcStatus.Pending;
-        docNode.Document.CaptureStatus = CaptureStatus.Captured;
+        docNode.Document.CaptureStatus = CaptureStatus.Completed;
     }
 
     private void UpdateBatchCaptureStatus()
@@ -468,17 +468,17 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         if (allPages.All(p => p.QcStatus == QcStatus.Approved))
         {
-            SelectedBatch.CaptureStatus = CaptureStatus.QcPassed;
+            SelectedBatch.CaptureStatus = CaptureStatus.Approved;
             return;
         }
 
-        if (allPages.Any(p => p.QcStatus == QcStatus.Flagged))
+        if (allPages.Any(p => p.QcStatus == QcStatus.NeedsReview))
         {
-            SelectedBatch.CaptureStatus = CaptureStatus.Captured;
+            SelectedBatch.CaptureStatus = CaptureStatus.Completed;
             return;
         }
 
-        SelectedBatch.CaptureStatus = CaptureStatus.Captured;
+        SelectedBatch.CaptureStatus = CaptureStatus.Completed;
     }
 
     [RelayCommand]

@@ -16,6 +16,7 @@ using RenreLin.Infrastructure.Ocr;
 using Microsoft.Extensions.DependencyInjection;
 using Wpf.Ui.Controls;
 using RenreLin.License;
+using LicenseManager = RenreLin.License.LicenseManager;
 using RenreLin.Sync.Interfaces;
 using RenreLin.Sync.Models;
 using RenreLin.Services;

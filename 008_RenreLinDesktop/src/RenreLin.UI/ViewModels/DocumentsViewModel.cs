@@ -85,7 +85,7 @@ namespace RenreLin.ViewModels
                     // Old data fallback: no version files -> export from current pages.
                     if (files.Count == 0)
                     {
-                        var pages = await _pageRepository.GetByDocumentIdAsync(doc.Id, includeFullRecordData: false, ct: ct);
+                        var pages = await _pageRepository.GetByDocumentIdAsync(doc.Id, ct: ct);
                         if (pages.Count > 0)
                         {
                             var fallbackProfile = new ExportProfile

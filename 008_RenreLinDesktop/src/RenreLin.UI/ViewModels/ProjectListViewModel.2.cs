@@ -76,10 +76,10 @@ public partial class ProjectListViewModel : ObservableObject
                 .ToListAsync();
 
             SelectedProjectArchivedDocumentCount = docStatuses
-                .Where(s => s.Status == RepositoryStatus.Completed || s.Status == RepositoryStatus.Exported)
+                .Where(s => s.Status == RepositoryStatus.Archived || s.Status == RepositoryStatus.Published)
                 .Sum(s => s.Count);
             SelectedProjectUnarchivedDocumentCount = docStatuses
-                .Where(s => s.Status == RepositoryStatus.ReadyToArchive)
+                .Where(s => s.Status == RepositoryStatus.ReadyForUpload)
                 .Sum(s => s.Count);
 
             var pageStatuses = await _context.Pages

@@ -68,7 +68,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             await _metadataService.SaveMetadataValuesAsync(targetDocument.Id, fieldValues);
 
             targetDocument.ProcessingStatus = ProcessingStatus.Approved;
-            targetDocument.QcStatus = QcStatus.Accepted;
+            targetDocument.QcStatus = QcStatus.Approved;
 
             // Persist to database in a scoped context to avoid DbContext concurrency exceptions
             using (var scope = _scopeFactory.CreateScope())
@@ -80,7 +80,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 var dbPages = await pageRepo.GetByDocumentIdAsync(targetDocument.Id);
                 foreach (var page in dbPages)
                 {
-                    page.QcStatus = QcStatus.Accepted;
+                    page.QcStatus = QcStatus.Approved;
                 }
 
                 if (dbPages.Count > 0)
@@ -92,7 +92,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 if (dbDocument != null)
                 {
                     dbDocument.ProcessingStatus = ProcessingStatus.Approved;
-                    dbDocument.QcStatus = QcStatus.Accepted;
+                    dbDocument.QcStatus = QcStatus.Approved;
                     await docRepo.UpdateAsync(dbDocument);
                 }
             }
@@ -106,7 +106,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             {
                 foreach (var page in this.SelectedDocumentNode.Pages)
                 {
-                    page.QcStatus = QcStatus.Accepted;
+                    page.QcStatus = QcStatus.Approved;
                 }
                 this.SelectedDocumentNode.RefreshDocument();
             }
@@ -193,7 +193,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             await SaveOcrAndMetadataAsync();
 
             SelectedDocument.ProcessingStatus = Domain.Enums.ProcessingStatus.Approved;
-            SelectedDocument.QcStatus = Domain.Enums.QcStatus.Accepted;
+            SelectedDocument.QcStatus = Domain.Enums.QcStatus.Approved;
 
             // Persist to database in a scoped context to avoid DbContext concurrency exceptions
             using (var scope = _scopeFactory.CreateScope())
@@ -205,7 +205,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 var dbPages = await pageRepo.GetByDocumentIdAsync(SelectedDocument.Id);
                 foreach (var page in dbPages)
                 {
-                    page.QcStatus = QcStatus.Accepted;
+                    page.QcStatus = QcStatus.Approved;
                 }
                 if (dbPages.Count > 0)
                 {
@@ -216,7 +216,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 if (dbDocument != null)
                 {
                     dbDocument.ProcessingStatus = ProcessingStatus.Approved;
-                    dbDocument.QcStatus = QcStatus.Accepted;
+                    dbDocument.QcStatus = QcStatus.Approved;
                     await docRepo.UpdateAsync(dbDocument);
                 }
 
@@ -224,7 +224,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 {
                     foreach (var page in this.SelectedDocumentNode.Pages)
                     {
-                        page.QcStatus = QcStatus.Accepted;
+                        page.QcStatus = QcStatus.Approved;
                     }
                     this.SelectedDocumentNode.RefreshDocument();
                 }
@@ -261,7 +261,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         try
         {
-            SelectedDocument.ProcessingStatus = Domain.Enums.ProcessingStatus.NeedsQC;
+            SelectedDocument.ProcessingStatus = Domain.Enums.ProcessingStatus.PendingQC;
             SelectedDocument.QcStatus = Domain.Enums.QcStatus.Rejected;
 
             // Persist to database in a scoped context to avoid DbContext concurrency exceptions
@@ -284,7 +284,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 var dbDocument = await docRepo.GetByIdAsync(SelectedDocument.Id);
                 if (dbDocument != null)
                 {
-                    dbDocument.ProcessingStatus = ProcessingStatus.NeedsQC;
+                    dbDocument.ProcessingStatus = ProcessingStatus.PendingQC;
                     dbDocument.QcStatus = QcStatus.Rejected;
                     await docRepo.UpdateAsync(dbDocument);
                 }
@@ -374,8 +374,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             return PageNamingService.ResolveTemplateForMode(
                 WorkspaceNamingModeOption?.Mode ?? PageNamingMode.Sequence,
-                customTemplate: null,
-                fallbackName: "Trang {seq}");
+                template: null,
+                fallbackTemplate: "Trang {seq}");
         }
     }
 

@@ -381,6 +381,17 @@ namespace RenreLin.ViewModels
             _ollamaPullCts?.Cancel();
         }
 
+        private async Task SyncOnlineLicenseSilentlyAsync()
+        {
+            try
+            {
+                var info = _licenseManager.ValidateCurrentLicense();
+                var (success, _) = await _licenseManager.RefreshOnlineAsync(LicenseServerUrl, info.IsScannerBundled ? info.ScannerSerial : null);
+                if (success) System.Windows.Application.Current?.Dispatcher?.Invoke(LoadLicenseInfo);
+            }
+            catch { }
+        }
+
         [RelayCommand]
         private void OpenOllamaWebsite()
         {

@@ -117,7 +117,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 								if (SelectedPage?.Id == pageId)
 								{
 									SelectedPageOcrStatusText = LocalizationService.Instance["Scv.S010"];
-									SelectedPageOcrConfidence = ocrResult.Confidence * 100.0;
+									SelectedPageOcrConfidence = ocrResult.MeanConfidence;
 									SelectedPageOcrDuration = $"{ocrResult.Duration.TotalSeconds:F2}s";
 									UpdateOcrResultDisplay(ocrResult);
 								}
@@ -184,7 +184,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 				}
 			}
 
-			await RefreshSinglePageInUIAsync(pageId, invalidateThumbnailCache: false);
+			await RefreshSinglePageInUIAsync(pageId);
 		}
 		catch (OperationCanceledException)
 		{

@@ -212,7 +212,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 // Run image analysis on background thread
                 actualColorMode = await Task.Run(() =>
                 {
-                    return RenreLin.Imaging.IndustrialSmartDetection.DetectImageColorMode(originalFilePath);
+                    return RenreLin.Imaging.ImageColorModeDetector.Detect(originalFilePath);
                 }, ct);
             }
 
@@ -227,7 +227,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 Height = height,
                 Dpi = dpi > 0 ? dpi : SelectedScanProfile?.Resolution ?? 300,
                 ColorMode = actualColorMode,
-                QcStatus = QcStatus.Unchecked,
+                QcStatus = QcStatus.Pending,
                 // Resolve naming mode BEFORE IDCellPhotoHelper.ApplyNamingMode below —
                 // otherwise it reads the model/template default and overrides whatever
                 // the operator (or Card Editor) had just assigned to this page.

@@ -27,7 +27,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     public bool IsBusy => IsOcrRunning || IsScanning || IsImportingFiles || IsExporting || IsImageProcessing;
     public bool CanEmergencyStop => IsBusy || HasActiveTool;
 
-    private async Task RefreshScannersCoreAsync(string? statusOverride)
+    private async Task RefreshScannersCoreAsync(string? statusOverride = null)
     {
         var loc = LocalizationService.Instance;
 

@@ -71,7 +71,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             }
             else
             {
-                composedName = await ComposePageNameAsync(pageVm.Page, customName: null, ocrText: ocr);
+                composedName = await ComposePageNameAsync(pageVm.Page, doc: null, ocrText: ocr);
             }
 
             var uniqueName = PageNamingService.BuildUniqueName(composedName, used);

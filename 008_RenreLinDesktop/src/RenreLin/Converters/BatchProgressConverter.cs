@@ -57,17 +57,17 @@ public class BatchProgressConverter : IValueConverter
         // Làm việc với Document
         if (value is Document doc)
         {
-            var isProcessing = doc.CaptureStatus == CaptureStatus.Scanning 
+            var isProcessing = doc.CaptureStatus == CaptureStatus.Capturing 
                              || doc.ProcessingStatus == ProcessingStatus.OcrRunning 
                              || doc.ProcessingStatus == ProcessingStatus.Extracting
-                             || doc.ProcessingStatus == ProcessingStatus.Pending;
+                             || doc.ProcessingStatus == ProcessingStatus.OcrPending;
 
             return mode.ToLowerInvariant() switch
             {
                 "has_rejected" => doc.QcStatus == QcStatus.Rejected 
                                 || doc.CaptureStatus == CaptureStatus.Rejected
                                 || doc.ProcessingStatus == ProcessingStatus.Failed,
-                "is_completed" => doc.QcStatus == QcStatus.Passed 
+                "is_completed" => doc.QcStatus == QcStatus.Approved 
                                  || doc.ProcessingStatus == ProcessingStatus.Completed
                                  || doc.CaptureStatus == CaptureStatus.Completed,
                 "is_processing" => isProcessing,
@@ -92,8 +92,8 @@ public class BatchProgressConverter : IValueConverter
         return batch.CaptureStatus switch
         {
             CaptureStatus.NotStarted when batch.ActualPages == 0 => isEn ? "New" : "Mới tạo",
-            CaptureStatus.Scanning => isEn ? "Capturing" : "Đang quét/nhập",
-            CaptureStatus.Scanned or CaptureStatus.Rejected or CaptureStatus.Completed => isEn ? "Scanned" : "Đã quét",
+            CaptureStatus.Capturing => isEn ? "Capturing" : "Đang quét/nhập",
+            CaptureStatus.PendingQC or CaptureStatus.Rejected or CaptureStatus.Completed => isEn ? "Scanned" : "Đã quét",
             _ => batch.ActualPages > 0 ? (isEn ? "Scanned" : "Đã quét") : (isEn ? "New" : "Mới tạo")
         };
     }
@@ -104,7 +104,7 @@ public class BatchProgressConverter : IValueConverter
         return batch.ProcessingStatus switch
         {
             ProcessingStatus.NotStarted => isEn ? "Unprocessed" : "Chưa xử lý",
-            ProcessingStatus.Pending => isEn ? "Pending OCR" : "Chờ OCR",
+            ProcessingStatus.OcrPending => isEn ? "Pending OCR" : "Chờ OCR",
             ProcessingStatus.OcrRunning => isEn ? "OCR Running" : "Đang OCR",
             ProcessingStatus.OcrFailed => isEn ? "OCR Failed" : "OCR lỗi",
             ProcessingStatus.Extracting => isEn ? "Extracting" : "Đang trích xuất",
@@ -119,7 +119,7 @@ public class BatchProgressConverter : IValueConverter
         if (doc.QcStatus == QcStatus.Rejected || doc.CaptureStatus == CaptureStatus.Rejected || doc.ProcessingStatus == ProcessingStatus.Failed)
             return LocalizationService.Instance.IsEnglish ? "Rescan Needed" : "Cần scan lại";
             
-        if (doc.QcStatus == QcStatus.Passed || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
+        if (doc.QcStatus == QcStatus.Approved || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
             return LocalizationService.Instance.IsEnglish ? "Approved" : "Đã duyệt";
             
         if (isProcessing)
@@ -133,7 +133,7 @@ public class BatchProgressConverter : IValueConverter
         if (doc.QcStatus == QcStatus.Rejected || doc.CaptureStatus == CaptureStatus.Rejected || doc.ProcessingStatus == ProcessingStatus.Failed)
             return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#EF4444"));
             
-        if (doc.QcStatus == QcStatus.Passed || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
+        if (doc.QcStatus == QcStatus.Approved || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
             return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#10B981"));
             
         if (isProcessing)
@@ -147,7 +147,7 @@ public class BatchProgressConverter : IValueConverter
         if (doc.QcStatus == QcStatus.Rejected || doc.CaptureStatus == CaptureStatus.Rejected || doc.ProcessingStatus == ProcessingStatus.Failed)
             return SymbolRegular.Warning24;
             
-        if (doc.QcStatus == QcStatus.Passed || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
+        if (doc.QcStatus == QcStatus.Approved || doc.ProcessingStatus == ProcessingStatus.Completed || doc.CaptureStatus == CaptureStatus.Completed)
             return SymbolRegular.CheckmarkCircle24;
             
         if (isProcessing)

@@ -171,4 +171,58 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         DateToFilter = null;
     }
 
+    [RelayCommand]
+    public async Task SetQuickFilterAsync(string filterType)
+    {
+        try 
+        {
+            _isUpdatingQuickFilter = true;
+
+            // Handle legacy bookmarked filters
+            if (filterType == "Published" || filterType == "Unpublished") filterType = "All";
+
+            if (CurrentQuickFilter != filterType)
+            {
+                CurrentQuickFilter = filterType;
+            }
+            
+            // Reset page
+            CurrentPage = 1;
+            
+            switch (filterType)
+            {
+                case "PendingQc":
+                    SelectedRepoStatusFilter = null;
+                    SelectedQcStatusFilter = QcStatus.Pending;
+                    SelectedOcrStatusFilter = null;
+                    break;
+                case "ApprovedQc":
+                    SelectedRepoStatusFilter = null;
+                    SelectedQcStatusFilter = QcStatus.Approved;
+                    SelectedOcrStatusFilter = null;
+                    break;
+                case "FailedOcr":
+                    SelectedRepoStatusFilter = null;
+                    SelectedQcStatusFilter = null;
+                    SelectedOcrStatusFilter = OcrStatus.Failed;
+                    break;
+                case "All":
+                case "MultiVersion":
+                case "Signed":
+                case "HasMetadata":
+                default:
+                    // Tất cả: không áp dụng lọc trạng thái
+                    SelectedRepoStatusFilter = null;
+                    SelectedQcStatusFilter = null;
+                    SelectedOcrStatusFilter = null;
+                    break;
+            }
+
+            await LoadDocumentsAsync();
+        }
+        finally
+        {
+            _isUpdatingQuickFilter = false;
+        }
+    }
 }

@@ -341,9 +341,33 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
             SelectedPageImageSource = null;
         }
     }
+    // ─── Image Preview Controls ──────────────────────────────────────────────
+    [RelayCommand]
+    private void RotatePreviewClockwise()
+    {
+        PreviewRotation = (PreviewRotation + 90) % 360;
+    }
 
+    [RelayCommand]
+    private void ZoomInPreview()
+    {
+        if (PreviewZoomLevel < 3.0)
+            PreviewZoomLevel += 0.2;
+    }
 
+    [RelayCommand]
+    private void ZoomOutPreview()
+    {
+        if (PreviewZoomLevel > 0.4)
+            PreviewZoomLevel -= 0.2;
+    }
 
+    [RelayCommand]
+    private void ResetZoomPreview()
+    {
+        PreviewZoomLevel = 1.0;
+        PreviewRotation = SelectedPage?.Rotation ?? 0;
+    }
 
     [RelayCommand]
     private async Task OcrCurrentPageAsync()

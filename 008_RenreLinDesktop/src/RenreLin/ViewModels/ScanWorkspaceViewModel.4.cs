@@ -112,8 +112,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 Height = newPageHeight,
                 Dpi = capturedDpi,
                 ColorMode = capturedColorMode,
-                OcrStatus = OcrStatus.NotStarted,
-                QcStatus = QcStatus.NotError,
+                OcrStatus = OcrStatus.None,
+                QcStatus = QcStatus.Pending,
             };
             await _pageRepository.AddAsync(newPage);
 
@@ -199,8 +199,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         Height = capturedNewPageHeight,
                         Dpi = capturedDpi,
                         ColorMode = capturedColorMode,
-                        OcrStatus = OcrStatus.NotStarted,
-                        QcStatus = QcStatus.NotError,
+                        OcrStatus = OcrStatus.None,
+                        QcStatus = QcStatus.Pending,
                     };
                     await _pageRepository.AddAsync(newPage);
                 }

@@ -924,7 +924,7 @@ public partial class SeparationProfilesViewModel : ObservableObject
             {
                 var model = r.ToModel();
                 TextBreakMatch? match;
-                try { match = StructuredTextBreakDetector.TryMatch(model, SampleText); }
+                try { match = StructuredTextBreakDetector.TryMatch(model, SampleText, 100); }
                 catch (Exception ex)
                 {
                     r.TestResult = LocalizationService.Instance.Format("sepvmI.T021", ex.Message);

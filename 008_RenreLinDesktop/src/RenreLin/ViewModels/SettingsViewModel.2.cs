@@ -140,8 +140,8 @@ public partial class SettingsViewModel : ObservableObject
             }
 
             var kind = project.Status == ProjectStatus.Active
-                ? ProjectStorageFolderKind.ActiveProject
-                : ProjectStorageFolderKind.InactiveProject;
+                ? ProjectStorageFolderKind.Active
+                : ProjectStorageFolderKind.Inactive;
 
             items.Add(new ProjectStorageFolderItem(
                 kind,
@@ -158,7 +158,7 @@ public partial class SettingsViewModel : ObservableObject
         foreach (var folder in deletableFolders)
         {
             items.Add(new ProjectStorageFolderItem(
-                folder.IsOrphan ? ProjectStorageFolderKind.Orphan : ProjectStorageFolderKind.DeletedProject,
+                folder.IsOrphan ? ProjectStorageFolderKind.Orphan : ProjectStorageFolderKind.Deleted,
                 folder.ProjectId,
                 folder.ProjectCode,
                 folder.ProjectName,

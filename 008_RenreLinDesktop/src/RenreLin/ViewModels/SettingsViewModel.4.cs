@@ -15,7 +15,6 @@ using RenreLin.Domain.Enums;
 using RenreLin.License;
 using RenreLin.Sync;
 using RenreLin.Worker;
-using WebViewControl = Microsoft.Web.WebView2.Wpf;
 using WpfUi = Wpf.Ui.Controls;
 
 namespace RenreLin.ViewModels;
@@ -185,10 +184,10 @@ public partial class SettingsViewModel : ObservableObject
                 var timeout = await _appSettingsService.GetValueAsync($"DigitalSigning:CA:{key}:TimeoutMinutes");
                 System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
                 {
-                    SigningCABaseUrl = url ?? string.Empty;
-                    SigningCAClientId = clientId ?? string.Empty;
-                    SigningCAClientSecret = secret is not null ? "●●●●●●●●" : string.Empty;
-                    SigningCATimeoutMinutes = timeout ?? "10";
+                    CaBaseUrl = url ?? string.Empty;
+                    CaClientId = clientId ?? string.Empty;
+                    CaClientSecret = secret is not null ? "●●●●●●●●" : string.Empty;
+                    CaTimeoutMinutes = int.TryParse(timeout, out var t) ? t : 10;
                 });
             }
             catch { }

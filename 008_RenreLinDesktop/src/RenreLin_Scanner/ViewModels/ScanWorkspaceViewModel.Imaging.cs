@@ -106,7 +106,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 Height = part2.Height,
                 Dpi = page.Dpi,
                 ColorMode = page.ColorMode,
-                OcrStatus = OcrStatus.NotStarted,
+                OcrStatus = OcrStatus.None,
                 QcStatus = QcStatus.Pending
             };
             await _pageRepository.AddAsync(newPage);
@@ -178,7 +178,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         Height = capturedNewPageHeight,
                         Dpi = capturedDpi,
                         ColorMode = capturedColorMode,
-                        OcrStatus = OcrStatus.NotStarted,
+                        OcrStatus = OcrStatus.None,
                         QcStatus = QcStatus.Pending
                     };
                     await _pageRepository.AddAsync(recreatedNewPage);
@@ -329,7 +329,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     Height = mergedMat.Height,
                     Dpi = frontPage.Dpi,
                     ColorMode = frontPage.ColorMode,
-                    OcrStatus = OcrStatus.NotStarted,
+                    OcrStatus = OcrStatus.None,
                     QcStatus = QcStatus.Pending
                 };
                 await _pageRepository.AddAsync(newPage);
@@ -382,7 +382,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                             Height = backOldHeight,
                             Dpi = frontPage.Dpi,
                             ColorMode = frontPage.ColorMode,
-                            OcrStatus = OcrStatus.NotStarted,
+                            OcrStatus = OcrStatus.None,
                             QcStatus = QcStatus.Pending
                         };
                         await _pageRepository.AddAsync(recreatedBack);
@@ -427,7 +427,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                             Height = capturedMergedHeight,
                             Dpi = frontPage.Dpi,
                             ColorMode = frontPage.ColorMode,
-                            OcrStatus = OcrStatus.NotStarted,
+                            OcrStatus = OcrStatus.None,
                             QcStatus = QcStatus.Pending
                         };
                         await _pageRepository.AddAsync(recreatedNewPage);

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.License;
 using RenreLin.Signing;
-using ISignerImageService = RenreLin.Signing.ISignerImageService;
 
 namespace RenreLin.ViewModels;
 

@@ -12,10 +12,10 @@ public partial class SettingsViewModel : ObservableObject
     {
         var _ = Task.Run(async () =>
         {
-            var url = await settingsService.GetAsync("CA_BASE_URL");
-            var clientId = await settingsService.GetAsync("CA_CLIENT_ID");
-            var secret = await settingsService.GetAsync("CA_CLIENT_SECRET");
-            var timeout = await settingsService.GetAsync("CA_TIMEOUT_MINUTES");
+            var url = await _appSettingsService.GetValueAsync("CA_BASE_URL");
+            var clientId = await _appSettingsService.GetValueAsync("CA_CLIENT_ID");
+            var secret = await _appSettingsService.GetValueAsync("CA_CLIENT_SECRET");
+            var timeout = await _appSettingsService.GetValueAsync("CA_TIMEOUT_MINUTES");
             
             System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
             {

@@ -24,6 +24,7 @@ public class Batch : BaseEntity
     public Guid? AssignedWorkstationId { get; set; }
     public Guid? SeparationProfileId { get; set; }
     public string? SeparationOverrideJson { get; set; }
+    public bool IsSyncSourceBatch { get; set; }
 
     [JsonIgnore]
     public Project Project { get; set; } = default!;

@@ -17,7 +17,15 @@ public enum BatchStatus
     OcrProcessing = Ocr,
     QcChecking = Qc,
     Created = New,
-    QcApproved = Approved
+    QcApproved = Approved,
+    Indexing = 8,
+    Synced = 9,
+    Archived = 10,
+    InternalReview = 11,
+    Received = 12,
+    Rejected = 13,
+    PartialApproved = 14,
+    Validated = 15
 }
 
 /// <summary>
@@ -28,5 +36,6 @@ public enum BlankPageAction
     Keep = 0,
     Flag = 1,
     AutoDelete = 2,
-    Delete = AutoDelete
+    Delete = AutoDelete,
+    Remove = AutoDelete
 }

@@ -20,13 +20,13 @@ public sealed class PageStatisticsSnapshot
     /// Tổng hợp các giai đoạn Soát xét QC.
     /// </summary>
     public IReadOnlyDictionary<QcStatus, long> QcCounts { get; init; } =
-        Enum.GetValues<QcStatus>().ToDictionary(static s => s, static _ => 0L);
+        Enum.GetValues<QcStatus>().Distinct().ToDictionary(static s => s, static _ => 0L);
 
     /// <summary>
     /// Tổng hợp các giai đoạn OCR.
     /// </summary>
     public IReadOnlyDictionary<OcrStatus, long> OcrCounts { get; init; } =
-        Enum.GetValues<OcrStatus>().ToDictionary(static s => s, static _ => 0L);
+        Enum.GetValues<OcrStatus>().Distinct().ToDictionary(static s => s, static _ => 0L);
 
     /// <summary>
     /// Lưu lượng không gian đĩa vật lý đã chiếm dụng (Image).

@@ -248,7 +248,7 @@ namespace RenreLin.ViewModels
             profile.EnableStructuredBarcodeSeparator ||
             !string.IsNullOrWhiteSpace(profile.BarcodeSeparatorPattern);
 
-        private async Task<bool> BatchHasBarcodeEvidenceAsync(Guid batchId, CancellationToken ct)
+        private async Task<bool> BatchHasBarcodeEvidenceAsync(Guid batchId, CancellationToken ct = default)
         {
             try
             {

@@ -49,7 +49,7 @@ namespace RenreLin.ViewModels
         private ScanWorkspaceViewModel? _activeScanWorkspace;
 
         public MainWindowViewModel(
-            LicenseManager licenseManager,
+            RenreLin.License.LicenseManager licenseManager,
             RenreLin.Services.ActiveSessionService? activeSessionService = null,
             RenreLin.Services.ScannerStatusService? scannerStatusService = null,
             RenreLin.Application.Services.ScannerService? scannerService = null,
@@ -369,7 +369,7 @@ namespace RenreLin.ViewModels
 
         [ObservableProperty]
         private bool _isModalDimmerActive;
-        private readonly LicenseManager _licenseManager;
+        private readonly RenreLin.License.LicenseManager _licenseManager;
         private readonly RenreLin.Services.ActiveSessionService? _activeSessionService;
         private readonly RenreLin.Services.ScannerStatusService? _scannerStatusService;
         private readonly ScannerService? _scannerService;
@@ -468,7 +468,7 @@ namespace RenreLin.ViewModels
         public void UpdateJobsTelemetry()
         {
             bool isEn = string.Equals(LocalizationService.Instance.CurrentLanguage, "en-US", StringComparison.OrdinalIgnoreCase);
-            int running = _jobManager?.Jobs?.Count(j => j.Status == JobStatus.Pending || j.Status == JobStatus.Progress) ?? 0;
+            int running = _jobManager?.Jobs?.Count(j => j.Status == JobStatus.Pending || j.Status == JobStatus.Running) ?? 0;
             HasRunningJobs = running > 0;
             StatusBarJobsText = running > 0
                 ? (isEn ? $"Processing: {running}" : $"Đang xử lý: {running}")
@@ -515,7 +515,7 @@ namespace RenreLin.ViewModels
                 var stats = scope.ServiceProvider.GetService<DashboardStatisticsService>()
                             ?? new DashboardStatisticsService(db);
 
-                var pageStats = await stats.GetPageStatisticsAsync();
+                var pageStats = await stats.GetPageStatisticsAsync(null);
 
                 // OCR Progress
                 long totalPages = pageStats.TotalPages;
@@ -538,7 +538,7 @@ namespace RenreLin.ViewModels
 
                 // Archive Progress
                 int totalDocs = await db.Documents.CountAsync(d => !d.IsDeleted && !d.IsArchivedByResplit);
-                int stored = await db.Documents.CountAsync(d => !d.IsDeleted && !d.IsArchivedByResplit && (d.RepositoryStatus == DocumentRepositoryStatus.Stored || d.RepositoryStatus == DocumentRepositoryStatus.Filed));
+                int stored = await db.Documents.CountAsync(d => !d.IsDeleted && !d.IsArchivedByResplit && (d.RepositoryStatus == RepositoryStatus.Published || d.RepositoryStatus == RepositoryStatus.Archived));
                 double archPct = totalDocs > 0 ? Math.Clamp((stored * 100.0) / totalDocs, 0, 100) : 0;
                 StatusBarArchivePercent = Math.Round(archPct, 0);
                 StatusBarArchiveBarWidth = Math.Max(3, Math.Round(40 * (archPct / 100.0), 1));

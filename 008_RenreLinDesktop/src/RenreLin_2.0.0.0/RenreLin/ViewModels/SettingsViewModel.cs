@@ -96,7 +96,7 @@ public partial class SettingsViewModel : ObservableObject
         // Create cancellation token source for this backup operation
         _backupCts = new CancellationTokenSource();
 
-        _backupService.ProgressChanged += OnBackupProgressDuringBackupNow;
+        _backupService.ProgressChanged += OnBackupProgressChanged;
         try
         {
             await SaveAutoBackupSettingsSilentlyAsync(allowCatchUp: false);
@@ -146,7 +146,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         finally
         {
-            _backupService.ProgressChanged -= OnBackupProgressDuringBackupNow;
+            _backupService.ProgressChanged -= OnBackupProgressChanged;
             IsBackupInProgress = false;
             BackupProgress = 0;
             BackupProgressText = string.Empty;
@@ -209,7 +209,7 @@ public partial class SettingsViewModel : ObservableObject
                        SelectedAutoBackupMaxCount == LocalizationService.Instance["SetV.S002"] ? 20 : 5; // default 5
 
         var backupType = SelectedAutoBackupType == LocalizationService.Instance["SetV.S028"]
-            ? BackupType.FullBackup
+            ? BackupType.Full
             : BackupType.DatabaseOnly;
 
         var backupPath = !string.IsNullOrEmpty(AutoBackupPath)

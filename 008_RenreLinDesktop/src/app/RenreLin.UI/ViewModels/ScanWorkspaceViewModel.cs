@@ -37,8 +37,6 @@ using System.Data.Common;
 using RenreLin.Sync;
 using RenreLin.Signing.Abstractions;
 using System.Security.Cryptography;
-using SigningPoint = RenreLin.Signing.Point;
-using SigningRectangle = RenreLin.Signing.Rectangle;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using PdfDocument = PdfSharp.Pdf.PdfDocument;
@@ -49,9 +47,7 @@ using System.Net.NetworkInformation;
 using System.Windows.Controls;
 using RenreLin.Ocr;
 using Application = System.Windows.Application;
-using MessageBox = RenreLin.UI.Views.AppMessageBox;
 using DataObject = System.Windows.DataObject;
-using BrightConnectCertificate = RenreLin.Windows.UI.Converters.BrightConnectCertificate;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.License;
 using RenreLin.Scanner.Abstractions;
@@ -244,7 +240,7 @@ namespace RenreLin.ViewModels
             return count;
         }
 
-        private void ApplyOcrResultForDisplay(OcrResult? result, string? textFallback)
+        private void ApplyOcrResultForDisplay(OcrResult? result, string? textFallback = null)
         {
             _isApplyingOcrResultForDisplay = true;
             try

@@ -68,7 +68,12 @@ public enum CaptureStatus
     Rejected,
     Approved,
     NotStarted = New,
-    Completed = 5
+    Completed = 5,
+    Importing = 6,
+    Ready = 7,
+    Processing = 8,
+    Failed = 9,
+    NeedRescan = 10
 }
 
 /// <summary>Confidence of a document classification.</summary>
@@ -139,7 +144,10 @@ public enum OcrStatus
     Completed,
     Failed,
     NotOcrd = None,
-    PartialCompleted = 5
+    PartialCompleted = 5,
+    Disabled = 6,
+    NotStarted = None,
+    Partial = PartialCompleted
 }
 
 /// <summary>Metadata field type.</summary>
@@ -179,7 +187,13 @@ public enum ProcessingStatus
     Extracted = MetadataCompleted,
     QcRejected = Rejected,
     Queued = OcrPending,
-    Completed = 10
+    Completed = 10,
+    Processing = 11,
+    EditedAfterOcr = 12,
+    Reviewed = 13,
+    Failed = 14,
+    Exported = 15,
+    SourceMissing = 16
 }
 
 /// <summary>Project status.</summary>
@@ -189,7 +203,11 @@ public enum ProjectStatus
     Active,
     Paused,
     Completed,
-    Archived
+    Archived,
+    InQc,
+    Unsigned,
+    Partial,
+    Fully
 }
 
 /// <summary>QC status.</summary>
@@ -199,7 +217,9 @@ public enum QcStatus
     NeedsReview,
     Approved,
     Rejected,
-    NotChecked = Pending
+    NotChecked = Pending,
+    ConditionalPass = 4,
+    InReview = NeedsReview
 }
 
 /// <summary>Scan session status for two-phase scan-to-existing.</summary>
@@ -256,7 +276,12 @@ public enum BoundaryStatus
     Suspect = 8,
     SeparatorLike = 9,
     HighConfidence = 10,
-    UserModified = 11
+    UserModified = 11,
+    Applied = 12,
+    Ignored = 13,
+    UndoPending = 14,
+    Detected = 15,
+    Conflict = 16
 }
 
 /// <summary>Method used for document separation.</summary>
@@ -266,7 +291,10 @@ public enum SeparationMethodType
     PhysicalSeparatorOnly = 1,
     RulesOnly = 2,
     Hybrid = 3,
-    SeparatorSheet = PhysicalSeparatorOnly
+    SeparatorSheet = PhysicalSeparatorOnly,
+    Sequential = 4,
+    ContentBoundary = 5,
+    FixedCount = 6
 }
 
 /// <summary>Tentative document status for batch pages before commit.</summary>
@@ -329,7 +357,8 @@ public enum SeparatorAction
     StartDocumentWithType = DocType,
     BeginRecord = Metadata,
     ControlCommand = Control,
-    NewDocument = DocStart
+    NewDocument = DocStart,
+    KeepNextPage = 4
 }
 
 /// <summary>Disposition for the separator page.</summary>
@@ -341,7 +370,10 @@ public enum SeparatorDisposition
     KeepSeparate = 3,
     Discard = Exclude,
     Embedded = Exclude,
-    IgnoreForGrouping = Exclude
+    IgnoreForGrouping = Exclude,
+    KeepInNewDoc = AttachAfter,
+    KeepInPreviousDoc = AttachBefore,
+    ContentOnly = 4
 }
 
 /// <summary>Strategy for detecting breaks in a stream.</summary>
@@ -392,7 +424,21 @@ public enum RepositoryStatus
     Draft = None,
     Unpublished = None,
     SentToRepository = 3,
-    Returned = 4
+    Returned = 4,
+    Active = 5,
+    Disconnected = 6,
+    Uploaded = Published,
+    Ingested = Published,
+    ReadyForUpload = None,
+    VerifiedRemoteExists = Archived,
+    ReadyForResplit = 7,
+    Indexed = 8,
+    ReviewRequired = 9,
+    Protocolized = 10,
+    Formalized = 11,
+    Authentic = 12,
+    Floating = 13,
+    Other = 14
 }
 
 /// <summary>Release package type (Velopack artifact kind).</summary>

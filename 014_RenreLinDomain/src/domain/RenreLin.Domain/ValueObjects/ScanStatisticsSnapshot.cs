@@ -122,6 +122,7 @@ public sealed class ScanStepStatistics
     public string StepName { get; set; } = string.Empty;
     public int Count { get; set; }
     public long TotalMs { get; set; }
+    public long AverageMs => Count > 0 ? TotalMs / Count : 0;
 }
 
 /// <summary>Filter for querying scan statistics.</summary>
@@ -171,6 +172,7 @@ public sealed record ScanStatisticsSummary
     public double? AverageOcrConfidence { get; init; }
     public long ProcessingPageMsTotal { get; init; }
     public long OcrPageMsTotal { get; init; }
+    public double PagesPerMinute => ScanDurationMs > 0 ? PagesReceived * 60000.0 / ScanDurationMs : 0;
 }
 
 /// <summary>Aggregated rollup over a filter window.</summary>
@@ -193,4 +195,8 @@ public sealed record ScanStatisticsAggregate
     public long TotalProcessingPageMs { get; init; }
     public long TotalOcrPageMs { get; init; }
     public double? AverageOcrConfidence { get; init; }
+    public double AverageScanMsPerPage => PageCount > 0 ? (double)TotalScanMs / PageCount : 0d;
+    public double AverageProcessingMsPerPage => PageCount > 0 ? (double)(TotalProcessingPageMs > 0 ? TotalProcessingPageMs : TotalProcessingMs) / PageCount : 0d;
+    public double AverageOcrMsPerPage => PageCount > 0 ? (double)(TotalOcrPageMs > 0 ? TotalOcrPageMs : TotalOcrMs) / PageCount : 0d;
+    public double AveragePagesPerMinute => TotalScanMs > 0 ? PageCount * 60000.0 / TotalScanMs : 0d;
 }

@@ -76,10 +76,10 @@ public partial class ScanWorkspaceViewModel
 
         // Kiểm tra thiết bị quét có nằm trong phạm vi hợp lý không (không có trong file → phản hồi)
         var hwResult = _licenseManager.ValidateScannerHardware(SelectedScanner.SerialNumber, SelectedScanner.Name);
-        if (!hwResult.isAllowed)
+        if (!hwResult.Success)
         {
-            StatusText = hwResult.reason;
-            ShowScanMessageBox(hwResult.reason, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
+            StatusText = hwResult.Message;
+            ShowScanMessageBox(hwResult.Message, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
             return;
         }
 
@@ -152,11 +152,11 @@ public partial class ScanWorkspaceViewModel
             if (!sameAcceptedScanner)
             {
                 var postOpenCheck = _licenseManager.ValidateScannerHardware(scanner.Info.SerialNumber, scanner.Info.Name);
-                if (!postOpenCheck.isAllowed)
+                if (!postOpenCheck.Success)
                 {
                     scanner.Dispose();
-                    StatusText = postOpenCheck.reason;
-                    ShowScanMessageBox(postOpenCheck.reason, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
+                    StatusText = postOpenCheck.Message;
+                    ShowScanMessageBox(postOpenCheck.Message, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
                     return;
                 }
 
@@ -183,8 +183,8 @@ public partial class ScanWorkspaceViewModel
             {
                 if (this.Pages.Count == 0)
                 {
-                    ScanProgressPercent = e.ProgressPercent;
-                    ScanProgressText = e.PercentageText;
+                    ScanProgressPercent = e.TotalPages > 0 ? e.CurrentPage * 100.0 / e.TotalPages.Value : 0;
+                    ScanProgressText = e.Message ?? string.Empty;
                 }
             });
         };
@@ -193,10 +193,10 @@ public partial class ScanWorkspaceViewModel
         string? fatalScannerMessage = null;
         EventHandler<ScanErrorEventArgs> errorHandler = (sender, e) =>
         {
-            fatalScannerError = e.Message;
-            fatalScannerMessage = e.Kind == ScannerErrorKind.PaperJam
+            fatalScannerError = e.ErrorMessage;
+            fatalScannerMessage = ScannerErrorClassifier.FromMessage(e.ErrorMessage) == ScannerErrorKind.PaperJam
                 ? LocalizationService.Instance["scanpipe.S022"]
-                : LocalizationService.Instance.Format("spipeI.T024", e.Message);
+                : LocalizationService.Instance.Format("spipeI.T024", e.ErrorMessage);
         };
 
         scanner.Progress += progressHandler;
@@ -241,7 +241,7 @@ public partial class ScanWorkspaceViewModel
 
         await dispatcher.InvokeAsync(() =>
         {
-            var docNode = Documents.FirstOrDefault(d => d.Id == targetDoc.Id);
+            var docNode = Documents.FirstOrDefault(d => d.Document.Id == targetDoc.Id);
             _isBrowserUpdatingSelection = true; DataSourcesBrowserViewModel.SelectedNode = docNode; _isBrowserUpdatingSelection = false;
         });
 
@@ -299,12 +299,7 @@ public partial class ScanWorkspaceViewModel
                             double totalWaitMs = enqueuedAt.HasValue
                                 ? (DateTime.UtcNow - enqueuedAt.Value).TotalMilliseconds
                                 : 0;
-                            statsCollector.RecordPageOcr(
-                                seq,
-                                page.Id,
-                                page.PageNumber,
-                                totalWaitMs,
-                                DateTime.UtcNow);
+                            statsCollector.RecordOcr(seq, (long)totalWaitMs, true, null);
                         }
                     }).ConfigureAwait(false);
             });
@@ -349,7 +344,7 @@ public partial class ScanWorkspaceViewModel
                     if (!sameAcceptedScanner)
                     {
                         var postOpenCheck = _licenseManager.ValidateScannerHardware(scanner.Info.SerialNumber, scanner.Info.Name);
-                        if (!postOpenCheck.isAllowed)
+                        if (!postOpenCheck.Success)
                         {
                             if (!string.IsNullOrEmpty(rawPage.FilePath) && File.Exists(rawPage.FilePath))
                             {
@@ -358,8 +353,8 @@ public partial class ScanWorkspaceViewModel
                             _scanCts?.Cancel();
                             await dispatcher.InvokeAsync(() =>
 					            {
-					                StatusText = postOpenCheck.reason;
-					                ShowScanMessageBox(postOpenCheck.reason, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
+					                StatusText = postOpenCheck.Message;
+					                ShowScanMessageBox(postOpenCheck.Message, LocalizationService.Instance["scanpipe.S011"], MessageBoxImage.Warning);
 					            });
                             break;
                         }
@@ -433,7 +428,7 @@ public partial class ScanWorkspaceViewModel
                     ProcessedFilePath = null,
                     Dpi = SelectedScanProfile?.Resolution ?? 300,
                     ColorMode = scanColorMode,
-                    QcStatus = QcStatus.Good
+                    QcStatus = QcStatus.Approved
                 };
 
                 // DB write must be awaited (not fire-and-forget) so concurrent worker SaveChangesAsync

@@ -23,10 +23,10 @@ namespace RenreLin.ViewModels
         [RelayCommand]
         private async Task ActivateTrialAsync()
         {
-            SetLicenseActionStatus(LocalizationService.Instance["SetV.S157"], isError: false, isLoading: true);
+            SetLicenseActionStatus(LocalizationService.Instance["SetV.S157"], isError: false, isPending: true);
             var (success, message) = await _licenseManager.ActivateTrialAsync(7, LicenseServerUrl);
             LoadLicenseInfo();
-            SetLicenseActionStatus(message, isError: !success, isLoading: false);
+            SetLicenseActionStatus(message, isError: !success, isPending: false);
         }
 
         [RelayCommand]
@@ -42,7 +42,7 @@ namespace RenreLin.ViewModels
             {
                 await _licenseManager.DeactivateLicenseAsync();
                 LoadLicenseInfo();
-                SetLicenseActionStatus(LocalizationService.Instance["SetV.S170"], isError: false, isLoading: false);
+                SetLicenseActionStatus(LocalizationService.Instance["SetV.S170"], isError: false, isPending: false);
             }
         }
 
@@ -50,7 +50,7 @@ namespace RenreLin.ViewModels
         private async Task SaveLicenseServerUrlAsync()
         {
             await _appSettingsService.SetValueAsync("LicenseServerUrl", LicenseServerUrl, "Platform", "Vendor Platform Central Server URL");
-            SetLicenseActionStatus(LocalizationService.Instance["SetV.S179"], isError: false, isLoading: false);
+            SetLicenseActionStatus(LocalizationService.Instance["SetV.S179"], isError: false, isPending: false);
         }
 
         private async Task<(string? ScannerSerial, string? DetectedModel)> ResolveEffectiveScannerHardwareAsync()
@@ -112,12 +112,12 @@ namespace RenreLin.ViewModels
         {
             if (IsLicensed)
             {
-                SetLicenseActionStatus(LocalizationService.Instance["SetV.S080"], isError: true, isLoading: false);
+                SetLicenseActionStatus(LocalizationService.Instance["SetV.S080"], isError: true, isPending: false);
                 return;
             }
             if (string.IsNullOrWhiteSpace(ProductKey))
             {
-                SetLicenseActionStatus(LocalizationService.Instance["SetV.S135"], isError: true, isLoading: false);
+                SetLicenseActionStatus(LocalizationService.Instance["SetV.S135"], isError: true, isPending: false);
                 return;
             }
 
@@ -127,15 +127,15 @@ namespace RenreLin.ViewModels
                 trimmedKey.StartsWith("v1.", StringComparison.OrdinalIgnoreCase) ||
                 trimmedKey.StartsWith("{", StringComparison.Ordinal))
             {
-                SetLicenseActionStatus(LocalizationService.Instance["SetV.S156"], isError: false, isLoading: true);
+                SetLicenseActionStatus(LocalizationService.Instance["SetV.S156"], isError: false, isPending: true);
                 var (success, message) = await _licenseManager.ActivateFromStringAsync(trimmedKey);
                 LoadLicenseInfo();
-                SetLicenseActionStatus(message, isError: !success, isLoading: false);
+                SetLicenseActionStatus(message, isError: !success, isPending: false);
                 if (success) ProductKey = string.Empty;
                 return;
             }
 
-            SetLicenseActionStatus(LocalizationService.Instance["SetV.S158"], isError: false, isLoading: true);
+            SetLicenseActionStatus(LocalizationService.Instance["SetV.S158"], isError: false, isPending: true);
             
             var effectiveHardware = await ResolveEffectiveScannerHardwareAsync();
             var scannerSerial = effectiveHardware.ScannerSerial;
@@ -143,14 +143,14 @@ namespace RenreLin.ViewModels
 
             var (successFlag, msg) = await _licenseManager.ActivateOnlineAsync(LicenseServerUrl, trimmedKey, scannerSerial, machineModel);
             LoadLicenseInfo();
-            SetLicenseActionStatus(msg, isError: !successFlag, isLoading: false);
+            SetLicenseActionStatus(msg, isError: !successFlag, isPending: false);
             if (successFlag) ProductKey = string.Empty;
         }
 
         [RelayCommand]
         private async Task RefreshOnlineLicenseAsync()
         {
-            SetLicenseActionStatus(LocalizationService.Instance["SetV.S167"], isError: false, isLoading: true);
+            SetLicenseActionStatus(LocalizationService.Instance["SetV.S167"], isError: false, isPending: true);
             var info = _licenseManager.ValidateCurrentLicense();
             string? scannerSerial = null;
 
@@ -179,7 +179,7 @@ namespace RenreLin.ViewModels
 
             var (success, message) = await _licenseManager.RefreshOnlineAsync(LicenseServerUrl, scannerSerial);
             LoadLicenseInfo();
-            SetLicenseActionStatus(message, isError: !success, isLoading: false);
+            SetLicenseActionStatus(message, isError: !success, isPending: false);
         }
 
         [RelayCommand]
@@ -193,10 +193,10 @@ namespace RenreLin.ViewModels
 
             if (result != System.Windows.MessageBoxResult.Yes) return;
 
-            SetLicenseActionStatus(LocalizationService.Instance["SetV.S146"], isError: false, isLoading: true);
+            SetLicenseActionStatus(LocalizationService.Instance["SetV.S146"], isError: false, isPending: true);
             var (success, message) = await _licenseManager.DeactivateOnlineAsync(LicenseServerUrl);
             LoadLicenseInfo();
-            SetLicenseActionStatus(message, isError: !success, isLoading: false);
+            SetLicenseActionStatus(message, isError: !success, isPending: false);
         }
 
         public async Task CheckForUpdatesSilentlyAsync()
@@ -361,12 +361,12 @@ namespace RenreLin.ViewModels
             }
 
             var backupType = SelectedBackupType == LocalizationService.Instance["SetV.S107"]
-                ? BackupType.ProjectsOnly
+                ? BackupType.SelectedProjects
                 : SelectedBackupType == LocalizationService.Instance["SetV.S028"]
                     ? BackupType.DatabaseOnly
                     : BackupType.Full;
 
-            if (backupType == BackupType.ProjectsOnly)
+            if (backupType == BackupType.SelectedProjects)
             {
                 var selectedCount = BackupProjectList.Count(p => p.IsSelected);
                 if (selectedCount == 0)
@@ -378,7 +378,7 @@ namespace RenreLin.ViewModels
 
             var backupTypeStr = backupType switch
             {
-                BackupType.ProjectsOnly => "Projects",
+                BackupType.SelectedProjects => "Projects",
                 BackupType.DatabaseOnly => "DBOnly",
                 _ => "Full"
             };
@@ -403,7 +403,7 @@ namespace RenreLin.ViewModels
                 var options = new BackupOptions
                 {
                     BackupType = backupType,
-                    SelectedProjectIds = backupType == BackupType.ProjectsOnly
+                    SelectedProjectIds = backupType == BackupType.SelectedProjects
                         ? BackupProjectList.Where(p => p.IsSelected).Select(p => p.Id).ToList()
                         : new List<Guid>(),
                     IncludeProcessedImages = IncludeProcessedImages,
@@ -636,7 +636,7 @@ namespace RenreLin.ViewModels
 
                 if (IsAutoBackupEnabled)
                 {
-                    ApplyAutoBackupSettings(showMessage: true);
+                    ApplyAutoBackupSettings();
                 }
             }
             catch { }

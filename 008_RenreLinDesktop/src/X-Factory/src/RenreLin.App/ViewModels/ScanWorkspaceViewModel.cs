@@ -59,7 +59,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private DocumentNode? _exportDocumentNode;
 
     // Unified Export Panel
-    [ObservableProperty] private ExportScope _selectedExportScope = ExportScope.AllDocuments;
+    [ObservableProperty] private ExportScope _selectedExportScope = ExportScope.AllPages;
     [ObservableProperty] private int _totalPagesCount;
     [ObservableProperty] private int _totalDocumentsCount;
     [ObservableProperty] private int _selectedPagesCount;
@@ -104,7 +104,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private readonly WordGenerator _wordGenerator;
     private readonly TiffGenerator _tiffGenerator;
     private readonly ExcelDocumentGenerator _excelDocumentGenerator;
-    private readonly LicenseManager _licenseManager;
+    private readonly RenreLin.License.LicenseManager _licenseManager;
     private DispatcherTimer? _statusToastTimer;
     private const int MaxOcrCacheSize = 500;
     private const int MaxUndoDepth = 20;
