@@ -351,7 +351,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         var win = new Views.ProjectsWindow
         {
-            DataContext = _serviceProvider.GetRequiredService<ProjectShellViewModel>()
+            DataContext = _serviceProvider.GetRequiredService<ProjectListViewModel>()
         };
         WpfHost.Current.MainWindow = win;
         win.Show();

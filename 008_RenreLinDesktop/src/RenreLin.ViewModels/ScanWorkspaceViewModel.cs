@@ -75,7 +75,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             if (vm != null)
             {
-                vm.UpdateFromEntity(updatedPage);
+                vm.UpdateFrom(updatedPage);
                 vm.RaiseAllProperties();
             }
 

@@ -55,4 +55,6 @@ public class BoundaryResolvedEventArgs : EventArgs
     public BoundaryDecisionSource DecisionSource { get; set; }
     public string Reason { get; set; } = string.Empty;
     public IReadOnlyList<BoundarySignal> Signals { get; set; } = [];
+    public bool IsHardBreak => Status == BoundaryStatus.Confirmed
+        || DecisionSource is BoundaryDecisionSource.Barcode or BoundaryDecisionSource.SeparatorSheetFront or BoundaryDecisionSource.HardBarcode;
 }

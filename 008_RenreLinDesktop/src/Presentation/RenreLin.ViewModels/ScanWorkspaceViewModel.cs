@@ -153,11 +153,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     {
                         if (hasRawBytes)
                         {
-                            tempPipeline.SaveRawBytesAndThumbnails(tempFile, newFilePath!, thumbDir, scanColorMode, out _, out rescanThumbPath);
+                            tempPipeline.SaveScannedOriginalAndThumbnail(tempFile, [], newFilePath!, thumbDir, scanColorMode, out rescanThumbPath);
                         }
                         else
                         {
-                            tempPipeline.SaveBytesAndThumbnails(rawBytes!, newFilePath!, thumbDir, scanColorMode, out _, out rescanThumbPath);
+                            tempPipeline.SaveScannedOriginalAndThumbnail(string.Empty, rawBytes!, newFilePath!, thumbDir, scanColorMode, out rescanThumbPath);
                         }
                     }, CancellationToken.None);
 
@@ -213,9 +213,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             {
                 try
                 {
-                    using var bgScope = _services.CreateScope();
-                    var workerCoordinator = bgScope.ServiceProvider.GetRequiredService<WorkerCoordinator>();
-                    await workerCoordinator.QueuePageAsync(page.Id, batchCodeForBg, storagePathForBg, bgScope, rescanColorMode, linkedRescanBgCts.Token);
+                    using var bgScope = _scopeFactory.CreateScope();
+                    var workerCoordinator = bgScope.ServiceProvider.GetRequiredService<ImageProcessingService>();
+                    var pageInScope = await bgScope.ServiceProvider.GetRequiredService<IPageRepository>().GetByIdAsync(page.Id, linkedRescanBgCts.Token);
+                    if (pageInScope == null) return;
+                    pageInScope.ColorMode = rescanColorMode;
+                    await workerCoordinator.ProcessPageAsync(pageInScope, storagePathForBg, batchCodeForBg, GetProcessingProfileForSelectedScanProfile(), ct: linkedRescanBgCts.Token);
                 }
                 catch { }
             });
@@ -305,38 +308,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     private async Task<ResolvedSeparationProfile> ResolveSeparationProfileAsync(CancellationToken ct = default)
     {
-        using var scope = _services.CreateScope();
-        var orgRepo = scope.ServiceProvider.GetRequiredService<IRepository<Organization>>();
-        var defRepo = scope.ServiceProvider.GetRequiredService<IRepository<BatchDefinition>>();
-        var layoutRepo = scope.ServiceProvider.GetRequiredService<IRepository<SeparationLayout>>();
-        var rulesRepo = scope.ServiceProvider.GetRequiredService<IRepository<SeparationRule>>();
-        var clientRepo = scope.ServiceProvider.GetRequiredService<IRepository<OrganizationClient>>();
-        var empRepo = scope.ServiceProvider.GetRequiredService<IRepository<OrganizationEmployee>>();
-        var mergeRepo = scope.ServiceProvider.GetRequiredService<IRepository<MergeGroup>>();
-        var mergeDocRepo = scope.ServiceProvider.GetRequiredService<IRepository<RenreLin.Domain.Entities.MergeDocument>>();
-        var profileRepo = scope.ServiceProvider.GetRequiredService<IRepository<ScanProfile>>();
-        var defaultProfileRepo = scope.ServiceProvider.GetRequiredService<IRepository<DefaultSeparationProfile>>();
-        var autoApply = scope.ServiceProvider.GetRequiredService<IAutoProfileApplyService>();
-
-        if (SelectedScanProfile?.Id is { } applyProfileId && applyProfileId != Guid.Empty)
-        {
-            var orgsForProfile = await orgRepo.QueryAsync(o => o.IsActive, ct);
-            var orgIdForProfile = !string.IsNullOrWhiteSpace(ActiveOrganizationId)
-                && Guid.TryParse(ActiveOrganizationId, out var gProfile)
-                    ? gProfile
-                    : (orgsForProfile.FirstOrDefault()?.Id ?? Guid.Empty);
-
-            if (orgIdForProfile != Guid.Empty)
-            {
-                var isDefault = await autoApply.IsDefaultScanProfileAsync(orgIdForProfile, applyProfileId, ct);
-                return isDefault
-                    ? (await autoApply.ResolveForScanJobAsync(orgIdForProfile, null, null, ct))
-                        .ToResolvedProfile(StatusText ?? string.Empty)
-                    : await autoApply.BuildFromScanProfileAsync(applyProfileId, ct);
-            }
-        }
-
-        return await ProfileService.ResolveAsync(orgRepo, defRepo, layoutRepo, rulesRepo,
-            clientRepo, empRepo, mergeRepo, mergeDocRepo, profileRepo, defaultProfileRepo, SelectedOrganization?.Id, autoApprove: IsAutoApprove, excludeUnknowns: ExcludeUnknowns, ct: ct);
+        using var scope = _scopeFactory.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<SeparationProfileResolver>()
+            .ResolveAsync(SelectedProject, SelectedBatch, SelectedScanProfile, ct);
     }
 }

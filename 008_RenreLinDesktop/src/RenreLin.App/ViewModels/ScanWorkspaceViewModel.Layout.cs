@@ -574,7 +574,7 @@ public partial class ScanWorkspaceViewModel
                         var composedSteps = RenreLin.Imaging.PipelineStepPolicy
                             .ComposeProfileSteps(ops, p.ProcessingStepsJson);
                         p.ProcessingStepsJson = System.Text.Json.JsonSerializer.Serialize(composedSteps);
-                        await imgService.ProcessPageAsync(p, storagePath, batchCode, SelectedProcessingProfile, async: true, ct: profileCt);
+                        await imgService.ProcessPageAsync(p, storagePath, batchCode, SelectedProcessingProfile, runQc: true, ct: profileCt);
                         preservedManualTotal += composedSteps.Count - ops.Count;
                     }
                 }

@@ -546,15 +546,15 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             Sources = new[] { new ScanFolderSource { Path = path, IncludeSubfolders = FolderWatchIncludeSubfolders } },
             Grouping = FolderWatchGroupingIndex switch
             {
-                0 => ScanFolderGrouping.AllNewIntoOneBatch,
-                2 => ScanFolderGrouping.OneBatchPerFile,
-                _ => ScanFolderGrouping.OneBatchPerBurst,
+                0 => ScanFolderGrouping.PerSession,
+                2 => ScanFolderGrouping.PerFile,
+                _ => ScanFolderGrouping.PerJob,
             },
             AfterImport = FolderWatchAfterImportIndex switch
             {
-                0 => ScanFolderAfterImport.Rename,
+                0 => ScanFolderAfterImport.Ignore,
                 2 => ScanFolderAfterImport.Delete,
-                _ => ScanFolderAfterImport.MoveToSubfolder,
+                _ => ScanFolderAfterImport.MoveToProcessed,
             },
             JobQuietPeriodMs = Math.Clamp(FolderWatchQuietSeconds, 2, 120) * 1000,
             IngestExistingFilesOnStart = FolderWatchIngestExisting,

@@ -275,8 +275,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             ct.ThrowIfCancellationRequested();
 
-            var activeDoc = targetDoc ?? await _documentCreator.GetOrCreateActiveScanDocumentAsync(SelectedBatch, ct);
-            var page = await _pageCreator.CreateFromFileAsync(activeDoc, originalFilePath, ct);
+            var activeDoc = targetDoc ?? await GetOrCreateActiveScanDocumentAsync(SelectedBatch, ct);
+            var page = await CreatePageFromFileAsync(activeDoc, originalFilePath, ct);
 
             ct.ThrowIfCancellationRequested();
 
@@ -285,7 +285,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             // Set basic dimensions and resolution overrides from scan source
             if (width > 0) page.Width = width;
             if (height > 0) page.Height = height;
-            page.Resolution = dpi;
+            page.Dpi = dpi;
 
             string? thumbnailPath = null;
 
@@ -296,26 +296,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             }
             else
             {
-                var storageRoot = _fileService.GetDefaultStorageRoot();
-                var pipelineService = _serviceProvider.GetRequiredService<ImagePipelineService>();
+                var storageRoot = ResolveActiveStoragePath();
+                var pipelineService = _serviceProvider.GetRequiredService<ImageProcessingService>();
                 var profile = GetProcessingProfileForSelectedScanProfile();
-
-                var metadata = new PageMetadata
-                {
-                    ProjectCode = SelectedProject.Code,
-                    DocumentCode = activeDoc.Code,
-                    BatchCode = SelectedBatch.Code,
-                    PageNumber = page.PageNumber,
-                    ActualWidth = page.Width > 0 ? page.Width : 2480,
-                    ActualHeight = page.Height > 0 ? page.Height : 3508
-                };
 
                 var pipelineResult = await pipelineService.ProcessPageAsync(
                     page,
-                    profile,
-                    SelectedScanProfile,
-                    metadata,
                     storageRoot,
+                    SelectedBatch.Code,
+                    profile,
+                    true,
                     ct);
 
                 ct.ThrowIfCancellationRequested();
@@ -328,27 +318,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 ct.ThrowIfCancellationRequested();
             }
 
-            var pageVm = new PageViewModel(
-                page, 
-                CreateThumbnail(thumbnailPath ?? page.OriginalFilePath), 
-                _serviceProvider.GetRequiredService<ILocalizationService>(),
-                () => PageNamingModeComboBoxItems,
-                async (p, newName) =>
-                {
-                    if (p.Page.NamingMode == RenreLin.Domain.Enums.PageNamingMode.AutoContent)
-                    {
-                        p.Page.NamingMode = RenreLin.Domain.Enums.PageNamingMode.AutoSeq;
-                    }
-
-                    p.Page.CustomName = newName;
-                    p.Page.UpdatedAt = DateTime.UtcNow;
-                    p.NamingMode = p.Page.NamingMode;
-                    await _pageRepository.UpdateAsync(p.Page, CancellationToken.None);
-                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        p.RefreshDisplay();
-                    });
-                });
+            page.ThumbnailPath = thumbnailPath ?? page.OriginalFilePath;
+            var pageVm = new PageViewModel(page);
 
             // [IDEA 7] Atomic Collection Update: Add to Pages on the UI thread synchronously to avoid cross-thread deferral loops
             if (System.Windows.Application.Current?.Dispatcher.CheckAccess() == true)
@@ -364,14 +335,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             }
 
             // [IDEA 3 & 8] OCR queue consolidation and native jobId assignment
-            if (AutoOcrEnabled && EnsureFeatureAllowed("OcrBasic"))
+            if (IsAutoOcrEnabled && EnsureFeatureAllowed("OcrBasic"))
             {
-                var ocrJobQueue = _serviceProvider.GetRequiredService<OcrJobQueueService>();
                 var ocrService = _serviceProvider.GetRequiredService<OcrService>();
-                var metadataService = _serviceProvider.GetRequiredService<MetadataExtractionService>();
+                var metadataService = _serviceProvider.GetRequiredService<MetadataService>();
 
-                var jobId = ocrJobQueue.Enqueue(OcrJobKind.PageOcr, pageVm.Id, 0);
-                StatusText = $"Đã đưa trang {page.PageNumber} vào hàng đợi OCR tự động (Job #{jobId})...";
+                StatusText = $"Đã đưa trang {page.PageNumber} vào hàng đợi OCR tự động...";
 
                 _ = Task.Run(async () => 
                 {
@@ -407,7 +376,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     }
                     catch (Exception ex)
                     {
-                        StatusText = $"Lỗi OCR tự động (Job #{jobId}): {ex.Message}";
+                        StatusText = $"Lỗi OCR tự động: {ex.Message}";
                     }
                 });
             }
@@ -419,7 +388,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             UpdateStatistics();
             StatusText = preserveOriginal ? (RenreLin.Application.Services.LocalizationService.Instance["Scv.S221"]) : (RenreLin.Application.Services.LocalizationService.Instance["Scv.S193"]);
-            _ = LowDiskCircuitBreakerWatchdog.CheckAndGuardAsync(_serviceProvider, _scanProgress.CurrentBatchNumber);
+            if (RenreLin.Shared.Helpers.StoragePathValidator.GetAvailableFreeSpace(ResolveActiveStoragePath()) is >= 0 and < 100L * 1024 * 1024)
+                StatusText = RenreLin.Application.Services.LocalizationService.Instance["scanpipe.S024"];
 
             return pageVm;
         }

@@ -149,7 +149,7 @@ public partial class ScanWorkspaceViewModel
                 session.BatchId,
                 session.Id,
                 plan,
-                StructureOperationType.DocumentSeparation,
+                StructureOperationType.ReSplit,
                 performedByUsername: Environment.UserName,
                 operationNote: LocalizationService.Instance["Bp.S012"],
                 ct: ct,
@@ -616,7 +616,7 @@ public partial class ScanWorkspaceViewModel
                     BreakPointMarkers.Add(marker);
                 }
                 marker.IsSplit = newValue;
-                marker.Status = BoundaryStatus.ManualAccepted;
+                marker.Status = BoundaryStatus.ManualOverride;
                 marker.Reason = newValue
                     ? LocalizationService.Instance["Bp.S035"]
                     : LocalizationService.Instance["Bp.S032"];

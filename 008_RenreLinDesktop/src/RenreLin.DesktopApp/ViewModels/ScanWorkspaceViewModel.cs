@@ -62,12 +62,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     public IReadOnlyList<BreakPresetOption> BreakPresetOptions { get; } = new List<BreakPresetOption>
     {
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.QrSeparator, DisplayText = LocalizationService.Instance["Bp.S043"], HelpText = LocalizationService.Instance["Bp.S022"] + LocalizationService.Instance["Bp.S070"], Icon = "QrCode24" },
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.TextCode, DisplayText = LocalizationService.Instance["Bp.S041"], HelpText = LocalizationService.Instance["Bp.S045"] + LocalizationService.Instance["Bp.S076"], Icon = "TextFont24" },
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.FixedPages, DisplayText = LocalizationService.Instance["Bp.S013"], HelpText = LocalizationService.Instance["Bp.S014"] + LocalizationService.Instance["Bp.S074"], Icon = "DocumentCopy24" },
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.BlankPage, DisplayText = LocalizationService.Instance["Bp.S042"], HelpText = LocalizationService.Instance["Bp.S099"] + LocalizationService.Instance["Bp.S104"], Icon = "DocumentPageBreak24" },
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.None, DisplayText = LocalizationService.Instance["Bp.S024"], HelpText = LocalizationService.Instance["Bp.S044"] + LocalizationService.Instance["Bp.S067"], Icon = "Document24" },
-        new() { Value = RenreLin.Domain.Enums.BreakPreset.Custom, DisplayText = LocalizationService.Instance["Bp.S049"], HelpText = LocalizationService.Instance["Bp.S054"] + LocalizationService.Instance["Bp.S065"], Icon = "Settings24" }
+        new() { Value = BreakPreset.QrSeparator, DisplayText = LocalizationService.Instance["Bp.S043"], HelpText = LocalizationService.Instance["Bp.S022"] + LocalizationService.Instance["Bp.S070"], Icon = "QrCode24" },
+        new() { Value = BreakPreset.TextCode, DisplayText = LocalizationService.Instance["Bp.S041"], HelpText = LocalizationService.Instance["Bp.S045"] + LocalizationService.Instance["Bp.S076"], Icon = "TextFont24" },
+        new() { Value = BreakPreset.FixedPages, DisplayText = LocalizationService.Instance["Bp.S013"], HelpText = LocalizationService.Instance["Bp.S014"] + LocalizationService.Instance["Bp.S074"], Icon = "DocumentCopy24" },
+        new() { Value = BreakPreset.BlankPage, DisplayText = LocalizationService.Instance["Bp.S042"], HelpText = LocalizationService.Instance["Bp.S099"] + LocalizationService.Instance["Bp.S104"], Icon = "DocumentPageBreak24" },
+        new() { Value = BreakPreset.None, DisplayText = LocalizationService.Instance["Bp.S024"], HelpText = LocalizationService.Instance["Bp.S044"] + LocalizationService.Instance["Bp.S067"], Icon = "Document24" },
+        new() { Value = BreakPreset.Custom, DisplayText = LocalizationService.Instance["Bp.S049"], HelpText = LocalizationService.Instance["Bp.S054"] + LocalizationService.Instance["Bp.S065"], Icon = "Settings24" }
     };
 
     public ObservableCollection<BreakPointMarker> BreakPointMarkers { get; } = new();

@@ -301,7 +301,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             RunOnDispatcher(() =>
             {
-                var newNode = new DocumentNode(newDoc) { IsExpanded = true };
+                var newNode = new DocumentNode(newDoc, []) { IsExpanded = true };
                 AttachDocumentNodeHandler(newNode);
                 Documents.Add(newNode);
                 SelectedDocument = newDoc;

@@ -11,12 +11,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
 
     /// <summary>Cập nhật chỉ báo engine đọc OCR: nhãn, tooltip, và role-theme của chip.</summary>
-    private void UpdateExtractionEngineBadge()
+    private async Task UpdateExtractionEngineBadge()
     {
-        string config = _settings.CurrentSettings.OcrEngineConfig.ToLowerInvariant();
+        string config = (await _appSettingsService.GetValueAsync("OcrEngineType") ?? "").ToLowerInvariant();
         string engine = config switch
         {
-            "paddle" or "paddle_tesseract" => "PaddleOCR",
+            "paddle" or "paddleocr" or "paddle_tesseract" => "PaddleOCR",
             "tesseract" => "Tesseract",
             "auto" or "" => "Tự động",
             _ => System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(config)
@@ -25,9 +25,9 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         ExtractionEngineBadgeText = engine;
         ExtractionEngineBadgeAppearance = engine switch
         {
-            "PaddleOCR" => RenreLin.UI.Theme.AppearanceBadgeSuccess,
-            "Auto" or "Tự động" => RenreLin.UI.Theme.AppearanceBadgeWarning,
-            _ => RenreLin.UI.Theme.AppearanceBadgeNeutral
+            "PaddleOCR" => "Success",
+            "Auto" or "Tự động" => "Caution",
+            _ => "Secondary"
         };
 
         ExtractionEngineBadgeTooltip = $"Engine OCR đang đọc: {engine} (cơ sở dữ liệu cục bộ). Mở Cài đặt trang chính để thay đổi.";

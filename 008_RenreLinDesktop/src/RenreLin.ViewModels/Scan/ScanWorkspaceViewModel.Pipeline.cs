@@ -542,11 +542,11 @@ namespace RenreLin.ViewModels
                             }
 
                             var hasFastRotateKernel = isRotateOperation && angle.HasValue &&
-                                                     RenreLin.Imaging.ImageProcessor.HasFastRotateKernel(angle.Value);
+                                                     RenreLin.Imaging.ImagePipeline.CanApplyDirectTransform(op);
 
                             foreach (var target in targetPages)
                             {
-                                var stateJson = ExtractProcessingState(target);
+                                var stateJson = ExtractProcessingState(target, op);
                                 pushRows.Add((target.Id, stateJson));
                             }
 
@@ -554,7 +554,17 @@ namespace RenreLin.ViewModels
                             using (var scope = _scopeFactory.CreateScope())
                             {
                                 var repo = scope.ServiceProvider.GetRequiredService<RenreLin.Domain.Interfaces.IPageRepository>();
-                                await repo.BatchUpdateStepsJsonByPageIdsAsync(pushRows, imgCt);
+                                var pushPages = new List<RenreLin.Domain.Entities.Page>();
+                                foreach (var row in pushRows)
+                                {
+                                    var pushPage = await repo.GetByIdAsync(row.PageId, imgCt);
+                                    if (pushPage != null)
+                                    {
+                                        pushPage.ProcessingStepsJson = row.State;
+                                        pushPages.Add(pushPage);
+                                    }
+                                }
+                                await repo.UpdateRangeAsync(pushPages, imgCt);
                             }
 
                             if (isCumulativeSingleStep && isRotateOperation && angle.HasValue && hasFastRotateKernel)
@@ -565,7 +575,7 @@ namespace RenreLin.ViewModels
                                 {
                                     var chunk = targetPages.Skip(i).Take(chunkSize).ToList();
                                     var tasks = chunk.Select(p =>
-                                        Task.Run(() => ProcessFastPreviewStepAsync("Rotate", p.FilePath, storagePath, batchCode, angle: angle.Value), imgCt)
+                                        Task.Run(() => ProcessFastPreviewStepAsync("Rotate", p.Id, storagePath, batchCode, angle: angle.Value), imgCt)
                                     ).ToList();
                                     await Task.WhenAll(tasks);
                                 }
@@ -581,8 +591,11 @@ namespace RenreLin.ViewModels
                                     for (int i = 0; i < targetPages.Count; i += pageSize)
                                     {
                                         var ids = targetPages.Skip(i).Take(pageSize).Select(tp => tp.Id).ToList();
-                                        var pagesChunk = await pageRepo.GetByIdsAsync(ids, imgCt);
-                                        pagesWithImages.AddRange(pagesChunk);
+                                        foreach (var id in ids)
+                                        {
+                                            var chunkPage = await pageRepo.GetByIdAsync(id, imgCt);
+                                            if (chunkPage != null) pagesWithImages.Add(chunkPage);
+                                        }
                                     }
 
                                     foreach (var page in pagesWithImages)
@@ -609,9 +622,9 @@ namespace RenreLin.ViewModels
                             var latestPage = await pageRepo.GetByIdAsync(targetPageVm.Id, imgCt);
                             if (latestPage != null)
                             {
-                                var stateJson = ExtractProcessingState(targetPageVm);
+                                var stateJson = ExtractProcessingState(targetPageVm, op);
                                 latestPage.ProcessingStepsJson = stateJson;
-                                latestPage.ColorMode = ResolvePagePreservedColorMode(latestPage, latestPage.ColorMode);
+                                latestPage.ColorMode = ResolvePagePreservedColorMode(latestPage, null);
                                 
                                 // Chèn DPI của trang cho các thao tác phụ thuộc DPI
                                 ApplyDpiDependentParameters(op, latestPage, procProfile);
@@ -621,9 +634,9 @@ namespace RenreLin.ViewModels
                                     storagePath,
                                     batchCode,
                                     procProfile,
-                                    saveToDatabase: false,
+                                    runQc: false,
                                     ct: imgCt,
-                                    isRetuning: false);
+                                    allowDirectLastStep: false);
 
                                 if (!pipelineRes.Success)
                                 {
@@ -781,9 +794,9 @@ namespace RenreLin.ViewModels
                             storagePath,
                             batchCode,
                             procProfile,
-                            saveToDatabase: false,
+                            runQc: false,
                             ct: reprocCt,
-                            isRetuning: false);
+                            allowDirectLastStep: false);
 
                         if (!result.Success)
                         {

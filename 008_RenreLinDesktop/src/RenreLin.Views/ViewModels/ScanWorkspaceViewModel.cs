@@ -32,7 +32,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         if (value is not null)
         {
             _activeSessionService.CurrentProject = value;
-            _ = SwitchProjectAsync(value.Id);
+            _ = LoadBatchesAsync(value.Id);
             return;
         }
 
@@ -149,7 +149,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         try
         {
             // Scan source
-            if (value.Source == ScanSource.Camera)
+            if (value.Source == ScanSource.Flatbed)
                 SelectedScanSourceOption = LocalizationService.Instance["Scv.S071"];
             else if (value.Duplex)
                 SelectedScanSourceOption = LocalizationService.Instance["Scv.S005"];
@@ -159,7 +159,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             // Page limit
             SelectedPageLimitOption = value.PageLimitMode switch
             {
-                PageLimitMode.Odd => LocalizationService.Instance["Scv.S028"],
+                PageLimitMode.Single => LocalizationService.Instance["Scv.S028"],
                 PageLimitMode.Custom => LocalizationService.Instance["Scv.S110"],
                 _ => LocalizationService.Instance["Scv.S112"]
             };

@@ -190,15 +190,15 @@ public partial class ScanWorkspaceViewModel
             PageOrderIssueCode.DuplicateNumbers =>
                 loc.Format("pageorg.W.DuplicateNumbers",
                     FormatNumberCounts(issue.Numbers, issue.Counts)),
-            PageOrderIssueCode.MultipleSequences =>
+            PageOrderIssueCode.MultipleSequencesDetected =>
                 loc.Format("pageorg.W.MultipleSequences",
                     FormatNumberCounts(issue.Numbers, issue.Counts)),
             PageOrderIssueCode.MissingNumbers =>
                 loc.Format("pageorg.W.MissingNumbers", FormatMissingNumbers(issue)),
-            PageOrderIssueCode.DescendingSequence => loc["pageorg.W.Descending"],
-            PageOrderIssueCode.TotalMismatch =>
+            PageOrderIssueCode.DescendingOrder => loc["pageorg.W.Descending"],
+            PageOrderIssueCode.TotalPagesMismatch =>
                 loc.Format("pageorg.W.TotalMismatch", issue.Value1, issue.Value2),
-            PageOrderIssueCode.SeriesOutlier =>
+            PageOrderIssueCode.OutlierDemoted =>
                 loc.Format("pageorg.W.Outlier", string.Join(", ", issue.Numbers)),
             PageOrderIssueCode.SpreadDetected =>
                 loc.Format("pageorg.W.SpreadDetected",
@@ -213,10 +213,10 @@ public partial class ScanWorkspaceViewModel
         return block.Code switch
         {
             PageOrderBlockCode.NeedAtLeastTwoPages => loc["pageorg.B.NeedAtLeastTwoPages"],
-            PageOrderBlockCode.NotEnoughDetected =>
+            PageOrderBlockCode.NotEnoughDetectedPages =>
                 loc.Format("pageorg.B.NotEnoughDetected",
                     block.DetectedCount, block.TotalPages, block.RequiredCount),
-            PageOrderBlockCode.NotEnoughRatio =>
+            PageOrderBlockCode.NotEnoughDetectedRatio =>
                 loc.Format("pageorg.B.NotEnoughRatio",
                     block.DetectedCount, block.TotalPages, block.RequiredCount),
             PageOrderBlockCode.DuplicateNumbers =>

@@ -119,7 +119,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 									SelectedPageOcrStatusText = LocalizationService.Instance["Scv.S010"];
 									SelectedPageOcrConfidence = ocrResult.MeanConfidence;
 									SelectedPageOcrDuration = $"{ocrResult.Duration.TotalSeconds:F2}s";
-									UpdateOcrResultDisplay(ocrResult);
+									ApplyOcrResultForDisplay(ocrResult);
 								}
 							});
 
@@ -151,9 +151,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 									SelectedPageOcrStatusText = "Failed";
 								}
 
-								UpdatePageEntry(
-									pageId,
-									page => page.WithSnapshot(page.OcrStatus == OcrStatus.Pending ? OcrStatus.Failed : page.OcrStatus));
+								if (FindPageViewModel(pageId) is { } page)
+									page.OcrStatus = page.OcrStatus == OcrStatus.Pending ? OcrStatus.Failed : page.OcrStatus;
 							});
 						}
 					}
@@ -213,7 +212,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 		}
 		else
 		{
-			var newNode = new DocumentNode(doc)
+			var newNode = new DocumentNode(doc, [])
 			{
 				IsExpanded = true
 			};

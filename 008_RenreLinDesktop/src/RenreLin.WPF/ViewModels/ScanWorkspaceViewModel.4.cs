@@ -70,7 +70,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     {
         var finalExportPaths = new Dictionary<Guid, string>();
 
-        if (SelectedExportPackagingMode == ExportPackagingMode.SingleWord)
+        if (SelectedExportPackagingMode == ExportPackagingMode.MergedSingleFile)
         {
             var outputPath = Path.Combine(exportPath, $"{cleanFileName}.docx");
             StatusText = LocalizationService.Instance["export.S011"];

@@ -308,22 +308,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     if (pageForBg == null || pageForBg.IsDeleted || pageForBg.ProcessedFilePath != null)
                         return;
 
-                    var fileService = sp.GetRequiredService<IFileService>();
+                    var fileService = sp.GetRequiredService<IStorageService>();
                     string docType = scanDoc.DocumentType ?? "CCCD";
-                    var dto = fileService.CopyOriginalToStorage(
-                        originalFilePath, 
-                        !string.IsNullOrEmpty(SelectedProject?.ProjectCode) ? SelectedProject.ProjectCode! : SelectedProject?.Code ?? "PRJ", 
-                        !string.IsNullOrEmpty(SelectedProject?.ProjectCode) ? SelectedProject.ProjectCode! : SelectedProject?.Code ?? "PRJ", 
-                        !string.IsNullOrEmpty(SelectedProject?.ProjectLegacyCode) ? SelectedProject.ProjectLegacyCode! : SelectedProject?.Code ?? "PRJ", 
-                        bCode, 
-                        docType, 
-                        pId,
-                        targetRoot);
+                    var dto = Path.Combine(fileService.GetOriginalsPath(targetRoot, bCode), $"{docType}_{pId}{Path.GetExtension(originalFilePath)}");
+                    Directory.CreateDirectory(Path.GetDirectoryName(dto)!);
+                    File.Copy(originalFilePath, dto, true);
 
                     if (pageForBg == null || pageForBg.IsDeleted)
                         return;
 
-                    page.OriginalFilePath = dto.RelativePath;
+                    page.OriginalFilePath = dto;
 
                     try
                     {
@@ -333,7 +327,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         var thumbAbsPath = Path.Combine(thumbDir, thumbName);
                         var thumbRelPath = Path.Combine("data", "thumbnails", thumbName).Replace(Path.DirectorySeparatorChar, '/');
 
-                        await ImageProcessingService.DownscaleImageAsync(originalFilePath, thumbAbsPath, 450, 75, combinedCts.Token);
+                        await Task.Run(() => File.Move(new RenreLin.Imaging.ImagePipeline().GenerateThumbnail(originalFilePath, thumbDir, 450), thumbAbsPath, true), combinedCts.Token);
                         page.ThumbnailPath = thumbRelPath;
                     }
                     catch

@@ -66,7 +66,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             if (mode == PageNamingMode.Template)
             {
                 var template = string.IsNullOrWhiteSpace(_workspaceNamingTemplate) ? "Trang {seq}" : _workspaceNamingTemplate;
-                var context = await BuildNamingContextAsync(pageVm.Page);
+                var context = await BuildNamingContextAsync(pageVm.Page, null, ocr, (await CollectMetadataAsync(pageVm.Page.DocumentId)).Fields);
                 composedName = PageNamingService.BuildName(template, context);
             }
             else
@@ -346,7 +346,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         Confidence: candidate.Confidence,
                         TotalPages: candidate.TotalPages,
                         Evidence: candidate.Evidence,
-                        NumeralSystem: candidate.Kind == PageNumberEvidenceKind.RomanHeader ? PageNumberNumeralSystem.Roman : PageNumberNumeralSystem.Arabic)
+                        NumeralSystem: candidate.Kind == PageNumberEvidenceKind.Roman ? PageNumberNumeralSystem.Roman : PageNumberNumeralSystem.Arabic)
                     {
                         IsSpread = candidate.IsSpread,
                         SpreadNumbers = candidate.SpreadNumbers,

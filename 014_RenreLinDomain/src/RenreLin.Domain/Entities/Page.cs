@@ -30,6 +30,8 @@ public class Page : BaseEntity
     public double? BlankScore { get; set; }
     public PageNamingMode NamingMode { get; set; } = PageNamingMode.Auto;
     public string? CustomName { get; set; }
+    public PageType PageType { get; set; } = PageType.Unknown;
+    public DetectedPageType DetectedPageType { get; set; } = DetectedPageType.Unknown;
     public string? Notes { get; set; }
     public string? ProcessingStepsJson { get; set; }
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]

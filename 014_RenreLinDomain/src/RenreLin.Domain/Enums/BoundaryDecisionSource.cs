@@ -16,5 +16,10 @@ public enum BoundaryDecisionSource
     SystemPrediction = System,
     SeparatorSheetFront = PhysicalSeparator,
     Separator = PhysicalSeparator,
-    Barcode = HardRule
+    Barcode = HardRule,
+    HardBarcode = 7,
+    Group,
+    OcrHeader,
+    Handwriting,
+    Ocr
 }

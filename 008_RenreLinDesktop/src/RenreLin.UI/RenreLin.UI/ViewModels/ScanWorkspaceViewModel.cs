@@ -67,7 +67,7 @@ namespace RenreLin.ViewModels
                 var request = new SeparatorSheetRequest
                 {
                     ProjectCode = SelectedProject.Code,
-                    Action = SeparatorAction.SplitDocument,
+                    Action = SeparatorAction.StartDocument,
                     DocumentType = docType,
                     HmacKey = profile.SeparatorHmacKey ?? "",
                     Title = LocalizationService.Instance.Format("BpI.T035", SelectedProject.Name),

@@ -317,6 +317,42 @@ public partial class PageViewModel : ObservableObject
         set { if (Page.Height != value) { Page.Height = value; OnPropertyChanged(); } }
     }
 
+    public PageType PageType
+    {
+        get => Page.PageType;
+        set { if (Page.PageType != value) { Page.PageType = value; OnPropertyChanged(); } }
+    }
+
+    // The page's info and image panels bind to this view model itself.
+    public PageViewModel PageInfoViewModel => this;
+    public PageViewModel ImageViewModel => this;
+
+    public int PageWidth { get => Width; set => Width = value; }
+    public int PageHeight { get => Height; set => Height = value; }
+
+    /// <summary>Shows the image at <paramref name="path"/> as the page's thumbnail.</summary>
+    public void LoadImage(string path)
+    {
+        InMemoryThumbnailRotation = 0;
+        ThumbnailImage = ImageCacheConverter.GetOrLoadImage(path, 120);
+    }
+
+    /// <summary>Type from the file-name prefix (CCCD_/HC_/PP_) of the page's original file.</summary>
+    public (DetectedPageType Type, string Prefix) DetectPageTypeFromFileName()
+    {
+        var name = System.IO.Path.GetFileName(Page.OriginalFilePath ?? string.Empty);
+        foreach (var type in new[] { DetectedPageType.CCCD, DetectedPageType.HC, DetectedPageType.PP })
+        {
+            var prefix = type + "_";
+            if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                return (type, prefix);
+        }
+
+        return (DetectedPageType.Unknown, string.Empty);
+    }
+
+    public void RefreshDetectedTypeName() => OnPropertyChanged(nameof(PageType));
+
     public int Dpi
     {
         get => Page.Dpi < 50 ? 300 : Page.Dpi;
@@ -625,6 +661,8 @@ public partial class PageViewModel : ObservableObject
     /// <summary>
     /// Đồng bộ path sau khi 1 service nào đó đã update DB trực tiếp.
     /// </summary>
+    public void RaiseAllProperties() => OnPropertyChanged(string.Empty);
+
     public void SyncPathsAfterDirectTransform(Page updated)
     {
         if (Page == updated) return;

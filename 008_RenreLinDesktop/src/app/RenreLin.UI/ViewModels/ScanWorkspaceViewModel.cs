@@ -133,7 +133,7 @@ namespace RenreLin.ViewModels
             }
             else
             {
-                profile.PageLimitMode = PageLimitMode.InfiniteUntilFeederEmpty;
+                profile.PageLimitMode = PageLimitMode.All;
                 profile.MaxPages = 0;
             }
 
@@ -655,7 +655,7 @@ namespace RenreLin.ViewModels
                         foreach (var vm in Pages)
                         {
                             if (pendingLookup.TryGetValue(vm.Id, out var node))
-                                vm.Document = node;
+                                _pageToDocNodeMap[vm.Id] = node;
                         }
                     }
 
@@ -681,8 +681,8 @@ namespace RenreLin.ViewModels
                             SelectedPage = Pages.FirstOrDefault(p => !p.IsDeleted);
                     }
 
-                    ApplyActiveMonitorBarcodeCallbackCaptureChrome();
-                    PageSectionRefresh();
+                    UpdateScanProcessingSummary();
+                    NotifySelectedDocumentPagesChanged();
 
                     if (SelectedPage != null)
                         _lastViewedPageId = SelectedPage.Id;

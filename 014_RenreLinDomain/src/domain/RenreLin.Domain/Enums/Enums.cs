@@ -15,7 +15,8 @@ public enum ColorMode
     Grayscale,
     BlackAndWhite,
     Bitonal = BlackAndWhite,
-    BlackWhite = BlackAndWhite
+    BlackWhite = BlackAndWhite,
+    None = 3
 }
 
 /// <summary>Paper size for scanning.</summary>
@@ -56,7 +57,19 @@ public enum PageNamingMode
     Custom,
     AutoMetadata,
     Auto = Sequence,
-    FromOcrText = 3
+    FromOcrText = 3,
+    CustomName = Custom,
+    SequentialNaming = Sequence,
+    Sequential = Sequence,
+    AutoSeq = Sequence,
+    AutoContent = AutoMetadata,
+    OcrContentAndMetadata = AutoMetadata,
+    AutoFromOcr = AutoMetadata,
+    Ocr = AutoMetadata,
+    Manual = Custom,
+    FromLocalFile = 4,
+    Template = 5,
+    Predefined = Template
 }
 
 /// <summary>Capture status for scan sessions.</summary>
@@ -111,7 +124,11 @@ public enum ImageProcessingStep
     Quality = QualityAnalysis,
     QualityCheck = QualityAnalysis,
     AutoRotate = OrientationDetection,
-    Binarize = Binarization
+    Binarize = Binarization,
+    ContrastBrightness = ContrastEnhancement,
+    HolePunchDetection = HolePunchRemoval,
+    Sharpen = 4096,
+    AdaptiveContrast = 8192
 }
 
 /// <summary>Document view mode.</summary>
@@ -147,7 +164,9 @@ public enum OcrStatus
     PartialCompleted = 5,
     Disabled = 6,
     NotStarted = None,
-    Partial = PartialCompleted
+    Partial = PartialCompleted,
+    Queued = 7,
+    Skipped = 8
 }
 
 /// <summary>Metadata field type.</summary>

@@ -11,7 +11,8 @@ public enum ScanStatisticsStatus
     Cancelled,
     Failed,
     Unknown,
-    InProgress = Running
+    InProgress = Running,
+    Paused = 5
 }
 
 /// <summary>

@@ -42,7 +42,7 @@ public partial class ScanWorkspaceViewModel
                     if (NetworkInterface.GetIsNetworkAvailable())
                     {
                         await Task.WhenAny(
-                            _licenseManager.RefreshOnlineAsync(),
+                            _licenseManager.RefreshOnlineAsync(await _appSettingsService.GetValueAsync("LicenseServerUrl") ?? "https://licensing.example/admin"),
                             Task.Delay(2500));
                     }
                 }
@@ -242,7 +242,7 @@ public partial class ScanWorkspaceViewModel
         await dispatcher.InvokeAsync(() =>
         {
             var docNode = Documents.FirstOrDefault(d => d.Document.Id == targetDoc.Id);
-            _isBrowserUpdatingSelection = true; DataSourcesBrowserViewModel.SelectedNode = docNode; _isBrowserUpdatingSelection = false;
+            SelectedDocumentNode = docNode;
         });
 
         // Tiếp nối số thứ tự trang nếu phiên quét diễn ra nhiều lần (đồng bộ dựa trên DB)
@@ -260,6 +260,63 @@ public partial class ScanWorkspaceViewModel
         int receivedCount = 0;
         var pageSequences = new System.Collections.Concurrent.ConcurrentDictionary<Guid, int>();
         var queueEnqueuedAt = new System.Collections.Concurrent.ConcurrentDictionary<Guid, DateTime>();
+
+        async Task ProcessSinglePageAsync(Page page, CancellationToken procCt)
+        {
+            var processingStartedAtUtc = DateTime.UtcNow;
+            statsCollector.MarkProcessingStarted(processingStartedAtUtc);
+            var processingStopwatch = System.Diagnostics.Stopwatch.StartNew();
+            try
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var imgService = scope.ServiceProvider.GetRequiredService<ImageProcessingService>();
+                var result = await imgService.ProcessPageFastAsync(page, batchStoragePath, batchCode, procProfile, procCt);
+                processingStopwatch.Stop();
+                if (pageSequences.TryGetValue(page.Id, out var seq))
+                {
+                    var processingMs = result.TotalDuration.TotalMilliseconds > 0
+                        ? (long)result.TotalDuration.TotalMilliseconds
+                        : processingStopwatch.ElapsedMilliseconds;
+                    statsCollector.RecordProcessing(seq, processingMs, result.Success,
+                        result.StepResults.Select(s => (s.StepName, (long)s.Duration.TotalMilliseconds)), result.IsBlankPage);
+                    UpdateScanStatisticsLive(false);
+                }
+                await dispatcher.InvokeAsync(() =>
+                {
+                    if (FindPageViewModel(page.Id) is { } p) { p.IsProcessing = false; p.HasProcessingError = false; }
+                    UpdateScanProcessingSummary();
+                });
+            }
+            catch (OperationCanceledException) { await dispatcher.InvokeAsync(() => { if (FindPageViewModel(page.Id) is { } p) p.IsProcessing = false; UpdateScanProcessingSummary(); }); throw; }
+            catch (Exception ex)
+            {
+                if (pageSequences.TryGetValue(page.Id, out var seq))
+                {
+                    statsCollector.RecordProcessing(seq, processingStopwatch.ElapsedMilliseconds, false, Array.Empty<(string, long)>(), false);
+                    UpdateScanStatisticsLive(false);
+                }
+                RegisterBackgroundFailure(page.Id, LocalizationService.Instance["scanpipe.S016"], ex);
+                await dispatcher.InvokeAsync(() =>
+                {
+                    if (FindPageViewModel(page.Id) is { } p) { p.IsProcessing = false; p.HasProcessingError = true; }
+                    UpdateScanProcessingSummary();
+                });
+            }
+        }
+
+        // Closes the processing queue and waits until the worker has processed every queued page.
+        async Task ProcessAllPagesAsync(List<Page> pages)
+        {
+            processQueue?.Writer.TryComplete();
+            if (processWorker != null)
+                await processWorker;
+            await dispatcher.InvokeAsync(() =>
+            {
+                foreach (var page in pages)
+                    if (FindPageViewModel(page.Id) is { } p) p.IsProcessing = false;
+                UpdateScanProcessingSummary();
+            });
+        }
 
         {
             var batchStartTime = DateTime.UtcNow;
@@ -389,14 +446,13 @@ public partial class ScanWorkspaceViewModel
                     {
                         if (hasTempFile)
                         {
-                            await ImageFileHelper.MoveFileAsync(tempFile, originalFilePath);
+                            File.Move(tempFile, originalFilePath);
                         }
                         else
                         {
-                            byte[] encBytes = RenreLin.Application.Security.ImageEncryptionHelper.EncryptAES(rawBytes);
-                            await File.WriteAllBytesAsync(originalFilePath, encBytes);
+                            await File.WriteAllBytesAsync(originalFilePath, rawBytes);
                         }
-                        generatedThumb = await GenerateThumbnailAsync(originalFilePath, thumbDir);
+                        generatedThumb = pipeline.GenerateThumbnail(originalFilePath, thumbDir);
                     }, procCt);
                     preThumb = generatedThumb;
                     if (hasTempFile)
@@ -414,7 +470,7 @@ public partial class ScanWorkspaceViewModel
                 {
                     try
                     {
-                        preThumb = await Task.Run(() => GenerateThumbnailAsync(originalFilePath, thumbDir), procCt);
+                        preThumb = await Task.Run(() => pipeline.GenerateThumbnail(originalFilePath, thumbDir), procCt);
                     }
                     catch (Exception) { }
                 }
@@ -546,9 +602,10 @@ public partial class ScanWorkspaceViewModel
 
         if (totalToProcess > 0 && _licenseManager.HasLicenseFile)
         {
+            var licenseServerUrl = await _appSettingsService.GetValueAsync("LicenseServerUrl") ?? "https://licensing.example/admin";
             _ = Task.Run(async () =>
             {
-                try { await _licenseManager.RefreshOnlineAsync(); } catch { }
+                try { await _licenseManager.RefreshOnlineAsync(licenseServerUrl); } catch { }
             });
         }
 
@@ -633,17 +690,17 @@ public partial class ScanWorkspaceViewModel
                 if (activeCollector is not null)
                 {
                     var finalStatus = scanFailed
-                        ? ScanStatisticsStatus.ScanCompletedWithErrors
+                        ? ScanStatisticsStatus.Failed
                         : procCt.IsCancellationRequested
                             ? ScanStatisticsStatus.Cancelled
                             : deferredOcrStarted
                                 ? ScanStatisticsStatus.Running
                                 : ct.IsCancellationRequested
                                     ? ScanStatisticsStatus.Cancelled
-                                    : ScanStatisticsStatus.Success;
+                                    : ScanStatisticsStatus.Completed;
 
                     activeCollector.SetStatus(finalStatus);
-                    if (finalStatus == ScanStatisticsStatus.ScanCompletedWithErrors)
+                    if (finalStatus == ScanStatisticsStatus.Failed)
                         activeCollector.SetError(StatusText);
                     activeCollector.MarkScanCompleted(DateTime.UtcNow);
                     if (!deferredOcrStarted)

@@ -55,7 +55,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private bool _isSyncingQuickScanOptionsFromProfile;
     private bool _isLoadingSettings;
 
-    [ObservableProperty] private ScanWorkspaceViewModel.NamingModeOption _workspaceNamingModeOption = new("Profile", "Profile");
+    [ObservableProperty] private ScanWorkspaceViewModel.NamingModeOption _workspaceNamingModeOption = new() { DisplayText = "Profile" };
     private DocumentNode? _exportDocumentNode;
 
     // Unified Export Panel
@@ -65,11 +65,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private int _selectedPagesCount;
     [ObservableProperty]
     private ScanWorkspaceViewModel.NamingRuleOption _selectedPageNamingRuleOption =
-        new("Default", "OriginalFileName");
+        new() { DisplayText = "Default", Rule = "OriginalFileName" };
 
     [ObservableProperty]
     private ScanWorkspaceViewModel.NamingRuleOption _selectedDocumentNamingRuleOption =
-        new("Default", "SequentialDocumentName");
+        new() { DisplayText = "Default", Rule = "SequentialDocumentName" };
     [ObservableProperty] private bool _exportOcrTextFiles;
     [ObservableProperty] private bool _enablePdfSecurity;
 
