@@ -26,7 +26,7 @@ public record ProjectStorageInfo(
     public string ExportsSizeFormatted => FormatBytes(ExportsSizeBytes);
     public double PercentOfTotal { get; init; }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         if (bytes < 0) return "N/A";
         if (bytes == 0) return "0 B";

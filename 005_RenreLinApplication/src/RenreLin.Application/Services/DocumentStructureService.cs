@@ -141,10 +141,11 @@ public class DocumentStructureService
             }
         }
 
+        var boundaryIds = before.Boundaries.Select(b => b.Id).ToList();
+        var boundaries = await _db.PageBoundaries.Where(b => boundaryIds.Contains(b.Id)).ToDictionaryAsync(b => b.Id, ct);
         foreach (var s in before.Boundaries)
         {
-            var boundary = await _db.PageBoundaries.FirstOrDefaultAsync(b => b.Id == s.Id, ct);
-            if (boundary is null) continue;
+            if (!boundaries.TryGetValue(s.Id, out var boundary)) continue;
             if (!s.Existed)
             {
                 _db.PageBoundaries.Remove(boundary);

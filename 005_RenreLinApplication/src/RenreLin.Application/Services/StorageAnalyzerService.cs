@@ -316,20 +316,7 @@ public class StorageAnalyzerService
         return result;
     }
 
-    public static string FormatBytes(long bytes)
-    {
-        if (bytes < 0) return "N/A";
-        if (bytes == 0) return "0 B";
-        string[] sizes = ["B", "KB", "MB", "GB", "TB"];
-        int order = 0;
-        double size = bytes;
-        while (size >= 1024 && order < sizes.Length - 1)
-        {
-            order++;
-            size /= 1024;
-        }
-        return $"{size:F2} {sizes[order]}";
-    }
+    public static string FormatBytes(long bytes) => ProjectStorageInfo.FormatBytes(bytes);
 
     private async Task<IReadOnlyList<string>> GetProjectsRootsAsync(CancellationToken ct)
     {
