@@ -99,6 +99,23 @@ public class PageRepository : Repository<Page>, IPageRepository
         return max ?? 0;
     }
 
+    public async Task<IReadOnlyList<Page>> GetByIdsAsync(IReadOnlyCollection<Guid> pageIds, CancellationToken ct = default)
+        => await _dbSet.Where(p => pageIds.Contains(p.Id)).ToListAsync(ct);
+
+    public async Task BatchUpdateStepsJsonByPageIdsAsync(IReadOnlyCollection<(Guid PageId, string State)> rows, CancellationToken ct = default)
+    {
+        var ids = rows.Select(r => r.PageId).ToList();
+        var pages = await _dbSet.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var now = DateTime.UtcNow;
+        foreach (var (pageId, state) in rows)
+        {
+            if (!pages.TryGetValue(pageId, out var page)) continue;
+            page.ProcessingStepsJson = state;
+            page.UpdatedAt = now;
+        }
+        await _context.SaveChangesAsync(ct);
+    }
+
     public async Task ReorderPagesAsync(Guid documentId, IList<Guid> pageIdsInOrder, CancellationToken ct = default)
     {
         var pages = await _dbSet.Where(p => p.DocumentId == documentId).ToListAsync(ct);

@@ -214,11 +214,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 try
                 {
                     using var bgScope = _scopeFactory.CreateScope();
-                    var workerCoordinator = bgScope.ServiceProvider.GetRequiredService<ImageProcessingService>();
+                    var imgService = bgScope.ServiceProvider.GetRequiredService<ImageProcessingService>();
                     var pageInScope = await bgScope.ServiceProvider.GetRequiredService<IPageRepository>().GetByIdAsync(page.Id, linkedRescanBgCts.Token);
                     if (pageInScope == null) return;
                     pageInScope.ColorMode = rescanColorMode;
-                    await workerCoordinator.ProcessPageAsync(pageInScope, storagePathForBg, batchCodeForBg, GetProcessingProfileForSelectedScanProfile(), ct: linkedRescanBgCts.Token);
+                    await imgService.ProcessPageAsync(pageInScope, storagePathForBg, batchCodeForBg, GetProcessingProfileForSelectedScanProfile(), ct: linkedRescanBgCts.Token);
                 }
                 catch { }
             });

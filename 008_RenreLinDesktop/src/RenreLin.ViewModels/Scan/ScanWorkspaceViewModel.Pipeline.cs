@@ -554,17 +554,7 @@ namespace RenreLin.ViewModels
                             using (var scope = _scopeFactory.CreateScope())
                             {
                                 var repo = scope.ServiceProvider.GetRequiredService<RenreLin.Domain.Interfaces.IPageRepository>();
-                                var pushPages = new List<RenreLin.Domain.Entities.Page>();
-                                foreach (var row in pushRows)
-                                {
-                                    var pushPage = await repo.GetByIdAsync(row.PageId, imgCt);
-                                    if (pushPage != null)
-                                    {
-                                        pushPage.ProcessingStepsJson = row.State;
-                                        pushPages.Add(pushPage);
-                                    }
-                                }
-                                await repo.UpdateRangeAsync(pushPages, imgCt);
+                                await repo.BatchUpdateStepsJsonByPageIdsAsync(pushRows, imgCt);
                             }
 
                             if (isCumulativeSingleStep && isRotateOperation && angle.HasValue && hasFastRotateKernel)
@@ -591,11 +581,8 @@ namespace RenreLin.ViewModels
                                     for (int i = 0; i < targetPages.Count; i += pageSize)
                                     {
                                         var ids = targetPages.Skip(i).Take(pageSize).Select(tp => tp.Id).ToList();
-                                        foreach (var id in ids)
-                                        {
-                                            var chunkPage = await pageRepo.GetByIdAsync(id, imgCt);
-                                            if (chunkPage != null) pagesWithImages.Add(chunkPage);
-                                        }
+                                        var pagesChunk = await pageRepo.GetByIdsAsync(ids, imgCt);
+                                        pagesWithImages.AddRange(pagesChunk);
                                     }
 
                                     foreach (var page in pagesWithImages)

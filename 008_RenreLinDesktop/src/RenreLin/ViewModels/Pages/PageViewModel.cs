@@ -658,11 +658,11 @@ public partial class PageViewModel : ObservableObject
         }
     }
 
+    public void RaiseAllProperties() => OnPropertyChanged(string.Empty);
+
     /// <summary>
     /// Đồng bộ path sau khi 1 service nào đó đã update DB trực tiếp.
     /// </summary>
-    public void RaiseAllProperties() => OnPropertyChanged(string.Empty);
-
     public void SyncPathsAfterDirectTransform(Page updated)
     {
         if (Page == updated) return;

@@ -60,6 +60,9 @@ public interface IPageRepository : IRepository<Page>
     /// <summary>One-call fetch of all pages (incl. soft-deleted) for many documents — keeps Document↔Page↔BoundaryDecision reconciliation in memory instead of a per-document round trip.</summary>
     Task<IReadOnlyList<Page>> GetByDocumentIdsAsync(IReadOnlyCollection<Guid> documentIds, bool includeDeleted = false, CancellationToken ct = default);
     Task<int> GetMaxPageNumberAsync(Guid documentId, CancellationToken ct = default);
+    Task<IReadOnlyList<Page>> GetByIdsAsync(IReadOnlyCollection<Guid> pageIds, CancellationToken ct = default);
+    /// <summary>Stores each page's new processing-steps JSON in one save.</summary>
+    Task BatchUpdateStepsJsonByPageIdsAsync(IReadOnlyCollection<(Guid PageId, string State)> rows, CancellationToken ct = default);
     Task ReorderPagesAsync(Guid documentId, IList<Guid> pageIdsInOrder, CancellationToken ct = default);
     /// <summary>Saves a page range, deliberately bypassing the blanket trace-snapshot capture in
     /// SaveChanges. Use this for a BATCH of bulk processing-lane updates that do not change the
