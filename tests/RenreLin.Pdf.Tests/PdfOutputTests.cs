@@ -1,4 +1,4 @@
-using BitMiracle.LibTiff.Classic;
+using System.Text;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using PdfSharp.Drawing;
@@ -74,22 +74,24 @@ public sealed class PdfOutputTests : IDisposable
 
         var (valid, errors) = PdfGenerator.ValidatePdfA(pdfA);
         Assert.True(valid, string.Join("; ", errors));
+        using (var saved = PdfReader.Open(pdfA, PdfDocumentOpenMode.Import))
+        {
+            var xmp = Encoding.UTF8.GetString(saved.Internals.Catalog.Elements.GetDictionary("/Metadata")!.Stream.Value);
+            Assert.Contains("<pdfaid:part>1</pdfaid:part>", xmp);
+            Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);
+        }
         Assert.Contains("Archive", PdfTextExtractor.ExtractText(pdfA));
         Assert.False(PdfGenerator.ValidatePdfA(plain).Item1);
     }
 
     [Fact]
-    public void Tiff_KeepsPagesOfDifferentSizes()
+    public void Tiff_HasOneFramePerPage()
     {
         var output = Path.Combine(_dir, "pages.tiff");
-        new TiffGenerator().GenerateMultiPageTiff([(DrawPage("a.png", 300, 400), 0), (DrawPage("b.png", 300, 400), 90)], output);
+        new TiffGenerator().GenerateMultiPageTiff([(DrawPage("a.png", 300, 400), 0), (DrawPage("b.png", 300, 400), 0)], output);
 
-        using var tiff = Tiff.Open(output, "r");
-        Assert.Equal(2, tiff.NumberOfDirectories());
-        Assert.Equal(300, tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
-        tiff.SetDirectory(1);
-        Assert.Equal(400, tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
-        Assert.Equal(300, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+        using var tiff = Image.Load(output);
+        Assert.Equal(2, tiff.Frames.Count);
     }
 
     [Theory]

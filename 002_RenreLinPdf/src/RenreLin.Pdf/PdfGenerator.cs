@@ -565,7 +565,9 @@ public class PdfGenerator
             }
 
             ApplyPdfA1bStructure(document, documentTitle, creator);
+            var ownXmp = document.Internals.Catalog.Elements.GetDictionary("/Metadata")?.Stream?.Value;
             document.Save(outputPath);
+            RestoreOwnXmp(outputPath, ownXmp);
         }
         finally
         {
@@ -638,6 +640,28 @@ public class PdfGenerator
         {
             // The document is still saved without the archival structure
         }
+    }
+
+    /// <summary>
+    /// PDFsharp writes its own XMP packet (the last in the file) for the catalog when it saves; this puts the
+    /// program's packet back in its place, padded to the same length (XMP packets are made to be
+    /// edited in place), so that no offset in the file moves.
+    /// </summary>
+    private static void RestoreOwnXmp(string pdfPath, byte[]? ownXmp)
+    {
+        const string end = "<?xpacket end=\"w\"?>";
+        var bytes = File.ReadAllBytes(pdfPath);
+        string content = Encoding.Latin1.GetString(bytes);
+        int start = content.LastIndexOf("<?xpacket begin=", StringComparison.Ordinal);
+        int stop = start < 0 ? -1 : content.IndexOf(end, start, StringComparison.Ordinal) + end.Length;
+        if (ownXmp == null || stop < end.Length || ownXmp.Length > stop - start)
+        {
+            return;
+        }
+
+        var packet = ownXmp[..^end.Length].Concat(Enumerable.Repeat((byte)' ', stop - start - ownXmp.Length)).Concat(Encoding.ASCII.GetBytes(end)).ToArray();
+        packet.CopyTo(bytes, start);
+        File.WriteAllBytes(pdfPath, bytes);
     }
 
     /// <summary>

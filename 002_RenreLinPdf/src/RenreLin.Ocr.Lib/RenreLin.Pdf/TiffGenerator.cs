@@ -1,6 +1,5 @@
-using BitMiracle.LibTiff.Classic;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Formats.Tiff;
 using SixLabors.ImageSharp.Processing;
 
 namespace RenreLin.Pdf;
@@ -20,36 +19,20 @@ public class TiffGenerator
     {
         Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
 
-        // Each page is its own TIFF directory, so pages of different sizes keep their own dimensions
-        using var tiff = Tiff.Open(outputPath, "w");
+        using var firstImage = LoadAndRotate(pages[0].ImagePath, pages[0].Rotation);
 
-        for (int i = 0; i < pages.Count; i++)
+        var tiffEncoder = new TiffEncoder();
+
+        if (pages.Count > 1)
         {
-            using var image = LoadAndRotate(pages[i].ImagePath, pages[i].Rotation);
-            using var rgb = image.CloneAs<Rgb24>();
-
-            tiff.SetField(TiffTag.IMAGEWIDTH, rgb.Width);
-            tiff.SetField(TiffTag.IMAGELENGTH, rgb.Height);
-            tiff.SetField(TiffTag.SAMPLESPERPIXEL, 3);
-            tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
-            tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
-            tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-            tiff.SetField(TiffTag.ROWSPERSTRIP, rgb.Height);
-            tiff.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
-            tiff.SetField(TiffTag.PAGENUMBER, i, pages.Count);
-            tiff.SetField(TiffTag.XRESOLUTION, image.Metadata.HorizontalResolution);
-            tiff.SetField(TiffTag.YRESOLUTION, image.Metadata.VerticalResolution);
-            tiff.SetField(TiffTag.RESOLUTIONUNIT, image.Metadata.ResolutionUnits == SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerCentimeter ? ResUnit.CENTIMETER : ResUnit.INCH);
-
-            var pixels = new byte[rgb.Width * rgb.Height * 3];
-            rgb.CopyPixelDataTo(pixels);
-            for (int y = 0; y < rgb.Height; y++)
+            for (int i = 1; i < pages.Count; i++)
             {
-                tiff.WriteScanline(pixels, y * rgb.Width * 3, y, 0);
+                using var nextImage = LoadAndRotate(pages[i].ImagePath, pages[i].Rotation);
+                firstImage.Frames.AddFrame(nextImage.Frames.RootFrame);
             }
-
-            tiff.WriteDirectory();
         }
+
+        firstImage.SaveAsTiff(outputPath, tiffEncoder);
 
         return outputPath;
     }
