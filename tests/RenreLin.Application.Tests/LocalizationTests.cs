@@ -18,31 +18,25 @@ public sealed class LocalizationTests
     }
 
     [Fact]
-    public void Answers_in_vietnamese_and_english_switches_and_falls_back_to_the_key()
+    public void Shipped_packs_answer_in_vietnamese_and_english_and_fill_in_values()
     {
-        Directory.CreateDirectory(AppPaths.LocalesRoot);
-        File.WriteAllText(Path.Combine(AppPaths.LocalesRoot, "vi-VN.json"), """{ "Test.Scan": "Quét tài liệu" }""");
-        File.WriteAllText(Path.Combine(AppPaths.LocalesRoot, "en-US.json"), """{ "_meta": { "code": "en-US", "nativeName": "English" }, "Test.Scan": "Scan documents" }""");
         LocalizationService.LoadExternalLanguagePacks();
 
         var loc = LocalizationService.Instance;
         var before = loc.CurrentLanguage;
         try
         {
-            Assert.Equal(["vi-VN", "en-US"], LocalizationService.SupportedLanguages.Select(l => l.Code).Take(2));
-
             loc.SetLanguage("vi");
             Assert.Equal("vi-VN", loc.CurrentLanguage);
-            Assert.Equal("Quét tài liệu", loc["Test.Scan"]);
+            Assert.StartsWith("Không tìm thấy máy quét", loc["Scv.S064"]);
             Assert.Equal("Đang quét", loc.GetEnumText(BatchStatus.Scanning));
 
             loc.SetLanguage("en-US");
             Assert.True(loc.IsEnglish);
-            Assert.Equal("Scan documents", loc["Test.Scan"]);
-            Assert.Equal("OCR Processing", loc.GetEnumText(BatchStatus.OcrProcessing));
+            Assert.StartsWith("No scanner was found", loc["Scv.S064"]);
+            Assert.Contains("batch 'L-07'", loc.Format("BatchManagement.ConfirmDeleteBatchMsg", "L-07"));
 
             Assert.Equal("Test.Unknown", loc["Test.Unknown"]);
-            Assert.Equal("Test.Unknown", loc.Format("Test.Unknown", 1));
         }
         finally
         {

@@ -72,6 +72,7 @@ public partial class App : System.Windows.Application
 
         // Di chuyển dữ liệu cũ (cũ ở %LocalAppData%\VHDoc) sang vị trí mới.
         AppPaths.TryMigrateLegacyDataIfNeeded();
+        LocalizationService.LoadExternalLanguagePacks();
 
         _dataRoot = AppPaths.DataRoot;
         _dataRootWarning = AppPaths.DataRootWarning;
@@ -90,16 +91,15 @@ public partial class App : System.Windows.Application
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, TwainScannerProvider>();
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, WiaScannerProvider>();
                 services.AddTransient<RenreLin.Scanner.Abstractions.IScannerProvider, IsisScannerProvider>();
-                services.AddSingleton(sp => sp.CreateScope());
-                services.AddSingleton<INavigationViewPageProvider>(sp => new ServiceProviderPageProvider(sp.GetRequiredService<IServiceScope>().ServiceProvider));
+                services.AddSingleton<INavigationViewPageProvider, ServiceProviderPageProvider>();
                 services.AddSingleton<INavigationService, NavigationService>();
                 services.AddSingleton<IContentDialogService, ContentDialogService>();
                 services.AddSingleton<ActiveSessionService>();
                 services.AddSingleton<ScannerStatusService>();
                 services.AddSingleton<TessdataInitializer>();
-                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<UiScaleService>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
+                services.AddSingleton<UiScaleService>();
                 services.AddSingleton<RenreLin.Application.Services.PaddlePackageService>();
-                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<RenreLin.Services.ThemeService>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
+                services.AddSingleton<ThemeService>();
                 services.AddSingleton<RenreLin.Services.UpdateService>();
                 services.AddSingleton<LocalizationService>(LocalizationService.Instance);
 
@@ -128,7 +128,7 @@ public partial class App : System.Windows.Application
                 services.AddTransient<ScanProfilesPage>();
                 services.AddTransient<SeparationProfilesPage>();
 
-                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<MainWindow>(sp.GetRequiredService<IServiceScope>().ServiceProvider));
+                services.AddSingleton<MainWindow>();
             })
             .Build();
 
