@@ -81,6 +81,21 @@ public class ArchivalTests : IDisposable
     }
 
     [Fact]
+    public async Task Sip_package_stores_the_hash_of_its_manifest_file_and_validates()
+    {
+        var file = Path.Combine(_host.Dir, "HS-01.pdf");
+        StorageTestHost.WriteFile(file, 300);
+        using var scope = _host.Services.CreateScope();
+        var packaging = scope.ServiceProvider.GetRequiredService<IOaisPackagingService>();
+
+        var package = await packaging.CreateSipPackageAsync("SIP-01", "Hồ sơ 01", [file], Metadata(Guid.NewGuid(), "Hồ sơ 01", new DateTime(2020, 1, 1), null), "lt", Path.Combine(_host.Dir, "sip"));
+
+        var manifest = File.ReadAllBytes(Path.Combine(package.PackagePath, "manifest-sha256.txt"));
+        Assert.Equal(package.ManifestSha256, Convert.ToHexString(SHA256.HashData(manifest)));
+        Assert.True((await packaging.ValidatePackageAsync(package.PackagePath)).Item1);
+    }
+
+    [Fact]
     public async Task Dsr_erasure_is_deferred_by_a_legal_hold()
     {
         using var scope = _host.Services.CreateScope();

@@ -2,6 +2,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Application.Services;
+using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Domain.Interfaces;
 
@@ -32,6 +33,14 @@ public class ReportTests : IDisposable
             (pages[1].QcStatus, pages[1].OcrConfidence) = (QcStatus.Rejected, 60);
             await repo.UpdateRangeAsync(pages);
         });
+        var other = new Batch { ProjectId = project.Id, Code = "LO-02" };
+        var otherDocument = new Document { BatchId = other.Id, Code = "HS-02", Title = "Hồ sơ HS-02" };
+        await _host.InScopeAsync(async sp =>
+        {
+            await sp.GetRequiredService<IBatchRepository>().AddAsync(other);
+            await sp.GetRequiredService<IDocumentRepository>().AddAsync(otherDocument);
+        });
+        await _host.AddPagesAsync(other, otherDocument, ServicesTestHost.DrawPage("4"));
         var path = Path.Combine(_host.Dir, "reports", "bao_cao.xlsx");
 
         await _host.InScopeAsync(sp => sp.GetRequiredService<ReportService>().ExportDetailedReportXlsxAsync(project.Id, null, null, path));
@@ -39,12 +48,12 @@ public class ReportTests : IDisposable
         var rows = ReadRows(path);
         Assert.Equal(new[] { "BÁO CÁO THỐNG KÊ SỐ HÓA & NGHIỆM THU TÀI LIỆU" }, rows[0]);
         Assert.Equal(project.Name, rows[1][0]);
-        Assert.Contains(rows, r => r.SequenceEqual(new[] { "Sản lượng trang trong kỳ", "3" }));
+        Assert.Contains(rows, r => r.SequenceEqual(new[] { "Sản lượng trang trong kỳ", "4" }));
         Assert.Contains(rows, r => r.SequenceEqual(new[] { "Điểm tin cậy OCR TB", "75.0%" }));
         Assert.Contains(rows, r => r.SequenceEqual(new[] { "Tỷ lệ đạt chuẩn QC", "50.0%" }));
         var line = rows.Single(r => r.Count > 2 && r[2] == batch.Code);
         Assert.Equal(new[] { "1", "3", "1", "1", "0", "33.3", "75.0" }, line.Skip(5).Take(7));
-        Assert.Equal("TỔNG CỘNG", rows[^1][0]);
+        Assert.Equal(("TỔNG CỘNG", "75.0"), (rows[^1][0], rows[^1][11]));
     }
 
     [Fact]

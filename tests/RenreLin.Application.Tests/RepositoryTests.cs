@@ -51,6 +51,7 @@ public class RepositoryTests : IDisposable
         Assert.Equal(new[] { "Excel", "Metadata", "PDF" }, v2.Files.Select(f => f.FileType).Order());
         Assert.Contains("12", v2.MetadataJson);
         Assert.Equal(3, v3.VersionNumber);
+        Assert.Equal(new[] { "Metadata", "PDF" }, v3.Files.Select(f => f.FileType).Order());
         Assert.DoesNotContain("12", v3.MetadataJson);
     }
 

@@ -45,6 +45,7 @@ public sealed class StorageTestHost : IDisposable
         services.AddScoped<IDsrService, DsrService>();
         services.AddScoped<IArchivalService, ArchivalService>();
         services.AddScoped<IFixityService, FixityService>();
+        services.AddScoped<IOaisPackagingService, OaisPackagingService>();
         services.AddSingleton<BackupService>();
         services.AddScoped<StorageAnalyzerService>();
         services.AddScoped<SqliteMaintenanceService>();

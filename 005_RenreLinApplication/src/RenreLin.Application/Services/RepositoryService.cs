@@ -428,7 +428,8 @@ public class RepositoryService
         string author = "Hệ thống",
         Dictionary<string, string>? updatedMetadata = null,
         List<(string FileName, string FilePath, string FileType)>? newFiles = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        bool carryForward = true)
     {
         var effectiveAuthor = string.IsNullOrWhiteSpace(author) ? Environment.UserName : author;
         var doc = await _context.Documents.FindAsync(new object[] { documentId }, ct);
@@ -517,7 +518,7 @@ public class RepositoryService
         }
 
         // 3. Thừa kế (carry-forward) các tệp đính kèm từ version cũ nếu chưa có bản chỉnh sửa/thêm mới cùng loại trong version này
-        if (currentVersion != null)
+        if (currentVersion != null && carryForward)
         {
             foreach (var oldFile in currentVersion.Files)
             {
@@ -676,13 +677,13 @@ public class RepositoryService
         foreach (var oldFile in targetVersion.Files)
         {
             var fullPath = Path.Combine(baseDir, oldFile.FilePath);
-            if (File.Exists(fullPath))
+            if (File.Exists(fullPath) && !string.Equals(oldFile.FileType, "Metadata", StringComparison.OrdinalIgnoreCase))
             {
                 filesToCopy.Add((oldFile.FileName, fullPath, oldFile.FileType));
             }
         }
 
-        var newVersion = await CreateNewVersionAsync(documentId, $"Phục hồi siêu dữ liệu và tệp tin về Phiên bản V{targetVersion.VersionNumber}", author, metadataDict, filesToCopy, ct);
+        var newVersion = await CreateNewVersionAsync(documentId, $"Phục hồi siêu dữ liệu và tệp tin về Phiên bản V{targetVersion.VersionNumber}", author, metadataDict, filesToCopy, ct, carryForward: false);
 
         // Ghi Activity log
         var restoreLog = new ActivityLog

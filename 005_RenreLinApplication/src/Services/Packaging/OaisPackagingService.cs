@@ -89,7 +89,7 @@ public class OaisPackagingService : IOaisPackagingService
 
         // 3. Ghi tệp kê khai toàn vẹn manifest-sha256.txt
         string manifestContent = string.Join(Environment.NewLine, manifestLines);
-        await File.WriteAllTextAsync(Path.Combine(packageFolder, "manifest-sha256.txt"), manifestContent, Encoding.UTF8, ct);
+        await File.WriteAllTextAsync(Path.Combine(packageFolder, "manifest-sha256.txt"), manifestContent, utf8NoBom, ct);
 
         // Mã băm của toàn bộ tệp manifest kiểm soát toàn vẹn gói tin AIP
         var manifestBytes = Encoding.UTF8.GetBytes(manifestContent);

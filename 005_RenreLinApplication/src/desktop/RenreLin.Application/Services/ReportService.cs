@@ -508,7 +508,7 @@ public class ReportService : IDisposable
         }
 
         var totalPassRate = sumTotalPages > 0 ? Math.Round((double)sumApprovedPages / sumTotalPages * 100, 1) : 0;
-        var totalAvgOcr = sortedItems.Count > 0 ? Math.Round(sortedItems.Average(i => i.AvgOcrConfidence), 1) : 0;
+        var totalAvgOcr = stats.AvgOcrConfidence;
 
         var summaryRow = new List<string>
         {
