@@ -138,22 +138,33 @@ public class SeparationTests : IDisposable
         return batch;
     }
 
-    private async Task<(Guid BatchId, Guid SessionId)> ScanAsync(SeparationProfile profile, params string[] files)
+    /// <param name="intoOneDocument">As an import does: the pages stand in one document before the pipeline sees them.</param>
+    private async Task<(Guid BatchId, Guid SessionId)> ScanAsync(SeparationProfile profile, string[] files, bool intoOneDocument = false)
     {
         var batch = await NewBatchAsync();
         using var scope = _services.CreateScope();
+        var pages = files.Select((f, i) => new Page { PageNumber = i + 1, OriginalFilePath = f }).ToList();
+        if (intoOneDocument)
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.Documents.Add(new Document { BatchId = batch.Id, Code = "DOC_0001", PageCount = files.Length, Pages = pages });
+            await db.SaveChangesAsync();
+        }
         var pipeline = scope.ServiceProvider.GetRequiredService<BreakPointPipeline>();
         var session = await pipeline.StartSessionAsync(batch.Id, profile, "PRJ");
         for (var i = 0; i < files.Length; i++)
-            await pipeline.EnqueueAsync(new PageIngestItem { PageId = Guid.NewGuid(), ImageFilePath = files[i], ScanSequence = i });
+            await pipeline.EnqueueAsync(new PageIngestItem { PageId = pages[i].Id, ImageFilePath = files[i], ScanSequence = i });
         await pipeline.FinishAsync();
         return (batch.Id, session.Id);
     }
 
+    /// <summary>As the scan workspace holds the service: resolved in a scope that is disposed at once.</summary>
     private async Task<T> WithStructureAsync<T>(Func<DocumentStructureService, Task<T>> action)
     {
-        using var scope = _services.CreateScope();
-        return await action(scope.ServiceProvider.GetRequiredService<DocumentStructureService>());
+        DocumentStructureService service;
+        using (var scope = _services.CreateScope())
+            service = scope.ServiceProvider.GetRequiredService<DocumentStructureService>();
+        return await action(service);
     }
 
     /// <summary>The batch's current documents, each as its page file names in order.</summary>
@@ -183,8 +194,8 @@ public class SeparationTests : IDisposable
         profile.BlankPageAsSeparator = blankAsSeparator;
         profile.MaxPagesPerDocument = 3;
         var (batchId, sessionId) = await ScanAsync(profile,
-            TextPage("t1"), TextPage("t2"), TextPage("t3"), TextPage("t4"), await SeparatorSheet("sep"),
-            TextPage("t5"), BarcodePage("bc6", "SEP|HS-006"), TextPage("t7"), BlankPage("blank8"), TextPage("t9"));
+            [TextPage("t1"), TextPage("t2"), TextPage("t3"), TextPage("t4"), await SeparatorSheet("sep"),
+            TextPage("t5"), BarcodePage("bc6", "SEP|HS-006"), TextPage("t7"), BlankPage("blank8"), TextPage("t9")]);
 
         var result = await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator"));
 
@@ -199,24 +210,24 @@ public class SeparationTests : IDisposable
     }
 
     [Fact]
-    public async Task Re_split_after_a_profile_change_is_undone_back_to_the_previous_documents()
+    public async Task Imported_pages_split_at_separator_sheets_and_undo_brings_back_the_one_document()
     {
         var profile = SeparationProfileResolver.CreateProjectDefaultProfile("Mặc định", Key);
-        var (batchId, _) = await ScanAsync(profile, TextPage("p1"), TextPage("p2"), TextPage("p3"), TextPage("p4"));
-        Assert.True((await WithStructureAsync(s => s.ReSplitBatchAsync(batchId, profile, "operator"))).Success);
-        Assert.Equal([["p1", "p2", "p3", "p4"]], await DocumentsAsync(batchId));
+        var (batchId, sessionId) = await ScanAsync(profile, [TextPage("p1"), TextPage("p2"), await SeparatorSheet("sep1"), TextPage("p3"),
+            TextPage("p4"), await SeparatorSheet("sep2"), TextPage("p5"), TextPage("p6")], intoOneDocument: true);
+        string[][] imported = [["p1", "p2", "sep1", "p3", "p4", "sep2", "p5", "p6"]];
+        Assert.Equal(imported, await DocumentsAsync(batchId));
 
-        profile.MaxPagesPerDocument = 2;
-        var split = await WithStructureAsync(s => s.ReSplitBatchAsync(batchId, profile, "operator"));
-        Assert.Equal((true, 1), (split.Success, split.DocumentsCreated));
-        Assert.Equal([["p1", "p2"], ["p3", "p4"]], await DocumentsAsync(batchId));
+        var split = await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator", allowCancelIfDestructive: false));
+        Assert.True(split.Success, split.Error);
+        Assert.Equal([["p1", "p2"], ["p3", "p4"], ["p5", "p6"]], await DocumentsAsync(batchId));
 
         var undo = await WithStructureAsync(s => s.UndoLastAsync(batchId, "operator"));
 
         Assert.True(undo.Success, undo.Error);
-        Assert.Equal([["p1", "p2", "p3", "p4"]], await DocumentsAsync(batchId));
+        Assert.Equal(imported, await DocumentsAsync(batchId));
         var journals = await WithStructureAsync(s => s.GetRecentJournalsAsync(batchId, 5));
-        Assert.Equal([StructureOperationType.Undo, StructureOperationType.ReSplit, StructureOperationType.ReSplit],
+        Assert.Equal([StructureOperationType.Undo, StructureOperationType.ReSplit],
             journals.OrderByDescending(j => j.CreatedAt).Select(j => j.OperationType));
     }
 
@@ -224,7 +235,7 @@ public class SeparationTests : IDisposable
     public async Task Manual_break_splits_where_the_operator_set_it_and_survives_a_re_split()
     {
         var profile = SeparationProfileResolver.CreateProjectDefaultProfile("Mặc định", Key);
-        var (batchId, sessionId) = await ScanAsync(profile, TextPage("p1"), TextPage("p2"), TextPage("p3"), TextPage("p4"));
+        var (batchId, sessionId) = await ScanAsync(profile, [TextPage("p1"), TextPage("p2"), TextPage("p3"), TextPage("p4")]);
         await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator"));
         Guid rawPageId;
         using (var scope = _services.CreateScope())

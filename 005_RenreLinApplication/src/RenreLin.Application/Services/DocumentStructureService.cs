@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Barcode;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
@@ -18,28 +19,43 @@ namespace RenreLin.Application.Services;
 /// </summary>
 public class DocumentStructureService
 {
-    private readonly AppDbContext _db;
-    private readonly IDocumentStructureJournalRepository _journals;
+    private readonly IServiceScopeFactory _scopeFactory;
     private readonly SeparationRuleEngine _ruleEngine;
+    private readonly AsyncLocal<IServiceProvider?> _operation = new();
 
-    public DocumentStructureService(AppDbContext db, IDocumentStructureJournalRepository journals, SeparationRuleEngine ruleEngine)
+    public DocumentStructureService(IServiceScopeFactory scopeFactory, SeparationRuleEngine ruleEngine)
     {
-        _db = db;
-        _journals = journals;
+        _scopeFactory = scopeFactory;
         _ruleEngine = ruleEngine;
     }
 
-    public async Task<ReconcilePlan> PreviewReSplitAsync(Guid sessionId, SeparationProfile profile, CancellationToken ct = default)
+    private AppDbContext _db => _operation.Value!.GetRequiredService<AppDbContext>();
+    private IDocumentStructureJournalRepository _journals => _operation.Value!.GetRequiredService<IDocumentStructureJournalRepository>();
+
+    /// <summary>
+    /// Runs one operation on a scope (and DbContext) of its own: the scan workspace keeps this service
+    /// after the scope that resolved it is gone. Calls made inside an operation share its scope.
+    /// </summary>
+    private async Task<T> InOperationAsync<T>(Func<Task<T>> operation)
+    {
+        if (_operation.Value is not null)
+            return await operation();
+        using var scope = _scopeFactory.CreateScope();
+        _operation.Value = scope.ServiceProvider;
+        return await operation();
+    }
+
+    public Task<ReconcilePlan> PreviewReSplitAsync(Guid sessionId, SeparationProfile profile, CancellationToken ct = default) => InOperationAsync(async () =>
     {
         var session = await _db.ScanSessions.AsNoTracking().FirstOrDefaultAsync(s => s.Id == sessionId, ct)
             ?? throw new InvalidOperationException($"Không tìm thấy phiên quét {sessionId}.");
         return await BuildPlanAsync(session.BatchId, [session], profile, ct);
-    }
+    });
 
-    public async Task<ReconcilePlan> PreviewBatchReSplitAsync(Guid batchId, SeparationProfile profile, CancellationToken ct = default)
-        => await BuildPlanAsync(batchId, await BatchSessionsAsync(batchId, ct), profile, ct);
+    public Task<ReconcilePlan> PreviewBatchReSplitAsync(Guid batchId, SeparationProfile profile, CancellationToken ct = default)
+        => InOperationAsync(async () => await BuildPlanAsync(batchId, await BatchSessionsAsync(batchId, ct), profile, ct));
 
-    public async Task<StructureApplyResult> ApplyPlanAsync(
+    public Task<StructureApplyResult> ApplyPlanAsync(
         Guid batchId,
         Guid sessionId,
         ReconcilePlan plan,
@@ -47,38 +63,38 @@ public class DocumentStructureService
         string? performedByUsername = null,
         string? operationNote = null,
         CancellationToken ct = default,
-        bool isAutomatic = false)
+        bool isAutomatic = false) => InOperationAsync(async () =>
     {
         if (isAutomatic && plan.RequiresConfirmation)
             return NeedsConfirmation(plan);
         return await ApplyCoreAsync(batchId, sessionId, [sessionId], plan, operationType, performedByUsername, operationNote, null, ct);
-    }
+    });
 
-    public async Task<StructureApplyResult> ReSplitAsync(
+    public Task<StructureApplyResult> ReSplitAsync(
         Guid sessionId,
         Guid batchId,
         SeparationProfile profile,
         string? operatorName = null,
         string? note = null,
         CancellationToken ct = default,
-        bool allowCancelIfDestructive = true)
+        bool allowCancelIfDestructive = true) => InOperationAsync(async () =>
     {
         var plan = await PreviewReSplitAsync(sessionId, profile, ct);
         if (allowCancelIfDestructive && plan.RequiresConfirmation)
             return NeedsConfirmation(plan);
         return await ApplyCoreAsync(batchId, sessionId, [sessionId], plan, StructureOperationType.ReSplit, operatorName, note, null, ct);
-    }
+    });
 
     /// <param name="allowCancel">The operator accepted that documents holding user data lose all their pages (archived).</param>
     /// <param name="allowConfirmedShrink">The operator accepted that documents holding user data change their pages.</param>
-    public async Task<StructureApplyResult> ReSplitBatchAsync(
+    public Task<StructureApplyResult> ReSplitBatchAsync(
         Guid batchId,
         SeparationProfile profile,
         string? operatorName = null,
         string? note = null,
         CancellationToken ct = default,
         bool allowCancel = false,
-        bool allowConfirmedShrink = false)
+        bool allowConfirmedShrink = false) => InOperationAsync(async () =>
     {
         var sessions = await BatchSessionsAsync(batchId, ct);
         var plan = await BuildPlanAsync(batchId, sessions, profile, ct);
@@ -87,10 +103,10 @@ public class DocumentStructureService
             return NeedsConfirmation(plan);
         return await ApplyCoreAsync(batchId, sessions.LastOrDefault()?.Id, sessions.Select(s => s.Id).ToList(), plan,
             StructureOperationType.ReSplit, operatorName, note, null, ct);
-    }
+    });
 
     /// <summary>Restores the structure from before the latest operation not yet undone.</summary>
-    public async Task<StructureApplyResult> UndoLastAsync(Guid batchId, string? operatorName = null, CancellationToken ct = default)
+    public Task<StructureApplyResult> UndoLastAsync(Guid batchId, string? operatorName = null, CancellationToken ct = default) => InOperationAsync(async () =>
     {
         var journal = await _journals.GetLastUndoableAsync(batchId, ct);
         if (journal?.BeforeJson is null)
@@ -183,17 +199,17 @@ public class DocumentStructureService
             JournalId = undo.Id,
             PagesMoved = journal.PagesMoved,
         };
-    }
+    });
 
     public Task<IReadOnlyList<DocumentStructureJournal>> GetRecentJournalsAsync(Guid batchId, int take = 20, CancellationToken ct = default)
-        => _journals.GetRecentByBatchAsync(batchId, take, ct);
+        => InOperationAsync(() => _journals.GetRecentByBatchAsync(batchId, take, ct));
 
     /// <summary>
     /// Records the operator's break (or join) before a page. With <paramref name="persistToDatabase"/> the
     /// documents are re-split at once (journaled, undoable); otherwise only the boundary is stored and the
     /// running break-point pipeline's re-split picks it up.
     /// </summary>
-    public async Task<StructureApplyResult> SetManualBreakAsync(
+    public Task<StructureApplyResult> SetManualBreakAsync(
         Guid sessionId,
         Guid batchId,
         Guid rawPageId,
@@ -201,7 +217,7 @@ public class DocumentStructureService
         string? user = null,
         bool persistToDatabase = true,
         SeparationProfile? profile = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default) => InOperationAsync(async () =>
     {
         var rawPages = await _db.RawPages.AsNoTracking()
             .Where(r => r.ScanSessionId == sessionId)
@@ -247,7 +263,7 @@ public class DocumentStructureService
         var plan = await BuildPlanAsync(batchId, [session], profile, ct);
         return await ApplyCoreAsync(batchId, sessionId, [sessionId], plan,
             isBreak ? StructureOperationType.ManualSplit : StructureOperationType.ManualMerge, user, boundary.Reason, before, ct);
-    }
+    });
 
     // ----------------------------------------------------------------
     // Planning
@@ -593,9 +609,10 @@ public class DocumentStructureService
 
     private async Task<(List<Document> Docs, List<Page> Pages)> LoadBatchAsync(Guid batchId, CancellationToken ct)
     {
-        var docs = await _db.Documents.Where(d => d.BatchId == batchId).ToListAsync(ct);
+        // Soft-deleted documents and pages too: undo and re-split bring them back.
+        var docs = await _db.Documents.IgnoreQueryFilters().Where(d => d.BatchId == batchId).ToListAsync(ct);
         var docIds = docs.Select(d => d.Id).ToList();
-        var pages = await _db.Pages.Where(p => docIds.Contains(p.DocumentId)).ToListAsync(ct);
+        var pages = await _db.Pages.IgnoreQueryFilters().Where(p => docIds.Contains(p.DocumentId)).ToListAsync(ct);
         return (docs, pages);
     }
 
