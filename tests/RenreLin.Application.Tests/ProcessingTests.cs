@@ -43,7 +43,7 @@ public class ProcessingTests : IDisposable
     {
         var (_, batch, document) = await _host.CreateDocumentAsync();
         var page = (await _host.AddPagesAsync(batch, document, ServicesTestHost.DrawPage()))[0];
-        var profile = new ProcessingProfile { BlankPageAction = action };
+        var profile = new ProcessingProfile { BlankPageAction = action, EnabledSteps = ImageProcessingStep.BlankPageDetection };
 
         await _host.InScopeAsync(sp => sp.GetRequiredService<ImageProcessingService>()
             .ProcessPageAsync(page, _host.StoragePath, batch.Code, profile, runQc: true));

@@ -122,7 +122,7 @@ public enum ImageProcessingStep
     DetectOrientation = OrientationDetection,
     Contrast = ContrastEnhancement,
     Quality = QualityAnalysis,
-    QualityCheck = QualityAnalysis,
+    QualityCheck = BlankPageDetection,
     AutoRotate = OrientationDetection,
     Binarize = Binarization,
     ContrastBrightness = ContrastEnhancement,
