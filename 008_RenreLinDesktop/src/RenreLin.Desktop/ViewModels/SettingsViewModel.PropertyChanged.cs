@@ -127,13 +127,22 @@ public partial class SettingsViewModel
             return;
         }
 
+        // Lưu mã chế độ (như LoadSettingsAsync đọc lại và ExtractionEngineRegistry dùng), không lưu nhãn hiển thị
+        var loc = LocalizationService.Instance;
+        var modeId = value == loc["SetV.S049"] ? "Gemini"
+            : value == loc["SetV.S007"] ? "LocalOllama"
+            : value == loc["SetV.S121"] ? "SAD-KIE"
+            : value == loc["SetV.S009"] ? "LocalAI"
+            : value == loc["SetV.S008"] ? "ServerCloud"
+            : "Auto";
+
         _ = Task.Run(async () =>
         {
             try
             {
                 await _appSettingsService.SetValueAsync(
                     "ExtractionEngineMode",
-                    value).ConfigureAwait(false);
+                    modeId).ConfigureAwait(false);
             }
             catch
             {

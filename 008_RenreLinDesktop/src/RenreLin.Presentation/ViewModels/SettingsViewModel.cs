@@ -194,7 +194,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly ScannerService _scannerService;
 
     [ObservableProperty]
-    private ObservableCollection<string> _scanners;
+    private ObservableCollection<string> _scanners = [];
 
     [ObservableProperty]
     private string? _selectedScanner;
@@ -232,7 +232,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly RenreLin.Application.Services.PaddlePackageService _paddlePackageService;
 
     [ObservableProperty]
-    private ObservableCollection<string> _ocrEngines;
+    private ObservableCollection<string> _ocrEngines = ["Tesseract OCR (Local)", "PaddleOCR (Local Service)"];
 
     [ObservableProperty]
     private string? _selectedOcrEngine;
@@ -275,7 +275,8 @@ public partial class SettingsViewModel : ObservableObject
 
     // Extraction Strategy Card
     [ObservableProperty]
-    private ObservableCollection<string> _extractionModeOptions;
+    private ObservableCollection<string> _extractionModeOptions =
+        [LocalizationService.Instance["SetV.S126"], LocalizationService.Instance["SetV.S049"], LocalizationService.Instance["SetV.S007"], LocalizationService.Instance["SetV.S121"], LocalizationService.Instance["SetV.S009"], LocalizationService.Instance["SetV.S008"]];
 
     [ObservableProperty]
     private string _selectedExtractionMode;
@@ -294,7 +295,7 @@ public partial class SettingsViewModel : ObservableObject
     private string _advancedAiToggleText;
 
     [ObservableProperty]
-    private string _selectedNavCategory;
+    private string _selectedNavCategory = "General";
 
     [ObservableProperty]
     private string? _searchSettingsText;
@@ -306,7 +307,7 @@ public partial class SettingsViewModel : ObservableObject
     private bool _hasNoSearchResults;
 
     [ObservableProperty]
-    private ObservableCollection<SettingSearchItem> _searchResults;
+    private ObservableCollection<SettingSearchItem> _searchResults = [];
 
     [ObservableProperty]
     private SettingSearchItem? _selectedSearchResult;
@@ -321,14 +322,51 @@ public partial class SettingsViewModel : ObservableObject
     private string _searchResultsCountText;
 
     // Hard-coded searchable settings database
-    private static readonly List<SettingSearchItem> AllSearchableSettings;
+    private static readonly List<SettingSearchItem> AllSearchableSettings = new()
+    {
+        new SettingSearchItem { TitleVi = "Đường dẫn cơ sở dữ liệu", TitleEn = "Database Path", DescriptionVi = "Cấu hình vị trí lưu trữ file SQLite. Nhấn đổi vị trí để chuyển đường dẫn.", DescriptionEn = "Configure where the SQLite file is stored. Click Change Location to move it.", Icon = "Folder24", Keywords = "database sqlite đường dẫn lưu trữ lưu trữ", Section = "Storage & DB", TargetControlName = "StorageGroup" },
+        new SettingSearchItem { TitleVi = "Dọn bớt dự phòng", TitleEn = "Backup File Pruning", DescriptionVi = "Xóa các bản lưu dự phòng (backup) cũ hơn N ngày. Giữ dữ liệu gọn nhẹ.", DescriptionEn = "Auto-delete planning backups older than N days. Keep data lean.", Icon = "Delete24", Keywords = "backup pruning cũ xóa dự phòng dọn bớt", Section = "Storage & DB", TargetControlName = "RetentionSlider" },
+        new SettingSearchItem { TitleVi = "Bộ nhớ đệm Log & Tạm thời", TitleEn = "Log & Temporary Storage", DescriptionVi = "Quản lý các file log hệ thống và thư mục chứa file PDF, ảnh tạm thời.", DescriptionEn = "Manage system log files, temporary PDF caches, and log directories.", Icon = "AccessTime24", Keywords = "log temp cache bộ nhớ đệm file tạm", Section = "Storage & DB", TargetControlName = "StorageGroup" },
+        new SettingSearchItem { TitleVi = "Loại thiết bị & Giao thức", TitleEn = "Device Type & Protocol", DescriptionVi = "Chọn loại thiết bị quét (Máy quét chuyên dụng, Camera USB) và giao tiếp TWAIN/WIA.", DescriptionEn = "Select scanner device type (Dedicated Scanner, USB Camera) and TWAIN/WIA protocol.", Icon = "DocumentAdd24", Keywords = "loại thiết bị giao thức quét scanner camera usb twain wia", Section = "Hardware Configuration", TargetControlName = "ScannersList" },
+        new SettingSearchItem { TitleVi = "Thiết bị quét", TitleEn = "Scanner Device", DescriptionVi = "Danh sách thiết bị quét máy quét và máy chụp hình, nút Làm mới.", DescriptionEn = "List of scanners and cameras, refresh button.", Icon = "DocumentAdd24", Keywords = "thiết bị scanner máy chụp hình camera làm mới quét", Section = "Hardware Configuration", TargetControlName = "ScannersList" },
+        new SettingSearchItem { TitleVi = "Độ phân giải quét", TitleEn = "Scan Resolution", DescriptionVi = "Độ phân giải quét DPI (Mặc định: 300 DPI tối ưu cho OCR).", DescriptionEn = "Scan resolution DPI (Default: 300 DPI optimized for OCR).", Icon = "Settings24", Keywords = "dpi độ phân giải quét", Section = "Hardware Configuration", TargetControlName = "ResolutionsCombobox" },
+        new SettingSearchItem { TitleVi = "Tự động chỉnh nghiêng", TitleEn = "Auto-Deskew (OpenCV)", DescriptionVi = "Deskew - Tự động chỉnh nghiêng ảnh (bù trừ lỗi đặt giấy lệch).", DescriptionEn = "Automatically correct skewed images (compensates for paper placement errors).", Icon = "AlignLeft24", Keywords = "deskew nghiêng thẳng opencv tự động chỉnh", Section = "Hardware Configuration", TargetControlName = "DeskewToggle" },
+        new SettingSearchItem { TitleVi = "Tự động cắt ảnh", TitleEn = "Auto-Crop (OpenCV)", DescriptionVi = "Crop - Tự động cắt bỏ viền nhiễu và khoảng trắng không có giá trị.", DescriptionEn = "Automatically remove noisy borders and non-content whitespace.", Icon = "FullScreenMaximize24", Keywords = "crop cắt xén khoảng trắng viền opencv tự động cắt", Section = "Hardware Configuration", TargetControlName = "CropToggle" },
+        new SettingSearchItem { TitleVi = "Loại bỏ trang trắng", TitleEn = "Blank Page Removal", DescriptionVi = "Tự động xóa các trang trắng không có nội dung chữ.", DescriptionEn = "Automatically remove blank pages with no textual content.", Icon = "Delete24", Keywords = "trang trắng loại bỏ blank white empty xóa", Section = "Hardware Configuration", TargetControlName = "BlankPageToggle" },
+        new SettingSearchItem { TitleVi = "Công cụ", TitleEn = "OCR Engine", DescriptionVi = "Chọn công cụ xử lý nhận diện chữ (Tesseract VietOCR tối ưu cho Việt Nam).", DescriptionEn = "Select OCR text recognition tool (Tesseract VietOCR optimized for Vietnam).", Icon = "ScanText24", Keywords = "ocr nhận diện chữ tesseract vietocr", Section = "OCR & Extraction", TargetControlName = "EnginesCombobox" },
+        new SettingSearchItem { TitleVi = "Ngưỡng nhận diện", TitleEn = "Confidence Threshold", DescriptionVi = "Ngưỡng chất lượng nhận diện chữ (Mặc định: 85%).", DescriptionEn = "Quality threshold for text recognition (Default: 85%).", Icon = "Star24", Keywords = "confidence ngưỡng phần trăm tin cậy", Section = "OCR & Extraction", TargetControlName = "ConfidenceCombobox" },
+        new SettingSearchItem { TitleVi = "Thông số máy chủ", TitleEn = "Hardware Stats", DescriptionVi = "Thông số tài nguyên máy chủ để đánh giá mô hình OCR nội bộ.", DescriptionEn = "Hardware specs to evaluate internal OCR models.", Icon = "Devices24", Keywords = "cpu ram gpu directml phần cứng thông số máy chủ", Section = "OCR & Extraction", TargetControlName = "RecommendedTierBadge" },
+        new SettingSearchItem { TitleVi = "Chế độ trích xuất", TitleEn = "Extraction Mode", DescriptionVi = "Chọn Hybrid (Ngoại tuyến + Trực tuyến), Local-only, hoặc Cloud-only.", DescriptionEn = "Select Hybrid (Offline + Online), Local-only, or Cloud-only.", Icon = "Location24", Keywords = "hybrid local lai cloud mode trích xuất chế độ", Section = "OCR & Extraction", TargetControlName = "ExtractionModeCombobox" },
+        new SettingSearchItem { TitleVi = "Google Gemini API", TitleEn = "Google Gemini API Key", DescriptionVi = "Khóa API để kết nối với mô hình AI Google Gemini trực tuyến.", DescriptionEn = "API key to connect to online Google Gemini AI model.", Icon = "CloudDatabase24", Keywords = "gemini api key cloud đám mây ai google", Section = "OCR & Extraction", TargetControlName = "GeminiApiKeyBox" },
+        new SettingSearchItem { TitleVi = "Trạng thái chạy ngầm", TitleEn = "Ollama Runner Status", DescriptionVi = "Trạng thái dịch vụ Ollama ngầm và tải mô hình Local LLM ngoại tuyến.", DescriptionEn = "Status of background Ollama runner and offline Local LLM models.", Icon = "BotAdd24", Keywords = "ollama local runner chạy ngầm llm model ngoại tuyến kéo mẻ tải mô hình", Section = "OCR & Extraction", TargetControlName = "SelectedRecommendedModelInfoBorder" },
+        new SettingSearchItem { TitleVi = "Tùy chọn nâng cao", TitleEn = "Advanced Configuration", DescriptionVi = "Cấu hình nâng cao cho OCR và Google AI, Ollama.", DescriptionEn = "Advanced OCR and Google AI, Ollama configuration.", Icon = "Settings24", Keywords = "nâng cao tùy chọn cấu hình", Section = "OCR & Extraction", TargetControlName = "AdvancedAiConfigStackPanel" },
+        new SettingSearchItem { TitleVi = "Cấu hình lưu trữ", TitleEn = "Document Storage", DescriptionVi = "Thông tin thư mục dự án, tổng dung lượng và khám phá thư mục an toàn.", DescriptionEn = "Project folder information, total storage capacity, and safe folder exploration.", Icon = "DocumentSearch24", Keywords = "lưu trữ thư mục lưu dự án dung lượng", Section = "License Management", TargetControlName = "OpenStorageFolderButton" },
+        new SettingSearchItem { TitleVi = "Phân tích dung lượng", TitleEn = "Storage Analyzer", DescriptionVi = "Phân tích, gợi ý và dọn dẹp dung lượng đĩa theo lượt chọn lựa riêng biệt.", DescriptionEn = "Analyze, suggest, and clean disk space with custom selection paging.", Icon = "DataBarVertical24", Keywords = "phân tích dung lượng dọn dẹp", Section = "Storage & DB", TargetControlName = "ProjectStorageFoldersSummaryText" },
+        new SettingSearchItem { TitleVi = "Mã định danh máy (FID)", TitleEn = "Machine ID (FID)", DescriptionVi = "Mã phần cứng ẩn danh dùng để kích hoạt bản quyền phần mềm trọn đời.", DescriptionEn = "Anonymous hardware ID used for lifetime license activation.", Icon = "Device24", Keywords = "machine id fid định danh máy", Section = "License Management", TargetControlName = "MachineIdTextBox" },
+        new SettingSearchItem { TitleVi = "Mã sản phẩm (Key)", TitleEn = "Product Key", DescriptionVi = "Mã sản phẩm duy nhất dùng để kích hoạt phần mềm vĩnh viễn.", DescriptionEn = "Unique product code to license the software permanently.", Icon = "Key24", Keywords = "product key serial mã sản phẩm khóa", Section = "License Management", TargetControlName = "ProductKeyTextBox" },
+        new SettingSearchItem { TitleVi = "Tra cứu khách hàng", TitleEn = "Customer Name", DescriptionVi = "Tra cứu tên doanh nghiệp/khách hàng đang kích hoạt.", DescriptionEn = "Look up the activated commercial/customer name.", Icon = "Person24", Keywords = "customer khách hàng tên tra cứu", Section = "License Management", TargetControlName = "CustomerNameTextBlock" },
+        new SettingSearchItem { TitleVi = "Trạng thái & Kích hoạt", TitleEn = "Status & Activation", DescriptionVi = "Tổng số máy đang dùng, trạng thái License, Ngày cấp, và Mã SKU.", DescriptionEn = "Total machines registered, License Status, Issue Date, and SKU Code.", Icon = "LayerPerson24", Keywords = "trạng thái sku kích hoạt ngày cấp total máy", Section = "License Management", TargetControlName = "LicenseStatusText" },
+        new SettingSearchItem { TitleVi = "Số ngày & Hạn sử dụng", TitleEn = "Validity & Expiration", DescriptionVi = "Số ngày còn hiệu lực và mốc thời gian hết hạn của giấy phép.", DescriptionEn = "Validity days and expiration date of the license.", Icon = "DateTime24", Keywords = "hạn sử dụng ngày hết hạn valid day", Section = "License Management", TargetControlName = "ExpirationDateText" },
+        new SettingSearchItem { TitleVi = "Tính năng có sẵn", TitleEn = "Available Features", DescriptionVi = "Các module xử lý bổ sung được mở khóa theo gói bản quyền.", DescriptionEn = "Additional processing modules unlocked by commercial license.", Icon = "ShieldCheckmark24", Keywords = "features tính năng mở khóa module", Section = "License Management", TargetControlName = "FeaturesText" },
+        new SettingSearchItem { TitleVi = "Sao lưu", TitleEn = "Backup", DescriptionVi = "Sao lưu, phục hồi dữ liệu", DescriptionEn = "Backup, restore data", Icon = "Database24", Keywords = "sao lưu backup phục hồi dữ liệu", Section = "Storage & DB", TargetControlName = "StorageFoldersSummaryText" },
+        new SettingSearchItem { TitleVi = "Phiên bản hiện tại", TitleEn = "Current Version", DescriptionVi = "Cập nhật ứng dụng", DescriptionEn = "Update application", Icon = "Apps24", Keywords = "update version cập nhật phiên bản", Section = "Updates", TargetControlName = "CheckForUpdatesButton" },
+        new SettingSearchItem { TitleVi = "Đồng bộ dữ liệu", TitleEn = "Data Synchronization", DescriptionVi = "Cấu hình chế độ vận hành và Đồng bộ dữ liệu lên máy chủ tập trung, trung tâm. Hiển thị trạng thái kết nối và số lô tin cần đẩy.", DescriptionEn = "Configure operation mode and synchronize data to central server. Shows connection status and pending batch count.", Icon = "DatabaseSearch24", Keywords = "đồng bộ sync server tập trung kết nối api key lô đẩy", Section = "Data Synchronization", TargetControlName = "ServerUrlTextBox" },
+        new SettingSearchItem { TitleVi = "Chế độ vận hành", TitleEn = "Operation Mode", DescriptionVi = "Chọn Standalone hoặc Tập trung.", DescriptionEn = "Select Standalone or Centralized.", Icon = "SlideSettings24", Keywords = "standalone tập trung mode chế độ vận hành", Section = "Data Synchronization", TargetControlName = "OperationModeComboBox" },
+        new SettingSearchItem { TitleVi = "Cấu hình máy chủ", TitleEn = "Server Configuration", DescriptionVi = "Cài đặt kết nối HTTPS của ứng dụng đến máy chủ lưu trữ.", DescriptionEn = "HTTPS connection configuration to storage server.", Icon = "Link24", Keywords = "server cấu hình kết nối https workstation name máy trạm", Section = "Data Synchronization", TargetControlName = "ServerUrlTextBox" },
+        new SettingSearchItem { TitleVi = "Khóa API (API Key)", TitleEn = "API Key", DescriptionVi = "Mã bảo mật xác thực quyền hạn đồng bộ của máy trạm.", DescriptionEn = "Security token for workstation synchronization authorization.", Icon = "Key24", Keywords = "api key khóa xác thực bảo mật", Section = "Data Synchronization", TargetControlName = "ApiKeyPasswordBox" },
+        new SettingSearchItem { TitleVi = "Giao diện sáng tối & Ngôn ngữ", TitleEn = "Light/Dark Theme & Language", DescriptionVi = "Tùy chỉnh giao diện sáng tối và ngôn ngữ Tiếng Việt / Tiếng Anh.", DescriptionEn = "Customize light/dark theme and Vietnamese / English language.", Icon = "CellularData24", Keywords = "giao diện chế độ tối sáng tối sáng ngôn ngữ tiếng anh tiếng việt brand", Section = "Preferences", TargetControlName = "SegmentedControlGrid" },
+        new SettingSearchItem { TitleVi = "Kích thước hiển thị", TitleEn = "UI Scale", DescriptionVi = "Tùy chỉnh kích thước hiển thị của giao diện ứng dụng.", DescriptionEn = "Customize application UI scale.", Icon = "ScaleFill24", Keywords = "ui scale kích thước hiển thị zoom phóng to thu nhỏ", Section = "Preferences", TargetControlName = "UiScaleSegmentedControlGrid" },
+        new SettingSearchItem { TitleVi = "Tùy chọn nhãn dán", TitleEn = "Signature Stamping Options", DescriptionVi = "Tùy chỉnh chế độ đóng dấu/chữ ký Chỉ khi trích xuất xong, Đồng thời khi xử lý / lưu kho OCR hoặc Tùy chỉnh TOÀN BỘ hình ảnh chữ ký.", DescriptionEn = "Customize stamping modes: Only after extraction, Concurrently during OCR, or Customize ENTIRE signature stamping.", Icon = "People24", Keywords = "tùy chọn nhãn dán chữ ký đóng dấu tùy chỉnh toàn bộ", Section = "Digital Signing", TargetControlName = "IsCustomStampModeRadioButton" },
+        new SettingSearchItem { TitleVi = "Số điện thoại ngầm", TitleEn = "Signer Phone (Background)", DescriptionVi = "Số điện thoại cá nhân sử dụng để gọi xác thực giao dịch ngầm qua SIM 4G/5G VNPT-CA, Viettel-CA.", DescriptionEn = "Personal phone number for background authentication transactions via VNPT-CA/Viettel-CA 4G/5G SIM.", Icon = "Call24", Keywords = "số điện thoại ngầm xác thực viettel vnpt ca", Section = "Digital Signing", TargetControlName = "SignerPhoneNumberTextBox" },
+        new SettingSearchItem { TitleVi = "Chọn ảnh hình chữ ký", TitleEn = "Select Signature Image", DescriptionVi = "Chọn đường dẫn hình ảnh chữ ký tùy chỉnh có đuôi .png cho chế độ Tùy chỉnh toàn bộ.", DescriptionEn = "Select custom signature image path (.png) for Full Signature Image Customization.", Icon = "MediaImage24", Keywords = "chọn ảnh chữ ký png đường dẫn tài liệu", Section = "Digital Signing", TargetControlName = "BrowseSignatureImageButton" }
+    };
 
     // Gemini Online Configuration
     [ObservableProperty]
     private string? _geminiApiKey;
 
     [ObservableProperty]
-    private ObservableCollection<string> _geminiModels;
+    private ObservableCollection<string> _geminiModels = [GeminiExtractionEngine.DefaultModel, "gemini-2.5-flash"];
 
     [ObservableProperty]
     private string? _selectedGeminiModel;
@@ -347,13 +385,13 @@ public partial class SettingsViewModel : ObservableObject
     private string? _ollamaServerUrl;
 
     [ObservableProperty]
-    private ObservableCollection<string> _ollamaInstalledModels;
+    private ObservableCollection<string> _ollamaInstalledModels = [];
 
     [ObservableProperty]
     private string? _selectedOllamaModel;
 
     [ObservableProperty]
-    private ObservableCollection<RecommendedModelInfo> _ollamaRecommendedModels;
+    private ObservableCollection<RecommendedModelInfo> _ollamaRecommendedModels = new(LocalAiManager.RecommendedModels);
 
     [ObservableProperty]
     private RecommendedModelInfo? _selectedRecommendedModel;
@@ -564,6 +602,7 @@ public partial class SettingsViewModel : ObservableObject
 
 
     private string _releaseChannel = "stable";
+    public string ReleaseChannel => _releaseChannel;
     private UpdateInfo? _latestVelopackUpdate;
     private string? _primaryUpdateDownloadUrl;
 

@@ -187,6 +187,7 @@ namespace RenreLin.ViewModels
                 LicenseServerUrl = "https://license-server.example/admin"; // Default to online admin server
                 var channel = await _appSettingsService.GetValueAsync("ReleaseChannel");
                 _releaseChannel = string.IsNullOrWhiteSpace(channel) ? "stable" : channel.Trim().ToLowerInvariant();
+                OnPropertyChanged(nameof(ReleaseChannel));
                 CurrentAppVersion = UpdateService.GetCurrentAppVersion();
 
                 // Load Digital Signature Settings (v5.2.0)

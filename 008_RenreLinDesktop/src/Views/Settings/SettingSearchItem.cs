@@ -28,10 +28,48 @@ public class SettingSearchItem
     /// <summary>
     /// Icon Symbol để hiển thị trong danh sách kết quả.
     /// </summary>
-    public Wpf.Ui.Controls.SymbolRegular Icon { get; init; } = Wpf.Ui.Controls.SymbolRegular.Settings24;
+    public string Icon { get; init; } = "Settings24";
 
     /// <summary>
     /// Từ khóa bổ sung để tìm kiếm (không hiển thị).
     /// </summary>
     public string Keywords { get; init; } = string.Empty;
+
+    /// <summary>
+    /// Tiêu đề, mô tả song ngữ: ghi vào Title/Description theo ngôn ngữ hiện tại.
+    /// </summary>
+    public string TitleVi { init { if (!RenreLin.Application.Services.LocalizationService.Instance.IsEnglish) Title = value; } }
+
+    public string TitleEn { init { if (RenreLin.Application.Services.LocalizationService.Instance.IsEnglish) Title = value; } }
+
+    public string DescriptionVi { init { if (!RenreLin.Application.Services.LocalizationService.Instance.IsEnglish) Description = value; } }
+
+    public string DescriptionEn { init { if (RenreLin.Application.Services.LocalizationService.Instance.IsEnglish) Description = value; } }
+
+    /// <summary>
+    /// Nhóm cài đặt: tên hiển thị và danh mục điều hướng tương ứng.
+    /// </summary>
+    public string Section
+    {
+        init
+        {
+            CategoryName = value;
+            CategoryKey = value switch
+            {
+                "Storage & DB" => "Storage",
+                "Hardware Configuration" => "Scanner",
+                "OCR & Extraction" => "OcrAi",
+                "License Management" => "License",
+                "Updates" => "Update",
+                "Data Synchronization" => "Sync",
+                "Digital Signing" => "Signing",
+                _ => "General"
+            };
+        }
+    }
+
+    /// <summary>
+    /// Tên control đích của cài đặt trên trang.
+    /// </summary>
+    public string TargetControlName { get; init; } = string.Empty;
 }
