@@ -836,7 +836,7 @@ namespace RenreLin.ViewModels
                 };
                 SelectedScanProfile.ProcessingConfigJson = System.Text.Json.JsonSerializer.Serialize(processingConfig);
 
-                if (SelectedScanProfile.Id == Guid.Empty)
+                if (await _scanProfileService.GetProfileByIdAsync(SelectedScanProfile.Id) is null)
                 {
                     // New Profile Insert
                     await _scanProfileService.CreateProfileAsync(SelectedScanProfile);
