@@ -73,7 +73,7 @@ public class ProjectService
             Client = client,
             Description = description,
             StoragePath = createdPath,
-            Status = ProjectStatus.Draft,
+            Status = ProjectStatus.Setup,
             StartDate = DateTime.UtcNow
         };
 

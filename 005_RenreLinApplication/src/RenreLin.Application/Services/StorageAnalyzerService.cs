@@ -18,17 +18,10 @@ public class StorageOverview
     public long TotalUsedBytes => DatabaseSizeBytes + ProjectsSizeBytes + TempSizeBytes + LogsSizeBytes + BackupSizeBytes;
     public long DiskFreeBytes { get; init; } = -1;
     public long DiskTotalBytes { get; init; } = -1;
-    public double DiskFreePercent => DiskTotalBytes > 0 && DiskFreeBytes >= 0 ? DiskFreeBytes * 100.0 / DiskTotalBytes : -1;
     public StorageWarningLevel WarningLevel { get; init; }
 
     public string TotalUsedFormatted => StorageAnalyzerService.FormatBytes(TotalUsedBytes);
     public string DiskFreeFormatted => StorageAnalyzerService.FormatBytes(DiskFreeBytes);
-    public string DiskTotalFormatted => StorageAnalyzerService.FormatBytes(DiskTotalBytes);
-    public string DatabaseSizeFormatted => StorageAnalyzerService.FormatBytes(DatabaseSizeBytes);
-    public string ProjectsSizeFormatted => StorageAnalyzerService.FormatBytes(ProjectsSizeBytes);
-    public string TempSizeFormatted => StorageAnalyzerService.FormatBytes(TempSizeBytes);
-    public string LogsSizeFormatted => StorageAnalyzerService.FormatBytes(LogsSizeBytes);
-    public string BackupSizeFormatted => StorageAnalyzerService.FormatBytes(BackupSizeBytes);
 }
 
 /// <summary>Thư mục dữ liệu của dự án đã xóa (IsOrphan = false) hoặc thư mục không thuộc dự án nào (IsOrphan = true).</summary>

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenreLin.Application.Services;
+using RenreLin.Shared.Models;
 using System.Collections.ObjectModel;
 using System.Windows;
 

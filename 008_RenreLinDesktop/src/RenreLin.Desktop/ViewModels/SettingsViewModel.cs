@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Velopack;
+using Velopack.Core;
 using Velopack.Sources;
 namespace RenreLin.ViewModels;
 public partial class SettingsViewModel : ObservableObject

@@ -4,9 +4,11 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using RenreLin.Application.Scanners;
 using RenreLin.Domain;
 using RenreLin.License;
 using RenreLin.Persistence;
+using RenreLin.Shared.Collections;
 
 namespace RenreLin.ViewModels;
 

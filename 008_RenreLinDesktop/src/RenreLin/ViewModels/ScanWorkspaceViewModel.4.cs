@@ -15,6 +15,7 @@ using RenreLin.Scanner.Abstractions;
 using RenreLin.Scanner.Twain;
 using RenreLin.Services;
 using RenreLin.Signing.Abstractions;
+using RenreLin.Worker.Workers;
 
 namespace RenreLin.ViewModels;
 
@@ -112,8 +113,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 Height = newPageHeight,
                 Dpi = capturedDpi,
                 ColorMode = capturedColorMode,
-                OcrStatus = OcrStatus.None,
-                QcStatus = QcStatus.Pending,
+                OcrStatus = OcrStatus.NotStarted,
+                QcStatus = QcStatus.NotError,
             };
             await _pageRepository.AddAsync(newPage);
 
@@ -199,8 +200,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         Height = capturedNewPageHeight,
                         Dpi = capturedDpi,
                         ColorMode = capturedColorMode,
-                        OcrStatus = OcrStatus.None,
-                        QcStatus = QcStatus.Pending,
+                        OcrStatus = OcrStatus.NotStarted,
+                        QcStatus = QcStatus.NotError,
                     };
                     await _pageRepository.AddAsync(newPage);
                 }

@@ -77,12 +77,12 @@ public class ReportService : IDisposable
                 batchesQuery = batchesQuery.Where(b => b.ProjectId == projectId.Value);
             if (fromDate.HasValue)
             {
-                var start = fromDate.Value.Date;
+                var start = fromDate.Value.Date.ToUniversalTime();
                 batchesQuery = batchesQuery.Where(b => b.CreatedAt >= start);
             }
             if (toDate.HasValue)
             {
-                var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                 batchesQuery = batchesQuery.Where(b => b.CreatedAt <= end);
             }
 
@@ -150,12 +150,12 @@ public class ReportService : IDisposable
                 pagesQuery = pagesQuery.Where(p => p.Document.Batch.ProjectId == projectId.Value);
             if (fromDate.HasValue)
             {
-                var start = fromDate.Value.Date;
+                var start = fromDate.Value.Date.ToUniversalTime();
                 pagesQuery = pagesQuery.Where(p => p.CreatedAt >= start);
             }
             if (toDate.HasValue)
             {
-                var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                 pagesQuery = pagesQuery.Where(p => p.CreatedAt <= end);
             }
 
@@ -179,12 +179,12 @@ public class ReportService : IDisposable
                 docsQuery = docsQuery.Where(d => d.Batch.ProjectId == projectId.Value);
             if (fromDate.HasValue)
             {
-                var start = fromDate.Value.Date;
+                var start = fromDate.Value.Date.ToUniversalTime();
                 docsQuery = docsQuery.Where(d => d.CreatedAt >= start);
             }
             if (toDate.HasValue)
             {
-                var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                 docsQuery = docsQuery.Where(d => d.CreatedAt <= end);
             }
             var readyForArchiveDocs = await docsQuery.CountAsync(d => d.RepositoryStatus == RepositoryStatus.SentToRepository || d.RepositoryStatus == RepositoryStatus.Returned || (d.QcStatus == QcStatus.Approved && d.OcrStatus == OcrStatus.Completed), ct);
@@ -216,12 +216,12 @@ public class ReportService : IDisposable
                 pagesQuery = pagesQuery.Where(p => p.Document.Batch.ProjectId == projectId.Value);
             if (fromDate.HasValue)
             {
-                var start = fromDate.Value.Date;
+                var start = fromDate.Value.Date.ToUniversalTime();
                 pagesQuery = pagesQuery.Where(p => p.CreatedAt >= start);
             }
             if (toDate.HasValue)
             {
-                var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                 pagesQuery = pagesQuery.Where(p => p.CreatedAt <= end);
             }
 
@@ -283,12 +283,12 @@ public class ReportService : IDisposable
 
             if (fromDate.HasValue)
             {
-                var start = fromDate.Value.Date;
+                var start = fromDate.Value.Date.ToUniversalTime();
                 rejectHistoriesQuery = rejectHistoriesQuery.Where(h => h.CreatedAt >= start);
             }
             if (toDate.HasValue)
             {
-                var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                 rejectHistoriesQuery = rejectHistoriesQuery.Where(h => h.CreatedAt <= end);
             }
 
@@ -333,12 +333,12 @@ public class ReportService : IDisposable
 
                 if (fromDate.HasValue)
                 {
-                    var start = fromDate.Value.Date;
+                    var start = fromDate.Value.Date.ToUniversalTime();
                     rejectedPagesQuery = rejectedPagesQuery.Where(p => p.CreatedAt >= start);
                 }
                 if (toDate.HasValue)
                 {
-                    var end = toDate.Value.Date.AddDays(1).AddTicks(-1);
+                    var end = toDate.Value.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
                     rejectedPagesQuery = rejectedPagesQuery.Where(p => p.CreatedAt <= end);
                 }
 

@@ -7,8 +7,11 @@ using System.Windows;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Enums;
 using RenreLin.Ocr.Abstractions;
+using RenreLin.Persistence.Abstractions;
+using RenreLin.Persistence.Models;
 using RenreLin.Persistence.Repositories;
 using RenreLin.Shared;
+using RenreLin.Shared.Aggregation;
 
 namespace RenreLin.ViewModels
 {

@@ -6,14 +6,19 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using RenreLin.Application.Documents;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
+using RenreLin.Imaging.Rendering;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using System.Windows.Threading;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
+using RenreLin.ViewModels.Messages;
+using RenreLin.ViewModels.Utilities;
+using RenreLin.Extensions;
 
 namespace RenreLin.ViewModels;
 
@@ -21,8 +26,49 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 {
     #region Commands
 
+    [RelayCommand]
+    private void CloseInspector() => IsInspectorOpen = false;
+    [RelayCommand]
+    private void ToggleAdvancedFilters() => IsAdvancedFiltersVisible = !IsAdvancedFiltersVisible;
 
+    [RelayCommand]
+    private async Task LoadDataAsync()
+    {
+        RefreshFilterEnumOptions();
+        HasOcrFailed = false;
+        OcrFailureDetails = string.Empty;
+        try
+        {
+            var projects = await _projectRepository.GetWritableOwnedProjectsForUserAsync(_licenseState.CurrentState?.UserId);
+            
+            Projects = new ObservableCollection<Project> { new Project { Id = Guid.Empty, ProjectName = (string)_localization.GetString("All_Projects") } };
+            foreach (var proj in projects)
+            {
+                Projects.Add(proj);
+            }
+            
+            SelectedProjectFilter = Projects[0];
+            
+            await LoadBatchesForSelectedProjectAsync(SelectedProjectFilter);
+            await LoadDocumentEditTypesAsync();
+            await LoadDocumentsAsync(preserveSelection: false);
+            _loadLog.Info($"Documents loaded: {Documents.Count} item(s).");
+        }
+        catch (Exception ex)
+        {
+            HasOcrFailed = true;
+            OcrFailureDetails = ex.ToString();
+            _loadLog.Error("Documents load failed.", ex);
+            MessageBox.Show(ex.ToString(), "RenreLin.Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
 
+    [RelayCommand]
+    private void ClearDateFilter()
+    {
+        DateFromFilter = null;
+        DateToFilter = null;
+    }
 
     [RelayCommand]
     private async Task SetQuickFilterAsync(string? quickFilter)
@@ -176,7 +222,25 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         }
     }
 
+    [RelayCommand]
+    private async Task FirstPageAsync()
+    {
+        if (CurrentPage > 1)
+        {
+            CurrentPage = 1;
+            await LoadDocumentsAsync();
+        }
+    }
 
+    [RelayCommand]
+    private async Task LastPageAsync()
+    {
+        if (CurrentPage < TotalPages)
+        {
+            CurrentPage = TotalPages;
+            await LoadDocumentsAsync();
+        }
+    }
 
     [RelayCommand]
     private void ToggleSelectAll()
@@ -188,7 +252,16 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
         IsAllSelected = !allSelected;
     }
 
+    [RelayCommand]
+    private void SelectAll()
+    {
+        if (Documents == null || Documents.Count == 0)
+            return;
+        IsAllSelected = true;
+    }
 
+    [RelayCommand]
+    private void DeselectAll() => IsAllSelected = false;
     [RelayCommand]
     private void RotatePreviewClockwise()
     {

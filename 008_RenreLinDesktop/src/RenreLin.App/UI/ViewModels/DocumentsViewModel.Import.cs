@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using RenreLin.Application.Documents;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using Wpf.Ui.Controls;
@@ -13,7 +14,9 @@ using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
+using RenreLin.ViewModels.Utilities;
 using CommunityToolkit.Mvvm.Messaging;
+using RenreLin.ViewModels.Messages;
 
 namespace RenreLin.ViewModels;
 

@@ -226,7 +226,8 @@ public enum ProjectStatus
     InQc,
     Unsigned,
     Partial,
-    Fully
+    Fully,
+    Setup = Draft
 }
 
 /// <summary>QC status.</summary>

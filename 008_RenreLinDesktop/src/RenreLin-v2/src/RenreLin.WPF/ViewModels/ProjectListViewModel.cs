@@ -9,6 +9,8 @@ using System.Windows.Forms;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Enums;
 using RenreLin.Application.Services;
+using RenreLin.Infrastructure.Services;
+using RenreLin.WPF.Services;
 using ApplicationException = System.ApplicationException;
 using MessageBox = RenreLin.WPF.Services.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
