@@ -321,4 +321,37 @@ public class ExportService
             return path;
         }
     }
+
+    /// <summary>Chuyển các tệp PDF sang Word (.docx) vào thư mục xuất; kết quả cho màn hình Tài liệu.</summary>
+    public async Task<WordExportResult> ExportToWordAsync(IReadOnlyList<string> pdfPaths, string outputFolder, string? auditor = null, CancellationToken ct = default)
+    {
+        try
+        {
+            Directory.CreateDirectory(outputFolder);
+            string? outputPath = null;
+            var pageCount = 0;
+            foreach (var pdfPath in pdfPaths)
+            {
+                ct.ThrowIfCancellationRequested();
+                outputPath = await _wordGenerator.ConvertPdfFileToDocxAsync(pdfPath, Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(pdfPath) + ".docx"));
+                using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(pdfPath, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                pageCount += pdf.PageCount;
+            }
+
+            return new WordExportResult { Success = true, OutputFilePath = pdfPaths.Count == 1 ? outputPath : outputFolder, TotalFilesProcessed = pdfPaths.Count, PageCount = pageCount };
+        }
+        catch (Exception ex)
+        {
+            return new WordExportResult { ErrorMessage = ex.Message };
+        }
+    }
+}
+
+public class WordExportResult
+{
+    public bool Success { get; init; }
+    public string? OutputFilePath { get; init; }
+    public int TotalFilesProcessed { get; init; }
+    public int PageCount { get; init; }
+    public string? ErrorMessage { get; init; }
 }

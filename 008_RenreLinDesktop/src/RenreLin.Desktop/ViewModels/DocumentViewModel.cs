@@ -81,6 +81,7 @@ public partial class DocumentViewModelItem : ObservableObject
     public CaptureStatus CaptureStatus => Document.CaptureStatus;
     public ProcessingStatus ProcessingStatus => Document.ProcessingStatus;
     public DateTime CreatedAt => Document.CreatedAt.ToLocalTime();
+    public RetentionEvaluation RetentionEvaluation { get; init; } = new(string.Empty, null, "—");
 
     public void RefreshLanguage()
     {
@@ -102,3 +103,6 @@ public partial class DocumentViewModelItem : ObservableObject
         _onSelectionChanged?.Invoke();
     }
 }
+
+/// <summary>Thời hạn bảo quản của tài liệu: lớp trạng thái dòng, ngày hết hạn, nhãn hiển thị.</summary>
+public record RetentionEvaluation(string RowStateClass, DateTime? ExpiryDate, string StatusLabel);
