@@ -453,8 +453,8 @@ public enum RepositoryStatus
     ReadyForResplit = 7,
     Indexed = 8,
     ReviewRequired = 9,
-    Protocolized = 10,
-    Formalized = 11,
+    Protocolized = Published,
+    Formalized = Published,
     Authentic = 12,
     Floating = 13,
     Other = 14
