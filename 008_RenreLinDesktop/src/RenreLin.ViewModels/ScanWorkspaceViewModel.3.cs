@@ -296,34 +296,17 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         EmergencyStopCommand.NotifyCanExecuteChanged();
     }
 
-
-
-
-
-
-
-
-
-
-
-
-
-
     [RelayCommand]
     private void ToggleAutoScan()
     {
         IsAutoScanEnabled = !IsAutoScanEnabled;
     }
 
-
     [RelayCommand]
     private void ToggleFolderWatch()
     {
         IsFolderWatchEnabled = !IsFolderWatchEnabled;
     }
-
-
-
 
     [RelayCommand]
     private void DismissExportNotification()
@@ -392,8 +375,4 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     {
         await _quickCreateFlow.ConfirmAsync(CancellationToken.None);
     }
-
-
-
-
 }
