@@ -98,35 +98,13 @@ public partial class ScanWorkspaceViewModel
         }
     }
 
-    private string ExtractProcessingState(PageViewModel page, PipelineOperation op)
-    {
-        var steps = new List<PipelineOperation>();
-        if (!string.IsNullOrEmpty(page.ProcessingStepsJson))
-        {
-            try { steps = JsonSerializer.Deserialize<List<PipelineOperation>>(page.ProcessingStepsJson) ?? new List<PipelineOperation>(); } catch { }
-        }
-
-        PushUndoState(page.Id, page.ProcessingStepsJson);
-        if (!IsCumulativeOperation(op.Type))
-        {
-            RemoveExistingStep(steps, op.Type);
-        }
-
-        if (!TryMergeEraseStep(steps, op))
-        {
-            steps.Add(op);
-        }
-
-        page.ProcessingStepsJson = JsonSerializer.Serialize(steps);
-        return page.ProcessingStepsJson;
-    }
-
-    private async Task ProcessFastPreviewStepAsync(string type, Guid pageId, string storagePath, string batchCode, float angle)
+    private async Task ProcessFastPreviewStepAsync(string type, string? filePath, string storagePath, string batchCode, float angle)
     {
         using var scope = _scopeFactory.CreateScope();
         var pageRepo = scope.ServiceProvider.GetRequiredService<IPageRepository>();
         var imgService = scope.ServiceProvider.GetRequiredService<ImageProcessingService>();
-        var page = await pageRepo.GetByIdAsync(pageId);
+        var pageId = SelectedDocumentPages.FirstOrDefault(p => p.FilePath == filePath)?.Id;
+        var page = pageId is null ? null : await pageRepo.GetByIdAsync(pageId.Value);
         if (page == null)
         {
             return;

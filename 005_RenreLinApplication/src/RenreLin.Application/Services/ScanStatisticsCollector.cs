@@ -158,6 +158,17 @@ public sealed class ScanStatisticsCollector
         }
     }
 
+    public void RecordPageOcr(int sequence, Guid? pageId, int? pageNumber, double ocrMs, DateTime completedAt)
+    {
+        lock (_sync)
+        {
+            var page = GetOrCreatePage(sequence);
+            if (pageId.HasValue) page.PageId = pageId;
+            if (pageNumber.HasValue) page.PageNumber = pageNumber;
+            page.OcrDurationMs = Math.Max(0, (long)ocrMs);
+        }
+    }
+
     public void MarkScanStarted(DateTime at)
     {
         lock (_sync) _scanStartedAt ??= at;

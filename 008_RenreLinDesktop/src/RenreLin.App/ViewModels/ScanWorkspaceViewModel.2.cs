@@ -307,6 +307,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 page.PageNumber = pageNum++;
                 await _pageRepository.UpdateAsync(page);
             }
+            doc.PageCount = existingPages.Concat(pagesToMove).Count(p => !p.IsDeleted);
+            await _documentRepository.UpdateAsync(doc);
 
             // Delete the next document
             await _documentRepository.DeleteAsync(nextDoc.Id);

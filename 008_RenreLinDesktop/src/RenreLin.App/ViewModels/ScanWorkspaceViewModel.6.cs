@@ -27,6 +27,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 public partial class DocumentNode : ObservableObject
 {
     [ObservableProperty] private Document _document;
+    public Guid Id => Document.Id;
     [ObservableProperty] private bool _isSelected;
     public ObservableCollection<PageViewModel> Pages { get; }
     public string PageCountDisplay => Application.Services.LocalizationService.Instance.Format("Documents.PageCountFormat", Pages.Count);

@@ -228,7 +228,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             }
 
             // Read BlankPageAction directly from JSON to preserve user's choice (Annotate etc.)
-            if (root.TryGetProperty("BlankPageAction", out var bpa))
+            if (root.TryGetProperty("BlankPageAction", out var bpa) && bpa.ValueKind == JsonValueKind.Number)
             {
                 profile.BlankPageAction = (Domain.Enums.BlankPageAction)bpa.GetInt32();
             }

@@ -546,7 +546,7 @@ namespace RenreLin.ViewModels
 
                             foreach (var target in targetPages)
                             {
-                                var stateJson = ExtractProcessingState(target, op);
+                                var stateJson = ExtractProcessingState(target);
                                 pushRows.Add((target.Id, stateJson));
                             }
 
@@ -565,7 +565,7 @@ namespace RenreLin.ViewModels
                                 {
                                     var chunk = targetPages.Skip(i).Take(chunkSize).ToList();
                                     var tasks = chunk.Select(p =>
-                                        Task.Run(() => ProcessFastPreviewStepAsync("Rotate", p.Id, storagePath, batchCode, angle: angle.Value), imgCt)
+                                        Task.Run(() => ProcessFastPreviewStepAsync("Rotate", p.FilePath, storagePath, batchCode, angle: angle.Value), imgCt)
                                     ).ToList();
                                     await Task.WhenAll(tasks);
                                 }
@@ -609,7 +609,7 @@ namespace RenreLin.ViewModels
                             var latestPage = await pageRepo.GetByIdAsync(targetPageVm.Id, imgCt);
                             if (latestPage != null)
                             {
-                                var stateJson = ExtractProcessingState(targetPageVm, op);
+                                var stateJson = ExtractProcessingState(targetPageVm);
                                 latestPage.ProcessingStepsJson = stateJson;
                                 latestPage.ColorMode = ResolvePagePreservedColorMode(latestPage, null);
                                 
@@ -698,6 +698,30 @@ namespace RenreLin.ViewModels
                     IsScanning = false;
                     IsImageProcessing = false;
                 }
+            }
+
+            // Ghi thao tác op vào danh sách bước xử lý của trang, trả về JSON mới.
+            string ExtractProcessingState(PageViewModel page)
+            {
+                var steps = new List<RenreLin.Imaging.PipelineOperation>();
+                if (!string.IsNullOrEmpty(page.ProcessingStepsJson))
+                {
+                    try { steps = System.Text.Json.JsonSerializer.Deserialize<List<RenreLin.Imaging.PipelineOperation>>(page.ProcessingStepsJson) ?? new List<RenreLin.Imaging.PipelineOperation>(); } catch { }
+                }
+
+                PushUndoState(page.Id, page.ProcessingStepsJson);
+                if (!IsCumulativeOperation(op.Type))
+                {
+                    RemoveExistingStep(steps, op.Type);
+                }
+
+                if (!TryMergeEraseStep(steps, op))
+                {
+                    steps.Add(op);
+                }
+
+                page.ProcessingStepsJson = System.Text.Json.JsonSerializer.Serialize(steps);
+                return page.ProcessingStepsJson;
             }
         }
 

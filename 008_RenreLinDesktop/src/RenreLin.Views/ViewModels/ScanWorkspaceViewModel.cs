@@ -27,12 +27,14 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         _ = AssignSeparationProfileToBatchAsync(value);
     }
 
+    private Task SwitchProjectAsync(Guid projectId) => LoadBatchesAsync(projectId);
+
     partial void OnSelectedProjectChanged(Project? value)
     {
         if (value is not null)
         {
             _activeSessionService.CurrentProject = value;
-            _ = LoadBatchesAsync(value.Id);
+            _ = SwitchProjectAsync(value.Id);
             return;
         }
 

@@ -302,10 +302,17 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     var stampedDpi = SelectedScanProfile?.Resolution > 0 ? SelectedScanProfile.Resolution : 300;
                     // Resolution is read from the file metadata; files without it, or with
                     // values outside 50-2400 DPI, fall back to the profile resolution (300 when unset).
+                    var horizontalDpi = info.Metadata.HorizontalResolution * info.Metadata.ResolutionUnits switch
+                    {
+                        SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerMeter => 0.0254,
+                        SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerCentimeter => 2.54,
+                        _ when ext.Equals(".png", StringComparison.OrdinalIgnoreCase) => 0, // PNG không có pHYs: ImageSharp báo 96 mặc định
+                        _ => 1
+                    };
                     var detectedDpi = info.Metadata.ResolutionUnits != SixLabors.ImageSharp.Metadata.PixelResolutionUnit.AspectRatio
-                        && info.Metadata.HorizontalResolution >= 50
-                        && info.Metadata.HorizontalResolution <= 2400
-                        ? (int)Math.Round(info.Metadata.HorizontalResolution)
+                        && horizontalDpi >= 50
+                        && horizontalDpi <= 2400
+                        ? (int)Math.Round(horizontalDpi)
                         : stampedDpi;
 
                     var vm = await ProcessAndRegisterPageAsync(destPath, newFileName, targetDoc, isFirstPage, width, height, detectedDpi, importCt, true);

@@ -102,6 +102,8 @@ public partial class PageViewModel : ObservableObject
         }
     }
 
+    public string? FilePath => RawBestImagePath;
+
     public string? ThumbnailPath
     {
         get

@@ -23,6 +23,10 @@ namespace RenreLin.ViewModels;
 
 public partial class ScanWorkspaceViewModel
 {
+    private bool _isBrowserUpdatingSelection;
+    private ScanWorkspaceViewModel DataSourcesBrowserViewModel => this;
+    private DocumentNode? SelectedNode { set => SelectedDocumentNode = value; }
+
     [RelayCommand]
     private async Task StartScanAsync()
     {
@@ -215,8 +219,8 @@ public partial class ScanWorkspaceViewModel
 
         await dispatcher.InvokeAsync(() =>
         {
-            var docNode = Documents.FirstOrDefault(d => d.Document.Id == targetDoc.Id);
-            SelectedDocumentNode = docNode;
+            var docNode = Documents.FirstOrDefault(d => d.Id == targetDoc.Id);
+            _isBrowserUpdatingSelection = true; DataSourcesBrowserViewModel.SelectedNode = docNode; _isBrowserUpdatingSelection = false;
         });
 
         // Tiếp nối số thứ tự trang nếu phiên quét diễn ra nhiều lần (đồng bộ dựa trên DB)
@@ -248,9 +252,16 @@ public partial class ScanWorkspaceViewModel
                 processingStopwatch.Stop();
                 if (pageSequences.TryGetValue(page.Id, out var seq))
                 {
+                    var queueWaitMs = 0L;
+                    if (queueEnqueuedAt.TryRemove(page.Id, out var enqueuedAtUtc))
+                    {
+                        queueWaitMs = (long)Math.Max(0d, (processingStartedAtUtc - enqueuedAtUtc).TotalMilliseconds);
+                    }
+
                     var processingMs = result.TotalDuration.TotalMilliseconds > 0
                         ? (long)result.TotalDuration.TotalMilliseconds
                         : processingStopwatch.ElapsedMilliseconds;
+                    statsCollector.RecordQueueWait(seq, queueWaitMs);
                     statsCollector.RecordProcessing(seq, processingMs, result.Success,
                         result.StepResults.Select(s => (s.StepName, (long)s.Duration.TotalMilliseconds)), result.IsBlankPage);
                     UpdateScanStatisticsLive(false);
@@ -260,12 +271,23 @@ public partial class ScanWorkspaceViewModel
                     if (FindPageViewModel(page.Id) is { } p) { p.IsProcessing = false; p.HasProcessingError = false; }
                     UpdateScanProcessingSummary();
                 });
+                // Người gọi tăng processedCount sau khi hàm này xong
+                var done = Volatile.Read(ref processedCount) + 1;
+                var received = Volatile.Read(ref receivedCount);
+                if (done % 2 == 0 || done == received)
+                    dispatcher.BeginInvoke(() => { ScanProgressPercent = 10 + (received > 0 ? (double)done / received : 0) * 80; ScanProgressText = LocalizationService.Instance.Format("spipeI.T005", done, Math.Max(done, received)); });
             }
             catch (OperationCanceledException) { await dispatcher.InvokeAsync(() => { if (FindPageViewModel(page.Id) is { } p) p.IsProcessing = false; UpdateScanProcessingSummary(); }); throw; }
             catch (Exception ex)
             {
                 if (pageSequences.TryGetValue(page.Id, out var seq))
                 {
+                    var queueWaitMs = 0L;
+                    if (queueEnqueuedAt.TryRemove(page.Id, out var enqueuedAtUtc))
+                    {
+                        queueWaitMs = (long)Math.Max(0d, (processingStartedAtUtc - enqueuedAtUtc).TotalMilliseconds);
+                    }
+                    statsCollector.RecordQueueWait(seq, queueWaitMs);
                     statsCollector.RecordProcessing(seq, processingStopwatch.ElapsedMilliseconds, false, Array.Empty<(string, long)>(), false);
                     UpdateScanStatisticsLive(false);
                 }
@@ -330,7 +352,12 @@ public partial class ScanWorkspaceViewModel
                             double totalWaitMs = enqueuedAt.HasValue
                                 ? (DateTime.UtcNow - enqueuedAt.Value).TotalMilliseconds
                                 : 0;
-                            statsCollector.RecordOcr(seq, (long)totalWaitMs, true, null);
+                            statsCollector.RecordPageOcr(
+                                seq,
+                                page.Id,
+                                page.PageNumber,
+                                totalWaitMs,
+                                DateTime.UtcNow);
                         }
                     }).ConfigureAwait(false);
             });
