@@ -470,6 +470,17 @@ namespace RenreLin.Application.Services
             }
         }
 
+        /// <summary>Ghi bản thu nhỏ JPEG (cạnh dài tối đa maxDimension, chất lượng jpegQuality) của ảnh nguồn.</summary>
+        public static Task DownscaleImageAsync(string sourcePath, string destPath, int maxDimension, int jpegQuality, CancellationToken ct = default)
+            => Task.Run(() =>
+            {
+                using var img = OpenCvSharp.Cv2.ImRead(sourcePath, OpenCvSharp.ImreadModes.Color);
+                if (img.Empty()) throw new InvalidOperationException($"Không đọc được ảnh: {sourcePath}");
+                var scale = Math.Min(1.0, maxDimension / (double)Math.Max(img.Width, img.Height));
+                using var resized = img.Resize(new OpenCvSharp.Size(Math.Max(1, (int)(img.Width * scale)), Math.Max(1, (int)(img.Height * scale))), 0, 0, OpenCvSharp.InterpolationFlags.Area);
+                OpenCvSharp.Cv2.ImWrite(destPath, resized, new OpenCvSharp.ImageEncodingParam(OpenCvSharp.ImwriteFlags.JpegQuality, jpegQuality));
+            }, ct);
+
         public async Task<IReadOnlyList<PipelineResult>> ProcessBatchAsync(IReadOnlyList<Page> pages, string projectPath, string batchCode, ProcessingProfile profile, IProgress<(int Current, int Total, string Message)>? progress = null, CancellationToken ct = default)
         {
             var results = new List<PipelineResult>();

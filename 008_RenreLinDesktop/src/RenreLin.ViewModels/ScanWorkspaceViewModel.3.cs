@@ -246,9 +246,9 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     partial void OnCanvasDisplayHeightChanged(double value)
         => RefreshVisualBadgesPlacement();
 
-    partial void OnSelectedMetadataTemplateChanged(MetadataTemplate value)
+    partial void OnSelectedMetadataTemplateChanged(MetadataTemplate? oldValue, MetadataTemplate value)
     {
-        if (_isSynchronizingTemplate || SelectedDocument is null)
+        if (_isSynchronizingTemplate || SelectedDocument is null || value != SelectedMetadataTemplate)
         {
             return;
         }

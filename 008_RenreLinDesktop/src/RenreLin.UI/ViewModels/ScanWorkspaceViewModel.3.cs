@@ -33,8 +33,43 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         ExtractionEngineBadgeTooltip = $"Engine OCR đang đọc: {engine} (cơ sở dữ liệu cục bộ). Mở Cài đặt trang chính để thay đổi.";
     }
 
+    partial void OnSelectedMetadataTemplateChanged(MetadataTemplate? value)
+    {
+        if (value != null && value.RequiresQrFlag && !_licenseManager.IsFeatureAllowed("Barcode"))
+        {
+            string message = _licenseManager.GetFeatureLockReason("Barcode");
+            System.Windows.MessageBox.Show(message, "Giấy phép & Bản quyền", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            StatusText = message;
 
+            // Fall back to the first template that does not require QR
+            var fallback = MetadataTemplates.FirstOrDefault(t => !t.RequiresQrFlag);
+            if (fallback != null)
+            {
+                _selectedMetadataTemplate = fallback;
+                OnPropertyChanged(nameof(SelectedMetadataTemplate));
+            }
+            return;
+        }
 
+        BuildMetadataFields(value);
+        ValidateMetadata();
+        if (SelectedBatch != null)
+        {
+            ScanRows = GetFilteredScanRows(SelectedBatch);
+        }
+    }
+
+    // Trường của mẫu (chưa kèm giá trị); khi có tài liệu, LoadMetadataForDocumentAsync nạp lại kèm giá trị đã lưu.
+    private void BuildMetadataFields(MetadataTemplate? template)
+    {
+        MetadataFields.Clear();
+        foreach (var field in template?.Fields.OrderBy(f => f.SortOrder) ?? Enumerable.Empty<MetadataFieldDefinition>())
+            MetadataFields.Add(new DynamicMetadataField(field, null));
+    }
+
+    private IReadOnlyList<PageViewModel> ScanRows { get; set; } = [];
+
+    private IReadOnlyList<PageViewModel> GetFilteredScanRows(Batch batch) => Pages.ToList();
 
     // ===== Chip điểm ngắt tài liệu (DocumentBreakOverlay) =====
     partial void OnIsAutoDocumentBreakEnabledChanged(bool value)

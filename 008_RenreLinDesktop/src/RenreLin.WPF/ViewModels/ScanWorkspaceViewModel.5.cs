@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using RenreLin.Application.Services;
 
 namespace RenreLin.ViewModels;
 
@@ -310,14 +311,20 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
                     var fileService = sp.GetRequiredService<IStorageService>();
                     string docType = scanDoc.DocumentType ?? "CCCD";
-                    var dto = Path.Combine(fileService.GetOriginalsPath(targetRoot, bCode), $"{docType}_{pId}{Path.GetExtension(originalFilePath)}");
-                    Directory.CreateDirectory(Path.GetDirectoryName(dto)!);
-                    File.Copy(originalFilePath, dto, true);
+                    var dto = fileService.CopyOriginalToStorage(
+                        originalFilePath, 
+                        !string.IsNullOrEmpty(SelectedProject?.ProjectCode) ? SelectedProject.ProjectCode! : SelectedProject?.Code ?? "PRJ", 
+                        !string.IsNullOrEmpty(SelectedProject?.ProjectCode) ? SelectedProject.ProjectCode! : SelectedProject?.Code ?? "PRJ", 
+                        !string.IsNullOrEmpty(SelectedProject?.ProjectLegacyCode) ? SelectedProject.ProjectLegacyCode! : SelectedProject?.Code ?? "PRJ", 
+                        bCode, 
+                        docType, 
+                        pId,
+                        targetRoot);
 
                     if (pageForBg == null || pageForBg.IsDeleted)
                         return;
 
-                    page.OriginalFilePath = dto;
+                    page.OriginalFilePath = dto.RelativePath;
 
                     try
                     {
@@ -327,7 +334,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         var thumbAbsPath = Path.Combine(thumbDir, thumbName);
                         var thumbRelPath = Path.Combine("data", "thumbnails", thumbName).Replace(Path.DirectorySeparatorChar, '/');
 
-                        await Task.Run(() => File.Move(new RenreLin.Imaging.ImagePipeline().GenerateThumbnail(originalFilePath, thumbDir, 450), thumbAbsPath, true), combinedCts.Token);
+                        await ImageProcessingService.DownscaleImageAsync(originalFilePath, thumbAbsPath, 450, 75, combinedCts.Token);
                         page.ThumbnailPath = thumbRelPath;
                     }
                     catch
@@ -371,5 +378,19 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             StatusText = RenreLin.Application.Services.LocalizationService.Instance.Format("ScvI.T020", new object[] { ex.Message });
             return null;
         }
+    }
+}
+
+internal static class StorageServiceCopyExtensions
+{
+    /// <summary>Chép ảnh gốc vào thư mục originals của lô; RelativePath tính từ thư mục lưu trữ dự án.</summary>
+    public static (string FullPath, string RelativePath) CopyOriginalToStorage(this IStorageService storage, string sourcePath,
+        string projectCode, string projectFolderCode, string projectLegacyCode, string batchCode, string docType, Guid pageId, string storageRoot)
+    {
+        var dir = storage.GetOriginalsPath(storageRoot, batchCode);
+        Directory.CreateDirectory(dir);
+        var fullPath = Path.Combine(dir, $"{docType}_{pageId}{Path.GetExtension(sourcePath)}");
+        File.Copy(sourcePath, fullPath, true);
+        return (fullPath, Path.GetRelativePath(storageRoot, fullPath));
     }
 }

@@ -13,6 +13,7 @@ public class MetadataTemplate : BaseEntity
     public string? Description { get; set; }
     public Guid? ProjectId { get; set; }
     public string? SpatialFingerprintJson { get; set; }
+    public bool RequiresQrFlag { get; set; }
     
     [JsonIgnore]
     public Project? Project { get; set; }

@@ -10,6 +10,10 @@ namespace RenreLin.Domain.Entities;
 public class Project : BaseEntity
 {
     public string Code { get; set; } = string.Empty;
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? ProjectCode { get; set; }
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? ProjectLegacyCode { get; set; }
     public string Name { get; set; } = string.Empty;
     public string? Client { get; set; }
     public string? Description { get; set; }
