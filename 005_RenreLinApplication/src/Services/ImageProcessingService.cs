@@ -470,6 +470,10 @@ namespace RenreLin.Application.Services
             }
         }
 
+        /// <summary>Xử lý trang như màn hình quét gọi: mã lô lấy từ metadata của trang.</summary>
+        public Task<PipelineResult> ProcessPageAsync(Page page, ProcessingProfile profile, ScanProfile? scanProfile, PageMetadata metadata, string storageRoot, CancellationToken ct = default)
+            => ProcessPageAsync(page, storageRoot, metadata.BatchCode, profile, true, ct);
+
         /// <summary>Ghi bản thu nhỏ JPEG (cạnh dài tối đa maxDimension, chất lượng jpegQuality) của ảnh nguồn.</summary>
         public static Task DownscaleImageAsync(string sourcePath, string destPath, int maxDimension, int jpegQuality, CancellationToken ct = default)
             => Task.Run(() =>

@@ -156,7 +156,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         {
             Name = "Default",
             EnabledSteps = steps,
-            BlankPageAction = IsAutoBlankPageRemovalEnabled ? Domain.Enums.BlankPageAction.AutoDelete : Domain.Enums.BlankPageAction.Keep,
+            BlankPageAction = IsAutoBlankPageRemovalEnabled ? Domain.Enums.BlankPageAction.Remove : Domain.Enums.BlankPageAction.Keep,
             ScanDpi = SelectedScanProfile?.Resolution ?? 300,
             HoleScope = ResolveHoleScope()
         };
@@ -237,16 +237,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 // Fallback: mapping string action
                 profile.BlankPageAction = SelectedScanProfile.BlankPageAction switch
                 {
-                    "Remove" => Domain.Enums.BlankPageAction.AutoDelete,
+                    "Remove" => Domain.Enums.BlankPageAction.Remove,
                     "Keep" => Domain.Enums.BlankPageAction.Keep,
-                    _ => Domain.Enums.BlankPageAction.Flag
+                    _ => Domain.Enums.BlankPageAction.Annotate
                 };
             }
 
             // If auto blank page removal is active, override to Remove
             if (IsAutoBlankPageRemovalEnabled)
             {
-                profile.BlankPageAction = Domain.Enums.BlankPageAction.AutoDelete;
+                profile.BlankPageAction = Domain.Enums.BlankPageAction.Remove;
             }
         }
         catch
@@ -256,6 +256,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         return profile;
     }
+
+    private readonly ScanProgressState _scanProgress = new();
+
+    private sealed class ScanProgressState
+    {
+        public int CurrentBatchNumber { get; set; }
+    }
+
+    private static System.Windows.Media.ImageSource? CreateThumbnail(string? path)
+        => string.IsNullOrEmpty(path) ? null : RenreLin.Views.Pages.ImageCacheConverter.GetOrLoadImage(path, 120);
 
     private async Task<PageViewModel?> ProcessAndRegisterPageAsync(
         string originalFilePath, 
@@ -300,12 +310,22 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 var pipelineService = _serviceProvider.GetRequiredService<ImageProcessingService>();
                 var profile = GetProcessingProfileForSelectedScanProfile();
 
+                var metadata = new PageMetadata
+                {
+                    ProjectCode = SelectedProject.Code,
+                    DocumentCode = activeDoc.Code,
+                    BatchCode = SelectedBatch.Code,
+                    PageNumber = page.PageNumber,
+                    ActualWidth = page.Width > 0 ? page.Width : 2480,
+                    ActualHeight = page.Height > 0 ? page.Height : 3508
+                };
+
                 var pipelineResult = await pipelineService.ProcessPageAsync(
                     page,
-                    storageRoot,
-                    SelectedBatch.Code,
                     profile,
-                    true,
+                    SelectedScanProfile,
+                    metadata,
+                    storageRoot,
                     ct);
 
                 ct.ThrowIfCancellationRequested();
@@ -318,8 +338,27 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 ct.ThrowIfCancellationRequested();
             }
 
-            page.ThumbnailPath = thumbnailPath ?? page.OriginalFilePath;
-            var pageVm = new PageViewModel(page);
+            var pageVm = new PageViewModel(
+                page, 
+                CreateThumbnail(thumbnailPath ?? page.OriginalFilePath), 
+                _serviceProvider.GetRequiredService<LocalizationService>(),
+                () => PageNamingModes,
+                async (p, newName) =>
+                {
+                    if (p.Page.NamingMode == RenreLin.Domain.Enums.PageNamingMode.AutoContent)
+                    {
+                        p.Page.NamingMode = RenreLin.Domain.Enums.PageNamingMode.AutoSeq;
+                    }
+
+                    p.Page.CustomName = newName;
+                    p.Page.UpdatedAt = DateTime.UtcNow;
+                    p.NamingMode = p.Page.NamingMode;
+                    await _pageRepository.UpdateAsync(p.Page, CancellationToken.None);
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        p.RefreshLocalizedText();
+                    });
+                });
 
             // [IDEA 7] Atomic Collection Update: Add to Pages on the UI thread synchronously to avoid cross-thread deferral loops
             if (System.Windows.Application.Current?.Dispatcher.CheckAccess() == true)
@@ -337,10 +376,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             // [IDEA 3 & 8] OCR queue consolidation and native jobId assignment
             if (IsAutoOcrEnabled && EnsureFeatureAllowed("OcrBasic"))
             {
+                var ocrJobQueue = _serviceProvider.GetRequiredService<OcrJobQueueService>();
                 var ocrService = _serviceProvider.GetRequiredService<OcrService>();
                 var metadataService = _serviceProvider.GetRequiredService<MetadataService>();
 
-                StatusText = $"Đã đưa trang {page.PageNumber} vào hàng đợi OCR tự động...";
+                var jobId = ocrJobQueue.Enqueue(OcrJobKind.PageOcr, pageVm.Id, 0);
+                StatusText = $"Đã đưa trang {page.PageNumber} vào hàng đợi OCR tự động (Job #{jobId})...";
 
                 _ = Task.Run(async () => 
                 {
@@ -376,7 +417,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     }
                     catch (Exception ex)
                     {
-                        StatusText = $"Lỗi OCR tự động: {ex.Message}";
+                        StatusText = $"Lỗi OCR tự động (Job #{jobId}): {ex.Message}";
                     }
                 });
             }
@@ -388,8 +429,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             UpdateStatistics();
             StatusText = preserveOriginal ? (RenreLin.Application.Services.LocalizationService.Instance["Scv.S221"]) : (RenreLin.Application.Services.LocalizationService.Instance["Scv.S193"]);
-            if (RenreLin.Shared.Helpers.StoragePathValidator.GetAvailableFreeSpace(ResolveActiveStoragePath()) is >= 0 and < 100L * 1024 * 1024)
-                StatusText = RenreLin.Application.Services.LocalizationService.Instance["scanpipe.S024"];
+            _ = LowDiskCircuitBreakerWatchdog.CheckAndGuardAsync(_serviceProvider, _scanProgress.CurrentBatchNumber);
 
             return pageVm;
         }

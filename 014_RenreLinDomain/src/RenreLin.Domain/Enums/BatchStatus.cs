@@ -37,5 +37,6 @@ public enum BlankPageAction
     Flag = 1,
     AutoDelete = 2,
     Delete = AutoDelete,
-    Remove = AutoDelete
+    Remove = AutoDelete,
+    Annotate = Flag
 }

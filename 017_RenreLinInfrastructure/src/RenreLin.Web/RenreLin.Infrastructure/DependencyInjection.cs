@@ -111,6 +111,7 @@ public static class DependencyInjection
         services.AddSingleton<ExcelDocumentGenerator>();
         services.AddScoped<OcrService>();
         services.AddSingleton<OcrQueueService>();
+        services.AddSingleton<OcrJobQueueService>();
         services.AddScoped<PdfExportService>();
         services.AddScoped<SearchService>();
         services.AddScoped<RepositoryService>();

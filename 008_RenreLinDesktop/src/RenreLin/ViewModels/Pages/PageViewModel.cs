@@ -20,6 +20,13 @@ public partial class PageViewModel : ObservableObject
         Page = page ?? throw new ArgumentNullException(nameof(page));
     }
 
+    // Dạng màn hình quét gọi: ảnh thu nhỏ đã nạp sẵn; dịch vụ ngôn ngữ, danh sách chế độ đặt tên và hàm đổi tên do màn hình giữ.
+    public PageViewModel(Page page, System.Windows.Media.ImageSource? thumbnail, LocalizationService localization,
+        Func<System.Collections.IEnumerable> namingModes, Func<PageViewModel, string, Task> rename) : this(page)
+    {
+        ThumbnailImage = thumbnail;
+    }
+
     /// <summary>
     /// Refresh các text hiển thị dịch.
     /// </summary>
