@@ -214,11 +214,8 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 try
                 {
                     using var bgScope = _scopeFactory.CreateScope();
-                    var imgService = bgScope.ServiceProvider.GetRequiredService<ImageProcessingService>();
-                    var pageInScope = await bgScope.ServiceProvider.GetRequiredService<IPageRepository>().GetByIdAsync(page.Id, linkedRescanBgCts.Token);
-                    if (pageInScope == null) return;
-                    pageInScope.ColorMode = rescanColorMode;
-                    await imgService.ProcessPageAsync(pageInScope, storagePathForBg, batchCodeForBg, GetProcessingProfileForSelectedScanProfile(), ct: linkedRescanBgCts.Token);
+                    var workerCoordinator = bgScope.ServiceProvider.GetRequiredService<WorkerCoordinator>();
+                    await workerCoordinator.QueuePageAsync(page.Id, batchCodeForBg, storagePathForBg, bgScope, rescanColorMode, linkedRescanBgCts.Token);
                 }
                 catch { }
             });

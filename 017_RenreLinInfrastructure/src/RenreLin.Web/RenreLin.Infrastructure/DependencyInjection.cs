@@ -112,6 +112,7 @@ public static class DependencyInjection
         services.AddScoped<OcrService>();
         services.AddSingleton<OcrQueueService>();
         services.AddSingleton<OcrJobQueueService>();
+        services.AddScoped<WorkerCoordinator>();
         services.AddScoped<PdfExportService>();
         services.AddScoped<SearchService>();
         services.AddScoped<RepositoryService>();
