@@ -59,9 +59,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         }
     }
 
-    // Trường của mẫu (chưa kèm giá trị); khi có tài liệu, LoadMetadataForDocumentAsync nạp lại kèm giá trị đã lưu.
+    // Trường của mẫu khi chưa chọn tài liệu; có tài liệu thì LoadMetadataForDocumentAsync dựng trường kèm giá trị đã lưu.
     private void BuildMetadataFields(MetadataTemplate? template)
     {
+        if (SelectedDocument is not null) return;
         MetadataFields.Clear();
         foreach (var field in template?.Fields.OrderBy(f => f.SortOrder) ?? Enumerable.Empty<MetadataFieldDefinition>())
             MetadataFields.Add(new DynamicMetadataField(field, null));
