@@ -241,4 +241,45 @@ public sealed class DashboardStatisticsService
             }
         }
     }
+
+    public static DashboardProjectItem CreateDillItem(decimal volume, int maxVolume, Guid id, string code, string name, string? client, ProjectStatus status, DateTime createdAt,
+        int batchCount, int completedBatchCount, int unexportedBatchCount, int documentCount, int archivedDocumentCount, decimal pageCount, decimal qcApprovedPageCount)
+        => new DashboardProjectItem
+        {
+            Id = id,
+            Code = code,
+            Name = name,
+            Client = client,
+            Status = status,
+            CreatedAt = createdAt,
+            BatchCount = batchCount,
+            CompletedBatchCount = completedBatchCount,
+            UnexportedBatchCount = unexportedBatchCount,
+            DocumentCount = documentCount,
+            ArchivedDocumentCount = archivedDocumentCount,
+            PageCount = (int)pageCount,
+            VolumeSharePercent = maxVolume > 0 ? Math.Round((double)volume / maxVolume * 100.0, 1) : 0,
+            ProgressPercent = pageCount > 0 ? Math.Round((double)(qcApprovedPageCount / pageCount) * 100.0, 1) : 0
+        };
+}
+
+public class DashboardProjectItem
+{
+    public Guid Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Client { get; set; }
+    public ProjectStatus Status { get; set; }
+    public int BatchCount { get; set; }
+    public int UnexportedBatchCount { get; set; }
+    public int CompletedBatchCount { get; set; }
+    public int DocumentCount { get; set; }
+    public int ArchivedDocumentCount { get; set; }
+    public int PageCount { get; set; }
+    public double VolumeSharePercent { get; set; }
+    public double ProgressPercent { get; set; }
+    public DateTime CreatedAt { get; set; }
+
+    public string PagesAndDocsSummary => LocalizationService.Instance.IsEnglish ? $"{PageCount:N0} pages · {DocumentCount:N0} docs" : $"{PageCount:N0} trang · {DocumentCount:N0} hồ sơ";
+    public string ProgressSummary => LocalizationService.Instance.IsEnglish ? $"{BatchCount} batches · {UnexportedBatchCount} unexported" : LocalizationService.Instance.Format("DashI.T018", BatchCount, UnexportedBatchCount);
 }

@@ -16,67 +16,11 @@ namespace RenreLin.ViewModels
 {
     public partial class DashboardViewModel : ObservableObject, IDisposable
     {
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
         [ObservableProperty]
         private ObservableCollection<Project> _projectFilterOptions = new();
 
-
         [ObservableProperty]
         private int _ocrCompletedPagesCount;
-
-
 
         partial void OnTotalPagesChanged(int value)
         {
@@ -88,13 +32,16 @@ namespace RenreLin.ViewModels
             NotifySummaryProperties();
         }
 
+        partial void OnSelectedProjectFilterChanged(ProjectFilterOption value)
+        {
+            _ = LoadDashboardDataAsync();
+        }
 
         public DashboardViewModel(AppDbContext context, DashboardStatisticsService pageStatistics)
         {
             _context = context;
             _pageStatistics = pageStatistics;
         }
-
 
         public async Task LoadDashboardDataAsync()
         {
@@ -131,8 +78,8 @@ namespace RenreLin.ViewModels
             ScanningBatchesCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Scanning);
 
             PipelineProcessingCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Processing);
-            PipelineOcrCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Qc);
-            PipelineQcCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Ocr);
+            PipelineOcrCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Ocr);
+            PipelineQcCount = await batchesQuery.CountAsync(b => b.Status == BatchStatus.Qc);
             PipelineArchivedCount = ArchivedDocumentsCount;
 
             var statsSnap = await _pageStatistics.GetPageStatisticsAsync(isFiltered ? filterProjectId : null);
@@ -278,7 +225,7 @@ namespace RenreLin.ViewModels
                 })
                 .ToListAsync();
             var maxProjectPages = recentProj.Select(x => x.PageCount).DefaultIfEmpty(0).Max();
-            var projTemp = recentProj.Select(x => CreateDillItem((decimal)x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, (decimal)x.PageCount, (decimal)x.QcApprovedPageCount)).ToList();
+            var projTemp = recentProj.Select(x => DashboardStatisticsService.CreateDillItem((decimal)x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, (decimal)x.PageCount, (decimal)x.QcApprovedPageCount)).ToList();
             RecentProjects = new ObservableCollection<DashboardProjectItem>(projTemp);
 
             var recentBat = await batchesQuery
@@ -303,25 +250,5 @@ namespace RenreLin.ViewModels
 
             NotifySummaryProperties();
         }
-
-        private static DashboardProjectItem CreateDillItem(decimal volume, int maxVolume, Guid id, string code, string name, string? client, ProjectStatus status, DateTime createdAt,
-            int batchCount, int completedBatchCount, int unexportedBatchCount, int documentCount, int archivedDocumentCount, decimal pageCount, decimal qcApprovedPageCount)
-            => new DashboardProjectItem
-            {
-                Id = id,
-                Code = code,
-                Name = name,
-                Client = client,
-                Status = status,
-                CreatedAt = createdAt,
-                BatchCount = batchCount,
-                CompletedBatchCount = completedBatchCount,
-                UnexportedBatchCount = unexportedBatchCount,
-                DocumentCount = documentCount,
-                ArchivedDocumentCount = archivedDocumentCount,
-                PageCount = (int)pageCount,
-                VolumeSharePercent = maxVolume > 0 ? Math.Round((double)volume / maxVolume * 100.0, 1) : 0,
-                ProgressPercent = pageCount > 0 ? Math.Round((double)(qcApprovedPageCount / pageCount) * 100.0, 1) : 0
-            };
     }
 }

@@ -334,8 +334,27 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         }
     }
 
+    [RelayCommand]
+    private void StartNewProject()
+    {
+        _activeSessionService.AutoOpenCreateProjectDialog = true;
+        _navigationService.Navigate(typeof(ProjectListPage));
+    }
 
+    [RelayCommand]
+    private async Task StartScanAsync()
+    {
+        await PrepareSessionContextAsync(PipelineStepTarget.Scan);
+        _navigationService.Navigate(typeof(ScanWorkspacePage));
+    }
 
+    [RelayCommand]
+    private async Task StartProcessingAsync()
+    {
+        await PrepareSessionContextAsync(PipelineStepTarget.Separation);
+        _activeSessionService.InitialDocumentQuickFilter = "All";
+        _navigationService.Navigate(typeof(DocumentsPage));
+    }
 
     [RelayCommand]
     private async Task StartOcrAsync()
@@ -345,9 +364,33 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         _navigationService.Navigate(typeof(ScanWorkspacePage));
     }
 
+    [RelayCommand]
+    private async Task OpenQcApprovalAsync()
+    {
+        await PrepareSessionContextAsync(PipelineStepTarget.Qc);
+        _activeSessionService.InitialDocumentQuickFilter = "PendingQc";
+        _navigationService.Navigate(typeof(DocumentsPage));
+    }
 
+    [RelayCommand]
+    private async Task OpenArchiveExportAsync()
+    {
+        await PrepareSessionContextAsync(PipelineStepTarget.Archive);
+        _activeSessionService.InitialDocumentQuickFilter = "Published";
+        _navigationService.Navigate(typeof(DocumentsPage));
+    }
 
+    [RelayCommand]
+    private void ManageDocuments()
+    {
+        _navigationService.Navigate(typeof(DocumentsPage));
+    }
 
+    [RelayCommand]
+    private void Search()
+    {
+        _navigationService.Navigate(typeof(SearchPage));
+    }
 
     [RelayCommand]
     private void ViewReports()

@@ -27,27 +27,6 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
 
 public record ProjectFilterOption(Guid Id, string Name);
 
-public class DashboardProjectItem
-{
-    public Guid Id { get; set; }
-    public string Code { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-    public string Client { get; set; }
-    public ProjectStatus Status { get; set; }
-    public int BatchCount { get; set; }
-    public int UnexportedBatchCount { get; set; }
-    public int CompletedBatchCount { get; set; }
-    public int DocumentCount { get; set; }
-    public int ArchivedDocumentCount { get; set; }
-    public int PageCount { get; set; }
-    public double VolumeSharePercent { get; set; }
-    public double ProgressPercent { get; set; }
-    public DateTime CreatedAt { get; set; }
-
-    public string PagesAndDocsSummary => LocalizationService.Instance.IsEnglish ? $"{PageCount:N0} pages · {DocumentCount:N0} docs" : $"{PageCount:N0} trang · {DocumentCount:N0} hồ sơ";
-    public string ProgressSummary => LocalizationService.Instance.IsEnglish ? $"{BatchCount} batches · {UnexportedBatchCount} unexported" : LocalizationService.Instance.Format("DashI.T018", BatchCount, UnexportedBatchCount);
-}
-
 public class DailyThroughputChartItem
 {
     public string DateLabel { get; set; } = string.Empty;

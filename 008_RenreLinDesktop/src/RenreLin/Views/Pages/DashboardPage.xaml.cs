@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
+using RenreLin.Application.Services;
 using RenreLin.ViewModels;
 
 namespace RenreLin.Views.Pages;
