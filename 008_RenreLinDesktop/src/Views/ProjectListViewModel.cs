@@ -23,6 +23,8 @@ public partial class ProjectListViewModel : ObservableObject
         {
             _activeSessionService.CurrentProject = value;
             _loadBatchesTask = LoadBatchesAsync(value.Id);
+            // Số liệu tổng hợp của dự án đọc danh sách lô vừa nạp
+            _ = _loadBatchesTask.ContinueWith(_ => LoadProjectSummaryAsync(), TaskScheduler.FromCurrentSynchronizationContext());
         }
         else
         {
@@ -33,6 +35,7 @@ public partial class ProjectListViewModel : ObservableObject
             HasNoBatchesInProject = false;
             HasNoFilteredBatches = false;
             UpdateProjectKpis();
+            _ = LoadProjectSummaryAsync();
         }
     }
 

@@ -291,6 +291,7 @@ public partial class MainWindow : FluentWindow
                 Key.D6 => 6, Key.D7 => 7, Key.D8 => 8, Key.D9 => 9, Key.D0 => 10,
                 Key.NumPad1 => 1, Key.NumPad2 => 2, Key.NumPad3 => 3, Key.NumPad4 => 4, Key.NumPad5 => 5,
                 Key.NumPad6 => 6, Key.NumPad7 => 7, Key.NumPad8 => 8, Key.NumPad9 => 9, Key.NumPad0 => 10,
+                Key.OemMinus => 11, Key.Subtract => 11,
                 _ => 0
             };
             if (index > 0)
@@ -316,6 +317,7 @@ public partial class MainWindow : FluentWindow
             8 => typeof(ReportsPage),
             9 => typeof(SearchPage),
             10 => typeof(Views.Pages.SettingsPage),
+            11 => typeof(SeparationProfilesPage),
             _ => null,
         };
 
