@@ -188,7 +188,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         UpdateSelectedProcessingPagesState();
     }
 
-
     public string SelectedDocumentTitle
         => SelectedDocumentNode?.Document.Title ?? SelectedDocument?.Title ?? LocalizationService.Instance["Scv.S017"];
 

@@ -92,8 +92,6 @@ public partial class ProjectListViewModel : ObservableObject
         }
     }
 
-
-
     partial void OnProjectSearchTextChanged(string value) => ApplyProjectFilters();
     partial void OnSelectedProjectStatusFilterChanged(ProjectStatus? value) => ApplyProjectFilters();
     partial void OnSelectedClientFilterChanged(string? value) => ApplyProjectFilters();
@@ -143,19 +141,12 @@ public partial class ProjectListViewModel : ObservableObject
         ApplyProjectFilters();
     }
 
-
-
-
-
-
     partial void OnBatchSearchTextChanged(string value) => ApplyBatchFilters();
     partial void OnSelectedBatchStatusFilterChanged(BatchStatus? value) => ApplyBatchFilters();
     partial void OnFilterOnlyRescanNeededChanged(bool value) => ApplyBatchFilters();
 
     [ObservableProperty]
     private ObservableCollection<string> _clientFilters = new();
-
-
 
     partial void OnBatchDateFromChanged(DateTime? value)
     {
@@ -203,9 +194,7 @@ public partial class ProjectListViewModel : ObservableObject
         ApplyBatchFilters();
     }
 
-
     partial void OnIsBatchSortDescendingChanged(bool value) => ApplyBatchFilters();
-
 
     [RelayCommand]
     private void ResetBatchFilters()
@@ -232,6 +221,5 @@ public partial class ProjectListViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _hasNoFilteredBatches;
-
 
 }

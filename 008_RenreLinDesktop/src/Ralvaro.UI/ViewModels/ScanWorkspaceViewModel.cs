@@ -8,7 +8,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     // ========== AUTO-GENERATED PROPERTIES (DEFAULTS & OBSERVABLE) ==========
     [ObservableProperty] private int _pendingPagesCount;
 
-
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSinglePageView))]
     [NotifyPropertyChangedFor(nameof(IsTwoPagesView))]
@@ -18,11 +17,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(PageViewHeight))]
     private RenreLin.Domain.Enums.DocumentViewMode _viewMode = RenreLin.Domain.Enums.DocumentViewMode.SinglePage;
 
-
-
     // Tool Default Parameters
     [ObservableProperty] private double _toolBrightness = 0;
-
-
 
 }

@@ -242,7 +242,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     public bool IsAutoScanActive => IsAutoScanEnabled && IsScanning;
 
-
     /// <summary>
     /// Apaga el escaneo automático antes de salir de la pantalla.
     /// </summary>
@@ -401,7 +400,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         2 => LocalizationService.Instance["Scv.S135"],
         _ => LocalizationService.Instance["Scv.S013"],
     };
-
 
     [RelayCommand]
     private void BrowseFolderWatchPath()

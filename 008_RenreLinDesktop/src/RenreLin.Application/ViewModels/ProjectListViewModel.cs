@@ -324,7 +324,6 @@ public partial class ProjectListViewModel : ObservableObject
         }
     }
 
-
     [RelayCommand]
     private void ResetProjectFilters()
     {
@@ -350,8 +349,6 @@ public partial class ProjectListViewModel : ObservableObject
     {
         IsBatchSortDescending = !IsBatchSortDescending;
     }
-
-
 
     [RelayCommand]
     private void LoadMoreProjects()
@@ -457,7 +454,7 @@ public partial class ProjectListViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(ProjectDialogStoragePath))
         {
             ProjectDialogStorageError = null;
-            return new StoragePathValidationResult(StoragePathValidationLevel.Error, string.Empty, null);
+            return new StoragePathValidationResult(StoragePathValidationLevel.NotAllowed, string.Empty, null);
         }
 
         var projectCode = !string.IsNullOrWhiteSpace(ProjectDialogCode)
@@ -478,7 +475,8 @@ public partial class ProjectListViewModel : ObservableObject
             fullPath,
             AppPaths.DataRoot,
             _defaultStorageRoot,
-            usedPaths);
+            usedPaths,
+            allowUnused: true);
 
         ProjectDialogStorageError = result.IsValid ? null : result.Message;
         return result;

@@ -27,9 +27,6 @@ namespace RenreLin.ViewModels
     public partial class DocumentsViewModel : ObservableObject, IDisposable
     {
 
-
-
-
         [RelayCommand]
         private async Task PreviewVersionFileAsync(object parameter)
         {

@@ -63,8 +63,6 @@ namespace RenreLin.ViewModels
         [NotifyPropertyChangedFor(nameof(ProjectStorageModeBadgeText))]
         private string _projectDialogCode = string.Empty;
 
-
-
         private string? _customStorageBasePath;
         private string _defaultStorageRoot = AppPaths.DataRoot;
 
@@ -94,11 +92,9 @@ namespace RenreLin.ViewModels
         private const int ProjectPageSize = 15;
         private const int BatchPageSize = 20;
 
-
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
         private string _projectSearchText = string.Empty;
-
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(HasActiveProjectFilters))]
@@ -153,7 +149,6 @@ namespace RenreLin.ViewModels
         [NotifyPropertyChangedFor(nameof(HasBatchDateFilter))]
         [NotifyPropertyChangedFor(nameof(HasActiveBatchFilters))]
         private DateTime? _batchDateTo;
-
 
         private Task? _loadBatchesTask;
         private bool _isAdjustingDate;

@@ -24,20 +24,8 @@ public partial class SettingsViewModel : ObservableObject
 
     // === License Display ===
 
-
-
-
-
-
-
-
-
-
     [ObservableProperty]
     private bool _hasEditionBadge;
-
-
-
 
     [ObservableProperty]
     private int _daysRemaining;
@@ -45,24 +33,17 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private double _timeRemainingPercent;
 
-
-
     [ObservableProperty]
     private bool _isLicensed;
 
-
     [ObservableProperty]
     private bool _isTrialActive;
-
 
     [ObservableProperty]
     private bool _canDeactivateLicense;
 
     [ObservableProperty]
     private bool _canRefreshOnlineLicense;
-
-
-
 
     [ObservableProperty]
     private bool _isScannerBundled;
@@ -71,24 +52,14 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasLicenseActionMessage;
 
-
-
-
     #endregion
 
     #region BACKUP: backupAndCleanAPIs
 
     private readonly RenreLin.Application.Services.BackupService _backupService;
 
-
-
-
-
     [ObservableProperty]
     private bool _isStorageAnalyzing;
-
-
-
 
     [ObservableProperty]
     private bool _hasProjectStorageFolders;
@@ -108,9 +79,6 @@ public partial class SettingsViewModel : ObservableObject
     private bool _projectStorageFoldersScanned;
     private bool _isUpdatingProjectStorageSelection;
 
-
-
-
     #endregion
 
     #region LANGUAGE: themeAndLanguage
@@ -119,7 +87,6 @@ public partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private string? _selectedLanguage;
-
 
     [ObservableProperty]
     private bool _isEnglishLanguageSelected;
@@ -130,7 +97,6 @@ public partial class SettingsViewModel : ObservableObject
 
     private readonly ThemeService _themeService;
 
-
     [ObservableProperty]
     private string? _selectedThemeMode;
 
@@ -139,7 +105,6 @@ public partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isLightThemeSelected;
-
 
     private bool _isLoadingTheme = false;
     private bool _isLoadingSettings = false;
@@ -175,11 +140,6 @@ public partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isCentralizedMode;
-
-
-
-
-
 
     [ObservableProperty]
     private int _pendingSyncCount;
@@ -571,7 +531,6 @@ public partial class SettingsViewModel : ObservableObject
 
     private readonly UpdateService _updateService;
 
-
     [ObservableProperty]
     private bool _isCheckingForUpdates;
 
@@ -584,8 +543,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasPendingRelease;
 
-
-
     [ObservableProperty]
     private bool _canDownloadUpdate;
 
@@ -595,11 +552,8 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private int _updateDownloadProgress;
 
-
-
     [ObservableProperty]
     private bool _isMandatoryUpdate;
-
 
     private string _releaseChannel = "stable";
     public string ReleaseChannel => _releaseChannel;

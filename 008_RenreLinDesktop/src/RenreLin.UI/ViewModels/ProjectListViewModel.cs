@@ -58,20 +58,11 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private int _selectedProjectQcApprovedPageCount;
 
-
-
-
-
     [ObservableProperty]
     private double _selectedProjectProgressPercentage;
 
     [ObservableProperty]
     private bool _isProjectDialogOpen;
-
-
-
-
-
 
     [ObservableProperty]
     private string _projectDialogName = string.Empty;

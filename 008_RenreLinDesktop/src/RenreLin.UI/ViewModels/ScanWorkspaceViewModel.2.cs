@@ -109,8 +109,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         }
     }
 
-
-
     [ObservableProperty]
     private bool _isBreakByPatchCodeEnabled = true;
 
@@ -126,24 +124,14 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private bool _isBreakByFixedCountEnabled;
 
-
-
-
-
-
-
     [ObservableProperty]
     private int _breakFixedPageCount = 2;
-
-
-
 
     [ObservableProperty]
     private int _breakDocumentCount;
 
     [ObservableProperty]
     private int _breakPendingReviewCount;
-
 
     [ObservableProperty]
     private BreakPresetOption? _selectedBreakPreset;

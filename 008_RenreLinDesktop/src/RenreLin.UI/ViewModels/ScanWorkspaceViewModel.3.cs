@@ -9,7 +9,6 @@ namespace RenreLin.ViewModels;
 public partial class ScanWorkspaceViewModel : ObservableObject
 {
 
-
     /// <summary>Cập nhật chỉ báo engine đọc OCR: nhãn, tooltip, và role-theme của chip.</summary>
     private async Task UpdateExtractionEngineBadge()
     {

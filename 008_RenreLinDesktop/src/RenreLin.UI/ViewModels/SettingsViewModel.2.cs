@@ -41,7 +41,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _activatedAtText = "-";
 
-
     [ObservableProperty]
     private string _expirationDateText = "-";
 
@@ -51,20 +50,14 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _timeRemainingFormatted = "Belum tersedia.";
 
-
-
     [ObservableProperty]
     private string _featuresText = "Belum ada fitur terbatas.";
-
 
     [ObservableProperty]
     private bool _isNotLicensed = true;
 
-
     [ObservableProperty]
     private bool _canActivateTrial = true;
-
-
 
     [ObservableProperty]
     private string _statusBadgeBrush = "SuccessFillColorDefaultBrush";
@@ -74,8 +67,6 @@ public partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private string _boundScannerInfoText = "Belum ada scanner yang terikat.";
-
-
 
     [ObservableProperty]
     private string _licenseActionMessage = "";

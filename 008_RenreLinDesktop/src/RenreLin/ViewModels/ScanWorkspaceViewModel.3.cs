@@ -14,7 +14,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private double _selectedPageOcrConfidence;
 
-
     [ObservableProperty]
     private int _ocrCompletedPagesCount;
 
@@ -27,28 +26,15 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty]
     private bool _isAutoMetadataEnabled = true;
 
-
     [ObservableProperty]
     private bool _isWorkspaceScopePopupOpen;
-
-
-
-
 
     [ObservableProperty]
     private string _quickCreateNote = string.Empty;
 
-
-
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(QuickCreateHasError))]
     private string _quickCreateError = string.Empty;
-
-
-
-
-
-
 
     /// <summary>
     /// Document layers belonging to the selected page.

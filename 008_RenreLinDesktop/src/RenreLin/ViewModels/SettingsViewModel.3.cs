@@ -9,7 +9,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private System.Collections.ObjectModel.ObservableCollection<StorageSuggestion> storageSuggestions = [];
 
-
     [ObservableProperty]
     private string storageAnalysisStatus = "Chưa phân tích bộ nhớ.";
 
@@ -18,11 +17,6 @@ public partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private string projectStorageFoldersSummary = "Chưa quét thư mục project.";
-
-
-
-
-
 
     [ObservableProperty]
     private System.Collections.ObjectModel.ObservableCollection<string> connectionProtocols = ["TCP", "NPipe"];
@@ -33,25 +27,14 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private bool includeOfflineScanners = true;
 
-
     [ObservableProperty]
     private bool isVietnameseLanguageSelected = true;
-
 
     [ObservableProperty]
     private System.Collections.ObjectModel.ObservableCollection<string> themeModes = [];
 
-
-
-
     [ObservableProperty]
     private bool isSystemThemeSelected = true;
-
-
-
-
-
-
 
     [ObservableProperty]
     private string serverUrl = "http://127.0.0.1:5055";

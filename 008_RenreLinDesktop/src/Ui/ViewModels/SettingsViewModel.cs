@@ -14,32 +14,6 @@ namespace RenreLin.ViewModels;
 public partial class SettingsViewModel : ObservableObject
 {
 
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
     partial void OnIsAllDeletableProjectStorageFoldersSelectedChanged(bool value)
     {
         if (_isUpdatingProjectStorageSelection)

@@ -12,5 +12,8 @@ public enum StoragePathValidationLevel
     Warning,
 
     /// <summary>Pfad ist ungueltig oder nicht verfuegbar.</summary>
-    Error
+    Error,
+
+    /// <summary>Kein Pfad angegeben: (noch) nicht zulaessig.</summary>
+    NotAllowed = Error
 }

@@ -14,7 +14,6 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 {
     #region Properties
 
-
     #endregion
     #region Partial Methods
 

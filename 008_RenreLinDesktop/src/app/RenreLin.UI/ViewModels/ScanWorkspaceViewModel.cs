@@ -315,7 +315,6 @@ namespace RenreLin.ViewModels
             }, System.Windows.Threading.DispatcherPriority.Background);
         }
 
-
         public async Task LoadProjectsAsync()
         {
             _isLoadingSettings = true;
@@ -494,7 +493,6 @@ namespace RenreLin.ViewModels
 
             RefreshScannersAsync();
         }
-
 
         private void ClearStaleEntityTracking()
         {

@@ -315,8 +315,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private double _importProgressPercent;
     [ObservableProperty] private bool _isImageProcessing;
 
-
-
     // --- Workspace Scope & Quick Create state ---
     [ObservableProperty] private bool _isQuickCreateOpen;
     [ObservableProperty]
@@ -356,9 +354,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     // --- ThirdPanel layout (Page Info / Layers / OCR drawers) ---
     [ObservableProperty] private bool _isPageInfoVisible;
-
-
-
 
     // --- ThirdPanel (Layers / OCR / Metadata drawer) state ---
     [ObservableProperty] private int _selectedDrawerTabIndex;

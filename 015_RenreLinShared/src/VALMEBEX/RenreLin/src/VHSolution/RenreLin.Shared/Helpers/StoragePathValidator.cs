@@ -148,7 +148,8 @@ public static class StoragePathValidator
         bool allowNetworkPath = true,
         string? excludeProjectPath = null,
         IEnumerable<string?>? existingProjectStoragePaths = null,
-        bool requireProjectRootPath = false)
+        bool requireProjectRootPath = false,
+        bool allowUnused = false)
     {
         var result = Validate(candidatePath ?? string.Empty, allowNetworkPath, requireProjectRootPath);
         if (!result.IsValid || string.IsNullOrEmpty(result.NormalizedPath)) return result;
