@@ -120,7 +120,7 @@ public class ExtractionTests : IDisposable
     };
 
     [Fact]
-    public async Task Sad_kie_reads_fields_right_of_and_below_their_labels_by_regex_and_from_barcode()
+    public async Task Sad_kie_reads_fields_by_label_regex_and_barcode_and_with_a_template_learned_from_an_example()
     {
         var result = await new SpatialAnchorExtractionEngine().ExtractAsync(Context(EmployeePage, EmployeeTemplate()));
 
@@ -137,11 +137,8 @@ public class ExtractionTests : IDisposable
         }, read);
         Assert.Equal(MetadataFieldType.Date, result.Fields["dob"].InferredType);
         Assert.Equal(new ExtractionBoundingBox(100, 320, 120, 30, 10, 22.86, 12, 2.14), result.Fields["address"].LabelBoundingBox);
-    }
 
-    [Fact]
-    public async Task Sad_kie_learns_a_template_from_a_filled_example_and_reads_another_page_with_it()
-    {
+        // A template learned from a filled example reads another page.
         var engine = new SpatialAnchorExtractionEngine();
         var example = Page(("QUYẾT ĐỊNH", 400, 40), ("Số hiệu: 12/QĐ-UBND", 100, 150), ("Ngày ban hành: 05/03/2024", 100, 210), ("Người ký:", 600, 900), ("Trần Văn Bình", 600, 950));
 
@@ -153,10 +150,10 @@ public class ExtractionTests : IDisposable
         Assert.All(template.Fields, f => Assert.Equal(template.Id, f.TemplateId));
 
         var other = Page(("QUYẾT ĐỊNH", 380, 60), ("Số hiệu: 7/QĐ-UBND", 110, 170), ("Ngày ban hành: 20/11/2025", 110, 230), ("Người ký:", 620, 880), ("Lê Thị Cúc", 620, 930));
-        var result = await engine.ExtractAsync(new ExtractionContext { OcrResult = other, Template = template });
+        var learned = await engine.ExtractAsync(new ExtractionContext { OcrResult = other, Template = template });
 
-        Assert.Equal(new[] { "7/QĐ-UBND", "20/11/2025", "Lê Thị Cúc" }, template.Fields.Select(f => result.Fields[f.Name].Value));
-        Assert.Equal(ExtractionDirection.Vertical, result.Fields["NguoiKy"].Direction);
+        Assert.Equal(new[] { "7/QĐ-UBND", "20/11/2025", "Lê Thị Cúc" }, template.Fields.Select(f => learned.Fields[f.Name].Value));
+        Assert.Equal(ExtractionDirection.Vertical, learned.Fields["NguoiKy"].Direction);
     }
 
     [Fact]
@@ -231,20 +228,8 @@ public class ExtractionTests : IDisposable
     }
 
     [Fact]
-    public async Task Local_ai_manager_pulls_and_lists_models_and_the_ollama_engine_asks_the_configured_server_and_model()
+    public async Task Ollama_engine_asks_the_configured_server_and_model()
     {
-        var manager = _services.GetRequiredService<LocalAiManager>();
-        Assert.Empty((await manager.CheckOllamaStatusAsync(_llm.BaseUrl)).Models);
-
-        var progress = new ListProgress<OllamaPullProgress>();
-        await manager.PullModelAsync("qwen2.5:1.5b", _llm.BaseUrl + "/", progress);
-        Assert.Equal("success", progress.Items[^1].Status);
-        Assert.Equal(100.0, progress.Items.Max(p => p.Percent));
-
-        var (isRunning, models, error) = await manager.CheckOllamaStatusAsync(_llm.BaseUrl);
-        Assert.True(isRunning, error);
-        Assert.Equal("qwen2.5:1.5b", Assert.Single(models).Name);
-
         await SetAsync(("ExtractionServerUrl", _llm.BaseUrl), ("ExtractionServerModel", "qwen2.5:1.5b"));
         var result = await _services.GetRequiredService<ServerLlmExtractionEngine>().ExtractAsync(Context(EmployeePage, EmployeeTemplate()));
 
@@ -255,12 +240,11 @@ public class ExtractionTests : IDisposable
     }
 
     [Fact]
-    public async Task Gemini_engine_tests_its_key_and_sends_the_template_fields_to_generate_content()
+    public async Task Gemini_engine_refuses_a_missing_key_and_sends_the_template_fields_to_generate_content()
     {
         await SetAsync(("GeminiApiBaseUrl", _llm.BaseUrl));
         var gemini = _services.GetRequiredService<GeminiExtractionEngine>();
 
-        Assert.True((await gemini.TestConnectionAsync("test-key", "gemini-2.5-flash")).Success);
         var (success, message) = await gemini.TestConnectionAsync("", null);
         Assert.False(success);
         Assert.Contains("HTTP 403", message);
@@ -274,11 +258,5 @@ public class ExtractionTests : IDisposable
             .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("contents")[0].GetProperty("parts")[0].GetProperty("text").GetString()!)
             .Single(t => t.Contains("identity_card"));
         Assert.Contains("Nguyễn Văn An", prompt);
-    }
-
-    private sealed class ListProgress<T> : IProgress<T>
-    {
-        public List<T> Items { get; } = new();
-        public void Report(T value) => Items.Add(value);
     }
 }

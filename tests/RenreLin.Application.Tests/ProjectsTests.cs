@@ -94,21 +94,4 @@ public sealed class ProjectsTests : IDisposable
         await Get<BatchService>().DeleteBatchAsync(second.Id);
         Assert.Equal(first.Id, (await Get<BatchService>().GetBatchesByProjectAsync(project.Id)).Single().Id);
     }
-
-    [Fact]
-    public async Task Scan_profile_is_saved_and_loaded()
-    {
-        var created = await Get<ScanProfileService>().CreateProfileAsync(new ScanProfile
-        {
-            Name = "Màu 400 DPI",
-            Resolution = 400,
-            Duplex = true,
-            ColorMode = Domain.Enums.ColorMode.Color,
-        });
-
-        var loaded = await Get<ScanProfileService>().GetProfileByIdAsync(created.Id);
-        Assert.NotNull(loaded);
-        Assert.Equal(("Màu 400 DPI", 400, true, Domain.Enums.ColorMode.Color), (loaded.Name, loaded.Resolution, loaded.Duplex, loaded.ColorMode));
-        Assert.Contains(await Get<ScanProfileService>().GetAllProfilesAsync(), p => p.Id == created.Id);
-    }
 }

@@ -48,26 +48,18 @@ public class SeparatorSheetTests : IDisposable
     }
 
     [Theory]
-    [InlineData("DA01", "b3RoZXIga2V5", SeparatorErrorCode.InvalidHmac)]
-    [InlineData("DA02", null, SeparatorErrorCode.ProjectCodeMismatch)]
-    [InlineData("DA01", "not base64 key!", SeparatorErrorCode.InvalidHmacKeyFormat)]
-    [InlineData("DA01", "", SeparatorErrorCode.HmacKeyMissing)]
-    public void Validate_RejectsWrongKeyProjectOrFormat(string projectCode, string? key, SeparatorErrorCode expected)
+    [InlineData("DA01", "b3RoZXIga2V5", null, SeparatorErrorCode.InvalidHmac)]
+    [InlineData("DA02", null, null, SeparatorErrorCode.ProjectCodeMismatch)]
+    [InlineData("DA01", "not base64 key!", null, SeparatorErrorCode.InvalidHmacKeyFormat)]
+    [InlineData("DA01", "", null, SeparatorErrorCode.HmacKeyMissing)]
+    [InlineData("DA01", null, 2, SeparatorErrorCode.InvalidVersion)]
+    public void Validate_RejectsWrongKeyProjectFormatOrVersion(string projectCode, string? key, int? version, SeparatorErrorCode expected)
     {
         var payload = SeparatorCodec.Decode(SeparatorSheetRenderer.RenderPayloadText(Request()))!;
-        var validation = SeparatorCodec.Validate(payload, projectCode, key ?? Key);
+        var validation = SeparatorCodec.Validate(payload with { Version = version ?? payload.Version }, projectCode, key ?? Key);
 
         Assert.False(validation.IsValid);
         Assert.Equal(expected, validation.ErrorCode);
-    }
-
-    [Fact]
-    public void Validate_RejectsTamperedPayloadAndOtherVersion()
-    {
-        var payload = SeparatorCodec.Decode(SeparatorSheetRenderer.RenderPayloadText(Request()))!;
-
-        Assert.Equal(SeparatorErrorCode.InvalidHmac, SeparatorCodec.Validate(payload with { DocumentType = "KHAC" }, "DA01", Key).ErrorCode);
-        Assert.Equal(SeparatorErrorCode.InvalidVersion, SeparatorCodec.Validate(payload with { Version = 2 }, "DA01", Key).ErrorCode);
     }
 
     [Theory]

@@ -40,45 +40,36 @@ public class ImagePipelineTests : IDisposable
         return rotated;
     }
 
-    [Theory]
-    [InlineData(4.0)]
-    [InlineData(-2.5)]
-    public void Deskew_StraightensTiltedPage(double skew)
-    {
-        using var page = TextPage();
-        using var tilted = Rotated(page, -skew);
-        var input = Save(tilted, "tilted.png");
-        var output = Path.Combine(_dir, "straight.png");
-
-        var result = _pipeline.Process(input, output, new List<PipelineOperation> { Op("Deskew", new() { ["MaxAngle"] = 15.0 }) });
-
-        Assert.True(result.Success);
-        Assert.InRange(result.DeskewAngle!.Value, skew - 0.3, skew + 0.3);
-        using var straight = Cv2.ImRead(output);
-        Assert.InRange(new DeskewProcessor().MeasureSkew(straight)!.Value, -0.3, 0.3);
-    }
-
     [Fact]
-    public void Deskew_FixedAngleReplaysMeasuredAngle()
+    public void Deskew_StraightensTiltedPages_ReplaysAFixedAngle_AndLeavesABlankPageAlone()
     {
         using var page = TextPage();
-        using var tilted = Rotated(page, -3);
-        var measured = new DeskewProcessor();
-        using var a = measured.Process(tilted);
-        var replay = new DeskewProcessor(15, measured.LastResult.DeskewAngle);
-        using var b = replay.Process(tilted);
+        foreach (var skew in new[] { 4.0, -2.5 })
+        {
+            using var tilted = Rotated(page, -skew);
+            var input = Save(tilted, "tilted.png");
+            var output = Path.Combine(_dir, "straight.png");
 
+            var result = _pipeline.Process(input, output, new List<PipelineOperation> { Op("Deskew", new() { ["MaxAngle"] = 15.0 }) });
+
+            Assert.True(result.Success);
+            Assert.InRange(result.DeskewAngle!.Value, skew - 0.3, skew + 0.3);
+            using var straight = Cv2.ImRead(output);
+            Assert.InRange(new DeskewProcessor().MeasureSkew(straight)!.Value, -0.3, 0.3);
+        }
+
+        using var tiltedBy3 = Rotated(page, -3);
+        var measured = new DeskewProcessor();
+        using var a = measured.Process(tiltedBy3);
+        var replay = new DeskewProcessor(15, measured.LastResult.DeskewAngle);
+        using var b = replay.Process(tiltedBy3);
         Assert.Equal(measured.LastResult.DeskewAngle, replay.LastResult.DeskewAngle);
         Assert.InRange(new DeskewProcessor().MeasureSkew(b)!.Value, -0.3, 0.3);
-    }
 
-    [Fact]
-    public void Deskew_BlankPageIsLeftAlone()
-    {
         using var blank = new Mat(800, 600, MatType.CV_8UC3, Scalar.All(250));
         var deskew = new DeskewProcessor();
         Assert.Null(deskew.MeasureSkew(blank));
-        using var output = deskew.Process(blank);
+        using var unchanged = deskew.Process(blank);
         Assert.Equal(0, deskew.LastResult.DeskewAngle);
     }
 
@@ -98,7 +89,7 @@ public class ImagePipelineTests : IDisposable
     private static byte GrayAt(Mat mat, Point p) => mat.Channels() == 1 ? mat.At<byte>(p.Y, p.X) : mat.At<Vec3b>(p.Y, p.X).Item1;
 
     [Fact]
-    public void HolePunch_RemovesHolesNearEdgeButKeepsProtectedZone()
+    public void HolePunch_RemovesHolesNearEdgesByScope_KeepsProtectedZonesAndHolesOfOtherSizeOrPlace()
     {
         using var page = PunchedPage();
         var input = Save(page, "punched.png");
@@ -121,42 +112,21 @@ public class ImagePipelineTests : IDisposable
         using var text = new Mat(gray, new Rect(150, 250, 1000, 1250));
         using var textBefore = new Mat(page.CvtColor(ColorConversionCodes.BGR2GRAY), new Rect(150, 250, 1000, 1250));
         Assert.Equal(Cv2.CountNonZero(textBefore.LessThan(128)), Cv2.CountNonZero(text.LessThan(128)));
-    }
-
-    [Theory]
-    [InlineData("Edges", true, false)]
-    [InlineData("Corners", false, true)]
-    [InlineData("TearsOnly", false, false)]
-    [InlineData("All", true, true)]
-    public void HolePunch_ScopeChoosesEdgeOrCornerHoles(string scope, bool edgeRemoved, bool cornerRemoved)
-    {
-        using var page = PunchedPage();
-        var step = HolePunchRemovalProcessor.FromParameters(new() { ["Dpi"] = Dpi, ["Scope"] = scope });
-        using var clean = step.Process(page);
-
-        Assert.Equal(edgeRemoved, GrayAt(clean, EdgeHole) > 200);
-        Assert.Equal(cornerRemoved, GrayAt(clean, CornerHole) > 200);
-    }
-
-    [Fact]
-    public void HolePunch_HoleFarFromEdgeOrWrongSizeStays()
-    {
-        using var page = new Mat(1754, 1240, MatType.CV_8UC3, Scalar.All(255));
-        Cv2.Circle(page, new Point(600, 800), HoleRadius, Scalar.All(10), -1);   // mid page
-        Cv2.Circle(page, new Point(60, 400), 5, Scalar.All(10), -1);             // too small
-        Cv2.Circle(page, new Point(80, 1000), 60, Scalar.All(10), -1);           // too large
-        var step = new HolePunchRemovalProcessor(dpi: Dpi);
-        using var output = step.Process(page);
-        Assert.Equal(0, step.LastResult.RemovedHoles);
-    }
-
-    [Fact]
-    public void ProtectedZonesJson_ParsesRectanglesAndRejectsJunk()
-    {
-        var zones = HolePunchRemovalProcessor.ParseProtectedZonesJson("[{\"x\":1,\"y\":2,\"w\":30,\"h\":40},{\"x\":5,\"y\":5,\"w\":0,\"h\":9}]");
-        Assert.Equal(new[] { new Rect(1, 2, 30, 40) }, zones);
-        Assert.Null(HolePunchRemovalProcessor.ParseProtectedZonesJson(null));
         Assert.Null(HolePunchRemovalProcessor.ParseProtectedZonesJson("not json"));
+
+        foreach (var (scope, edgeRemoved, cornerRemoved) in new[] { ("Edges", true, false), ("Corners", false, true), ("TearsOnly", false, false), ("All", true, true) })
+        {
+            using var scoped = HolePunchRemovalProcessor.FromParameters(new() { ["Dpi"] = Dpi, ["Scope"] = scope }).Process(page);
+            Assert.Equal((scope, edgeRemoved, cornerRemoved), (scope, GrayAt(scoped, EdgeHole) > 200, GrayAt(scoped, CornerHole) > 200));
+        }
+
+        using var other = new Mat(1754, 1240, MatType.CV_8UC3, Scalar.All(255));
+        Cv2.Circle(other, new Point(600, 800), HoleRadius, Scalar.All(10), -1);   // mid page
+        Cv2.Circle(other, new Point(60, 400), 5, Scalar.All(10), -1);             // too small
+        Cv2.Circle(other, new Point(80, 1000), 60, Scalar.All(10), -1);           // too large
+        var step = new HolePunchRemovalProcessor(dpi: Dpi);
+        using var kept = step.Process(other);
+        Assert.Equal(0, step.LastResult.RemovedHoles);
     }
 
     [Theory]

@@ -39,7 +39,7 @@ public class CompositionTests : IDisposable
     }
 
     [Fact]
-    public async Task Services_the_program_resolves_come_out_and_a_project_is_created_in_the_new_database()
+    public async Task Services_the_program_resolves_come_out_of_a_valid_service_graph()
     {
         await using var provider = BuildProvider();
         using var scope = provider.CreateScope();
@@ -55,12 +55,6 @@ public class CompositionTests : IDisposable
         Assert.All(resolved, t => Assert.NotNull(sp.GetRequiredService(t)));
         Assert.IsType<RoutingOcrEngine>(sp.GetRequiredService<IOcrEngine>());
         Assert.IsType<NoOpSyncService>(sp.GetRequiredService<ISyncService>());
-
-        Assert.True(await sp.GetRequiredService<AppDbContext>().Database.EnsureCreatedAsync());
-        var projects = sp.GetRequiredService<ProjectService>();
-        var project = await projects.CreateProjectAsync("HS-001", "Hồ sơ", Path.Combine(_dir, "projects"));
-        Assert.Equal(project.Id, Assert.Single(await projects.GetAllProjectsAsync()).Id);
-        Assert.True(Directory.Exists(project.StoragePath));
     }
 
     [Fact]

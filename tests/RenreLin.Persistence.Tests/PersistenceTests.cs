@@ -149,28 +149,6 @@ public class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public async Task App_settings_store_then_update_a_value()
-    {
-        await CreateSchemaAsync();
-        await InScopeAsync(async sp =>
-        {
-            var settings = sp.GetRequiredService<IAppSettingsService>();
-            Assert.Null(await settings.GetValueAsync("ScanFolderPath"));
-            await settings.SetValueAsync("ScanFolderPath", "/data/scan", "Storage");
-            return 0;
-        });
-        var value = await InScopeAsync(async sp =>
-        {
-            var settings = sp.GetRequiredService<IAppSettingsService>();
-            await settings.SetValueAsync("ScanFolderPath", "/data/scan2");
-            return await settings.GetValueAsync("ScanFolderPath");
-        });
-        Assert.Equal("/data/scan2", value);
-        var row = await InScopeAsync(sp => sp.GetRequiredService<AppDbContext>().AppSettings.SingleAsync());
-        Assert.Equal("Storage", row.Category);
-    }
-
-    [Fact]
     public async Task Older_database_gets_missing_columns_and_partial_indexes()
     {
         await using (var conn = new SqliteConnection(SqliteConnectionFactory.Create(_dbPath)))

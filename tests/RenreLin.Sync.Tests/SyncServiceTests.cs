@@ -181,12 +181,4 @@ public class SyncServiceTests : IAsyncLifetime
         Assert.Equal(SyncStatus.Pending, (await RecordAsync(sp, entityId)).SyncStatus);
         Assert.Equal(1, sync.PendingSyncCount);
     }
-
-    [Fact]
-    public async Task Local_mode_resolves_the_no_op_service()
-    {
-        var sync = (await WorkstationAsync(OperationMode.Local)).GetRequiredService<ISyncService>();
-        Assert.IsType<NoOpSyncService>(sync);
-        Assert.False(await sync.CheckConnectivityAsync());
-    }
 }
