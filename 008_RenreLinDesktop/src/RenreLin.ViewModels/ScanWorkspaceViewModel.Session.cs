@@ -140,7 +140,6 @@ public partial class ScanWorkspaceViewModel
     private sealed class QuickCreateFlow
     {
         private readonly ScanWorkspaceViewModel _vm;
-        private string? _storagePath;
 
         public QuickCreateFlow(ScanWorkspaceViewModel vm) => _vm = vm;
 
@@ -163,7 +162,7 @@ public partial class ScanWorkspaceViewModel
             var dialog = new Microsoft.Win32.OpenFolderDialog();
             if (dialog.ShowDialog() == true)
             {
-                _storagePath = dialog.FolderName;
+                _vm.QuickCreateStoragePath = dialog.FolderName;
                 _vm.QuickCreateNote = dialog.FolderName;
             }
         }
@@ -178,11 +177,19 @@ public partial class ScanWorkspaceViewModel
                 if (project is null)
                 {
                     var code = await _vm._projectService.GenerateProjectCodeAsync(ct);
-                    project = await _vm._projectService.CreateProjectAsync(code, code, _storagePath ?? string.Empty, ct: ct);
+                    var name = string.IsNullOrWhiteSpace(_vm.QuickCreateProjectName) ? code : _vm.QuickCreateProjectName.Trim();
+                    // Gốc lưu trữ như ProjectListViewModel: cài đặt mặc định, rồi thư mục dự án theo mã
+                    var root = await _vm._appSettingsService.GetDefaultStoragePathAsync(ct);
+                    root = string.IsNullOrWhiteSpace(root) ? RenreLin.Shared.AppPaths.DataRoot : root;
+                    var storagePath = RenreLin.Shared.Helpers.StoragePathValidator.ResolveProjectStoragePath(
+                        string.IsNullOrWhiteSpace(_vm.QuickCreateStoragePath) ? root : _vm.QuickCreateStoragePath, code, root);
+                    project = await _vm._projectService.CreateProjectAsync(code, name, storagePath, ct: ct);
                     _vm.Projects.Add(project);
                 }
 
-                var batchCode = await _vm._batchService.GenerateBatchCodeAsync(project.Id, ct);
+                var batchCode = string.IsNullOrWhiteSpace(_vm.QuickCreateBatchCode)
+                    ? await _vm._batchService.GenerateBatchCodeAsync(project.Id, ct)
+                    : _vm.QuickCreateBatchCode.Trim();
                 var batch = await _vm._batchService.CreateBatchAsync(project.Id, batchCode, ct: ct);
                 _vm._activeSessionService.CurrentBatch = batch;
                 _vm.IsQuickCreateOpen = false;
