@@ -93,7 +93,7 @@ namespace RenreLin.Views.Pages
             _contentDialogService = contentDialogService;
             _navigationService = navigationService;
             DataContext = viewModel;
-            InitializeLayout();
+            InitializeComponent();
 
             Loaded += async (_, _) =>
             {
