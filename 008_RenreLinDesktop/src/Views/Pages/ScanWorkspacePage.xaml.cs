@@ -449,25 +449,18 @@ namespace RenreLin.Views.Pages
             );
             SelectorMaskPath.Data = combinedGeometry;
 
-            aim(SelHandleTopLeft, vX, vY);
-            aim(SelHandleTopRight, vX + vW, vY);
-            aim(SelHandleBottomLeft, vX, vY + vH);
-            aim(SelHandleBottomRight, vX + vW, vY + vH);
-            aim(SelHandleTop, vX + vW / 2, vY);
-            aim(SelHandleBottom, vX + vW / 2, vY + vH);
-            aim(SelHandleLeft, vX, vY + vH / 2);
-            aim(SelHandleRight, vX + vW, vY + vH / 2);
+            ShowCenteredAt(SelHandleTopLeft, vX, vY);
+            ShowCenteredAt(SelHandleTopRight, vX + vW, vY);
+            ShowCenteredAt(SelHandleBottomLeft, vX, vY + vH);
+            ShowCenteredAt(SelHandleBottomRight, vX + vW, vY + vH);
+            ShowCenteredAt(SelHandleTop, vX + vW / 2, vY);
+            ShowCenteredAt(SelHandleBottom, vX + vW / 2, vY + vH);
+            ShowCenteredAt(SelHandleLeft, vX, vY + vH / 2);
+            ShowCenteredAt(SelHandleRight, vX + vW, vY + vH / 2);
 
             SelectorDimensionsBadge.Visibility = Visibility.Visible;
             Canvas.SetLeft(SelectorDimensionsBadge, Math.Clamp(vX, 10, SelectorCanvas.ActualWidth - 140));
             Canvas.SetTop(SelectorDimensionsBadge, Math.Max(8, vY - 26));
-        }
-
-        private static void aim(FrameworkElement handle, double x, double y)
-        {
-            handle.Visibility = Visibility.Visible;
-            Canvas.SetLeft(handle, x - (double.IsNaN(handle.Width) ? 0 : handle.Width / 2));
-            Canvas.SetTop(handle, y - (double.IsNaN(handle.Height) ? 0 : handle.Height / 2));
         }
 
         private SelectorDragMode HitTestSelectorHandle(Point p, Rect imgRect, ScanWorkspaceViewModel vm)

@@ -157,10 +157,10 @@ public partial class ScanWorkspacePage
         var loc = LocalizationService.Instance;
         var panel = new StackPanel { Width = 380 };
 
-        var headerBox = AddNumberField(panel, loc.GetString("ScanWorkspace.PageOrderHeaderRatio"), viewModel.PageOrderHeaderRatio * 100, 5, 30);
-        var footerBox = AddNumberField(panel, loc.GetString("ScanWorkspace.PageOrderFooterRatio"), viewModel.PageOrderFooterRatio * 100, 5, 30);
-        var minRatioBox = AddNumberField(panel, loc.GetString("ScanWorkspace.PageOrderMinDetectedRatio"), viewModel.PageOrderMinDetectedRatio * 100, 10, 100);
-        var minConfidenceBox = AddNumberField(panel, loc.GetString("ScanWorkspace.PageOrderMinConfidence"), viewModel.PageOrderMinConfidence * 100, 30, 100);
+        var headerBox = AddLabeledNumberBox(panel, loc.GetString("ScanWorkspace.PageOrderHeaderRatio"), viewModel.PageOrderHeaderRatio * 100, 5, 30);
+        var footerBox = AddLabeledNumberBox(panel, loc.GetString("ScanWorkspace.PageOrderFooterRatio"), viewModel.PageOrderFooterRatio * 100, 5, 30);
+        var minRatioBox = AddLabeledNumberBox(panel, loc.GetString("ScanWorkspace.PageOrderMinDetectedRatio"), viewModel.PageOrderMinDetectedRatio * 100, 10, 100);
+        var minConfidenceBox = AddLabeledNumberBox(panel, loc.GetString("ScanWorkspace.PageOrderMinConfidence"), viewModel.PageOrderMinConfidence * 100, 30, 100);
 
         var isolatedCheck = new CheckBox
         {
@@ -411,7 +411,7 @@ public partial class ScanWorkspacePage
             return;
         }
 
-        Dispatcher.BeginInvoke(new Action(FocusQuickCreateInput), DispatcherPriority.Input);
+        Dispatcher.BeginInvoke(new Action(FocusQuickCreateTextBox), DispatcherPriority.Input);
     }
 
     private void ViewModel_RequestConfirmDeleteDocument(object? sender, DocumentNode node)
@@ -496,20 +496,5 @@ public partial class ScanWorkspacePage
         {
             toggle.IsChecked = false;
         }
-    }
-
-    private static Wpf.Ui.Controls.NumberBox AddNumberField(Panel panel, string label, double value, double minimum, double maximum)
-    {
-        panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 12, 0, 4) });
-        var box = new Wpf.Ui.Controls.NumberBox { Minimum = minimum, Maximum = maximum, SmallChange = 1, Value = Math.Round(value, 1) };
-        panel.Children.Add(box);
-        return box;
-    }
-
-    private void FocusQuickCreateInput()
-    {
-        QuickCreateProjectNameTextBox.Focus();
-        System.Windows.Input.Keyboard.Focus(QuickCreateProjectNameTextBox);
-        QuickCreateProjectNameTextBox.SelectAll();
     }
 }
