@@ -180,9 +180,7 @@ public partial class ScanWorkspaceViewModel
                     var name = string.IsNullOrWhiteSpace(_vm.QuickCreateProjectName) ? code : _vm.QuickCreateProjectName.Trim();
                     // Gốc lưu trữ như ProjectListViewModel: cài đặt mặc định, rồi thư mục dự án theo mã
                     var root = await _vm._appSettingsService.GetDefaultStoragePathAsync(ct);
-                    root = string.IsNullOrWhiteSpace(root) ? RenreLin.Shared.AppPaths.DataRoot : root;
-                    var storagePath = RenreLin.Shared.Helpers.StoragePathValidator.ResolveProjectStoragePath(
-                        string.IsNullOrWhiteSpace(_vm.QuickCreateStoragePath) ? root : _vm.QuickCreateStoragePath, code, root);
+                    var storagePath = RenreLin.Shared.Helpers.StoragePathValidator.ResolveProjectStoragePath(_vm.QuickCreateStoragePath, code, root);
                     project = await _vm._projectService.CreateProjectAsync(code, name, storagePath, ct: ct);
                     _vm.Projects.Add(project);
                 }

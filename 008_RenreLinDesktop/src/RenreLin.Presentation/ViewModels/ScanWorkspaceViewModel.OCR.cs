@@ -663,8 +663,7 @@ public partial class ScanWorkspaceViewModel
             }
 
             // Ngày đọc được (kể cả dd/MM/yyyy) là hợp lệ; kiểm tra số chỉ còn cho trường Number
-            if (field.Definition.DataType == MetadataFieldType.Date && (DateTime.TryParse(field.Value, out _) || DateTime.TryParseExact(field.Value, "dd/MM/yyyy", null, System.Globalization.DateTimeStyles.None, out _))) continue;
-
+            if (field.Definition.DataType == MetadataFieldType.Date && (DateTime.TryParse(field.Value, out _) || DateTime.TryParseExact(field.Value, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _))) continue;
             // Validate Range số/ ngày tháng
             if (field.Definition.DataType == MetadataFieldType.Number || field.Definition.DataType == MetadataFieldType.Date)
             {
