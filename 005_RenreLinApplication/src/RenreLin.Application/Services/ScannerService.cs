@@ -17,6 +17,9 @@ public class ScannerService
 
     public IScannerDevice? ActiveDevice => _activeDevice;
 
+    /// <summary>The registered scanner providers (backends) this service discovers through.</summary>
+    public IEnumerable<IScannerProvider> Providers => _providers;
+
     public async Task<IReadOnlyList<ScannerInfo>> GetAllScannersAsync(CancellationToken ct = default)
     {
         var discovery = await DiscoverScannersAsync(ct);

@@ -10,10 +10,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
 using RenreLin.Domain.Interfaces;
 using RenreLin.Imaging;
+using RenreLin.Scanner.Abstractions;
 using RenreLin.Shared;
 using RenreLin.Signing;
 using RenreLin.Signing.Abstractions;
@@ -27,8 +30,259 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     public bool IsBusy => IsOcrRunning || IsScanning || IsImportingFiles || IsExporting || IsImageProcessing;
     public bool CanEmergencyStop => IsBusy || HasActiveTool;
 
-    private Task RefreshScannersCoreAsync(string? statusOverride = null)
-        => RefreshAvailableScannersAsync(statusOverride);
+    private async Task RefreshScannersCoreAsync(string? statusOverride = null)
+    {
+        var loc = LocalizationService.Instance;
+
+        if (!Enum.TryParse<ScanServiceBackend>(_settingsService.Current.ScanServicePreference, out var preference))
+            preference = ScanServiceBackend.Auto;
+
+        AvailableScanServiceBackends = _scanServiceHost.GetAvailableBackends();
+
+        if (!AvailableScanServiceBackends.Contains(preference))
+        {
+            preference = ScanServiceBackend.Auto;
+            _settingsService.Current.ScanServicePreference = preference.ToString();
+        }
+
+        SelectedScanServiceBackend = preference;
+
+        var preferredDeviceId = SelectedScanner?.Id ?? _settingsService.Current.LastScannerDeviceId;
+        var preferredDeviceName = SelectedScanner?.Name ?? _settingsService.Current.LastScannerName;
+        var preferredDriverKind = SelectedScanner?.Interface ?? _settingsService.Current.LastScannerDriverKind;
+        var clearPreferredDevice = !string.IsNullOrWhiteSpace(statusOverride) && preferredDeviceName is null && preferredDriverKind is null;
+        var recoverySummary = new System.Text.StringBuilder();
+
+        while (true)
+        {
+            var resolutionResult = await _scanServiceHost.ResolveDevicesAsync(
+                preference,
+                preferredDeviceId: preferredDeviceId,
+                preferredDeviceName: preferredDeviceName,
+                preferredDriverKind: preferredDriverKind,
+                clearPreferredDevice: clearPreferredDevice);
+            var resolution = resolutionResult.Selection;
+            clearPreferredDevice = false;
+
+            AvailableScanners = [.. resolution.Devices];
+            ActiveScanServiceBackend = resolution.ActiveBackend;
+
+            using var enumerationDiagnostics = ScannerDiagnosticsScope.CreateForScanServiceDiscovery(
+                resolution.PreferredBackend,
+                resolution.ActiveBackend,
+                resolution.Fallback,
+                resolution.Attempts);
+            using var enumerationScope = ScanLogScope.Create(
+                sessionId: enumerationDiagnostics.SessionId,
+                correlationId: enumerationDiagnostics.CorrelationId,
+                driverKind: resolution.ActiveBackend.ToString(),
+                stage: "Enumerating");
+            foreach (var attempt in resolution.Attempts)
+            {
+                var attemptStatus = attempt.IsRecoverable ? "skipped" : "completed";
+                using var attemptScope = ScanLogScope.Create(
+                    sessionId: enumerationDiagnostics.SessionId,
+                    correlationId: enumerationDiagnostics.CorrelationId,
+                    driverKind: attempt.Backend.ToString(),
+                    stage: "Enumerating",
+                    outcome: attempt.IsRecoverable ? ScanLogOutcomes.Skipped : ScanLogOutcomes.Accepted);
+
+                _logWriter.LogInformation(
+                    "ScanServiceHost enumeration attempt: backend={Backend}, status={Status}, devices={DeviceCount}, readiness={Readiness}, failure={Failure}, outcome={Outcome}, message={Message}.",
+                    attempt.Backend,
+                    attemptStatus,
+                    attempt.DeviceCount,
+                    attempt.ReadinessBackend,
+                    attempt.FailureCategory,
+                    attempt.Outcome,
+                    attempt.Reason ?? string.Empty);
+            }
+            using var chosenScope = ScanLogScope.Create(
+                sessionId: enumerationDiagnostics.SessionId,
+                correlationId: enumerationDiagnostics.CorrelationId,
+                driverKind: resolution.ActiveBackend.ToString(),
+                stage: "Selecting",
+                outcome: ScanLogOutcomes.Selected);
+            _logWriter.LogInformation(
+                "ScanServiceHost backend selection: preference={Preference}, chosen={Chosen}, reason={Reason}, fallback={Fallback}.",
+                resolution.PreferredBackend,
+                resolution.ActiveBackend,
+                resolution.Fallback?.Message ?? "none",
+                resolution.Fallback is not null);
+
+            var rememberedDevice = resolution.PreferredDevice;
+
+            if (AvailableScanners.Count == 0)
+            {
+                StatusText = resolutionResult.Recovery?.Message ?? loc["Scv.S064"];
+                try
+                {
+                    await ActivateScannerAsync(null, adoptProfileSettings: false, applyRememberedDeviceSettings: false);
+                }
+                catch (Exception ex)
+                {
+                    if (!_scanServiceHost.TryApplyRecovery(ex, preference))
+                    throw;
+                    AppendScanServiceStartupRecovery(recoverySummary, ex);
+                    continue;
+                }
+
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
+                break;
+            }
+
+            if (rememberedDevice is not null)
+            {
+                var matchedIndex = AvailableScanners
+                    .Select((scanner, index) => new { scanner, index })
+                    .Where(x => MatchesRememberedScanner(x.scanner, preferredDeviceId, preferredDeviceName, preferredDriverKind))
+                    .Select(x => x.index)
+                    .DefaultIfEmpty(-1)
+                    .First();
+
+                AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync rememberedScanner matchedIndex={matchedIndex} preferredDeviceName={preferredDeviceName} preferredDriverKind={preferredDriverKind}");
+
+                if (matchedIndex >= 0)
+                {
+                    try
+                    {
+                        AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync ActivateScannerAsync starting");
+                        await ActivateScannerAsync(AvailableScanners[matchedIndex], adoptProfileSettings: false);
+                        AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync ActivateScannerAsync finished");
+                    }
+                    catch (Exception ex)
+                    {
+                        AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync remembered activation exception: {ex}");
+                        if (!_scanServiceHost.TryApplyRecovery(ex, preference))
+                            throw;
+                        AppendScanServiceStartupRecovery(recoverySummary, ex);
+                        preferredDeviceId = null;
+                        clearPreferredDevice = true;
+                        continue;
+                    }
+
+                    StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
+                    System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
+                    break;
+                }
+
+                AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync rememberedScanner not matched, falling back to ResolvePreferredScannerFixedAsync");
+                StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
+                try
+                {
+                    await ResolvePreferredScannerFixedAsync();
+                }
+                catch (Exception ex)
+                {
+                    if (!_scanServiceHost.TryApplyRecovery(ex, preference))
+                        throw;
+                    AppendScanServiceStartupRecovery(recoverySummary, ex);
+                    continue;
+                }
+
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
+                break;
+            }
+
+            if (string.IsNullOrWhiteSpace(_settingsService.Current.LastScannerName)
+                && string.IsNullOrWhiteSpace(_settingsService.Current.LastScannerDriverKind)
+                && AvailableScanners.Count == 1
+                && AvailableScanners[0].IsOnline)
+            {
+                StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
+                try
+                {
+                    await ActivateScannerAsync(AvailableScanners[0], adoptProfileSettings: false);
+                }
+                catch (Exception ex)
+                {
+                    if (!_scanServiceHost.TryApplyRecovery(ex, preference))
+                        throw;
+                    AppendScanServiceStartupRecovery(recoverySummary, ex);
+                    continue;
+                }
+
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
+                break;
+            }
+
+            StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
+            try
+            {
+                await ResolvePreferredScannerFixedAsync();
+            }
+            catch (Exception ex)
+            {
+                if (!_scanServiceHost.TryApplyRecovery(ex, preference))
+                    throw;
+                AppendScanServiceStartupRecovery(recoverySummary, ex);
+                continue;
+            }
+
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
+            break;
+        }
+    }
+
+    // Dịch vụ quét: giao thức (backend) ưu tiên, giao thức đang dùng, máy quét đã nhớ.
+    public IReadOnlyList<ScanServiceBackend> AvailableScanServiceBackends { get; private set; } = [];
+    public ScanServiceBackend SelectedScanServiceBackend { get; private set; }
+    public ScanServiceBackend ActiveScanServiceBackend { get; private set; }
+
+    private ScanServiceHost _scanServiceHost => field ??= new(_scannerService);
+    private ScannerSettingsService _settingsService => field ??= new(_appSettingsService);
+    private ILogger _logWriter
+    {
+        get
+        {
+            if (field is null)
+            {
+                using var scope = _scopeFactory.CreateScope();
+                field = scope.ServiceProvider.GetRequiredService<ILogger<ScanWorkspaceViewModel>>();
+            }
+            return field;
+        }
+    }
+
+    /// <summary>
+    /// Chọn máy quét cho không gian quét. adoptProfileSettings: áp hồ sơ quét đang chọn cho máy ngay;
+    /// applyRememberedDeviceSettings: ghi nhớ máy này cho lần mở sau.
+    /// </summary>
+    private async Task ActivateScannerAsync(ScannerInfo? scanner, bool adoptProfileSettings, bool applyRememberedDeviceSettings = true)
+    {
+        if (!IsScanning && SelectedScanner is not null && !SelectedScanner.IsSameDeviceAs(scanner))
+            _scannerService.Disconnect();
+
+        SelectedScanner = scanner;
+        _scannerStatusService?.ApplyDiscovery(AvailableScanners, SelectedScanner);
+        if (adoptProfileSettings)
+            SyncWarmScannerSession(0);
+
+        if (scanner is null || !applyRememberedDeviceSettings)
+            return;
+
+        var settings = _settingsService.Current;
+        settings.LastScannerDeviceId = scanner.Id;
+        settings.LastScannerName = scanner.Name;
+        settings.LastScannerDriverKind = scanner.Interface;
+        await _settingsService.SaveRememberedScannerAsync();
+    }
+
+    // Không khớp máy đã nhớ: chọn như sau một lần dò (giữ máy đang chọn nếu còn, nếu không lấy máy local đang bật).
+    private Task ResolvePreferredScannerFixedAsync()
+        => ActivateScannerAsync(
+            ScannerService.SelectScannerAfterDiscovery(AvailableScanners, SelectedScanner ?? _lastKnownSelectedScanner),
+            adoptProfileSettings: false);
+
+    internal static bool MatchesRememberedScanner(ScannerInfo scanner, string? deviceId, string? name, string? driverKind)
+        => (deviceId ?? name) is not null
+           && scanner.IsSameDeviceAs(new ScannerInfo(deviceId ?? string.Empty, name ?? string.Empty, string.Empty, driverKind ?? string.Empty, false));
+
+    private void AppendScanServiceStartupRecovery(StringBuilder summary, Exception ex)
+    {
+        summary.AppendLine(ex.Message);
+        _logWriter.LogWarning(ex, "ScanServiceHost recovery: retrying scanner discovery without the remembered device.");
+    }
 
 
     [RelayCommand]
