@@ -114,7 +114,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             if (AvailableScanners.Count == 0)
             {
-                StatusText = resolutionResult.Recovery?.Message ?? loc["Scv.S064"];
+                StatusText = resolutionResult.Recovery?.Message ?? loc["Scv.S037"];
                 try
                 {
                     await ActivateScannerAsync(null, adoptProfileSettings: false, applyRememberedDeviceSettings: false);
@@ -161,13 +161,13 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         continue;
                     }
 
-                    StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
+                    StatusText = statusOverride ?? loc.Format("Scv.S191", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
                     System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedScanner)), System.Windows.Threading.DispatcherPriority.Loaded);
                     break;
                 }
 
                 AppLogger.Info($"[ScanWorkspaceViewModel] RefreshScannersAsync rememberedScanner not matched, falling back to ResolvePreferredScannerFixedAsync");
-                StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
+                StatusText = statusOverride ?? loc.Format("Scv.S191", [AvailableScanners.Count, rememberedDevice.DisplayLabel]);
                 try
                 {
                     await ResolvePreferredScannerFixedAsync();
@@ -189,7 +189,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 && AvailableScanners.Count == 1
                 && AvailableScanners[0].IsOnline)
             {
-                StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
+                StatusText = statusOverride ?? loc.Format("Scv.S191", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
                 try
                 {
                     await ActivateScannerAsync(AvailableScanners[0], adoptProfileSettings: false);
@@ -206,7 +206,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 break;
             }
 
-            StatusText = statusOverride ?? loc.Format("ScanWorkspace.ScannersFound", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
+            StatusText = statusOverride ?? loc.Format("Scv.S191", [AvailableScanners.Count, AvailableScanners[0].DisplayLabel]);
             try
             {
                 await ResolvePreferredScannerFixedAsync();
