@@ -49,6 +49,8 @@ public class SeparationTests : IDisposable
         services.AddScoped<PageAnalyzer>();
         services.AddSingleton<SeparationRuleEngine>();
         services.AddScoped<SeparationProfileResolver>();
+        services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
+        services.AddScoped<IAutoProfileApplyService, AutoProfileApplyService>();
         services.AddScoped<BreakPointPipeline>();
         services.AddScoped<DocumentStructureService>();
         _services = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });
@@ -271,6 +273,43 @@ public class SeparationTests : IDisposable
         batch.SeparationOverrideJson = null;
         var withoutOverride = await resolver.ResolveAsync(project, batch, null);
         Assert.Equal((false, 0, true), (withoutOverride.BatchOverrideApplied, withoutOverride.Profile.MaxPagesPerDocument, withoutOverride.Profile.EnableQrSeparator));
+    }
+
+    [Fact]
+    public async Task Organisation_profile_takes_its_layout_rules_merge_groups_and_known_codes()
+    {
+        var scanProfile = new ScanProfile { Name = "Duplex", Duplex = true };
+        var organization = new Organization { Name = "So" };
+        var layout = new SeparationLayout { Name = "Nhan su", FixedPageCount = 3 };
+        var definition = new BatchDefinition { OrganizationId = organization.Id, SeparationLayoutId = layout.Id };
+        var group = new MergeGroup { OrganizationId = organization.Id, Name = "PhuLuc" };
+        using (var scope = _services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.AddRange(scanProfile, organization, layout, definition, group,
+                new DefaultSeparationProfile { OrganizationId = organization.Id, ScanProfileId = scanProfile.Id, BatchDefinitionId = definition.Id },
+                new SeparationRule { SeparationLayoutId = layout.Id, Name = "ToTrinh", Keyword = "TO TRINH" },
+                new MergeDocument { MergeGroupId = group.Id, Keyword = "PHU LUC" },
+                new OrganizationClient { OrganizationId = organization.Id, Code = "KH.01" },
+                new OrganizationEmployee { OrganizationId = organization.Id, Code = "NV-7" });
+            await db.SaveChangesAsync();
+        }
+
+        using var resolveScope = _services.CreateScope();
+        IRepository<T> Repository<T>() where T : RenreLin.Domain.Common.BaseEntity => resolveScope.ServiceProvider.GetRequiredService<IRepository<T>>();
+        var autoApply = resolveScope.ServiceProvider.GetRequiredService<IAutoProfileApplyService>();
+        Assert.True(await autoApply.IsDefaultScanProfileAsync(organization.Id, scanProfile.Id));
+        var job = (await autoApply.ResolveForScanJobAsync(organization.Id, null, null)).ToResolvedProfile("Quét").Profile;
+        Assert.Equal((3, """{"ToTrinh":["TO TRINH"]}""", """{"PhuLuc":["PHU LUC"]}""", true, false),
+            (job.FixedPageCount, job.HardSplitRulesJson, job.HardKeepRulesJson, job.BlankPageDuplexGuard, job.AutoAcceptAll));
+
+        Task<ResolvedSeparationProfile> Resolve(Guid? organizationId) => ProfileService.ResolveAsync(
+            Repository<Organization>(), Repository<BatchDefinition>(), Repository<SeparationLayout>(), Repository<SeparationRule>(),
+            Repository<OrganizationClient>(), Repository<OrganizationEmployee>(), Repository<MergeGroup>(), Repository<MergeDocument>(),
+            Repository<ScanProfile>(), Repository<DefaultSeparationProfile>(), organizationId, autoApprove: true, excludeUnknowns: true);
+        var known = (await Resolve(null)).Profile;
+        Assert.Equal((true, true, @"^(?:KH\.01|NV-7)$"), (known.AutoAcceptAll, known.EnableBarcodeSeparator, known.BarcodeSeparatorPattern));
+        Assert.Equal("Cấu hình mặc định", (await Resolve(Guid.NewGuid())).SourceDisplay);
     }
 
     [Fact]

@@ -56,6 +56,15 @@ public class AppDbContext : DbContext
     public DbSet<ProcessingJob> ProcessingJobs => Set<ProcessingJob>();
     public DbSet<SignatureAppearanceProfile> SignatureAppearanceProfiles => Set<SignatureAppearanceProfile>();
     public DbSet<SignatureUserMapping> SignatureUserMappings => Set<SignatureUserMapping>();
+    public DbSet<Organization> Organizations => Set<Organization>();
+    public DbSet<OrganizationClient> OrganizationClients => Set<OrganizationClient>();
+    public DbSet<OrganizationEmployee> OrganizationEmployees => Set<OrganizationEmployee>();
+    public DbSet<BatchDefinition> BatchDefinitions => Set<BatchDefinition>();
+    public DbSet<SeparationLayout> SeparationLayouts => Set<SeparationLayout>();
+    public DbSet<SeparationRule> SeparationRules => Set<SeparationRule>();
+    public DbSet<MergeGroup> MergeGroups => Set<MergeGroup>();
+    public DbSet<MergeDocument> MergeDocuments => Set<MergeDocument>();
+    public DbSet<DefaultSeparationProfile> DefaultSeparationProfiles => Set<DefaultSeparationProfile>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

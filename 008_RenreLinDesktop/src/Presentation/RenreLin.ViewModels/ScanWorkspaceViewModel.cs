@@ -187,7 +187,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             page.ProcessedFilePath = null;
             page.ThumbnailPath = File.Exists(newThumbCandidate) ? newThumbCandidate : newFilePath;
             page.ColorMode = SelectedScanProfile?.ColorMode ?? page.ColorMode;
-            page.OcrStatus = OcrStatus.None;
+            page.OcrStatus = OcrStatus.NotStarted;
             page.QcStatus = QcStatus.Pending;
 
             await _pageRepository.UpdateAsync(page, CancellationToken.None);
@@ -306,7 +306,37 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private async Task<ResolvedSeparationProfile> ResolveSeparationProfileAsync(CancellationToken ct = default)
     {
         using var scope = _scopeFactory.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<SeparationProfileResolver>()
-            .ResolveAsync(SelectedProject, SelectedBatch, SelectedScanProfile, ct);
+        var orgRepo = scope.ServiceProvider.GetRequiredService<IRepository<Organization>>();
+        var defRepo = scope.ServiceProvider.GetRequiredService<IRepository<BatchDefinition>>();
+        var layoutRepo = scope.ServiceProvider.GetRequiredService<IRepository<SeparationLayout>>();
+        var rulesRepo = scope.ServiceProvider.GetRequiredService<IRepository<SeparationRule>>();
+        var clientRepo = scope.ServiceProvider.GetRequiredService<IRepository<OrganizationClient>>();
+        var empRepo = scope.ServiceProvider.GetRequiredService<IRepository<OrganizationEmployee>>();
+        var mergeRepo = scope.ServiceProvider.GetRequiredService<IRepository<MergeGroup>>();
+        var mergeDocRepo = scope.ServiceProvider.GetRequiredService<IRepository<RenreLin.Domain.Entities.MergeDocument>>();
+        var profileRepo = scope.ServiceProvider.GetRequiredService<IRepository<ScanProfile>>();
+        var defaultProfileRepo = scope.ServiceProvider.GetRequiredService<IRepository<DefaultSeparationProfile>>();
+        var autoApply = scope.ServiceProvider.GetRequiredService<IAutoProfileApplyService>();
+
+        if (SelectedScanProfile?.Id is { } applyProfileId && applyProfileId != Guid.Empty)
+        {
+            var orgsForProfile = await orgRepo.QueryAsync(o => o.IsActive, ct);
+            var orgIdForProfile = !string.IsNullOrWhiteSpace(ActiveOrganizationId)
+                && Guid.TryParse(ActiveOrganizationId, out var gProfile)
+                    ? gProfile
+                    : (orgsForProfile.FirstOrDefault()?.Id ?? Guid.Empty);
+
+            if (orgIdForProfile != Guid.Empty)
+            {
+                var isDefault = await autoApply.IsDefaultScanProfileAsync(orgIdForProfile, applyProfileId, ct);
+                return isDefault
+                    ? (await autoApply.ResolveForScanJobAsync(orgIdForProfile, null, null, ct))
+                        .ToResolvedProfile(StatusText ?? string.Empty)
+                    : await autoApply.BuildFromScanProfileAsync(applyProfileId, ct);
+            }
+        }
+
+        return await ProfileService.ResolveAsync(orgRepo, defRepo, layoutRepo, rulesRepo,
+            clientRepo, empRepo, mergeRepo, mergeDocRepo, profileRepo, defaultProfileRepo, SelectedOrganization?.Id, autoApprove: IsAutoApprove, excludeUnknowns: ExcludeUnknowns, ct: ct);
     }
 }

@@ -38,6 +38,7 @@ public static class DependencyInjection
         services.AddScoped<IPageRepository, PageRepository>();
         services.AddScoped<IMetadataTemplateRepository, MetadataTemplateRepository>();
         services.AddScoped<IMetadataFieldDefinitionRepository, MetadataFieldDefinitionRepository>();
+        services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
         services.AddScoped<IDocumentMetadataValueRepository, DocumentMetadataValueRepository>();
         services.AddScoped<IAutoMetadataRuleRepository, AutoMetadataRuleRepository>();
         services.AddScoped<IQcHistoryRepository, QcHistoryRepository>();
@@ -94,6 +95,7 @@ public static class DependencyInjection
         services.AddSingleton<SeparationRuleEngine>();
         services.AddScoped<ScanPipeline>();
         services.AddScoped<SeparationProfileResolver>();
+        services.AddScoped<IAutoProfileApplyService, AutoProfileApplyService>();
         services.AddScoped<BreakPointPipeline>();
         services.AddScoped<DocumentStructureService>();
         services.AddScoped<DocumentAssemblyService>();

@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using RenreLin.Domain.Common;
 using RenreLin.Domain.Interfaces;
@@ -105,4 +106,7 @@ public class Repository<T> : IRepository<T> where T : BaseEntity
 
     public virtual async Task<int> CountAsync(CancellationToken ct = default)
         => await _dbSet.CountAsync(ct);
+
+    public virtual async Task<IReadOnlyList<T>> QueryAsync(Expression<Func<T, bool>> predicate, CancellationToken ct = default)
+        => await _dbSet.Where(predicate).ToListAsync(ct);
 }

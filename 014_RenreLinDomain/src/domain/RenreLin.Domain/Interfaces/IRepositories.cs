@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using RenreLin.Domain.Entities;
 
 namespace RenreLin.Domain.Interfaces;
@@ -13,6 +14,7 @@ public interface IRepository<T> where T : Domain.Common.BaseEntity
     Task UpdateRangeAsync(IEnumerable<T> entities, CancellationToken ct = default);
     Task DeleteAsync(Guid id, CancellationToken ct = default);
     Task<int> CountAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<T>> QueryAsync(Expression<Func<T, bool>> predicate, CancellationToken ct = default);
 }
 
 public interface IProcessingProfileRepository : IRepository<ProcessingProfile>

@@ -33,4 +33,10 @@ public partial class ScanWorkspaceViewModel
         ? string.Empty
         : $"Copy settings from batch {QuickCreateReferenceBatch.Code}";
     public bool QuickCreateHasError => !string.IsNullOrEmpty(QuickCreateError);
+
+    // The organisation ResolveSeparationProfileAsync resolves for, and its options; no screen sets them yet.
+    public RenreLin.Domain.Entities.Organization? SelectedOrganization { get; set; }
+    public string? ActiveOrganizationId { get; set; }
+    public bool IsAutoApprove { get; set; }
+    public bool ExcludeUnknowns { get; set; }
 }
