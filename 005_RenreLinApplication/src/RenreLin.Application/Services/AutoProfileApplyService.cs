@@ -14,10 +14,10 @@ public interface IAutoProfileApplyService
 }
 
 /// <summary>An organisation's separation profile for a scan job.</summary>
-public sealed record ScanJobProfile(SeparationProfile Profile, List<string> Warnings)
+public sealed record ScanJobProfile(SeparationProfile Profile)
 {
     public ResolvedSeparationProfile ToResolvedProfile(string sourceDisplay)
-        => new() { Profile = Profile, SourceDisplay = sourceDisplay, Warnings = Warnings };
+        => new() { Profile = Profile, SourceDisplay = sourceDisplay };
 }
 
 public class AutoProfileApplyService : IAutoProfileApplyService
@@ -44,7 +44,7 @@ public class AutoProfileApplyService : IAutoProfileApplyService
             Repository<OrganizationEmployee>(), Repository<MergeGroup>(), Repository<MergeDocument>(),
             Repository<ScanProfile>(), Repository<DefaultSeparationProfile>(), organizationId,
             batchDefinitionId: batchDefinitionId, separationLayoutId: separationLayoutId, ct: ct);
-        return new ScanJobProfile(resolved.Profile, resolved.Warnings);
+        return new ScanJobProfile(resolved.Profile);
     }
 
     /// <summary>The separation profile of a scan profile that is not the organisation's default.</summary>
