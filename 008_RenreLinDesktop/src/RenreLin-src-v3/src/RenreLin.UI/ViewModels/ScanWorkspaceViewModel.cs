@@ -342,7 +342,7 @@ public partial class ScanWorkspaceViewModel
                     new ParallelOptions { MaxDegreeOfParallelism = workerCount, CancellationToken = procCt },
                     async (page, token) =>
                     {
-                        var enqueuedAt = queueEnqueuedAt.TryRemove(page.Id, out var queuedTime)
+                        var enqueuedAt = queueEnqueuedAt.TryGetValue(page.Id, out var queuedTime)
                             ? queuedTime
                             : (DateTime?)null;
                         await ProcessSinglePageAsync(page, procCt: token).ConfigureAwait(false);
