@@ -224,6 +224,19 @@ public class SeparationTests : IDisposable
         Assert.True(split.Success, split.Error);
         Assert.Equal([["p1", "p2"], ["p3", "p4"], ["p5", "p6"]], await DocumentsAsync(batchId));
 
+        // A page deleted (as clean-up deletes a blank page) stays deleted through the next import's re-split.
+        Guid p4;
+        using (var scope = _services.CreateScope())
+        {
+            p4 = (await scope.ServiceProvider.GetRequiredService<AppDbContext>().Pages.SingleAsync(p => p.OriginalFilePath.EndsWith("p4.png"))).Id;
+            await scope.ServiceProvider.GetRequiredService<IRepository<Page>>().DeleteAsync(p4);
+        }
+        Assert.True((await WithStructureAsync(s => s.ReSplitAsync(sessionId, batchId, profile, "operator", allowCancelIfDestructive: false))).Success);
+        Assert.Equal([["p1", "p2"], ["p3"], ["p5", "p6"]], await DocumentsAsync(batchId));
+        using (var scope = _services.CreateScope())
+            Assert.Equal([(p4, true)], await scope.ServiceProvider.GetRequiredService<AppDbContext>().Pages.IgnoreQueryFilters()
+                .Where(p => p.OriginalFilePath.EndsWith("p4.png")).Select(p => ValueTuple.Create(p.Id, p.IsDeleted)).ToListAsync());
+
         var undo = await WithStructureAsync(s => s.UndoLastAsync(batchId, "operator"));
 
         Assert.True(undo.Success, undo.Error);
@@ -251,15 +264,16 @@ public class SeparationTests : IDisposable
     }
 
     [Fact]
-    public async Task Resolver_prefers_the_batch_override_over_the_project_default()
+    public async Task Resolver_prefers_the_batch_override_and_profile_over_the_project_default()
     {
         var projectProfile = new SeparationProfile { Name = "Dự án", MaxPagesPerDocument = 0, EnableQrSeparator = true };
+        var batchProfile = new SeparationProfile { Name = "Lô" };
         var project = new Project { Code = "PRJ", Name = "Dự án", DefaultSeparationProfileId = projectProfile.Id };
         var batch = new Batch { Code = "B-001", Project = project, SeparationOverrideJson = """{"MaxPagesPerDocument":5,"EnableQrSeparator":false}""" };
         using (var scope = _services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            db.AddRange(projectProfile, batch);
+            db.AddRange(projectProfile, batchProfile, batch);
             await db.SaveChangesAsync();
         }
 
@@ -273,6 +287,8 @@ public class SeparationTests : IDisposable
         batch.SeparationOverrideJson = null;
         var withoutOverride = await resolver.ResolveAsync(project, batch, null);
         Assert.Equal((false, 0, true), (withoutOverride.BatchOverrideApplied, withoutOverride.Profile.MaxPagesPerDocument, withoutOverride.Profile.EnableQrSeparator));
+        batch.SeparationProfileId = batchProfile.Id;
+        Assert.Equal(batchProfile.Id, (await resolver.ResolveAsync(project, batch, null)).Profile.Id);
     }
 
     [Fact]

@@ -292,6 +292,11 @@ public class DocumentStructureService
             .GroupBy(p => p.RawPageId!.Value)
             .ToDictionary(g => g.Key, g => g.OrderBy(p => p.IsDeleted).First().Id);
         var scopePageIds = pageByRaw.Values.ToHashSet();
+        // A raw page whose page was deleted (by the user, or by clean-up) stays out: a re-split does not bring it back.
+        var deletedRaw = (await _db.Pages.IgnoreQueryFilters().AsNoTracking()
+                .Where(p => p.IsDeleted && p.RawPageId != null && rawIds.Contains(p.RawPageId.Value))
+                .Select(p => p.RawPageId!.Value).ToListAsync(ct))
+            .Where(r => !pageByRaw.ContainsKey(r)).ToHashSet();
 
         var targets = new List<DocGroupTarget>();
         foreach (var session in sessions)
@@ -300,10 +305,13 @@ public class DocumentStructureService
             var evaluated = Reevaluate(session.Id, ordered, boundaries.Where(b => b.ScanSessionId == session.Id).ToList(), profile);
             foreach (var t in DocumentStructureBuilder.Build(session.Id, ordered, evaluated, profile))
             {
+                var orderedPageIds = t.OrderedPageIds.Where(id => !deletedRaw.Contains(id))
+                    .Select(id => pageByRaw.TryGetValue(id, out var pageId) ? pageId : id).ToList();
+                if (orderedPageIds.Count == 0) continue;
                 targets.Add(new DocGroupTarget
                 {
                     GroupKey = t.GroupKey,
-                    OrderedPageIds = t.OrderedPageIds.Select(id => pageByRaw.TryGetValue(id, out var pageId) ? pageId : id).ToList(),
+                    OrderedPageIds = orderedPageIds,
                     DocumentType = t.DocumentType,
                     SuggestedCode = t.SuggestedCode,
                     SortOrder = targets.Count + 1,

@@ -336,6 +336,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             }
         }
 
+        // No organisation applies: the batch's override or profile, the project's, else the default break configuration.
+        if (SelectedOrganization is null && (await orgRepo.QueryAsync(o => o.IsActive, ct)).Count == 0)
+            return await ResolveSeparationProfileForBatchOpenAsync(ct);
+
         return await ProfileService.ResolveAsync(orgRepo, defRepo, layoutRepo, rulesRepo,
             clientRepo, empRepo, mergeRepo, mergeDocRepo, profileRepo, defaultProfileRepo, SelectedOrganization?.Id, autoApprove: IsAutoApprove, excludeUnknowns: ExcludeUnknowns, ct: ct);
     }

@@ -303,6 +303,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             {
                 // [IDEA 4] Deep Archival Non-Destructive Mode: Re-use original image as thumbnail, skip blank removal
                 thumbnailPath = page.OriginalFilePath;
+                await _pageRepository.UpdateAsync(page, ct);
             }
             else
             {
