@@ -617,7 +617,7 @@ public class DocumentStructureService
 
     private async Task<(List<Document> Docs, List<Page> Pages)> LoadBatchAsync(Guid batchId, CancellationToken ct)
     {
-        // Soft-deleted documents and pages too: undo and re-split bring them back.
+        // Soft-deleted documents and pages too: undo brings them back, and a re-split its archived documents.
         var docs = await _db.Documents.IgnoreQueryFilters().Where(d => d.BatchId == batchId).ToListAsync(ct);
         var docIds = docs.Select(d => d.Id).ToList();
         var pages = await _db.Pages.IgnoreQueryFilters().Where(p => docIds.Contains(p.DocumentId)).ToListAsync(ct);
