@@ -45,7 +45,16 @@ public class JobManager
 
         _ = Task.Run(async () =>
         {
-            await _semaphore.WaitAsync(ct);
+            try
+            {
+                await _semaphore.WaitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                info.Status = JobStatus.Cancelled;
+                JobStatusChanged?.Invoke(this, info);
+                return;
+            }
             try
             {
                 info.Status = JobStatus.Running;
@@ -79,7 +88,7 @@ public class JobManager
                 _semaphore.Release();
                 JobStatusChanged?.Invoke(this, info);
             }
-        }, ct);
+        }, CancellationToken.None);
 
         return info;
     }
