@@ -28,6 +28,14 @@ public class TiffGenerator
             for (int i = 1; i < pages.Count; i++)
             {
                 using var nextImage = LoadAndRotate(pages[i].ImagePath, pages[i].Rotation);
+                if (nextImage.Width != firstImage.Width || nextImage.Height != firstImage.Height)
+                {
+                    nextImage.Mutate(ctx => ctx.Resize(new ResizeOptions
+                    {
+                        Size = new Size(firstImage.Width, firstImage.Height),
+                        Mode = ResizeMode.Pad
+                    }));
+                }
                 firstImage.Frames.AddFrame(nextImage.Frames.RootFrame);
             }
         }
