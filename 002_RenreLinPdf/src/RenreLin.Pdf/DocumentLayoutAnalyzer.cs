@@ -126,7 +126,7 @@ public static class DocumentLayoutAnalyzer
                 headerDetected = true;
                 lastHeaderIndex = i + 1;
             }
-            else if (headerDetected && right.Count > 0 && left.Count > 0)
+            else if (headerDetected && ((right.Count > 0 && left.Count > 0) || IsDocumentTitle(upper)))
             {
                 // After both columns are established, if we hit a line that is neither date nor national code, the header block ends
                 break;
