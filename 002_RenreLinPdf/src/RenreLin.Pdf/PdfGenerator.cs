@@ -69,10 +69,10 @@ public class PdfGenerator
 
                     // Create a page with same dimensions as the image (in points)
                     var pdfPage = document.AddPage();
-                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     pdfPage.Width = XUnitPt.FromPoint(xImage.PointWidth);
                     pdfPage.Height = XUnitPt.FromPoint(xImage.PointHeight);
+                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     if (rotation != 0)
                     {
@@ -128,10 +128,10 @@ public class PdfGenerator
                     using var xImage = LoadCompatibleXImage(imagePath, tempFilesToDelete);
 
                     var pdfPage = document.AddPage();
-                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     pdfPage.Width = XUnitPt.FromPoint(xImage.PointWidth);
                     pdfPage.Height = XUnitPt.FromPoint(xImage.PointHeight);
+                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     if (rotation != 0)
                     {
@@ -185,26 +185,22 @@ public class PdfGenerator
                 var (imagePath, ocrResult, markdownText, rotation) = pages[i];
 
                 var pdfPage = document.AddPage();
-                using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                 double pageWidthPoints = 595.0;  // Default A4 width in points
                 double pageHeightPoints = 842.0; // Default A4 height in points
                 int pixelWidth = 0;
                 int pixelHeight = 0;
+                XImage? xImage = null;
 
                 if (!string.IsNullOrWhiteSpace(imagePath) && File.Exists(imagePath))
                 {
                     try
                     {
-                        using var xImage = LoadCompatibleXImage(imagePath, tempFilesToDelete);
+                        xImage = LoadCompatibleXImage(imagePath, tempFilesToDelete);
                         pageWidthPoints = xImage.PointWidth;
                         pageHeightPoints = xImage.PointHeight;
                         pixelWidth = xImage.PixelWidth;
                         pixelHeight = xImage.PixelHeight;
-                        if (includeImages)
-                        {
-                            gfx.DrawImage(xImage, 0, 0, pageWidthPoints, pageHeightPoints);
-                        }
                     }
                     catch (Exception)
                     {
@@ -214,6 +210,21 @@ public class PdfGenerator
 
                 pdfPage.Width = XUnitPt.FromPoint(pageWidthPoints);
                 pdfPage.Height = XUnitPt.FromPoint(pageHeightPoints);
+                using var gfx = XGraphics.FromPdfPage(pdfPage);
+
+                using (xImage)
+                {
+                    if (includeImages && xImage != null)
+                    {
+                        try
+                        {
+                            gfx.DrawImage(xImage, 0, 0, pageWidthPoints, pageHeightPoints);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                }
 
                 if (rotation != 0)
                 {
@@ -448,7 +459,7 @@ public class PdfGenerator
         }
 
         // Fallback to drawing simple vertical line-by-line text if bounding boxes are missing or OCR failed
-        string? textToDraw = ocrResult?.FullText ?? fallbackText;
+        string? textToDraw = string.IsNullOrWhiteSpace(ocrResult?.FullText) ? fallbackText : ocrResult!.FullText;
         if (string.IsNullOrWhiteSpace(textToDraw))
             return;
 
@@ -540,10 +551,10 @@ public class PdfGenerator
                     using var xImage = LoadCompatibleXImage(imagePath, tempFilesToDelete);
 
                     var pdfPage = document.AddPage();
-                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     pdfPage.Width = XUnitPt.FromPoint(xImage.PointWidth);
                     pdfPage.Height = XUnitPt.FromPoint(xImage.PointHeight);
+                    using var gfx = XGraphics.FromPdfPage(pdfPage);
 
                     if (rotation != 0)
                     {
