@@ -738,7 +738,7 @@ public static class PdfPageImageExtractor
     {
         try
         {
-            string? name = image.Elements.GetName("/ColorSpace");
+            string? name = (image.Elements.GetValue("/ColorSpace") as PdfName)?.Value;
             if (!string.IsNullOrEmpty(name))
             {
                 return name switch
@@ -761,7 +761,7 @@ public static class PdfPageImageExtractor
                 {
                     "/DeviceRGB" => PdfColorSpaceKind.Rgb,
                     "/DeviceCMYK" => PdfColorSpaceKind.Cmyk,
-                    _ => PdfColorSpaceKind.Gray,
+                    _ => PdfColorSpaceKind.Indexed,
                 };
                 return new PdfColorSpaceInfo(baseKind, 1, palette);
             }
@@ -771,7 +771,7 @@ public static class PdfPageImageExtractor
                 && array.Elements.Count >= 2
                 && string.Equals((array.Elements[0] as PdfName)?.Value, "/ICCBased", StringComparison.Ordinal))
             {
-                int componentCount = (array.Elements[1] as PdfDictionary)?.Elements.GetInteger("/N") ?? 3;
+                int componentCount = ResolveDictionary(array.Elements[1])?.Elements.GetInteger("/N") ?? 3;
                 return componentCount switch
                 {
                     1 => new PdfColorSpaceInfo(PdfColorSpaceKind.Gray, 1, null),
