@@ -87,7 +87,7 @@ public static class LegacyDataRootPathMigrator
                     updated += await ReplacePrefixAsync(db, table, column, oldPrefixSlashed, newPrefixSlashed, ct);
                 }
             }
-            catch (Exception)
+            catch (Exception ex) when (IsMissingSchemaError(ex))
             {
                 // Column/table missing on an older schema — skip silently.
             }
@@ -103,7 +103,7 @@ public static class LegacyDataRootPathMigrator
                     "WHERE Key = {2} AND Value LIKE {0} || '%'",
                     new object[] { oldPrefix, newPrefix, key }, ct);
             }
-            catch (Exception)
+            catch (Exception ex) when (IsMissingSchemaError(ex))
             {
             }
         }
@@ -129,6 +129,10 @@ public static class LegacyDataRootPathMigrator
         await db.SaveChangesAsync(ct);
         return updated;
     }
+
+    private static bool IsMissingSchemaError(Exception ex) =>
+        ex.Message.Contains("no such column", StringComparison.OrdinalIgnoreCase)
+        || ex.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase);
 
     private static async Task<int> ReplacePrefixAsync(AppDbContext db, string table, string column, string oldPrefix, string newPrefix, CancellationToken ct)
     {
