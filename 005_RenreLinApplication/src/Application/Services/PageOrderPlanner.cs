@@ -367,8 +367,8 @@ public static class PageOrderPlanner
             return kept;
         }
 
-        var expectedMin = numbers.Min();
-        var expectedMax = expectedMin + block.Items.Count - 1;
+        var expectedMin = numbers[lis[^1]] - block.Items.Count + 1;
+        var expectedMax = numbers[lis[0]] + block.Items.Count - 1;
         var lisSet = lis.ToHashSet();
         var demoted = block.Detected
             .Where((item, position) =>
