@@ -133,6 +133,11 @@ public class LocalAiManager
                 using var doc = JsonDocument.Parse(line);
                 var root = doc.RootElement;
 
+                if (root.TryGetProperty("error", out var eElem))
+                {
+                    throw new InvalidOperationException($"Ollama không thể tải mô hình '{modelName}': {eElem.GetString()}");
+                }
+
                 string status = root.TryGetProperty("status", out var sElem) ? sElem.GetString() ?? string.Empty : string.Empty;
                 long completed = root.TryGetProperty("completed", out var cElem) && cElem.TryGetInt64(out var c) ? c : 0L;
                 long total = root.TryGetProperty("total", out var tElem) && tElem.TryGetInt64(out var t) ? t : 0L;
