@@ -147,6 +147,7 @@ public class ArchivalService : IArchivalService
         var documents = await _dbContext.Documents.Where(d => ids.Contains(d.Id)).ToListAsync(ct);
         var pages = await _dbContext.Pages.Where(p => ids.Contains(p.DocumentId)).ToListAsync(ct);
         var manifest = new List<object>();
+        var filesToShred = new List<string>();
 
         foreach (var metadata in metadatas)
         {
@@ -155,7 +156,11 @@ public class ArchivalService : IArchivalService
             {
                 foreach (var path in new[] { page.OriginalFilePath, page.ProcessedFilePath, page.ThumbnailPath })
                 {
-                    if (ShredFile(path)) destroyedFiles++;
+                    if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
+                    {
+                        filesToShred.Add(path);
+                        destroyedFiles++;
+                    }
                 }
                 page.IsDeleted = true;
                 page.DeletedAt = now;
@@ -209,6 +214,10 @@ public class ArchivalService : IArchivalService
             "Warning",
             executedBy,
             ct: ct);
+        foreach (var path in filesToShred)
+        {
+            ShredFile(path);
+        }
         return record;
     }
 
