@@ -168,6 +168,11 @@ public class BreakPointPipeline : IDisposable
             catch (OperationCanceledException) { /* ignore */ }
         }
 
+        _cts?.Dispose();
+        _cts = null;
+        _channel = null;
+        _worker = null;
+
         // Sau khi worker xong, FinishAsync vẫn cần DB calls — dùng CancellationToken.None
         // để tránh bỏ dở update Status/EndedAt (pipeline cancel đã xử lý ở consumer).
         var finalizeCt = CancellationToken.None;
@@ -447,7 +452,16 @@ public class BreakPointPipeline : IDisposable
                 session.PagesProcessed = _analyses.Count;
             }
 
-            await db.SaveChangesAsync(ct);
+            try
+            {
+                await db.SaveChangesAsync(ct);
+            }
+            catch
+            {
+                _pages.RemoveAt(_pages.Count - 1);
+                _analyses.RemoveAt(_analyses.Count - 1);
+                throw;
+            }
 
             if (boundary != null)
             {
