@@ -271,8 +271,13 @@ public class DocumentAssemblyService
         var boundary = await db.PageBoundaries.FindAsync(new object[] { boundaryId }, ct);
         if (boundary == null) return;
 
-        boundary.PreviousDecision = boundary.IsSplit;
-        boundary.PreviousStatus = boundary.Status;
+        var oldIsSplit = boundary.IsSplit;
+        var oldStatus = boundary.Status;
+        if (boundary.PreviousStatus == null)
+        {
+            boundary.PreviousDecision = boundary.IsSplit;
+            boundary.PreviousStatus = boundary.Status;
+        }
         boundary.IsSplit = isSplit;
         boundary.Status = BoundaryStatus.ManualOverride;
         boundary.DecisionSource = BoundaryDecisionSource.ReviewerOverride;
@@ -288,8 +293,8 @@ public class DocumentAssemblyService
             TargetEntityType = "PageBoundary",
             OldValueJson = JsonSerializer.Serialize(new
             {
-                IsSplit = boundary.PreviousDecision,
-                Status = boundary.PreviousStatus?.ToString()
+                IsSplit = oldIsSplit,
+                Status = oldStatus.ToString()
             }),
             NewValueJson = JsonSerializer.Serialize(new
             {
