@@ -80,8 +80,8 @@ public class ExportService
             
             if (profile.DocumentFormat == "SearchablePDF" && pageOcrResults != null)
             {
-                var pagesData = pages.Zip(pageOcrResults, (p, o) => 
-                    (path: p.ProcessedFilePath ?? p.OriginalFilePath, ocrResult: (OcrResult?)o, rotation: p.Rotation)).ToList();
+                var pagesData = pages.Select((p, idx) => 
+                    (path: p.ProcessedFilePath ?? p.OriginalFilePath, ocrResult: idx < pageOcrResults.Count ? (OcrResult?)pageOcrResults[idx] : null, rotation: p.Rotation)).ToList();
                 _pdfGenerator.GenerateSearchablePdf(pagesData, pdfOutPath);
             }
             else
