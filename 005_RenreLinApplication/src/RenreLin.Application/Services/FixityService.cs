@@ -52,7 +52,7 @@ public class FixityService : IFixityService
 
             log.ActualSha256 = actualSha256;
 
-            if (string.Equals(expectedSha256, actualSha256, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(log.ExpectedSha256, actualSha256, StringComparison.OrdinalIgnoreCase))
             {
                 log.IsPassed = true;
             }
