@@ -208,6 +208,7 @@ public class ProjectService
         {
             var activeProjects = allProjects
                 .Where(p => !p.IsDeleted && p.Id != projectId)
+                .Append(project)
                 .ToList();
 
             foreach (var sourceRoot in sourceRootsToMigrate)
