@@ -150,6 +150,7 @@ public class ScanPipeline : IDisposable
 
         if (_processingTask != null)
             await _processingTask;
+        _channel = null;
 
         if (_currentSession != null)
         {
@@ -159,7 +160,9 @@ public class ScanPipeline : IDisposable
             if (session != null)
             {
                 session.EndedAt = DateTime.UtcNow;
-                session.Status = _sessionBoundaries.Any(b =>
+                session.Status = _currentSession.Status == ScanSessionStatus.Failed
+                    ? ScanSessionStatus.Failed
+                    : _sessionBoundaries.Any(b =>
                     b.Status == BoundaryStatus.UserModified || b.Status == BoundaryStatus.NeedsReview)
                     ? ScanSessionStatus.Pending
                     : ScanSessionStatus.Completed;
@@ -230,10 +233,21 @@ public class ScanPipeline : IDisposable
         catch (Exception ex)
         {
             // Any unhandled exception marks session as Failed
+            _channel?.Writer.TryComplete(ex);
             if (_currentSession != null)
             {
                 _currentSession.LastError = ex.Message;
                 _currentSession.Status = ScanSessionStatus.Failed;
+
+                using var scope = _scopeFactory.CreateScope();
+                var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+                var session = await db.ScanSessions.FindAsync(_currentSession.Id);
+                if (session != null)
+                {
+                    session.LastError = ex.Message;
+                    session.Status = ScanSessionStatus.Failed;
+                    await db.SaveChangesAsync();
+                }
             }
         }
     }
