@@ -604,6 +604,8 @@ WHERE PageId IS NOT NULL AND PageId <> '';", ct,
             await ExecuteAsync(connection, null,
                 $@"ALTER TABLE ""{FtsTable}"" RENAME TO ""{legacyName}"";", ct).ConfigureAwait(false);
             await CreateFtsTableAsync(connection, FtsTable, ct).ConfigureAwait(false);
+            await EnsureMapTableAsync(connection, ct).ConfigureAwait(false);
+            await ExecuteAsync(connection, null, $"DELETE FROM {MapTable};", ct).ConfigureAwait(false);
             return FtsTable;
         }
         catch (Exception ex)
@@ -622,8 +624,8 @@ WHERE PageId IS NOT NULL AND PageId <> '';", ct,
 
         await CreateFtsTableAsync(connection, "OcrTextSearch_migrating", ct).ConfigureAwait(false);
         await ExecuteAsync(connection, null,
-            @"INSERT INTO ""OcrTextSearch_migrating""(PageId, DocumentId, ProjectCode, DocumentCode, PageNumber, OcrText)
-SELECT PageId, DocumentId, '', DocumentCode, PageNumber, OcrText
+            @"INSERT INTO ""OcrTextSearch_migrating""(rowid, PageId, DocumentId, ProjectCode, DocumentCode, PageNumber, OcrText)
+SELECT rowid, PageId, DocumentId, '', DocumentCode, PageNumber, OcrText
 FROM ""OcrTextSearch"";", ct).ConfigureAwait(false);
         await ExecuteAsync(connection, null,
             @"DROP TABLE ""OcrTextSearch"";", ct).ConfigureAwait(false);
