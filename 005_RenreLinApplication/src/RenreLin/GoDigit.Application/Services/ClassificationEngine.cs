@@ -99,8 +99,8 @@ public class ClassificationEngine
         }
 
         // Update document document type and tags
-        document.DocumentType = result.PredictedDocumentType;
-        document.Tags = result.PredictedLabels;
+        document.DocumentType = result.PredictedDocumentType ?? document.DocumentType;
+        document.Tags = result.PredictedLabels ?? document.Tags;
 
         await db.SaveChangesAsync(ct);
 
@@ -262,7 +262,7 @@ public class ClassificationEngine
             }
 
             // Check auto rules
-            foreach (var rule in rules.Where(r => r.SourceType == "OcrRegex"))
+            foreach (var rule in rules.Where(r => r.SourceType == "OcrRegex" && typeScore > 0))
             {
                 try
                 {
