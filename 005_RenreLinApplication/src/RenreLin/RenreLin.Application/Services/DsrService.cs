@@ -109,9 +109,12 @@ public class DsrService : IDsrService
         }
 
         // Kiểm tra Cờ Legal Hold (Luật Lưu trữ 33/2024/QH15 Điều 16 khoản 2)
-        bool hasLegalHold = await _dbContext.ArchivalMetadatas
-            .AnyAsync(m => m.SubjectHeading.Contains(subjectId) && 
-                (m.HasLegalHold || m.StorageDuration == StorageDurationType.Permanent), ct);
+        var legalHoldHeadings = await _dbContext.ArchivalMetadatas
+            .Where(m => m.SubjectHeading.Contains(subjectId) && 
+                (m.HasLegalHold || m.StorageDuration == StorageDurationType.Permanent))
+            .Select(m => m.SubjectHeading)
+            .ToListAsync(ct);
+        bool hasLegalHold = legalHoldHeadings.Any(h => ContainsSubjectToken(h, subjectId));
 
         if (hasLegalHold)
         {
@@ -202,6 +205,9 @@ public class DsrService : IDsrService
                 m.DigitalMasterChecksum
             })
             .ToListAsync(ct);
+        archivalMetadata = archivalMetadata
+            .Where(m => ContainsSubjectToken(m.SubjectHeading, subjectId))
+            .ToList();
 
         var exportData = new
         {
@@ -245,6 +251,27 @@ public class DsrService : IDsrService
             ct: ct);
 
         return filePath;
+    }
+
+    private static bool ContainsSubjectToken(string? heading, string subjectId)
+    {
+        if (heading is null)
+        {
+            return false;
+        }
+        int idx = heading.IndexOf(subjectId, StringComparison.Ordinal);
+        while (idx >= 0)
+        {
+            int end = idx + subjectId.Length;
+            bool startOk = idx == 0 || !char.IsLetterOrDigit(heading[idx - 1]);
+            bool endOk = end == heading.Length || !char.IsLetterOrDigit(heading[end]);
+            if (startOk && endOk)
+            {
+                return true;
+            }
+            idx = heading.IndexOf(subjectId, idx + 1, StringComparison.Ordinal);
+        }
+        return false;
     }
 
     private static string ToFileNamePart(string value)
