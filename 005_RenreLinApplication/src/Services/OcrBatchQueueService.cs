@@ -192,6 +192,7 @@ public class OcrQueueService
                 if (_cts == null || _cts.IsCancellationRequested)
                 {
                     _isRunning = false;
+                    _consumerTask = null;
                     return;
                 }
                 // Every queued page is done (the channel is never completed): finish the job.
@@ -292,8 +293,15 @@ public class OcrQueueService
 
         lock (_lock)
         {
+            // Trang mới được thêm sau khi vòng lặp quyết định dừng: tiếp tục xử lý bằng consumer mới
+            if (_processedPages < _totalPages && _cts != null && !_cts.IsCancellationRequested)
+            {
+                _consumerTask = Task.Run(ProcessQueueAsync);
+                return;
+            }
             _isRunning = false;
             _channel = CreateNewChannel();
+            _consumerTask = null;
         }
 
         JobCompleted?.Invoke(this, $"Hoàn tất OCR: {_processedPages - _failedPages}/{_totalPages} trang thành công" + 
