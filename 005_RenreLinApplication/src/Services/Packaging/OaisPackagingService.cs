@@ -49,6 +49,7 @@ public class OaisPackagingService : IOaisPackagingService
         var manifestLines = new List<string>();
         long totalSizeBytes = 0;
         int itemCount = 0;
+        var usedFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // 1. Thực hiện sao chép xác thực tệp dữ liệu và băm SHA-256 từng tệp (OAIS Ingest)
         foreach (var sourcePath in filePaths)
@@ -59,6 +60,11 @@ public class OaisPackagingService : IOaisPackagingService
             }
 
             string fileName = Path.GetFileName(sourcePath);
+            int duplicateIndex = 1;
+            while (!usedFileNames.Add(fileName))
+            {
+                fileName = $"{Path.GetFileNameWithoutExtension(sourcePath)}_{duplicateIndex++}{Path.GetExtension(sourcePath)}";
+            }
             string destPath = Path.Combine(dataFolder, fileName);
 
             // Copy file
