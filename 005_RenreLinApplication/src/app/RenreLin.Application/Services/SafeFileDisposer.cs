@@ -13,6 +13,7 @@ public static class SafeFileDisposer
     private const ushort FofNoConfirmation = 0x0010;
     private const ushort FofAllowUndo = 0x0040;
     private const ushort FofNoErrorUi = 0x0400;
+    private const ushort FofWantNukeWarning = 0x4000;
 
     public const string DefaultQuarantineFolderName = "_da_xoa";
 
@@ -87,7 +88,7 @@ public static class SafeFileDisposer
             var op = new ShFileOpStructW
             {
                 wFunc = FoDelete,
-                fFlags = FofAllowUndo | FofNoConfirmation | FofNoErrorUi | FofSilent,
+                fFlags = FofAllowUndo | FofNoConfirmation | FofNoErrorUi | FofSilent | FofWantNukeWarning,
             };
 
             // SZ list kết thúc bằng 2 ký tự NUL.
