@@ -144,14 +144,16 @@ public sealed class ScanFolderInbox : IDisposable
 
     private async Task PumpAsync(CancellationToken ct)
     {
+        var leftover = new List<ScanFolderBatch>();
         while (!ct.IsCancellationRequested)
         {
             try
             {
-                var batches = TakeDueBatches(force: false);
-                foreach (var batch in batches)
+                leftover.AddRange(TakeDueBatches(force: false));
+                while (leftover.Count > 0 && !ct.IsCancellationRequested)
                 {
-                    if (ct.IsCancellationRequested) break;
+                    var batch = leftover[0];
+                    leftover.RemoveAt(0);
                     await EmitAsync(batch, ct).ConfigureAwait(false);
                 }
             }
@@ -166,7 +168,7 @@ public sealed class ScanFolderInbox : IDisposable
         try
         {
             using var flushCts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            foreach (var batch in TakeDueBatches(force: true))
+            foreach (var batch in leftover.Concat(TakeDueBatches(force: true)))
             {
                 await EmitAsync(batch, flushCts.Token).ConfigureAwait(false);
             }
@@ -455,8 +457,8 @@ public sealed class ScanFolderInbox : IDisposable
             var current = Path.GetDirectoryName(full);
             while (!string.IsNullOrEmpty(current))
             {
-                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) return true;
                 if (string.Equals(current, root, StringComparison.OrdinalIgnoreCase)) break;
+                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) return true;
                 if (!current.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) break;
                 var parent = Path.GetDirectoryName(current);
                 if (string.IsNullOrEmpty(parent) || string.Equals(parent, current, StringComparison.OrdinalIgnoreCase)) break;
