@@ -98,7 +98,8 @@ namespace RenreLin.Application.Services
                     // Tài liệu còn dùng được mà mọi trang vẫn thuộc các cụm đích → chọn ứng viên
                     // khớp chính xác, cùng nhóm, chồng lấn nhiều nhất.
                     var strays = reusable.Where(d => d.OrderedPageIds
-                        .All(pid => targetSet.Contains(pid) || allTargetPageIds.Contains(pid))).ToList();
+                        .All(pid => targetSet.Contains(pid) || allTargetPageIds.Contains(pid))
+                        && d.OrderedPageIds.Any(targetSet.Contains)).ToList();
                     if (strays.Count > 0)
                     {
                         chosen = strays
