@@ -421,8 +421,13 @@ public class MetadataService
         switch (sourceType)
         {
             case "barcode":
-                var matchingBarcode = barcodes.FirstOrDefault(b => Regex.IsMatch(b.Value, rule.Pattern));
-                return matchingBarcode?.Value;
+                try
+                {
+                    var matchingBarcode = barcodes.FirstOrDefault(b => Regex.IsMatch(b.Value, rule.Pattern));
+                    return matchingBarcode?.Value;
+                }
+                catch { }
+                break;
 
             case "ocrregex":
                 try
