@@ -228,6 +228,15 @@ public class SyncService : ISyncService
                             record.LastError = "Conflict detected on server.";
                         }
                     }
+
+                    // Records the server neither processed nor flagged as conflicts
+                    foreach (var record in pendingRecords.Where(r => r.SyncStatus == SyncStatus.Syncing))
+                    {
+                        record.RetryCount++;
+                        record.LastError = "Record not processed by server.";
+                        record.SyncStatus = SyncStatus.Failed;
+                        failedCount++;
+                    }
                 }
                 else
                 {
@@ -394,7 +403,7 @@ public class SyncService : ISyncService
             using var scope = _serviceProvider.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<Persistence.AppDbContext>();
             PendingSyncCount = await db.SyncRecords
-                .CountAsync(r => r.SyncStatus == SyncStatus.Pending, ct);
+                .CountAsync(r => r.SyncStatus == SyncStatus.Pending || (r.SyncStatus == SyncStatus.Failed && r.RetryCount < 10), ct);
         }
         catch (Exception ex)
         {
