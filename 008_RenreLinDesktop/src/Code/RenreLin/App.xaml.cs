@@ -31,6 +31,7 @@ public partial class App : System.Windows.Application
     private readonly string _dataRoot;
     private readonly string? _dataRootWarning;
     private Mutex? _singleInstanceMutex;
+    private bool _startupCompleted;
 
     public App()
     {
@@ -42,6 +43,10 @@ public partial class App : System.Windows.Application
             Trace.TraceError($"[Incident #{incidentId}] {e.Exception}");
             MessageBox.Show($"Ứng dụng gặp sự cố không mong muốn.\n\nMã sự cố: #{incidentId}\nVui lòng gửi mã này cho bộ phận kỹ thuật để được hỗ trợ.", "Lỗi ứng dụng", MessageBoxButton.OK, MessageBoxImage.Warning);
             e.Handled = true;
+            if (!_startupCompleted)
+            {
+                Shutdown(1);
+            }
         };
         AppDomain.CurrentDomain.UnhandledException += (s, e) =>
         {
@@ -1393,9 +1398,16 @@ public partial class App : System.Windows.Application
 
             conn.Close();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            needDbReset = true;
+            try
+            {
+                var logsDir = AppPaths.LogsRoot;
+                Directory.CreateDirectory(logsDir);
+                File.AppendAllText(Path.Combine(logsDir, "startup-db.log"),
+                    $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} schema upgrade error: {ex.Message}{Environment.NewLine}");
+            }
+            catch { }
         }
 
         // Thực hiện reset nếu cần
@@ -1505,6 +1517,7 @@ public partial class App : System.Windows.Application
         }
 
         mainWindow.Show();
+        _startupCompleted = true;
         base.OnStartup(e);
     }
 
