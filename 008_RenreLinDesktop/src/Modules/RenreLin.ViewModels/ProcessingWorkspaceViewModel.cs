@@ -208,6 +208,8 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
         if (value != null)
         {
             _activeSessionService.CurrentBatch = value;
+            SelectedDocument = null;
+            SelectedPage = null;
             _ = LoadBatchDataAsync(value);
         }
         else
@@ -747,7 +749,12 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
                 if (result.Success)
                 {
                     AddToOcrCache(page.Id, result);
+                    page.OcrStatus = RenreLin.Domain.Enums.OcrStatus.Completed;
                     successCount++;
+                }
+                else
+                {
+                    page.OcrStatus = RenreLin.Domain.Enums.OcrStatus.Failed;
                 }
             }
 
@@ -993,7 +1000,7 @@ public partial class ProcessingWorkspaceViewModel : ObservableObject
 
                 // Check Date/Number ranges
                 if (field.Definition.DataType == RenreLin.Domain.Enums.MetadataFieldType.Number ||
-                    field.Definition.DataType == RenreLin.Domain.Enums.MetadataFieldType.Date)
+                    (field.Definition.DataType == RenreLin.Domain.Enums.MetadataFieldType.Date && !DateTime.TryParse(field.Value, out _) && !DateTime.TryParseExact(field.Value, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)))
                 {
                     if (double.TryParse(field.Value, out double val))
                     {
