@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -37,6 +38,8 @@ namespace RenreLin.ViewModels
             _ = LoadDashboardDataAsync();
         }
 
+        private readonly SemaphoreSlim _loadLock = new(1, 1);
+
         public DashboardViewModel(AppDbContext context, DashboardStatisticsService pageStatistics)
         {
             _context = context;
@@ -44,6 +47,19 @@ namespace RenreLin.ViewModels
         }
 
         public async Task LoadDashboardDataAsync()
+        {
+            await _loadLock.WaitAsync();
+            try
+            {
+                await LoadDashboardDataCoreAsync();
+            }
+            finally
+            {
+                _loadLock.Release();
+            }
+        }
+
+        private async Task LoadDashboardDataCoreAsync()
         {
             var filterProjectId = SelectedProjectFilter?.Id ?? Guid.Empty;
             var isFiltered = filterProjectId != Guid.Empty;
