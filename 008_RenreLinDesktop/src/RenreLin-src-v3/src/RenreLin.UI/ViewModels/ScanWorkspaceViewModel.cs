@@ -209,7 +209,8 @@ public partial class ScanWorkspaceViewModel
         var batchStoragePath = !string.IsNullOrEmpty(SelectedScanProfile?.StoragePath) && Directory.Exists(SelectedScanProfile.StoragePath)
             ? SelectedScanProfile.StoragePath
             : SelectedProject.StoragePath;
-        var batchCode = SelectedBatch.Code;
+        var scanBatch = SelectedBatch;
+        var batchCode = scanBatch.Code;
         var originalsPath = _storageService.GetOriginalsPath(batchStoragePath, batchCode);
         var thumbDir = _storageService.GetThumbnailsPath(batchStoragePath, batchCode);
         Directory.CreateDirectory(originalsPath);
@@ -586,9 +587,9 @@ public partial class ScanWorkspaceViewModel
         bool batchActualPagesChanged = false;
         await dispatcher.InvokeAsync(() =>
         {
-            if (SelectedBatch != null)
+            if (scanBatch != null)
             {
-                SelectedBatch.ActualPages += scannedPages.Count;
+                scanBatch.ActualPages += scannedPages.Count;
                 batchActualPagesChanged = true;
             }
         });
@@ -596,8 +597,8 @@ public partial class ScanWorkspaceViewModel
         try
         {
             await _documentRepository.UpdateAsync(targetDoc);
-            if (batchActualPagesChanged && SelectedBatch != null)
-                await _batchService.UpdateBatchAsync(SelectedBatch);
+            if (batchActualPagesChanged && scanBatch != null)
+                await _batchService.UpdateBatchAsync(scanBatch);
         }
         catch (Exception) { }
 
