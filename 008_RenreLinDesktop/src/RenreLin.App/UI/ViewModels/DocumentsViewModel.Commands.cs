@@ -152,7 +152,11 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
 
             var count = await _queryService.GetDocumentsCountAsync(query);
             TotalPages = Math.Max(1, (int)Math.Ceiling(count / (double)PageSize));
-            if (CurrentPage > TotalPages) CurrentPage = TotalPages;
+            if (CurrentPage > TotalPages)
+            {
+                CurrentPage = TotalPages;
+                query.Offset = (CurrentPage - 1) * PageSize;
+            }
 
             var docs = await _queryService.GetDocumentsWithMetadataAsync(query);
             
