@@ -120,7 +120,8 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
                 documentIds,
                 OcrPreprocessSettings.Default,
                 OcrStorageSettings.Default,
-                progress);
+                progress,
+                _ocrCancellationSource.Token);
 
             HasOcrFailed = batch.FirstFailureMessage != null;
             OcrFailureDetails = BuildOcrFailureDetails(batch);
