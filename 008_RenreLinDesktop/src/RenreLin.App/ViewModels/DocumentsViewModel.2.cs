@@ -97,7 +97,7 @@ namespace RenreLin.ViewModels
                     foreach (var d in staleDocs)
                     {
                         d.PageCount = d.Pages.Count(p => !p.IsDeleted);
-                        _documentRepository.UpdateAsync(d);
+                        await _documentRepository.UpdateAsync(d);
                     }
                 }
 
