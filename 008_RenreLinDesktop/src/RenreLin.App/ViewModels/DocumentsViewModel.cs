@@ -52,13 +52,15 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
                 EnablePreprocessing = true
             };
 
-            var cleanKDocCode = SelectedDocument.DocumentCode;
+            var targetDocument = SelectedDocument;
+            var targetPages = SelectedDocumentPages;
+            var cleanKDocCode = targetDocument.DocumentCode;
             var projectShortCode = SelectedDocument.ProjectCode;
 
             int successCount = 0;
             for (int i = 0; i < total; i++)
             {
-                var page = SelectedDocumentPages[i];
+                var page = targetPages[i];
                 StatusText = LocalizationService.Instance.Format("DvI.T020", i + 1, total, page.PageNumber);
 
                 var ocrResult = await _ocrService.RecognizePageAsync(
@@ -93,20 +95,20 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
             // Cập nhật trạng thái cho tài liệu gốc
             var doc = await _context.Documents
                 .Include(d => d.Pages)
-                .FirstOrDefaultAsync(d => d.Id == SelectedDocument.Id);
+                .FirstOrDefaultAsync(d => d.Id == targetDocument.Id);
 
             if (doc != null)
             {
                 doc.OcrStatus = successCount == total ? OcrStatus.Completed
                                : successCount > 0 ? OcrStatus.Partial
                                : OcrStatus.Failed;
-                SelectedDocument.OcrStatus = doc.OcrStatus;
+                targetDocument.OcrStatus = doc.OcrStatus;
                 await _documentRepository.UpdateAsync(doc);
             }
 
             KpiOcrCompletedCount = await _context.Documents.CountAsync(d => d.OcrStatus == OcrStatus.Completed);
             sw.Stop();
-            StatusText = LocalizationService.Instance.Format("DvI.T022", SelectedDocument.DocumentCode, successCount, total);
+            StatusText = LocalizationService.Instance.Format("DvI.T022", cleanKDocCode, successCount, total);
 
             BatchOcrCompleted?.Invoke(successCount, total, sw.Elapsed.TotalSeconds);
         }
