@@ -76,9 +76,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         // Carga de alta fidelidad en segundo plano (suave transición)
         try
         {
+            var requestedPage = SelectedPage;
             var imgFull = await Task.Run(() => ImageCacheConverter.LoadBitmapDirect(path, 0));
 
-            if (imgFull != null)
+            if (imgFull != null && ReferenceEquals(requestedPage, SelectedPage))
             {
                 _inMemoryPreviewRotation = 0; // PORQUE: ¡Resetear rotación fantasma en img-rotate!
                 PreviewImageSource = imgFull;
@@ -126,9 +127,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         // 2. Carga directa en segundo plano de la resolución COMPLETA desde disco
         try
         {
+            var requestedCompanion = CompanionPage;
             var imgFull = await Task.Run(() => ImageCacheConverter.LoadBitmapDirect(cleanPath, 0));
 
-            if (imgFull != null && IsTwoPagesView)
+            if (imgFull != null && IsTwoPagesView && ReferenceEquals(requestedCompanion, CompanionPage))
             {
                 if (CompanionPage != null)
                 {
