@@ -398,7 +398,7 @@ public partial class ProjectListPage : Page
             if (child is T parent)
                 return parent;
 
-            child = VisualTreeHelper.GetParent(child);
+            child = VisualTreeHelper.GetParent(child) ?? LogicalTreeHelper.GetParent(child);
         }
 
         return null;
@@ -409,10 +409,10 @@ public partial class ProjectListPage : Page
         if (Keyboard.FocusedElement is DependencyObject focused)
         {
             // 1. TextBox 체크
-            if (focused is System.Windows.Controls.TextBox tb)
+            if (focused is System.Windows.Controls.TextBox tb &&
+                BindingOperations.GetBindingExpression(tb, System.Windows.Controls.TextBox.TextProperty) is { } textBinding)
             {
-                var bindingExpression = BindingOperations.GetBindingExpression(tb, System.Windows.Controls.TextBox.TextProperty);
-                bindingExpression?.UpdateSource();
+                textBinding.UpdateSource();
                 return;
             }
 
@@ -420,6 +420,8 @@ public partial class ProjectListPage : Page
             var datePicker = focused as System.Windows.Controls.DatePicker ?? FindVisualParent<System.Windows.Controls.DatePicker>(focused);
             if (datePicker != null)
             {
+                if (DateTime.TryParse(datePicker.Text, out var typedDate))
+                    datePicker.SelectedDate = typedDate;
                 var bindingExpression = BindingOperations.GetBindingExpression(datePicker, System.Windows.Controls.DatePicker.SelectedDateProperty);
                 bindingExpression?.UpdateSource();
                 return;
