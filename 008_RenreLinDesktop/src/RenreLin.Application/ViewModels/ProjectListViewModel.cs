@@ -278,8 +278,11 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     private int _visibleImagesCount;
 
+    private int _kpiUpdateVersion;
+
     private async Task UpdateProjectKpisAsync()
     {
+        var version = ++_kpiUpdateVersion;
         // Toan bo lo thuoc du an
         var projBatches = Batches.Where(b => b.ProjectId == SelectedProject?.Id).ToList();
         var totalBatchesInProj = _allBatches.Where(b => b.ProjectId == SelectedProject?.Id).ToList();
@@ -293,29 +296,33 @@ public partial class ProjectListViewModel : ObservableObject
         OwnedBatchesCount = totalBatchesInProj.Count(b => b.IsSyncSourceBatch);
 
         // Dem anh tu Database bang CountImagesInBatchAsync cua BatchService
-        ProjectTotalImages = 0;
+        var totalImages = 0;
         foreach (var b in totalBatchesInProj)
         {
             try
             {
-                ProjectTotalImages += await _batchService.CountImagesInBatchAsync(b.Id, CancellationToken.None);
+                totalImages += await _batchService.CountImagesInBatchAsync(b.Id, CancellationToken.None);
             }
             catch { }
         }
+        if (version != _kpiUpdateVersion) return;
+        ProjectTotalImages = totalImages;
 
         // Neu filter dang truyen
         if (!string.IsNullOrWhiteSpace(BatchSearchText) || SelectedBatchStatusFilter is not null || BatchDateFrom is not null || BatchDateTo is not null)
         {
             VisibleBatchesCount = projBatches.Count;
-            VisibleImagesCount = 0;
+            var visibleImages = 0;
             foreach (var b in projBatches)
             {
                 try
                 {
-                    VisibleImagesCount += await _batchService.CountImagesInBatchAsync(b.Id, CancellationToken.None);
+                    visibleImages += await _batchService.CountImagesInBatchAsync(b.Id, CancellationToken.None);
                 }
                 catch { }
             }
+            if (version != _kpiUpdateVersion) return;
+            VisibleImagesCount = visibleImages;
         }
         else
         {
