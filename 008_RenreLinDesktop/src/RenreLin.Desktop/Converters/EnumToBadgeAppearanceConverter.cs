@@ -67,7 +67,7 @@ namespace RenreLin.Converters
                     ProcessingStatus.Queued => ControlAppearance.Success,
                     ProcessingStatus.OcrProcessing => ControlAppearance.Danger,
                     ProcessingStatus.OcrCompleted => ControlAppearance.Primary,
-                    ProcessingStatus.OcrFailed => ControlAppearance.Success,
+                    ProcessingStatus.OcrFailed => ControlAppearance.Danger,
                     ProcessingStatus.EditedAfterOcr => ControlAppearance.Caution,
                     ProcessingStatus.Reviewed => ControlAppearance.Danger,
                     ProcessingStatus.Approved => ControlAppearance.Success,
