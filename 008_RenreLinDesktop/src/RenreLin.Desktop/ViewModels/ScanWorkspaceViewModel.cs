@@ -31,6 +31,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             return;
 
         Guid pageId = SelectedPage.Id;
+        var targetPage = SelectedPage;
         string? originalPath = SelectedPage.ProcessedFilePath;
 
         if (string.IsNullOrEmpty(originalPath) || !File.Exists(originalPath))
@@ -99,22 +100,22 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             // Persist steps FIRST so ReprocessPageAndRefreshUIAsync replays them (including the layer overlays)
             // Append the new layer steps to whatever steps already exist.
-            var previousStepsJson = SelectedPage.ProcessingStepsJson;
+            var previousStepsJson = targetPage.ProcessingStepsJson;
             var existingSteps = PipelineStepPolicy.ReadSteps(previousStepsJson);
             existingSteps.AddRange(layerOps);
 
-            SelectedPage.ProcessingStepsJson = System.Text.Json.JsonSerializer.Serialize(existingSteps);
-            SelectedPage.Page.ProcessingStepsJson = SelectedPage.ProcessingStepsJson;
-            await _pageRepository.UpdateAsync(SelectedPage.Page);
+            targetPage.ProcessingStepsJson = System.Text.Json.JsonSerializer.Serialize(existingSteps);
+            targetPage.Page.ProcessingStepsJson = targetPage.ProcessingStepsJson;
+            await _pageRepository.UpdateAsync(targetPage.Page);
 
             // Re-render the page through the pipeline
-            bool success = await ReprocessPageAndRefreshUIAsync(SelectedPage);
+            bool success = await ReprocessPageAndRefreshUIAsync(targetPage);
             if (!success)
             {
                 // Revert persisted steps so a subsequent save won't write a broken pipeline
-                SelectedPage.ProcessingStepsJson = previousStepsJson;
-                SelectedPage.Page.ProcessingStepsJson = previousStepsJson;
-                await _pageRepository.UpdateAsync(SelectedPage.Page);
+                targetPage.ProcessingStepsJson = previousStepsJson;
+                targetPage.Page.ProcessingStepsJson = previousStepsJson;
+                await _pageRepository.UpdateAsync(targetPage.Page);
 
                 // Discard the overlay PNGs we just rendered, since the step they belong to was rolled back
                 DeleteLayerOverlayFiles(layerOps);
@@ -126,6 +127,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             // Garbage-collect layer overlays that are no longer referenced by the persisted pipeline,
             // the undo stack, or the redo stack. Keeps the page folder from accumulating PNGs forever.
             CleanupUnusedLayerOverlays(pageId, processedDir, pageBaseName);
+            if (SelectedPage?.Id != pageId) { _pageLayersMap.Remove(pageId); return; }
 
             CurrentPageLayers.Clear();
 
