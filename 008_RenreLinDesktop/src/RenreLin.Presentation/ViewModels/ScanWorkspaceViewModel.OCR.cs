@@ -74,22 +74,26 @@ public partial class ScanWorkspaceViewModel
                     || _licenseManager.IsFeatureAllowed("OcrPaddle"))
                 {
                     var profile = GetOcrProfileForSelectedScanProfile();
+                    var ocrTargetPage = SelectedPage;
                     var ocrRes = await _ocrService.RecognizePageAsync(
-                        SelectedPage.Page, profile, SelectedProject.Code, SelectedDocument.Code);
+                        ocrTargetPage.Page, profile, SelectedProject.Code, SelectedDocument.Code);
 
                     if (ocrRes.Success)
                     {
-                        AddToOcrCache(SelectedPage.Id, ocrRes);
+                        AddToOcrCache(ocrTargetPage.Id, ocrRes);
                         selectedOcr = ocrRes;
-                        SelectedPage.OcrStatus = OcrStatus.Completed;
-                        ApplyOcrResultForDisplay(ocrRes);
-                        SelectedPageOcrConfidence = ocrRes.MeanConfidence;
-                        SelectedPageOcrDuration = $"{ocrRes.Duration.TotalSeconds:F1}s";
-                        SelectedPageOcrStatusText = global::RenreLin.Application.Services.LocalizationService.Instance["ocrproc.S004"];
+                        ocrTargetPage.OcrStatus = OcrStatus.Completed;
+                        if (SelectedPage?.Id == ocrTargetPage.Id)
+                        {
+                            ApplyOcrResultForDisplay(ocrRes);
+                            SelectedPageOcrConfidence = ocrRes.MeanConfidence;
+                            SelectedPageOcrDuration = $"{ocrRes.Duration.TotalSeconds:F1}s";
+                            SelectedPageOcrStatusText = global::RenreLin.Application.Services.LocalizationService.Instance["ocrproc.S004"];
+                        }
                     }
                     else
                     {
-                        SelectedPage.OcrStatus = OcrStatus.Failed;
+                        ocrTargetPage.OcrStatus = OcrStatus.Failed;
                     }
                 }
             }
