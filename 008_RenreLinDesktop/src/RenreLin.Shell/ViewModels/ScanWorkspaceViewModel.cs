@@ -68,10 +68,12 @@ namespace RenreLin.ViewModels
             {
                 using var rescanCts = linkedRescanBgCts;
                 var token = linkedRescanBgCts.Token;
+                bool semaphoreAcquired = false;
 
                 try 
                 {
                     await _processingSemaphore.WaitAsync(token);
+                    semaphoreAcquired = true;
                     token.ThrowIfCancellationRequested();
                     using var scope = _scopeFactory.CreateScope();
                     var imagePipeline = scope.ServiceProvider.GetRequiredService<ImageProcessingService>();
@@ -104,7 +106,7 @@ namespace RenreLin.ViewModels
                 catch (Exception) { }
                 finally 
                 { 
-                    try { _processingSemaphore.Release(); } catch (SemaphoreFullException) { }
+                    if (semaphoreAcquired) { try { _processingSemaphore.Release(); } catch (SemaphoreFullException) { } }
                 }
             }, linkedRescanBgCts.Token);
         }
