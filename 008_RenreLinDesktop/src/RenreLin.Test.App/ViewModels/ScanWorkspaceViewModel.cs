@@ -332,9 +332,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         IsOcrRunning = true;
         StatusText = LocalizationService.Instance.Format("docsqcI.T032", pagesToOcr.Count);
 
-        await _processingSemaphore.WaitAsync(ct);
+        var semaphoreAcquired = false;
         try
         {
+            await _processingSemaphore.WaitAsync(ct);
+            semaphoreAcquired = true;
             var profile = GetOcrProfileForSelectedScanProfile();
             var docs = await _documentRepository.GetByBatchIdAsync(SelectedBatch.Id);
 
@@ -401,7 +403,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         }
         finally
         {
-            _processingSemaphore.Release();
+            if (semaphoreAcquired)
+            {
+                _processingSemaphore.Release();
+            }
             IsOcrRunning = false;
             OcrProgressText = string.Empty;
         }
