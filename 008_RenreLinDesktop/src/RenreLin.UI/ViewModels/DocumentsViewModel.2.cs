@@ -226,12 +226,17 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task ExportSelectedToWordAsync()
     {
-        var selectedPdfFiles = Documents
+        var selectedDocIds = Documents
             .Where(d => d.IsSelected)
-            .Select(d => d.Document)
-            .Select(doc => SelectedVersionFiles?.FirstOrDefault(f => !f.IsDeleted && f.FileType == "PDF"))
-            .Where(file => file != null && !string.IsNullOrWhiteSpace(file!.FilePath) && System.IO.File.Exists(file.FilePath))
-            .Select(file => file!.FilePath)
+            .Select(d => d.Document.Id)
+            .ToList();
+        var selectedVersions = selectedDocIds.Any() ? await _context.DocumentVersions.AsNoTracking().Include(v => v.Files).Where(v => selectedDocIds.Contains(v.DocumentId)).ToListAsync() : new();
+        var selectedPdfFiles = selectedDocIds
+            .Select(id => selectedVersions.Where(v => v.DocumentId == id).OrderByDescending(v => v.IsCurrent).ThenByDescending(v => v.VersionNumber).SelectMany(v => v.Files).FirstOrDefault(f => !f.IsDeleted && f.FileType == "PDF"))
+            .Where(file => file != null && !string.IsNullOrWhiteSpace(file!.FilePath))
+            .Select(file => TryResolveDocumentFilePath(file!, out var path) ? path : null)
+            .Where(path => path != null)
+            .Select(path => path!)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
