@@ -31,14 +31,16 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         return pages.ToDictionary(p => p.Id, p => new PageLayout(p.DocumentId, p.PageNumber));
     }
 
-    private async Task ApplyPageLayoutAsync(Dictionary<Guid, PageLayout> layout)
+    private Task ApplyPageLayoutAsync(Dictionary<Guid, PageLayout> layout) => ApplyPageLayoutAsync(layout, Enumerable.Empty<Guid>());
+
+    private async Task ApplyPageLayoutAsync(Dictionary<Guid, PageLayout> layout, IEnumerable<Guid> currentDocumentIds)
     {
         if (layout.Count == 0)
         {
             return;
         }
 
-        var ids = layout.Values.Select(v => v.DocumentId).Distinct().ToList();
+        var ids = layout.Values.Select(v => v.DocumentId).Concat(currentDocumentIds).Distinct().ToList();
         IReadOnlyList<Page> pages = await _pageRepository.GetByDocumentIdsAsync(ids, true);
         foreach (var page in pages)
         {
@@ -72,7 +74,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             description,
             async () =>
             {
-                await ApplyPageLayoutAsync(before);
+                await ApplyPageLayoutAsync(before, after.Values.Select(v => v.DocumentId));
                 if (SelectedBatch is not null)
                 {
                     await LoadPagesAsync(SelectedBatch.Id);
@@ -80,7 +82,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             },
             async () =>
             {
-                await ApplyPageLayoutAsync(after);
+                await ApplyPageLayoutAsync(after, before.Values.Select(v => v.DocumentId));
                 if (SelectedBatch is not null)
                 {
                     await LoadPagesAsync(SelectedBatch.Id);
