@@ -19,9 +19,12 @@ namespace RenreLin.ViewModels;
 
 public partial class ScanWorkspaceViewModel : ObservableObject
 {
+    private bool _ocrMetadataSaveSucceeded;
+
     [RelayCommand]
     private async Task SaveOcrAndMetadataAsync()
     {
+        _ocrMetadataSaveSucceeded = false;
         var targetDocument = SelectedDocument;
         var targetProject = SelectedProject;
 
@@ -115,6 +118,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             NotifySelectedDocumentPagesChanged();
             UpdateStatistics();
 
+            _ocrMetadataSaveSucceeded = true;
             StatusText = RenreLin.Application.Services.LocalizationService.Instance["ocrproc.S008"];
         }
         catch (Exception ex)
@@ -191,6 +195,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         try
         {
             await SaveOcrAndMetadataAsync();
+            if (!_ocrMetadataSaveSucceeded) return;
 
             SelectedDocument.ProcessingStatus = Domain.Enums.ProcessingStatus.Approved;
             SelectedDocument.QcStatus = Domain.Enums.QcStatus.Approved;
