@@ -609,6 +609,7 @@ namespace RenreLin.ViewModels
                             var latestPage = await pageRepo.GetByIdAsync(targetPageVm.Id, imgCt);
                             if (latestPage != null)
                             {
+                                ApplyDpiDependentParameters(op, latestPage, procProfile);
                                 var stateJson = ExtractProcessingState(targetPageVm);
                                 latestPage.ProcessingStepsJson = stateJson;
                                 latestPage.ColorMode = ResolvePagePreservedColorMode(latestPage, null);
