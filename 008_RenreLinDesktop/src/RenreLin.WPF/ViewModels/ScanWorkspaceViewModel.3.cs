@@ -45,9 +45,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 	{
 		using var importPageCts = linkedImportPageCts;
 		var token = importPageCts.Token;
+		var semaphoreAcquired = false;
 		try
 		{
 			await _processingSemaphore.WaitAsync(token);
+			semaphoreAcquired = true;
 			token.ThrowIfCancellationRequested();
 
 			using (var scope = _scopeFactory.CreateScope())
@@ -194,7 +196,10 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 		}
 		finally
 		{
-			try { _processingSemaphore.Release(); } catch (SemaphoreFullException) { }
+			if (semaphoreAcquired)
+			{
+				try { _processingSemaphore.Release(); } catch (SemaphoreFullException) { }
+			}
 		}
 	}
 
