@@ -324,7 +324,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     if (pageForBg == null || pageForBg.IsDeleted)
                         return;
 
-                    page.OriginalFilePath = dto.RelativePath;
+                    page.OriginalFilePath = pageForBg.OriginalFilePath = dto.RelativePath;
 
                     try
                     {
@@ -335,11 +335,11 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                         var thumbRelPath = Path.Combine("data", "thumbnails", thumbName).Replace(Path.DirectorySeparatorChar, '/');
 
                         await ImageProcessingService.DownscaleImageAsync(originalFilePath, thumbAbsPath, 450, 75, combinedCts.Token);
-                        page.ThumbnailPath = thumbRelPath;
+                        page.ThumbnailPath = pageForBg.ThumbnailPath = thumbRelPath;
                     }
                     catch
                     {
-                        page.ThumbnailPath = null;
+                        page.ThumbnailPath = pageForBg.ThumbnailPath = null;
                     }
 
                     await sp.GetRequiredService<IPageRepository>().UpdateAsync(pageForBg);
