@@ -308,7 +308,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         if (_scanCts != null && (!_scanCts.IsCancellationRequested || !IsScanning))
         {
-            if (!IsOcrRunning && !IsExporting && !IsImportingFiles && !HasActiveTool)
+            if (!IsOcrRunning && !IsExporting && !IsImportingFiles && !IsImageProcessing && !HasActiveTool)
             {
                 try
                 {
