@@ -110,7 +110,10 @@ public partial class ScanWorkspacePage : Page
                 if (_activeCropHandle == CropDragHandle.BottomLeft || _activeCropHandle == CropDragHandle.Bottom || _activeCropHandle == CropDragHandle.BottomRight)
                     b_r0 = Math.Clamp(_dragStartRelY + _dragStartRelH + dy, t_r0 + 0.02, maxRelY);
 
+                double l_pre = l_r0, r_pre = r_r0, b_pre = b_r0;
                 ApplyAspectRatioLockRel(ref l_r0, ref t_r0, ref r_r0, ref b_r0);
+
+                if (l_r0 < Math.Min(minRelX, l_pre) || r_r0 > Math.Max(maxRelX, r_pre) || b_r0 > Math.Max(maxRelY, b_pre)) break;
 
                 _cropRelX = l_r0;
                 _cropRelY = t_r0;
@@ -156,7 +159,10 @@ public partial class ScanWorkspacePage : Page
             else
             {
                 double widthPx = newRelH * pixelRatio;
-                right = left + widthPx;
+                if (_activeCropHandle == CropDragHandle.TopLeft || _activeCropHandle == CropDragHandle.BottomLeft)
+                    left = right - widthPx;
+                else
+                    right = left + widthPx;
             }
         }
     }
