@@ -44,14 +44,19 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int renamed = 0;
 
+        foreach (var pageVm in Pages.Where(p => p.NamingMode == PageNamingMode.Custom && !string.IsNullOrWhiteSpace(p.CustomName)))
+        {
+            // Giữ nguyên tên riêng, chỉ đăng ký vào used set để các trang khác dedupe đúng.
+            var preserved = PageNamingService.BuildUniqueName(pageVm.CustomName!, used);
+            pageVm.CustomName = preserved;
+            await _pageRepository.UpdateAsync(pageVm.Page);
+        }
+
         foreach (var pageVm in Pages)
         {
             if (pageVm.NamingMode == PageNamingMode.Custom && !string.IsNullOrWhiteSpace(pageVm.CustomName))
             {
-                // Giữ nguyên tên riêng, chỉ đăng ký vào used set để các trang khác dedupe đúng.
-                var preserved = PageNamingService.BuildUniqueName(pageVm.CustomName, used);
-                pageVm.CustomName = preserved;
-                await _pageRepository.UpdateAsync(pageVm.Page);
+                // Tên riêng đã được đăng ký vào used set ở vòng trước.
                 continue;
             }
 
