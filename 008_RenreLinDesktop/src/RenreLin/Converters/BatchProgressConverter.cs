@@ -109,7 +109,8 @@ public class BatchProgressConverter : IValueConverter
             ProcessingStatus.OcrFailed => isEn ? "OCR Failed" : "OCR lỗi",
             ProcessingStatus.Extracting => isEn ? "Extracting" : "Đang trích xuất",
             ProcessingStatus.OcrCompleted => isEn ? "OCR Done" : "OCR xong",
-            ProcessingStatus.Extracted or ProcessingStatus.Reviewed or ProcessingStatus.Failed or ProcessingStatus.Completed => isEn ? "Completed" : "Hoàn thành",
+            ProcessingStatus.Failed => isEn ? "Failed" : "Lỗi",
+            ProcessingStatus.Extracted or ProcessingStatus.Reviewed or ProcessingStatus.Completed => isEn ? "Completed" : "Hoàn thành",
             _ => isEn ? "Unprocessed" : "Chưa xử lý"
         };
     }
