@@ -255,7 +255,9 @@ namespace RenreLin.Services
                 var version = assembly.GetName().Version;
                 if (version != null)
                 {
-                    return $"{version.Major}.{version.Minor}.{version.Build}";
+                    return version.Revision > 0
+                        ? $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}"
+                        : $"{version.Major}.{version.Minor}.{version.Build}";
                 }
             }
 
