@@ -243,6 +243,8 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
             return;
         }
 
+        SelectedPageOcrConfidence = null;
+
         // Load OCR text
         try
         {
