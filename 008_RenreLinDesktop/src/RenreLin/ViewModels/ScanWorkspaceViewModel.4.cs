@@ -29,7 +29,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
         var dlg = new Wpf.Ui.Controls.TextBox
         {
-            Text = _currentSplitPosition > 0 ? _currentSplitPosition.ToString() : (SelectedPage.WidthPx / 2).ToString()
+            Text = _currentSplitPosition > 0 ? _currentSplitPosition.ToString() : (SelectedPage.HeightPx / 2).ToString()
         };
 
         var previousCropRect = GetCurrentCropRectIfExists();
