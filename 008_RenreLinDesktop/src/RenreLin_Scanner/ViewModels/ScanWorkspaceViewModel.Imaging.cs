@@ -113,7 +113,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             // Shift down page numbers of all subsequent pages
             var pagesInDoc = await _pageRepository.GetByDocumentIdAsync(page.DocumentId);
-            var orderedPages = pagesInDoc.OrderBy(p => p.PageNumber).ToList();
+            var orderedPages = pagesInDoc.OrderBy(p => p.PageNumber).ThenBy(p => p.Id == newPage.Id ? 0 : 1).ToList();
             for (int i = 0; i < orderedPages.Count; i++)
             {
                 orderedPages[i].PageNumber = i + 1;
@@ -154,8 +154,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
                     await _pageRepository.ReorderPagesAsync(page.DocumentId, oldOrderIds);
                     await LoadPagesAsync(SelectedBatch.Id);
-
-                    SafeDeleteFile(capturedPart1);
                 },
                 async () =>
                 {
@@ -185,8 +183,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
                     await _pageRepository.ReorderPagesAsync(page.DocumentId, newOrderIds);
                     await LoadPagesAsync(SelectedBatch.Id);
-
-                    SafeDeleteFile(capturedPart1);
                 });
 
             StatusText = LocalizationService.Instance["Scv.S209"];
@@ -397,8 +393,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
                     await _pageRepository.ReorderPagesAsync(documentId, oldOrderIds);
                     await LoadPagesAsync(SelectedBatch.Id);
-
-                    SafeDeleteFile(capturedMergedPath);
                 },
                 async () =>
                 {
@@ -435,8 +429,6 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
                     await _pageRepository.ReorderPagesAsync(documentId, newOrderIds);
                     await LoadPagesAsync(SelectedBatch.Id);
-
-                    SafeDeleteFile(capturedMergedPath);
                 });
 
             StatusText = LocalizationService.Instance["Scv.S203"];
