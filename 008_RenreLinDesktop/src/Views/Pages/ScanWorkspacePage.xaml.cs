@@ -121,6 +121,11 @@ namespace RenreLin.Views.Pages
                             _activeEraseRects.Add(new EraseRect(storedX, storedY, storedW, storedH));
                             vm.EraseStrokesCount = _activeEraseStrokes.Count + _activeEraseRects.Count;
                         }
+                        else
+                        {
+                            EraseStrokesContainer.Children.Remove(persistentRect);
+                            _eraseVisualElements.Remove(persistentRect);
+                        }
                     }
                 }
                 e.Handled = true;
@@ -459,7 +464,7 @@ namespace RenreLin.Views.Pages
             ShowCenteredAt(SelHandleRight, vX + vW, vY + vH / 2);
 
             SelectorDimensionsBadge.Visibility = Visibility.Visible;
-            Canvas.SetLeft(SelectorDimensionsBadge, Math.Clamp(vX, 10, SelectorCanvas.ActualWidth - 140));
+            Canvas.SetLeft(SelectorDimensionsBadge, Math.Clamp(vX, 10, Math.Max(10, SelectorCanvas.ActualWidth - 140)));
             Canvas.SetTop(SelectorDimensionsBadge, Math.Max(8, vY - 26));
         }
 
