@@ -278,8 +278,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
         for (int i = 0; i < pagesList.Count; i++)
         {
             var page = pagesList[i];
-            int displayIndex = i + 1;
-            if (requestedNumbers.Contains(page.PageNumber) || requestedNumbers.Contains(displayIndex))
+            if (requestedNumbers.Contains(page.PageNumber))
             {
                 if (addedIds.Add(page.Id))
                 {
