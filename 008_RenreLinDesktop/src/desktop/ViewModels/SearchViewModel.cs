@@ -47,12 +47,15 @@ public class SearchResultUi : ObservableObject
 
     public SearchResultUi()
     {
-        LocalizationService.Instance.LanguageChanged += (_, _) =>
+        System.Windows.WeakEventManager<LocalizationService, EventArgs>.AddHandler(
+            LocalizationService.Instance,
+            nameof(LocalizationService.LanguageChanged),
+            (_, _) =>
         {
             OnPropertyChanged(nameof(ProjectDisplay));
             OnPropertyChanged(nameof(BatchDisplay));
             OnPropertyChanged(nameof(PageDisplay));
-        };
+        });
     }
 }
 
