@@ -391,6 +391,7 @@ namespace RenreLin.ViewModels
                             "Xuất bản - đồng bộ Kho tài liệu",
                             ex,
                             $"batch={SelectedBatch?.Code ?? "?"}; format={SelectedExportDocumentFormat}");
+                        throw;
                     }
                 }
                 else if (SelectedBatch != null)
