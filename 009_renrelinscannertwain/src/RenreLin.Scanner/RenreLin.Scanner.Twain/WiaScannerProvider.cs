@@ -108,7 +108,7 @@ public class WiaScannerProvider : IScannerProvider
             catch (Exception ex)
             {
                 _lastFailureReason = ex.Message;
-                _activationFailed = true;
+                _activationFailed = manager == null;
             }
             finally
             {
