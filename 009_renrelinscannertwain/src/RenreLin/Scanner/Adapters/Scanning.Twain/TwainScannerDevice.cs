@@ -249,8 +249,8 @@ public class TwainScannerDevice : IScannerDevice
             {
                 if (!System.IO.File.Exists(knownPath)) continue;
                 if (!s_pinnedDsModules.TryAdd(knownPath, 1)) continue;
-                // Chỉ LoadLibraryEx, không gọi entry point của DS.
-                var hLib = LoadLibraryExW(knownPath, nint.Zero, 0x00000008 /* DONT_RESOLVE_DLL_REFERENCES */);
+                // Chỉ LoadLibraryEx (nạp đầy đủ, resolve imports), không gọi DS_Entry của DS.
+                var hLib = LoadLibraryExW(knownPath, nint.Zero, 0);
                 if (hLib != nint.Zero)
                 {
                     GetModuleHandleExW(GET_MODULE_HANDLE_EX_FLAG_PIN, knownPath, out _);
