@@ -252,6 +252,7 @@ public class TesseractOcrEngine : IOcrEngine
         }
 
         _engine?.Dispose();
+        _engine = null;
         _engine = new TesseractEngine(_dataPath, languages, (EngineMode)profile.OcrEngineMode);
         _currentLanguages = languages;
         _currentEngineMode = profile.OcrEngineMode;
