@@ -146,7 +146,7 @@ namespace RenreLin.Imaging.Processors
                                 else
                                 {
                                     // Nếu mask bao phủ toàn bộ ảnh, mặc định trả về nền trắng
-                                    fillColor = input.Channels() == 1 ? new Scalar(255) : new Scalar(255, 255, 255);
+                                    fillColor = input.Channels() == 1 ? new Scalar(255) : new Scalar(255, 255, 255, 255);
                                 }
 
                                 result = input.Clone();
@@ -161,7 +161,7 @@ namespace RenreLin.Imaging.Processors
                         if (_mode.Equals("Black", StringComparison.OrdinalIgnoreCase))
                         {
                             result = input.Clone();
-                            result.SetTo(new Scalar(0, 0, 0), mask);
+                            result.SetTo(new Scalar(0, 0, 0, 255), mask);
                         }
                         else
                         {
@@ -172,7 +172,7 @@ namespace RenreLin.Imaging.Processors
                             }
                             else
                             {
-                                result.SetTo(new Scalar(255, 255, 255), mask);
+                                result.SetTo(new Scalar(255, 255, 255, 255), mask);
                             }
                         }
                         break;
