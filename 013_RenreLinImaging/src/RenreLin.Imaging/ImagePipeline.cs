@@ -51,7 +51,11 @@ public class ImagePipeline
 
             // Force Grayscale whenever binarization (b&w) is enabled
             var forceColorMode = profile.EnabledSteps.HasFlag(ImageProcessingStep.Binarization) ? ColorMode.Grayscale : ColorMode.Color;
-            WriteOptimizedImage(outputPath, mat, forceColorMode);
+            if (!WriteOptimizedImage(outputPath, mat, forceColorMode))
+            {
+                mat.Dispose();
+                throw new IOException($"Failed to write image: {outputPath}");
+            }
 
             // Collect QC metrics from the step results
             result.Width = mat.Width;
@@ -205,7 +209,8 @@ public class ImagePipeline
 
             if (mat is not null && !mat.Empty())
             {
-                WriteOptimizedImage(targetOriginalPath, mat, colorMode, isOriginalArchive: true);
+                if (!WriteOptimizedImage(targetOriginalPath, mat, colorMode, isOriginalArchive: true))
+                    return false;
 
                 if (!string.IsNullOrWhiteSpace(thumbnailDir))
                 {
@@ -569,7 +574,11 @@ public class ImagePipeline
                 }
             }
 
-            WriteOptimizedImage(outputPath, mat, finalColorMode);
+            if (!WriteOptimizedImage(outputPath, mat, finalColorMode))
+            {
+                mat.Dispose();
+                throw new IOException($"Failed to write image: {outputPath}");
+            }
 
             result.Width = mat.Width;
             result.Height = mat.Height;
@@ -684,7 +693,8 @@ public class ImagePipeline
                         effectiveColorMode = ColorMode.Color;
                 }
 
-                WriteOptimizedImage(outputPath, matToDispose, effectiveColorMode);
+                if (!WriteOptimizedImage(outputPath, matToDispose, effectiveColorMode))
+                    throw new IOException($"Failed to write image: {outputPath}");
 
                 if (!string.IsNullOrWhiteSpace(thumbnailDir))
                 {
