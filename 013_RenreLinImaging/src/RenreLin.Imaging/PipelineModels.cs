@@ -170,10 +170,12 @@ namespace RenreLin.Imaging
             using var thresholdImg = new Mat();
             Cv2.AdaptiveThreshold(grayImg, thresholdImg, 255, AdaptiveThresholdTypes.MeanC, ThresholdTypes.BinaryInv, 15, 4);
 
-            Cv2.FindContours(thresholdImg, out Point[][] contours, out _, RetrievalModes.Tree, ContourApproximationModes.ApproxSimple);
+            Cv2.FindContours(thresholdImg, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
 
-            foreach (var contour in contours)
+            for (int i = 0; i < contours.Length; i++)
             {
+                if (hierarchy[i].Parent != -1) continue;
+                var contour = contours[i];
                 var rect = Cv2.BoundingRect(contour);
                 if (rect.Width >= minSize && rect.Width <= maxSize &&
                     rect.Height >= minSize && rect.Height <= maxSize)
