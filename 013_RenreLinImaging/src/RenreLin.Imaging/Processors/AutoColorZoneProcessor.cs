@@ -43,12 +43,12 @@ public class AutoColorZoneProcessor : IImageProcessingStep
             // Tính toán Colorfulness bằng thuật toán Rg-Yb Opponent Colors
             Mat[] channels = Cv2.Split(input);
             Mat rg = new Mat();
-            Cv2.Subtract(channels[2], channels[1], rg); // Red - Green
+            Cv2.Subtract(channels[2], channels[1], rg, null, MatType.CV_32F); // Red - Green
             
             Mat yb = new Mat();
-            Cv2.Add(channels[2], channels[1], yb);
+            Cv2.Add(channels[2], channels[1], yb, null, MatType.CV_32F);
             Cv2.Multiply(yb, new Scalar(0.5), yb);
-            Cv2.Subtract(yb, channels[0], yb); // 0.5 * (R+G) - B
+            Cv2.Subtract(yb, channels[0], yb, null, MatType.CV_32F); // 0.5 * (R+G) - B
 
             // Tính giá trị trung bình và độ lệch chuẩn của từng kênh đối lập
             Cv2.MeanStdDev(rg, out _, out Scalar stdRg);
