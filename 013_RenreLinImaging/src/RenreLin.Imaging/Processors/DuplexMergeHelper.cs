@@ -23,9 +23,11 @@ public static class DuplexMergeHelper
         if (frontImage.Channels() != backImage.Channels())
         {
             if (frontImage.Channels() == 3)
-                Cv2.CvtColor(backImage, backConverted, ColorConversionCodes.GRAY2BGR);
+                Cv2.CvtColor(backImage, backConverted, backImage.Channels() == 4 ? ColorConversionCodes.BGRA2BGR : ColorConversionCodes.GRAY2BGR);
+            else if (frontImage.Channels() == 4)
+                Cv2.CvtColor(backImage, backConverted, backImage.Channels() == 3 ? ColorConversionCodes.BGR2BGRA : ColorConversionCodes.GRAY2BGRA);
             else
-                Cv2.CvtColor(backImage, backConverted, ColorConversionCodes.BGR2GRAY);
+                Cv2.CvtColor(backImage, backConverted, backImage.Channels() == 4 ? ColorConversionCodes.BGRA2GRAY : ColorConversionCodes.BGR2GRAY);
         }
         else
         {
