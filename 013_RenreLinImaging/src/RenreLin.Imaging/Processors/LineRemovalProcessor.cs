@@ -72,7 +72,7 @@ public class LineRemovalProcessor : IImageProcessingStep
             }
             else
             {
-                output.SetTo(new Scalar(255), removedLines);
+                output.SetTo(Scalar.All(255), removedLines);
             }
 
             LastResult = new ImageProcessingResult
