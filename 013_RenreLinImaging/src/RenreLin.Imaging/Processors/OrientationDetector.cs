@@ -14,6 +14,7 @@ public class OrientationDetector : IImageProcessingStep
 {
     private readonly int _dpi;
     private readonly double _minConfidenceToRotate;
+    private double _analysisDpi;
 
     private const int MinTextLines = 5;
     private const double AxisDominance = 1.12;
@@ -48,6 +49,7 @@ public class OrientationDetector : IImageProcessingStep
             double scale = 1.0;
             if (input.Width > 1000 || input.Height > 1000)
                 scale = 1000.0 / Math.Max(input.Width, input.Height);
+            _analysisDpi = _dpi * scale;
 
             using var small = new Mat();
             if (scale < 1.0)
@@ -358,10 +360,10 @@ public class OrientationDetector : IImageProcessingStep
         var blobs = new List<Rect>();
         try
         {
-            int lineLen = Math.Max(15, (int)Math.Round(25 * _dpi / 300.0));
-            int minLen  = Math.Max(30, (int)(50 * _dpi / 300.0));
-            int minThick = Math.Max(3, (int)(5 * _dpi / 300.0));
-            int maxThick = Math.Max(30, (int)(80 * _dpi / 300.0));
+            int lineLen = Math.Max(15, (int)Math.Round(25 * _analysisDpi / 300.0));
+            int minLen  = Math.Max(30, (int)(50 * _analysisDpi / 300.0));
+            int minThick = Math.Max(3, (int)(5 * _analysisDpi / 300.0));
+            int maxThick = Math.Max(30, (int)(80 * _analysisDpi / 300.0));
 
             var k = horizontal ? new Size(lineLen, 2) : new Size(2, lineLen);
             using var kernel = Cv2.GetStructuringElement(MorphShapes.Rect, k);
