@@ -57,8 +57,8 @@ public class ManualRotateProcessor : IImageProcessingStep
                 {
                     // Calculate new dimensions
                     double rad = Math.Abs(spinAngle) * Math.PI / 180.0;
-                    double sin = Math.Sin(rad);
-                    double cos = Math.Cos(rad);
+                    double sin = Math.Abs(Math.Sin(rad));
+                    double cos = Math.Abs(Math.Cos(rad));
                     int newWidth = (int)Math.Round(input.Width * cos + input.Height * sin);
                     int newHeight = (int)Math.Round(input.Width * sin + input.Height * cos);
 
