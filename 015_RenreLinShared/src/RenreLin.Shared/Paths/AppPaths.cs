@@ -124,7 +124,7 @@ public static class AppPaths
     // The ordered list of directories Resolve probes, exposed so diagnostics
     // can show exactly which paths are unwritable and why instead of just
     // "database locked" after the fact.
-    public static (string Path, string Label)[] DiagnosticsCandidates()
+    public static (string Label, string Path)[] DiagnosticsCandidates()
     {
         string localDefault = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -166,15 +166,16 @@ public static class AppPaths
                 return false;
             }
 
-            // Không ghi đè nếu thư mục VHDoc đã có nội dung.
-            if (Directory.Exists(targetRoot) && Directory.EnumerateFileSystemEntries(targetRoot).Any())
+            // Không ghi đè nếu thư mục VHDoc đã có database.
+            if (Directory.Exists(targetRoot) && HasDatabase(targetRoot))
             {
+                error = "Thư mục đích đã có database: " + targetRoot;
                 return false;
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(targetRoot) ?? targetRoot);
 
-            // Xóa thư mục rỗng nếu tồn tại để rename vào được.
+            // Xóa thư mục đích (rỗng hoặc chỉ có rác/log) nếu tồn tại để rename vào được.
             if (Directory.Exists(targetRoot))
             {
                 Directory.Delete(targetRoot, recursive: true);
