@@ -40,6 +40,10 @@ public abstract class RemoteCaSignatureProvider : ISignatureProvider
         {
             return false;
         }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return false;
+        }
     }
 
     public async Task<SignatureResult> RequestSignatureAsync(SignatureRequest request, CancellationToken ct = default)
