@@ -64,6 +64,27 @@ public class ArchivalTests : IDisposable
     }
 
     [Fact]
+    public async Task Disposal_is_recorded_before_a_locked_file_stops_the_shredding()
+    {
+        using var scope = _host.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var archival = scope.ServiceProvider.GetRequiredService<IArchivalService>();
+        var document = new Document { Batch = new Batch { Code = "B1", Project = new Project { Code = "ARC", Name = "Archive" } }, Code = "DOC-1" };
+        var (original, processed) = (Path.Combine(_host.Dir, "p1.png"), Path.Combine(_host.Dir, "p1_processed.png"));
+        StorageTestHost.WriteFile(original, 100);
+        StorageTestHost.WriteFile(processed, 100);
+        db.AddRange(document, new Page { DocumentId = document.Id, PageNumber = 1, OriginalFilePath = original, ProcessedFilePath = processed });
+        await db.SaveChangesAsync();
+        await archival.RegisterArchivalMetadataAsync(Metadata(document.Id, "Hợp đồng", new DateTime(2010, 1, 1), 10));
+
+        using (new FileStream(processed, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => archival.ExecuteDisposalAsync("QD-01", "director", [document.Id], "clerk"));
+
+        db.ChangeTracker.Clear();
+        Assert.Single(await db.Set<DisposalRecord>().ToListAsync());
+    }
+
+    [Fact]
     public async Task Fixity_finds_a_changed_file()
     {
         var file = Path.Combine(_host.Dir, "master.pdf");
@@ -73,6 +94,7 @@ public class ArchivalTests : IDisposable
         var fixity = scope.ServiceProvider.GetRequiredService<IFixityService>();
 
         Assert.True((await fixity.CheckFixityAsync("DOC-1", file, expected, "worker")).IsPassed);
+        Assert.True((await fixity.CheckFixityAsync("DOC-1", file, expected + "\n", "worker")).IsPassed);
         File.AppendAllText(file, "x");
         var changed = await fixity.CheckFixityAsync("DOC-1", file, expected, "worker");
 

@@ -63,6 +63,19 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
+    public async Task Searchable_pdf_keeps_the_pages_that_have_no_ocr_result()
+    {
+        var (project, batch, document) = await _host.CreateDocumentAsync();
+        await _host.AddPagesAsync(batch, document, ServicesTestHost.DrawPage("One"), ServicesTestHost.DrawPage("Two"));
+
+        await _host.InScopeAsync(sp => sp.GetRequiredService<ExportService>().ExportDocumentAsync(document.Id,
+            new ExportProfile { DocumentFormat = "SearchablePDF", ImageFormat = "None", MetadataFormat = "None" }, project.Code, batch.Code, ExportDir, [new OcrResult()]));
+
+        using var pdf = PdfReader.Open(Path.Combine(ExportDir, project.Code, batch.Code, $"{project.Code}_{batch.Code}_{document.Code}.pdf"), PdfDocumentOpenMode.ReadOnly);
+        Assert.Equal(2, pdf.PageCount);
+    }
+
+    [Fact]
     public async Task Word_export_carries_the_ocr_text_and_image_export_writes_one_file_a_page()
     {
         var (project, batch, document) = await OcredDocumentAsync();

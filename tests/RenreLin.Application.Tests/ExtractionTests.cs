@@ -240,6 +240,21 @@ public class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task Ollama_pull_of_a_model_the_server_cannot_find_fails()
+    {
+        var manager = new LocalAiManager(new HttpClient(new PullErrorHandler()));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.PullModelAsync("qwen2.5:missing"));
+    }
+
+    // Ollama answers a pull of an unknown model with an error line in its stream.
+    private sealed class PullErrorHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"error\":\"pull model manifest: file does not exist\"}\n") });
+    }
+
+    [Fact]
     public async Task Gemini_engine_refuses_a_missing_key_and_sends_the_template_fields_to_generate_content()
     {
         await SetAsync(("GeminiApiBaseUrl", _llm.BaseUrl));

@@ -73,6 +73,18 @@ public sealed class ProjectsTests : IDisposable
     }
 
     [Fact]
+    public async Task Storage_moved_into_a_folder_of_its_old_root_keeps_the_data()
+    {
+        var project = await Get<ProjectService>().CreateProjectAsync("HS-001", "Hồ sơ", Path.Combine(_dir, "projects"));
+        await Get<BatchService>().CreateBatchAsync(project.Id, "BATCH-001");
+        File.WriteAllBytes(Path.Combine(project.StoragePath, "batches", "BATCH-001", "originals", "p1.tif"), [1]);
+
+        var moved = await Get<ProjectService>().ChangeProjectStoragePathAsync(project.Id, Path.Combine(project.StoragePath, "moved"));
+
+        Assert.True(File.Exists(Path.Combine(moved.StoragePath, "batches", "BATCH-001", "originals", "p1.tif")));
+    }
+
+    [Fact]
     public async Task Batches_get_generated_codes_folders_and_an_image_count()
     {
         var project = await Get<ProjectService>().CreateProjectAsync("HS-001", "Hồ sơ", Path.Combine(_dir, "projects"));

@@ -329,6 +329,16 @@ public class SeparationTests : IDisposable
     }
 
     [Fact]
+    public void Page_order_demotes_a_number_misread_below_the_run_but_moves_a_first_page_scanned_last()
+    {
+        static IReadOnlyList<int> Order(params int[] numbers)
+            => PageOrderPlanner.Plan(numbers.Select((n, i) => new PageOrderItem(i, n.ToString(), n, 1.0)).ToList()).ProposedOrder;
+
+        Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Order(5, 6, 2, 7, 8));
+        Assert.Equal(new[] { 4, 0, 1, 2, 3 }, Order(2, 3, 4, 5, 1));
+    }
+
+    [Fact]
     public void Barcode_break_rules_are_refused_without_the_barcode_feature()
     {
         BarcodeBreakRules.FeatureGate = new LicenseManager(Path.Combine(_dir, "none.lic")).IsFeatureAllowed;
