@@ -48,4 +48,17 @@ public class JobManagerTests
         Assert.Equal("boom", failing.Message);
         Assert.Equal(JobStatus.Cancelled, cancelled.Status);
     }
+
+    [Fact]
+    public async Task Job_whose_token_is_cancelled_before_it_starts_ends_cancelled()
+    {
+        var manager = new JobManager(maxConcurrentJobs: 1);
+        var job = await manager.EnqueueAsync(new GateJob("late", _ => Task.CompletedTask), new CancellationToken(canceled: true));
+
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (DateTime.UtcNow < deadline && job.Status == JobStatus.Pending)
+            await Task.Delay(50);
+
+        Assert.Equal(JobStatus.Cancelled, job.Status);
+    }
 }

@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using RenreLin.Ocr.Abstractions;
 using RenreLin.Pdf;
@@ -64,6 +65,29 @@ public sealed class PdfOutputTests : IDisposable
     }
 
     [Fact]
+    public void LayoutPdf_FitsImageToItsPage_AndDrawsMarkdownWhenOcrHasNoText()
+    {
+        var output = Path.Combine(_dir, "layout.pdf");
+        new PdfGenerator().GenerateLayoutPdf([(DrawPage("a.png", 600, 800), new OcrResult(), "Markdown body", 0)], output, includeImages: true);
+
+        Assert.Contains("Markdown body", PdfTextExtractor.ExtractText(output));
+        using var pdf = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        var content = pdf.Pages[0].Contents.Elements.GetDictionary(0)!.Stream;
+        content.TryUnfilter();
+        Assert.Contains(" 0 0 cm /I0 Do", Encoding.Latin1.GetString(content.Value)); // image at the page origin, not shifted by A4 height
+    }
+
+    [Fact]
+    public void LayoutAnalyzer_KeepsTitleAndSubjectAfterCompanyOnlyHeader()
+    {
+        var layout = DocumentLayoutAnalyzer.Analyze("CÔNG TY ABC\nQUYẾT ĐỊNH\nVề việc bổ nhiệm cán bộ\nCăn cứ Luật Doanh nghiệp năm 2020");
+
+        var title = Assert.Single(layout.Blocks, b => b.Kind == DocumentBlockKind.Title);
+        Assert.Equal("QUYẾT ĐỊNH", title.Text);
+        Assert.Equal("Về việc bổ nhiệm cán bộ", title.Subject);
+    }
+
+    [Fact]
     public void PdfA_PassesValidation_AndPlainPdfDoesNot()
     {
         var generator = new PdfGenerator();
@@ -84,11 +108,13 @@ public sealed class PdfOutputTests : IDisposable
         Assert.False(PdfGenerator.ValidatePdfA(plain).Item1);
     }
 
-    [Fact]
-    public void Tiff_HasOneFramePerPage()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(90)]
+    public void Tiff_HasOneFramePerPage(int secondRotation)
     {
         var output = Path.Combine(_dir, "pages.tiff");
-        new TiffGenerator().GenerateMultiPageTiff([(DrawPage("a.png", 300, 400), 0), (DrawPage("b.png", 300, 400), 0)], output);
+        new TiffGenerator().GenerateMultiPageTiff([(DrawPage("a.png", 300, 400), 0), (DrawPage("b.png", 300, 400), secondRotation)], output);
 
         using var tiff = Image.Load(output);
         Assert.Equal(2, tiff.Frames.Count);
@@ -156,6 +182,51 @@ public sealed class PdfOutputTests : IDisposable
         Assert.True(result.Success, result.FailureReason);
         Assert.Equal(2, result.Pages.Count);
         Assert.All(result.Pages, p => Assert.True(File.Exists(p.FilePath)));
+    }
+
+    [Fact]
+    public void PageImageExtractor_GivesIccCmykAndIndexedGrayImagesTheirColours()
+    {
+        Assert.Equal(new Rgb24(0, 255, 255), ExtractCentre(pdf => new PdfArray(pdf, new PdfName("/ICCBased"), Indirect(pdf, [], 4)), [255, 0, 0, 0]));
+        Assert.Equal(new Rgb24(255, 255, 255), ExtractCentre(pdf => new PdfArray(pdf, new PdfName("/Indexed"), new PdfName("/DeviceGray"), new PdfInteger(1), Indirect(pdf, [255, 0])), [0]));
+    }
+
+    private static PdfReference Indirect(PdfDocument pdf, byte[] data, int? components = null)
+    {
+        var stream = new PdfDictionary(pdf);
+        if (components != null) stream.Elements["/N"] = new PdfInteger(components.Value);
+        stream.CreateStream(data);
+        pdf.Internals.AddObject(stream);
+        return stream.Reference!;
+    }
+
+    // One 60x60 8-bit image filling a 72x72 pt page; returns the colour at the centre of the page image extracted from it
+    private Rgb24 ExtractCentre(Func<PdfDocument, PdfItem> colorSpace, byte[] pixel)
+    {
+        var pdfPath = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".pdf");
+        using (var pdf = new PdfDocument())
+        {
+            var page = pdf.AddPage();
+            page.Width = XUnitPt.FromPoint(72);
+            page.Height = XUnitPt.FromPoint(72);
+            var image = Indirect(pdf, Enumerable.Repeat(pixel, 60 * 60).SelectMany(p => p).ToArray());
+            var dictionary = (PdfDictionary)image.Value;
+            dictionary.Elements["/Subtype"] = new PdfName("/Image");
+            dictionary.Elements["/Width"] = new PdfInteger(60);
+            dictionary.Elements["/Height"] = new PdfInteger(60);
+            dictionary.Elements["/BitsPerComponent"] = new PdfInteger(8);
+            dictionary.Elements["/ColorSpace"] = colorSpace(pdf);
+            var xObjects = new PdfDictionary(pdf);
+            xObjects.Elements["/Im0"] = image;
+            page.Resources.Elements["/XObject"] = xObjects;
+            page.Contents.CreateSingleContent().Stream.Value = Encoding.ASCII.GetBytes("q 72 0 0 72 0 0 cm /Im0 Do Q");
+            pdf.Save(pdfPath);
+        }
+
+        var result = PdfPageImageExtractor.ExtractPageImages(pdfPath, Path.Combine(_dir, "pages"), rasterizeDpi: 72);
+        Assert.True(result.Success, result.FailureReason);
+        using var extracted = Image.Load<Rgb24>(result.Pages[0].FilePath);
+        return extracted[extracted.Width / 2, extracted.Height / 2];
     }
 
     [Fact]

@@ -216,6 +216,25 @@ public class PersistenceTests : IDisposable
         });
     }
 
+    [Fact]
+    public async Task Legacy_data_root_rebase_that_fails_is_not_marked_done_and_runs_again()
+    {
+        await CreateSchemaAsync();
+        await InScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<AppDbContext>();
+            db.Add(new Project { Code = "PRJ-001", Name = "Cũ", StoragePath = "/old/RenreLin/projects/PRJ-001" });
+            await db.SaveChangesAsync();
+            return await db.Database.ExecuteSqlRawAsync("CREATE TRIGGER busy BEFORE UPDATE ON Projects BEGIN SELECT RAISE(ABORT, 'database is locked'); END");
+        });
+        Task<int> Migrate() => InScopeAsync(sp => LegacyDataRootPathMigrator.MigrateAsync(sp.GetRequiredService<AppDbContext>(), "/old/RenreLin", "/data/MimeRio"));
+
+        await Assert.ThrowsAnyAsync<Exception>(Migrate);
+        await InScopeAsync(sp => sp.GetRequiredService<AppDbContext>().Database.ExecuteSqlRawAsync("DROP TRIGGER busy"));
+
+        Assert.Equal(1, await Migrate());
+    }
+
     [Theory]
     [InlineData("../outside.tif")]
     [InlineData("projects/../../outside.tif")]

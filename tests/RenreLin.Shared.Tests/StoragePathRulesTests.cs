@@ -56,4 +56,18 @@ public class StoragePathRulesTests : IDisposable
         Assert.False(AppPaths.TryMigrateLegacyData(legacy, target, out _));
         Assert.False(File.Exists(Path.Combine(target, "other.txt")));
     }
+
+    [Fact]
+    public void TryMigrateLegacyData_moves_data_into_a_target_holding_only_logs()
+    {
+        var legacy = Path.Combine(_root, "RenreLin");
+        var target = Path.Combine(_root, "VHDoc");
+        Directory.CreateDirectory(Path.Combine(legacy, "database"));
+        File.WriteAllText(Path.Combine(legacy, "database", "digitization.db"), "db");
+        Directory.CreateDirectory(Path.Combine(target, "logs"));
+        File.WriteAllText(Path.Combine(target, "logs", "app.log"), "log");
+
+        Assert.True(AppPaths.TryMigrateLegacyData(legacy, target, out var error), error);
+        Assert.Equal("db", File.ReadAllText(Path.Combine(target, "database", "digitization.db")));
+    }
 }
