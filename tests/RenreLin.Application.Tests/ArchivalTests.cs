@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Domain.Entities;
@@ -132,5 +133,25 @@ public class ArchivalTests : IDisposable
 
         Assert.False(success);
         Assert.True(deferred);
+    }
+
+    [Fact]
+    public async Task Dsr_takes_only_the_subjects_own_records_not_those_of_a_longer_id()
+    {
+        using var scope = _host.Services.CreateScope();
+        var archival = scope.ServiceProvider.GetRequiredService<IArchivalService>();
+        var dsr = scope.ServiceProvider.GetRequiredService<IDsrService>();
+        var (own, other) = (Guid.NewGuid(), Guid.NewGuid());
+        await archival.RegisterArchivalMetadataAsync(Metadata(own, "Hồ sơ của CCCD-001", new DateTime(2020, 1, 1), 5));
+        await archival.RegisterArchivalMetadataAsync(Metadata(other, "Hồ sơ của CCCD-0015", new DateTime(2020, 1, 1), 5));
+        await archival.ApplyLegalHoldAsync(other, "Điều tra", "legal");
+        var request = await dsr.SubmitRequestAsync("CCCD-001", "Nguyễn Văn A", DsrRequestType.Erasure, "Yêu cầu xóa");
+
+        var export = await dsr.ExportSubjectDataAsync(request.Id, "CCCD-001", Path.Combine(_host.Dir, "dsr"));
+        var (erased, _, _) = await dsr.ExecuteErasureAsync(request.Id, "CCCD-001", "dpo");
+
+        var records = JsonDocument.Parse(File.ReadAllBytes(export)).RootElement.GetProperty("ArchivalMetadata");
+        Assert.Equal("Hồ sơ của CCCD-001", Assert.Single(records.EnumerateArray()).GetProperty("SubjectHeading").GetString());
+        Assert.True(erased);
     }
 }

@@ -176,6 +176,61 @@ public class ImportTests : IDisposable
         Assert.Single(Directory.GetFiles(errors, "hong.png", SearchOption.AllDirectories));
     }
 
+    [Fact]
+    public async Task Jobs_taken_in_one_pass_are_still_imported_when_stop_cuts_the_first_short()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_host.Dir, "inbox")).FullName;
+        foreach (var name in new[] { "a.png", "b.png" }) await File.WriteAllBytesAsync(Path.Combine(folder, name), ServicesTestHost.DrawPage(name));
+        var handled = new List<string>();
+        var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var inbox = new ScanFolderInbox();
+        inbox.Start(new ScanFolderWatchOptions
+        {
+            Sources = new[] { new ScanFolderSource { Path = folder } }, Grouping = ScanFolderGrouping.PerFile,
+            FileStableDelayMs = 100, PollIntervalMs = 100,
+        }, (job, ct) =>
+        {
+            handled.AddRange(job.Files.Select(f => Path.GetFileName(f)));
+            if (handled.Count == 1)
+            {
+                // The program's import stops at its next file once stop is asked.
+                inbox.Stop();
+                first.TrySetResult();
+                ct.ThrowIfCancellationRequested();
+            }
+            return Task.FromResult(ScanFolderBatchResult.Ok());
+        });
+
+        await first.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await inbox.StopAsync();
+
+        Assert.Equal(new[] { "a.png", "b.png" }, handled.Order());
+    }
+
+    [Fact]
+    public async Task Scan_dropped_into_a_watch_folder_that_is_a_link_is_picked_up()
+    {
+        var scans = Directory.CreateDirectory(Path.Combine(_host.Dir, "scans")).FullName;
+        var folder = Directory.CreateSymbolicLink(Path.Combine(_host.Dir, "inbox"), scans).FullName;
+        var imported = new TaskCompletionSource<ScanFolderBatch>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var inbox = new ScanFolderInbox();
+        inbox.Start(new ScanFolderWatchOptions
+        {
+            Sources = new[] { new ScanFolderSource { Path = folder } }, Grouping = ScanFolderGrouping.PerFile,
+            FileStableDelayMs = 100, PollIntervalMs = 100,
+        }, (job, _) =>
+        {
+            imported.TrySetResult(job);
+            return Task.FromResult(ScanFolderBatchResult.Ok());
+        });
+
+        await File.WriteAllBytesAsync(Path.Combine(folder, "may_quet_001.png"), ServicesTestHost.DrawPage("trang 1"));
+        var job = await imported.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await inbox.StopAsync();
+
+        Assert.Equal("may_quet_001.png", Path.GetFileName(Assert.Single(job.Files)));
+    }
+
     [Theory]
     [InlineData("KT_20260601_137", "KT_20260601")]
     [InlineData("CaseCODE_page0001", "CaseCODE")]

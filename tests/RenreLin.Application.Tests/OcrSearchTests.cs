@@ -95,6 +95,28 @@ public class OcrSearchTests : IDisposable
         Assert.Equal(new[] { page.Id }, await SearchAsync("quarterly"));
     }
 
+    // The index an older version left: contentless, or without the project column; its map points at rowids 1 and 3.
+    [Theory]
+    [InlineData("PageId, OcrText, content=''", null)]
+    [InlineData("PageId, DocumentId, DocumentCode, PageNumber, OcrText", "third page")]
+    public async Task Older_index_is_migrated_with_its_map_in_step(string columns, string? textOfThirdRow)
+    {
+        var (first, third, added) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        await _host.InScopeAsync(sp => sp.GetRequiredService<AppDbContext>().Database.ExecuteSqlRawAsync($@"
+CREATE VIRTUAL TABLE OcrTextSearch USING fts5({columns});
+CREATE TABLE OcrTextSearchMap(PageId TEXT NOT NULL PRIMARY KEY, RowId INTEGER NOT NULL UNIQUE, IndexedAt TEXT NOT NULL);
+INSERT INTO OcrTextSearch(rowid, PageId, OcrText) VALUES (1, '{first}', 'first page'), (3, '{third}', 'third page');
+INSERT INTO OcrTextSearchMap VALUES ('{first}', 1, ''), ('{third}', 3, '');"));
+
+        await _host.InScopeAsync(async sp =>
+        {
+            var search = sp.GetRequiredService<SearchService>();
+            Assert.Equal(textOfThirdRow, await search.GetPageOcrTextAsync(third));
+            await search.IndexPageAsync(added, Guid.NewGuid(), "PRJ-01", "HS-01", 1, "harbour ledger");
+            Assert.Equal(added, Assert.Single(await search.SearchAsync("harbour")).PageId);
+        });
+    }
+
     [Fact]
     public async Task Page_whose_image_is_gone_fails_and_the_document_is_partly_ocred()
     {

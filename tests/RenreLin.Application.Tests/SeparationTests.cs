@@ -351,6 +351,18 @@ public class SeparationTests : IDisposable
         Assert.Empty(detection.BarcodeBreakMatches);
         Assert.Null(detection.BarcodeBreakDecision);
     }
+
+    [Fact]
+    public void Re_split_gives_a_document_to_the_target_it_matches_not_to_an_earlier_one_of_new_pages()
+    {
+        var existing = new ExistingDocumentState { DocumentId = Guid.NewGuid(), OrderedPageIds = [Guid.NewGuid(), Guid.NewGuid()] };
+
+        var plan = StructureReconcilePlanner.Plan(
+            [new DocGroupTarget { GroupKey = "new", OrderedPageIds = [Guid.NewGuid()] }, new DocGroupTarget { GroupKey = "old", OrderedPageIds = [.. existing.OrderedPageIds] }],
+            [existing]);
+
+        Assert.Equal(new[] { Guid.Empty, existing.DocumentId }, plan.DocumentPlans.Select(p => p.DocumentId));
+    }
 }
 
 public class SeparationRuleEngineTests

@@ -127,6 +127,7 @@ public class SyncServiceTests : IAsyncLifetime
         Assert.Equal(1, record.RetryCount);
         Assert.Contains("Checksum mismatch", record.LastError);
         Assert.Empty(_server.Records);
+        Assert.Equal(1, sync.PendingSyncCount);
     }
 
     [Fact]
