@@ -74,7 +74,7 @@ public class ColorDropoutProcessor : IImageProcessingStep
                     break;
             }
 
-            output.SetTo(new Scalar(255, 255, 255), mask);
+            output.SetTo(new Scalar(255, 255, 255, 255), mask);
 
             LastResult = new ImageProcessingResult
             {
