@@ -199,4 +199,51 @@ public class ImagePipelineTests : IDisposable
         Assert.Equal(expected, output.At<Vec3b>(106, 0).Item0);
         Assert.Equal(128, output.At<Vec3b>(50, 50).Item0);
     }
+
+    [Fact]
+    public void Pipeline_ReportsFailureWhenOutputCannotBeWritten()
+    {
+        using var page = TextPage();
+        var input = Save(page, "page.png");
+        var blocked = Directory.CreateDirectory(Path.Combine(_dir, "taken.png")).FullName;
+
+        Assert.False(_pipeline.Process(input, blocked, new List<PipelineOperation> { Op("Despeckle") }).Success);
+        Assert.False(_pipeline.ApplyDirectTransform(input, blocked, Op("Rotate", new() { ["Angle"] = 90 })).Success);
+        Assert.False(_pipeline.SaveScannedOriginalAndThumbnail(input, [], blocked, string.Empty, ColorMode.Color, out _));
+    }
+
+    [Fact]
+    public void AutoColorZone_KeepsBluePageInColour()
+    {
+        using var page = TextPage();
+        Cv2.Rectangle(page, new Rect(200, 200, 800, 600), new Scalar(200, 60, 0), -1);
+        var step = new AutoColorZoneProcessor();
+        using var output = step.Process(page);
+        Assert.Equal(3, output.Channels());
+    }
+
+    [Fact]
+    public void ManualRotate_ExpandsCanvasForObtuseAngle()
+    {
+        using var page = new Mat(100, 200, MatType.CV_8UC3, Scalar.All(128));
+        var step = new ManualRotateProcessor(135);
+        using var output = step.Process(page);
+        Assert.True(step.LastResult.Success, step.LastResult.Message);
+        Assert.Equal(new Size(212, 212), output.Size());
+    }
+
+    [Fact]
+    public void FourChannelImages_FillOpaqueWhiteAndMerge()
+    {
+        using var page = new Mat(100, 100, MatType.CV_8UC4, Scalar.All(255));
+        Cv2.Line(page, new Point(0, 50), new Point(99, 50), new Scalar(0, 0, 0, 255), 2);
+        using var erased = new EraseProcessor(new(), new() { new EraseRect(0, 40, 100, 20) }).Process(page);
+        using var cleaned = new LineRemovalProcessor().Process(page);
+        Assert.Equal(new Vec4b(255, 255, 255, 255), erased.At<Vec4b>(50, 50));
+        Assert.Equal(new Vec4b(255, 255, 255, 255), cleaned.At<Vec4b>(50, 50));
+
+        using var back = new Mat(100, 100, MatType.CV_8UC3, Scalar.All(0));
+        using var merged = DuplexMergeHelper.MergeTwoImages(page, back);
+        Assert.Equal((200, 4), (merged.Width, merged.Channels()));
+    }
 }

@@ -88,4 +88,18 @@ public class TesseractOcrEngineTests
         Assert.False(result.Success);
         Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
     }
+
+    [Fact]
+    public async Task WorkingLanguageStillRecognisesAfterMissingLanguageData()
+    {
+        var page = TestPages.Draw(1000, 200, "Invoice 4711 paid 2026");
+        using var engine = await CreateEngineAsync();
+
+        await engine.RecognizeAsync(page, new OcrProfile { Languages = "eng" });
+        await engine.RecognizeAsync(page, new OcrProfile { Languages = "xyz" });
+        var again = await engine.RecognizeAsync(page, new OcrProfile { Languages = "eng" });
+
+        Assert.True(again.Success, again.ErrorMessage);
+        Assert.Contains("Invoice", again.FullText);
+    }
 }
