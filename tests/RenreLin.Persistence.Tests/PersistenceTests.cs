@@ -54,7 +54,7 @@ public class PersistenceTests : IDisposable
         => InScopeAsync(sp => sp.GetRequiredService<AppDbContext>().Database.EnsureCreatedAsync());
 
     private static string AppStartupSource([CallerFilePath] string here = "")
-        => File.ReadAllText(Path.Combine(Path.GetDirectoryName(here)!, "../../008_RenreLinDesktop/src/Code/RenreLin/App.xaml.cs"));
+        => File.ReadAllText(Path.Combine(Path.GetDirectoryName(here)!, "../../008_RenreLinDesktop/src/App.xaml.cs"));
 
     [Fact]
     public async Task Created_schema_has_every_table_column_and_index_the_upgrade_code_names()
