@@ -115,8 +115,8 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
 
     private object ConnectWithRetry(object targetDeviceInfo, CancellationToken ct)
     {
-        int num = 1;
-        while (num <= 5)
+        int attempt = 1;
+        while (attempt <= MAX_RETRY_ATTEMPTS)
         {
             if (ct.IsCancellationRequested)
             {
@@ -126,22 +126,22 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
             {
                 return ((dynamic)targetDeviceInfo).Connect();
             }
-            catch (COMException ex) when ((ex.HResult == -2145320954 || ex.HResult == -2145320953) && num < 5)
+            catch (COMException ex) when ((ex.HResult == -2145320954 || ex.HResult == -2145320953) && attempt < MAX_RETRY_ATTEMPTS)
             {
-                int millisecondsTimeout = BACKOFF_DELAYS_MS[num - 1];
+                int millisecondsTimeout = BACKOFF_DELAYS_MS[attempt - 1];
                 this.Progress?.Invoke(this, new ScanProgressEventArgs
                 {
                     CurrentPage = 0,
-                    Message = $"Scanner đang bận, thử lại lần {num}/{5} (chờ {(double)millisecondsTimeout / 1000.0:F1}s)..."
+                    Message = $"Scanner đang bận, thử lại lần {attempt}/{MAX_RETRY_ATTEMPTS} (chờ {(double)millisecondsTimeout / 1000.0:F1}s)..."
                 });
                 Thread.Sleep(millisecondsTimeout);
-                num++;
+                attempt++;
                 continue;
             }
-            catch (Exception) when (num < 5)
+            catch (Exception) when (attempt < MAX_RETRY_ATTEMPTS)
             {
-                Thread.Sleep(BACKOFF_DELAYS_MS[Math.Min(num - 1, BACKOFF_DELAYS_MS.Length - 1)]);
-                num++;
+                Thread.Sleep(BACKOFF_DELAYS_MS[Math.Min(attempt - 1, BACKOFF_DELAYS_MS.Length - 1)]);
+                attempt++;
                 continue;
             }
         }
@@ -151,8 +151,8 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
 
     private object TransferWithRetry(object scanItem, int pageIndex, CancellationToken ct)
     {
-        int num = 1;
-        while (num <= 5)
+        int attempt = 1;
+        while (attempt <= MAX_RETRY_ATTEMPTS)
         {
             if (ct.IsCancellationRequested)
             {
@@ -162,16 +162,16 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
             {
                 return ((dynamic)scanItem).Transfer(WIA_FORMAT_BMP);
             }
-            catch (COMException ex) when (ex.HResult == -2145320954 && num < 5)
+            catch (COMException ex) when (ex.HResult == -2145320954 && attempt < MAX_RETRY_ATTEMPTS)
             {
-                int millisecondsTimeout = BACKOFF_DELAYS_MS[num - 1];
+                int millisecondsTimeout = BACKOFF_DELAYS_MS[attempt - 1];
                 this.Progress?.Invoke(this, new ScanProgressEventArgs
                 {
                     CurrentPage = pageIndex,
-                    Message = $"Scanner bận, thử lại trang {pageIndex} lần {num}/{5} (chờ {(double)millisecondsTimeout / 1000.0:F1}s)..."
+                    Message = $"Scanner bận, thử lại trang {pageIndex} lần {attempt}/{MAX_RETRY_ATTEMPTS} (chờ {(double)millisecondsTimeout / 1000.0:F1}s)..."
                 });
                 Thread.Sleep(millisecondsTimeout);
-                num++;
+                attempt++;
                 continue;
             }
             catch (COMException)
@@ -189,7 +189,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
         {
             foreach (dynamic item in (IEnumerable)((dynamic)deviceInfo).Properties)
             {
-                if ((int)item.PropertyID == 7)
+                if ((int)item.PropertyID == WIA_DIP_DEV_NAME)
                 {
                     dynamic value = item.Value?.ToString();
                     return (string)(!string.IsNullOrWhiteSpace(value) ? value.Trim() : null);
@@ -226,7 +226,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
                 }
             }
 
-            SetWiaProperty(((dynamic)device).Properties, 3088, flags);
+            SetWiaProperty(((dynamic)device).Properties, WIA_DPS_DOCUMENT_HANDLING_SELECT, flags);
         }
         catch (Exception)
         {
@@ -239,22 +239,21 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
 
         try
         {
-            int num;
+            int pageCount;
             switch (_currentProfile.PageLimitMode)
             {
                 case PageLimitMode.SinglePage:
-                    num = 1;
+                    pageCount = 1;
                     break;
                 case PageLimitMode.CustomLimit:
-                    num = ((_currentProfile.MaxPages <= 0) ? 1 : _currentProfile.MaxPages);
+                    pageCount = ((_currentProfile.MaxPages <= 0) ? 1 : _currentProfile.MaxPages);
                     break;
                 default:
-                    num = 1;
+                    pageCount = 1;
                     break;
             }
 
-            int pageCount = num;
-            SetWiaProperty(((dynamic)device).Properties, 3096, pageCount);
+            SetWiaProperty(((dynamic)device).Properties, WIA_DPS_PAGES, pageCount);
         }
         catch (Exception)
         {
