@@ -33,8 +33,8 @@ public class DespeckleProcessor : IImageProcessingStep
 	{
 		_dpi = Math.Clamp(dpi, 75, 1200);
 		double scale = (double)_dpi / 25.4;
-		_maxSpeckleArea = ((maxSpeckleArea <= 0 || maxSpeckleArea == 25) ? Math.Max(4, (int)Math.Round(1.2 * scale * scale)) : Math.Max(2, maxSpeckleArea));
-		_maxDimension = ((maxDimension <= 0 || maxDimension == 7) ? Math.Max(4, (int)Math.Round(2.0 * scale)) : Math.Max(2, maxDimension));
+		_maxSpeckleArea = ((maxSpeckleArea <= 0 || maxSpeckleArea == LegacyDefaultArea) ? Math.Max(4, (int)Math.Round(1.2 * scale * scale)) : Math.Max(2, maxSpeckleArea));
+		_maxDimension = ((maxDimension <= 0 || maxDimension == LegacyDefaultDimension) ? Math.Max(4, (int)Math.Round(2.0 * scale)) : Math.Max(2, maxDimension));
 	}
 
 	private bool IsInUserProtectedZone(double xWork, double yWork, double workScale)
@@ -80,7 +80,7 @@ public class DespeckleProcessor : IImageProcessingStep
 			{
 				input.CopyTo(gray);
 			}
-			double workScale = ((input.Channels() > 1 && Math.Max(input.Width, input.Height) >= 1600) ? 0.5 : 1.0);
+			double workScale = ((input.Channels() > 1 && Math.Max(input.Width, input.Height) >= AnalyzeMaxSide) ? 0.5 : 1.0);
 			using Mat binary = BuildInkMask(input, gray, workScale);
 			if (binary.Empty())
 			{
@@ -106,7 +106,7 @@ public class DespeckleProcessor : IImageProcessingStep
 			int labelCount = Cv2.ConnectedComponentsWithStats(binary, labels, stats, centroids);
 			long maxArea = Math.Max(2L, (long)Math.Round((double)_maxSpeckleArea * workScale * workScale));
 			int maxDim = Math.Max(2, (int)Math.Round((double)_maxDimension * workScale));
-			int isolationRadius = Math.Max(6, (int)Math.Round(2.2 * pixelsPerMm));
+			int isolationRadius = Math.Max(6, (int)Math.Round(IsolationRadiusMm * pixelsPerMm));
 			using Mat prunedMask = new Mat(binary.Size(), MatType.CV_8UC1, Scalar.All(0.0));
 			int removed = 0;
 			int protectedNearText = 0;
@@ -224,8 +224,8 @@ public class DespeckleProcessor : IImageProcessingStep
 					Cv2.ExtractChannel(hsv, chV, 2);
 					using Mat satMask = new Mat();
 					using Mat valMask = new Mat();
-					Cv2.Threshold(chS, satMask, 70.0, 255.0, ThresholdTypes.Binary);
-					Cv2.Threshold(chV, valMask, 55.0, 255.0, ThresholdTypes.Binary);
+					Cv2.Threshold(chS, satMask, ColorSatThreshold, 255.0, ThresholdTypes.Binary);
+					Cv2.Threshold(chV, valMask, ColorValueThreshold, 255.0, ThresholdTypes.Binary);
 					colored = new Mat();
 					Cv2.BitwiseAnd(satMask, valMask, colored);
 				}
@@ -315,7 +315,7 @@ public class DespeckleProcessor : IImageProcessingStep
 		try
 		{
 			using Mat smallForText = new Mat();
-			double textScale = ((Math.Max(binary.Width, binary.Height) >= 800) ? 0.5 : 1.0);
+			double textScale = ((Math.Max(binary.Width, binary.Height) >= 800) ? TextMaskScale : 1.0);
 			Mat source = binary;
 			if (textScale < 1.0)
 			{
