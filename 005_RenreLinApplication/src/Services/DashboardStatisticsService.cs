@@ -242,7 +242,7 @@ public sealed class DashboardStatisticsService
         }
     }
 
-    public static DashboardProjectItem CreateDillItem(decimal volume, int maxVolume, Guid id, string code, string name, string? client, ProjectStatus status, DateTime createdAt,
+    public static DashboardProjectItem CreateProjectItem(decimal volume, int maxVolume, Guid id, string code, string name, string? client, ProjectStatus status, DateTime createdAt,
         int batchCount, int completedBatchCount, int unexportedBatchCount, int documentCount, int archivedDocumentCount, decimal pageCount, decimal qcApprovedPageCount)
         => new DashboardProjectItem
         {

@@ -171,12 +171,12 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
             if (root.TryGetProperty("EnabledSteps", out var es) && es.TryGetInt32(out var esInt))
             {
-                var csrv = (Domain.Enums.ImageProcessingStep)esInt;
-                if (csrv.HasFlag(Domain.Enums.ImageProcessingStep.Denoise))
+                var enabledSteps = (Domain.Enums.ImageProcessingStep)esInt;
+                if (enabledSteps.HasFlag(Domain.Enums.ImageProcessingStep.Denoise))
                     steps |= Domain.Enums.ImageProcessingStep.Denoise;
-                if (csrv.HasFlag(Domain.Enums.ImageProcessingStep.Sharpen))
+                if (enabledSteps.HasFlag(Domain.Enums.ImageProcessingStep.Sharpen))
                     steps |= Domain.Enums.ImageProcessingStep.Sharpen;
-                if (csrv.HasFlag(Domain.Enums.ImageProcessingStep.AdaptiveContrast))
+                if (enabledSteps.HasFlag(Domain.Enums.ImageProcessingStep.AdaptiveContrast))
                 {
                     if (!IsColorProfile())
                     {

@@ -225,10 +225,10 @@ namespace RenreLin.Imaging.Processors
                     break;
                 case "overlay":
                     // base < 128 ? 2*base*over/255 : 255 - 2*(255-base)*(255-over)/255
-                    using (var twos = new Mat(baseF.Size(), MatType.CV_32FC1, Scalar.All(128)))
+                    using (var midGray = new Mat(baseF.Size(), MatType.CV_32FC1, Scalar.All(128)))
                     using (var wLow = new Mat())
                     using (var wHigh = new Mat())
-                    using (var winter = new Mat())
+                    using (var lowMask = new Mat())
                     {
                         Cv2.Multiply(baseF, overF, wLow, 2.0 / 255.0);
                         Cv2.Subtract(oneF, baseF, tmpInv1);
@@ -238,9 +238,9 @@ namespace RenreLin.Imaging.Processors
                             Cv2.Multiply(tmpInv1, tmpInv2, highProd, 2.0 / 255.0);
                             Cv2.Subtract(oneF, highProd, wHigh); // 255 - ...
                         }
-                        Cv2.Compare(baseF, twos, winter, CmpTypes.LT); // base<128
+                        Cv2.Compare(baseF, midGray, lowMask, CmpTypes.LT); // base<128
                         wHigh.CopyTo(blended);
-                        wLow.CopyTo(blended, winter);
+                        wLow.CopyTo(blended, lowMask);
                     }
                     break;
                 default: // Normal

@@ -318,10 +318,10 @@ public partial class ProjectListPage : Page
                                focused is System.Windows.Controls.Primitives.TextBoxBase ||
                                focused is System.Windows.Controls.ComboBox ||
                                focused is System.Windows.Controls.DatePicker ||
-                               (focused is DependencyObject dopb &&
-                                (FindVisualParent<System.Windows.Controls.Primitives.TextBoxBase>(dopb) != null ||
-                                 FindVisualParent<System.Windows.Controls.ComboBox>(dopb) != null ||
-                                 FindVisualParent<System.Windows.Controls.DatePicker>(dopb) != null));
+                               (focused is DependencyObject focusedElement &&
+                                (FindVisualParent<System.Windows.Controls.Primitives.TextBoxBase>(focusedElement) != null ||
+                                 FindVisualParent<System.Windows.Controls.ComboBox>(focusedElement) != null ||
+                                 FindVisualParent<System.Windows.Controls.DatePicker>(focusedElement) != null));
 
             if (!isTextInput)
             {
