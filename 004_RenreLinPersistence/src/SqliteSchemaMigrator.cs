@@ -7,12 +7,12 @@ namespace RenreLin.Persistence;
 /// <summary>
 /// Bộ nâng cấp LƯỢC ĐỒ SQLite với 3 nhiệm vụ chính:
 ///   1. Thêm cột mới vào các bảng cũ (<see cref="EnsureColumnExistsAsync"/>).
-///   2. <b>Bug#185C Q3</b>: chuyển các UNIQUE index thành PARTIAL unique index
+///   2. Chuyển các UNIQUE index thành PARTIAL unique index
 ///      (<c>… WHERE "IsDeleted" = 0</c>). Lý do: bản ghi đã xóa mềm không được CHẶN việc tạo
 ///      bản ghi mới cùng giá trị. Với partial unique index, chỉ bản ghi <b>còn hoạt động</b> mới
 ///      tham gia ràng buộc → mã đã xóa có thể được dùng lại, nhưng hai bản ghi cùng giá trị
 ///      không thể cùng còn hoạt động.
-///   3. <b>Bug#186B</b>: đảm bảo các chỉ mục hiệu năng cho thống kê dashboard
+///   3. Đảm bảo các chỉ mục hiệu năng cho thống kê dashboard
 ///      (xem <see cref="EnsurePerformanceIndexesAsync"/>). Các chỉ mục này KHÔNG unique.
 ///
 /// SQLite KHÔNG hỗ trợ sửa định nghĩa index — cách đúng là gỡ index cũ rồi tạo lại.
@@ -217,7 +217,7 @@ public static class SqliteSchemaMigrator
     }
 
     /// <summary>
-    /// Bug#186B: tạo các chỉ mục hỗ trợ truy vấn thống kê dashboard. Idempotent
+    /// Tạo các chỉ mục hỗ trợ truy vấn thống kê dashboard. Idempotent
     /// (<c>CREATE INDEX IF NOT EXISTS</c>). Lỗi khi tạo từng index chỉ được ghi log, không ném ra.
     /// </summary>
     public static async Task EnsurePerformanceIndexesAsync(

@@ -3,7 +3,7 @@ using RenreLin.Domain.Entities;
 namespace RenreLin.Persistence;
 
 /// <summary>
-/// Bug#186B (2): extension LINQ tái sử dụng cho luồng thống kê — một chỗ định nghĩa chung
+/// Extension LINQ tái sử dụng cho luồng thống kê — một chỗ định nghĩa chung
 /// các điều kiện "còn hoạt động" thay vì lặp Where() tại mỗi service.
 /// Hồ sơ còn hoạt động: chưa xóa mềm và chưa bị lưu trữ do tách lại (<c>IsArchivedByResplit</c>).
 /// </summary>

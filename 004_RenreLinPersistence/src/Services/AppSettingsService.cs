@@ -7,7 +7,7 @@ namespace RenreLin.Persistence.Services;
 
 /// <summary>
 /// Lightweight implementation of <see cref="IAppSettingsService"/> backed by the AppDbContext.
-/// Phase 3.4.2 Thread-Safety Fix: Added SemaphoreSlim to prevent parallel async access corruption.
+/// Thread safety: a SemaphoreSlim prevents parallel async access corruption.
 /// </summary>
 public class AppSettingsService : IAppSettingsService, IDisposable
 {

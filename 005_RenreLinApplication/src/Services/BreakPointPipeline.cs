@@ -21,8 +21,8 @@ namespace RenreLin.Application.Services;
 /// </para>
 ///
 /// <para>
-/// <b>KHÔNG tạo Document trong khi scan</b>. Phase A-F chỉ có Page/Boundary;
-/// Phase G mới group thành Document ở stage Configuring.
+/// <b>KHÔNG tạo Document trong khi scan</b>: khi scan chỉ có Page/Boundary;
+/// chỉ group thành Document ở stage Configuring.
 /// </para>
 /// </summary>
 public class BreakPointPipeline : IDisposable
@@ -323,7 +323,7 @@ public class BreakPointPipeline : IDisposable
         rawPage.BarcodeScanPerformed = analysis.BarcodeScanPerformed;
         rawPage.IsAnalyzed = true;
 
-        // 2a) Sprint 6 P0-3 — QR có TokenDetected nhưng không hợp lệ ⇒ KHÔNG coi là tờ phân cách.
+        // 2a) QR có TokenDetected nhưng không hợp lệ ⇒ KHÔNG coi là tờ phân cách.
         // Page vẫn được lưu là RawPage bình thường (IsSeparatorSheet=false) để người dùng quyết định.
         // Cảnh báo rõ nguyên nhân — không tự gán tên tài liệu.
         var sep = analysis.SeparatorResult;
@@ -426,7 +426,7 @@ public class BreakPointPipeline : IDisposable
                     SignalsJson = JsonSerializer.Serialize(boundaryEvaluation.Signals),
                 };
 
-                // Sprint 5 — tờ PC hợp lệ là event MẠNH luôn thắng QR generic.
+                // Tờ PC hợp lệ là event MẠNH luôn thắng QR generic.
                 // Nếu SeparatorSplitPredictor không bắt được IsNote (QR rác,
                 // hoặc bỏ qua validation), enforce cứng ở producer để downstream
                 // không bị mất tín hiệu.
@@ -525,7 +525,7 @@ public class BreakPointPipeline : IDisposable
 
     /// <summary>
     /// <para>
-    /// v3 FIX Issue 5: Tách rõ hai khái niệm.
+    /// Tách rõ hai khái niệm.
     /// </para>
     /// <para>
     /// <b>Phân tịch text-break (OCR đắt)</b> → chạy mỗi trang khi profile bật

@@ -35,16 +35,16 @@ namespace RenreLin.Application.Services
 
             var ops = new List<PipelineOperation>();
 
-            // v15: Content-based auto-crop FIRST, so artifact-inclusive scans have the sheet
+            // Content-based auto-crop FIRST, so artifact-inclusive scans have the sheet
             // extracted before deskew + hole punch scoring run.
             if (profile.EnabledSteps.HasFlag(ImageProcessingStep.AutoCrop))
                 ops.Add(new PipelineOperation { Type = "AutoCrop" });
 
-            // v16: Blank page detection — fires when either the flag is set OR lifecycle action is delete.
+            // Blank page detection — fires when either the flag is set OR lifecycle action is delete.
             if (profile.EnabledSteps.HasFlag(ImageProcessingStep.QualityCheck) || profile.BlankPageAction == BlankPageAction.Delete)
                 ops.Add(new PipelineOperation { Type = "BlankPage", Parameters = new Dictionary<string, object?> { { "Threshold", profile.BlankPageThreshold }, { "DeleteThreshold", profile.BlankPageDeleteThreshold }, { "Dpi", dpiValue } } });
 
-            // v13: Auto-orientation (0/90/180/270) from content geometry
+            // Auto-orientation (0/90/180/270) from content geometry
             if (profile.EnabledSteps.HasFlag(ImageProcessingStep.AutoRotate))
                 ops.Add(new PipelineOperation { Type = "AutoRotate", Parameters = new Dictionary<string, object?> { { "Dpi", dpiValue }, { "MinConfidence", profile.OrientationMinConfidence } } });
 
@@ -373,7 +373,7 @@ namespace RenreLin.Application.Services
                     }
                 };
 
-                // v35: Determine correct extension
+                // Determine correct extension
                 var preScanProcessedDir = _storageService.GetProcessedPath(projectPath, batchCode);
                 var preScanExt = ImagePipeline.ResolveProcessedExtension(page.OriginalFilePath, page.ColorMode, rotateOps);
                 var preScanProcessedPath = Path.Combine(preScanProcessedDir, Path.GetFileNameWithoutExtension(page.OriginalFilePath) + "_proc" + preScanExt);
@@ -413,7 +413,7 @@ namespace RenreLin.Application.Services
             }
             catch (Exception)
             {
-                // v4: Never NULL — fallback to original artifact
+                // Never NULL — fallback to original artifact
                 page.ThumbnailPath = page.OriginalFilePath;
             }
             await _pageRepository.UpdateAsync(page, ct);
@@ -500,7 +500,7 @@ namespace RenreLin.Application.Services
         }
 
         /// <summary>
-        /// v8 Optimized: Processes a page without QC passes.
+        /// Optimized: Processes a page without QC passes.
         /// </summary>
         public async Task<PipelineResult> ProcessPageFastAsync(Page page, string projectPath, string batchCode, ProcessingProfile profile, CancellationToken ct = default)
         {
@@ -541,7 +541,7 @@ namespace RenreLin.Application.Services
             {
                 page.ProcessedFilePath = processedPath;
                 var thumbPath = _pipeline.GenerateThumbnail(processedPath, thumbsDir);
-                // v4: Never NULL — fallback to original artifact
+                // Never NULL — fallback to original artifact
                 page.ThumbnailPath = !string.IsNullOrEmpty(thumbPath) ? thumbPath : processedPath;
                 page.Width = result.Width;
                 page.Height = result.Height;
@@ -584,7 +584,7 @@ namespace RenreLin.Application.Services
                                 page.DeletedAt = DateTime.UtcNow;
                                 page.Notes = $"Tự động loại bỏ trang trắng ({page.BlankScore:F1}%)";
 
-                                // v4: Both processed copy AND derived thumbnail must be deleted
+                                // Both processed copy AND derived thumbnail must be deleted
                                 TryDeleteFile(processedPath);
                                 page.ProcessedFilePath = null;
                                 if (!string.IsNullOrWhiteSpace(previousThumbPath) && File.Exists(previousThumbPath))
@@ -614,7 +614,7 @@ namespace RenreLin.Application.Services
         }
 
         /// <summary>
-        /// v8: Processes pages concurrently using Optimized Fast Mode (zero intermediate QC passes)!
+        /// Processes pages concurrently using Optimized Fast Mode (zero intermediate QC passes)!
         /// </summary>
         public async Task<IReadOnlyList<PipelineResult>> ProcessBatchParallelAsync(IReadOnlyList<Page> pages, string projectPath, string batchCode, ProcessingProfile profile, int maxParallelism = 4, IProgress<(int Current, int Total, string Message)>? progress = null, CancellationToken ct = default)
         {

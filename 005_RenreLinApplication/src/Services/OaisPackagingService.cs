@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace RenreLin.Application.Services;
 
 /// <summary>
-/// Dịch vụ đóng gói Lưu trữ theo Tiêu chuẩn Quốc tế OAIS (Open Archival Information System) - PRD 12.1, 12.2.
+/// Dịch vụ đóng gói Lưu trữ theo Tiêu chuẩn Quốc tế OAIS (Open Archival Information System).
 /// Tự động đóng gói kho tài liệu thành SIP (Submission Information Package) thực biên, kết xuất tệp AIP (Archival Information Package)
 /// và đối soát sai lệch băm SHA-256 siêu dữ liệu lưu trữ.
 /// </summary>
@@ -119,7 +119,7 @@ public class OaisPackagingService : IOaisPackagingService
         await _dbContext.ArchivalPackages.AddAsync(package, ct);
         await _dbContext.SaveChangesAsync(ct);
 
-        // Ghi nhận vào Nhật ký hệ thống (Audit Logs) - PRD 11.3
+        // Ghi nhận vào Nhật ký hệ thống (Audit Logs)
         await _auditService.LogAsync(
             "OAIS",
             "CreateSipPackage",

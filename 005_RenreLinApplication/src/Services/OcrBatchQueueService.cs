@@ -20,7 +20,7 @@ public record OcrQueueItem(
     RenreLin.Ocr.Abstractions.OcrProfile Profile);
 
 /// <summary>
-/// Đối số sự kiện cập nhật tiến trình OCR theo thời gian thực (PRD 6.7).
+/// Đối số sự kiện cập nhật tiến trình OCR theo thời gian thực.
 /// </summary>
 public class OcrProgressEventArgs : EventArgs
 {
@@ -37,7 +37,7 @@ public class OcrProgressEventArgs : EventArgs
 /// <summary>
 /// Dịch vụ phát luồng nhận dạng OCR bất đồng bộ tập trung (Single Consumer Queue Pipeline).
 /// Đảm bảo chỉ có 1 trang OCR chạy tại một thời điểm để bảo toàn tuyệt đối RAM/GPU/CPU 
-/// của thiết bị Notebook phổ thông. (PRD 6.1, 6.4, 6.5, 6.7).
+/// của thiết bị Notebook phổ thông.
 /// </summary>
 public class OcrQueueService
 {
@@ -54,7 +54,7 @@ public class OcrQueueService
     private int _failedPages;
     private bool _isRunning;
 
-    // Lưu trữ trạng thái tiến trình của từng Hồ sơ để cập nhật OcrStatus khi xử lý xong (PRD 6.6)
+    // Lưu trữ trạng thái tiến trình của từng Hồ sơ để cập nhật OcrStatus khi xử lý xong
     private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, (int RemainingPages, int FailedPages, int TotalPages)> _documentPageTrackers = new();
 
     public event EventHandler<OcrProgressEventArgs>? ProgressChanged;
@@ -82,7 +82,7 @@ public class OcrQueueService
     }
 
     /// <summary>
-    /// Đưa hàng loạt Hồ sơ vào hàng đợi xử lý OCR (PRD 6.3).
+    /// Đưa hàng loạt Hồ sơ vào hàng đợi xử lý OCR.
     /// </summary>
     public async Task EnqueueDocumentsAsync(IEnumerable<Guid> documentIds, RenreLin.Ocr.Abstractions.OcrProfile profile, CancellationToken ct = default)
     {
@@ -157,7 +157,7 @@ public class OcrQueueService
     }
 
     /// <summary>
-    /// Hủy toàn bộ hoặc một phần tiến trình OCR tuần tự (PRD 6.9, 6.10 Item 91, 93).
+    /// Hủy toàn bộ hoặc một phần tiến trình OCR tuần tự.
     /// </summary>
     public void Cancel()
     {
@@ -222,7 +222,7 @@ public class OcrQueueService
 
             bool success = false;
             int retryCount = 0;
-            const int maxRetries = 3; // Tối đa 3 lần thử lại cho 1 trang lỗi (PRD 6.10 Item 94)
+            const int maxRetries = 3; // Tối đa 3 lần thử lại cho 1 trang lỗi
 
             NotifyProgress($"Đang OCR trang {item.PageNumber} (Hồ sơ {item.DocumentCode})...", item.DocumentCode, item.PageNumber);
 
@@ -281,7 +281,7 @@ public class OcrQueueService
                 Interlocked.Increment(ref _failedPages);
             }
 
-            // Cập nhật tiến trình OcrStatus của Hồ sơ (PRD 6.6)
+            // Cập nhật tiến trình OcrStatus của Hồ sơ
             await UpdateDocumentProgressAsync(item.DocumentId, success, token);
 
             NotifyProgress(
@@ -311,7 +311,7 @@ public class OcrQueueService
     }
 
     /// <summary>
-    /// Cập nhật nhãn tiến độ OCR cho Hồ sơ (PRD 6.6): Completed, Partial, Failed.
+    /// Cập nhật nhãn tiến độ OCR cho Hồ sơ: Completed, Partial, Failed.
     /// </summary>
     private async Task UpdateDocumentProgressAsync(Guid documentId, bool pageSuccess, CancellationToken token)
     {

@@ -6,7 +6,7 @@ using RenreLin.Persistence;
 namespace RenreLin.Application.Services;
 
 /// <summary>
-/// Bắt buộc §3.10: Phân biệt RawPage (chứng từ gốc), Page (đã cắt tách) và Document (số lượng).
+/// Bắt buộc: Phân biệt RawPage (chứng từ gốc), Page (đã cắt tách) và Document (số lượng).
 /// Triển khai phép đếm tổng hợp huyết mạch của dự án.
 /// </summary>
 public sealed class PageStatisticsSnapshot

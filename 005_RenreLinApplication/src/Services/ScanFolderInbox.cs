@@ -3,7 +3,7 @@ using System.IO;
 namespace RenreLin.Application.Services;
 
 /// <summary>
-/// LÂP §15 — thư mục "hộp đầu vào" cho máy photo/scan lạ mà không có TWAIN/WIA.
+/// Thư mục "hộp đầu vào" cho máy photo/scan lạ mà không có TWAIN/WIA.
 /// Theo dõi thư mục trên máy chủ; khi có tệp mới (ảnh/PDF) rơi vào thì biên thành
 /// một lô [SCAN] như nhập lô ảnh, rồi hàng đợi nhận xử lý như lô khác.
 ///

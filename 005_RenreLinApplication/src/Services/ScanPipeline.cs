@@ -9,7 +9,7 @@ using RenreLin.Persistence;
 namespace RenreLin.Application.Services;
 
 /// <summary>
-/// Event-driven page analysis pipeline (§3.9.4).
+/// Event-driven page analysis pipeline.
 /// Scan callback → Channel → Analysis → SQLite checkpoint → PageAnalysisResult.
 /// </summary>
 public class ScanPipeline : IDisposable
@@ -214,7 +214,7 @@ public class ScanPipeline : IDisposable
     public ScanSession? CurrentSession => _currentSession;
 
     // ────────────────────────────────────────────────
-    // Background processing loop (§3.18)
+    // Background processing loop
     // ────────────────────────────────────────────────
 
     private async Task ProcessPagesAsync(CancellationToken ct)
@@ -256,7 +256,7 @@ public class ScanPipeline : IDisposable
     {
         if (_currentSession == null || _currentProfile == null) return;
 
-        // Step 1: Save raw page to DB (checkpoint — §3.19)
+        // Step 1: Save raw page to DB (checkpoint)
         RawPage rawPage;
         using (var scope = _scopeFactory.CreateScope())
         {
@@ -278,7 +278,7 @@ public class ScanPipeline : IDisposable
             await db.SaveChangesAsync(ct);
         }
 
-        // Step 2: Run page analysis (§3.11)
+        // Step 2: Run page analysis
         PageAnalysisResult analysis;
         try
         {
@@ -335,7 +335,7 @@ public class ScanPipeline : IDisposable
         _sessionPages.Add(rawPage);
         _analysisResults.Add(analysis);
 
-        // Step 4: Evaluate boundary with previous page (§3.12 — sequential)
+        // Step 4: Evaluate boundary with previous page (sequential)
         if (_sessionPages.Count > 1)
         {
             var prevIndex = _sessionPages.Count - 2;
@@ -374,7 +374,7 @@ public class ScanPipeline : IDisposable
                     SignalsJson = System.Text.Json.JsonSerializer.Serialize(boundaryEval.Signals)
                 };
 
-                // F-12: Separator sheets — classify boundary as SeparatorSheet
+                // Separator sheets — classify boundary as SeparatorSheet
                 if (rawPage.IsSeparatorSheet)
                 {
                     boundary.Status = BoundaryStatus.SeparatorSheet;
@@ -396,7 +396,7 @@ public class ScanPipeline : IDisposable
             }
         }
 
-        // Step 5: Update session checkpoint (§3.19)
+        // Step 5: Update session checkpoint
         using (var scope = _scopeFactory.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -451,7 +451,7 @@ public class ScanPipeline : IDisposable
     }
 
     // ────────────────────────────────────────────────
-    // F-28: Session Recovery (§3.19 — crash-resilient)
+    // Session Recovery (crash-resilient)
     // ────────────────────────────────────────────────
 
     /// <summary>
@@ -470,7 +470,7 @@ public class ScanPipeline : IDisposable
         if (session == null || session.Status != ScanSessionStatus.Failed)
             return null;
 
-        // F-28: Load committed pages and boundaries
+        // Load committed pages and boundaries
         var rawPages = await db.RawPages
             .Where(rp => rp.ScanSessionId == sessionId)
             .OrderBy(rp => rp.ScanSequence)

@@ -66,7 +66,7 @@ public class ScannerService
             return new ScannerDiscoveryResult(preferredScanners, null, warnings);
         }
 
-        // Phase 2: tự động quét thêm qua các giao thức khác để xem còn máy scan nào đang kết nối (US-26)
+        // Phase 2: tự động quét thêm qua các giao thức khác để xem còn máy scan nào đang kết nối
         var otherProviders = availableProviders.Except(preferred).ToList();
         scanners = await QueryProvidersAsync(otherProviders, ct);
         var otherScanners = FilterAndSortDiscovered(scanners, includeOffline);
@@ -123,7 +123,7 @@ public class ScannerService
     public void EnsureReleased() => Disconnect();
 
     /// <summary>
-    /// Manual reconnect/reset (US-27): same as disconnect.
+    /// Manual reconnect/reset: same as disconnect.
     /// </summary>
     public void ResetConnection() => Disconnect();
 
@@ -141,7 +141,7 @@ public class ScannerService
 
         var ordered = OrderByConnectionPriority(discoveredScanners);
 
-        // Join cổng mới: chọn máy mới xuất hiện (US-22 quy trình dò cổng)
+        // Join cổng mới: chọn máy mới xuất hiện (quy trình dò cổng)
         if (previousScanners is { Count: > 0 })
         {
             var continuingScanners = ordered
@@ -166,7 +166,7 @@ public class ScannerService
                    ?? ordered.FirstOrDefault(s => IsSamePhysicalScanner(s, previousSelected));
             if (match != null)
             {
-                // Cùng model: nếu đang dùng WIA hoặc TWAIN bridge, ưu tiên driver TWAIN gốc đang online (US-28)
+                // Cùng model: nếu đang dùng WIA hoặc TWAIN bridge, ưu tiên driver TWAIN gốc đang online
                 var useNativeNotWiaTwain =
                     IsWiaTwainBridge(match)
                     || string.Equals(match.Interface, "WIA", StringComparison.OrdinalIgnoreCase);
@@ -416,7 +416,7 @@ public class ScannerService
     }
 
     /// <summary>
-    /// Chuẩn hoá serial để so khớp WIA vs TWAIN (US-28).
+    /// Chuẩn hoá serial để so khớp WIA vs TWAIN.
     /// Chỉ giữ chữ và số, viết hoa.
     /// Placeholder 0000–0003 hoặc toàn số 0 coi là không có serial.
     /// </summary>

@@ -43,7 +43,7 @@ public static class OcrReviewWordBuilder
 
         foreach (var line in result.Blocks.SelectMany(block => block?.Lines ?? new List<OcrLine>()))
         {
-            if (OcrPdfBuilder.IsGarbageOrNoiseLine(line)) // P0.2: Safe line-level rejection
+            if (OcrPdfBuilder.IsGarbageOrNoiseLine(line)) // Safe line-level rejection
                 continue;
 
             if (line?.Words is null || line.Words.Count == 0)
@@ -105,7 +105,7 @@ public static class OcrReviewWordBuilder
                 if (ShouldSkipNonReviewableToken(sanitizedText) && !hasChange)
                     continue;
 
-                // VM-UX-29: Diacritic-Aware Review Gating
+                // Diacritic-Aware Review Gating
                 bool hasDiacriticAnomaly = HasOrthographicAnomaly(rawText, sanitizedText);
                 if (!hasChange && (word.Confidence >= CriticalConfidence || !hasDiacriticAnomaly))
                 {
@@ -174,13 +174,13 @@ public static class OcrReviewWordBuilder
         "TLS", "SSL", "VPN", "VLAN", "LAN", "WAN", "DMZ", "MAC", "RAM", "ROM", "CPU", "GPU", "USB", "SIEM", "SOC", "EDR", "XDR", "AV", "IDS", "IPS", "WAF", "AD", "GPO", "OU", "CVE", "CVSS", "OWASP", "NIST", "CIS", "OS", "IP", "IT", "ID", "PC", "SERVER"
     };
 
-    // VM-UX-29: Diacritic-Aware Review Anomaly Detection
+    // Diacritic-Aware Review Anomaly Detection
     // Catches OCR diacritic errors even when clean spell-checking token sequence redundancy check evaluates them identical to original word string.
     private static readonly Regex VietnameseOrthographicAnomalyRegex = new(
         @"(?:[iyIY][éèẻẽẹÉÈẺẼẸ]|[dD][éèẻẽẹếềểễệăắằẳẵặâấầẩẫậốồổỗộơớờởỡợứừửữựÉÈẺẼẸẾỀỂỄỆĂẮẰẲẴẶÂẤẦẨẪẬỐỒỔỖỘƠỚỜỞỠỢỨỪỬỮỰ])",
         RegexOptions.Compiled);
 
-    // VM-UX-30: Punctuation-adjacent Anomaly Detector
+    // Punctuation-adjacent Anomaly Detector
     // Checks whether wrapping punctuation (e.g. closing parentheses, brackets, quotes) is adjacent to proper letters.
     private static readonly Regex AllowedPunctuationWrapperRegex = new(
         @"^[\(\[\{""'“”‘’]*[\p{L}]+(?:[-/][\p{L}]+)*[\)\]\}""'“”‘’\.,:;!\?]*$",

@@ -423,7 +423,7 @@ public partial class DocumentsViewModel : ObservableObject, IDisposable
                 // Cập nhật phần trăm tin cậy lên lưới danh sách trang ảnh
                 SelectedPageOcrConfidence = page.OcrConfidence;
 
-                // KPO-01: Cập nhật trạng thái OCR của tài liệu cha
+                // Cập nhật trạng thái OCR của tài liệu cha
                 var parentDoc = await _context.Documents
                                               .Include(d => d.Pages)
                                               .FirstOrDefaultAsync(d => d.Id == SelectedDocument.Id);

@@ -31,7 +31,7 @@ namespace RenreLin.ViewModels
                 if ((doc.Notes ?? string.Empty) != (DocumentNotes ?? string.Empty)) changedFields.Add(LocalizationService.Instance["Dv.S020"]);
                 doc.Tags = DocumentTags;
                 doc.Notes = DocumentNotes;
-                // QT-006: gán trạng thái chứng thực nếu người dùng chọn
+                // Gán trạng thái chứng thực nếu người dùng chọn
                 if (DocumentRepoStatus == RepositoryStatus.Authentic || DocumentRepoStatus == RepositoryStatus.Floating)
                     doc.RepositoryStatus = DocumentRepoStatus;
                 await _documentRepository.UpdateAsync(doc);

@@ -97,7 +97,7 @@ public partial class ProjectListViewModel : ObservableObject
     [ObservableProperty]
     public partial Batch? CurrentEditingBatch { get; set; }
 
-    // T-B27: Pagination
+    // Pagination
     [ObservableProperty]
     public partial bool HasMoreProjects { get; set; } = true;
 
@@ -111,7 +111,7 @@ public partial class ProjectListViewModel : ObservableObject
     public partial bool IsLoadingMoreBatches { get; set; } = false;
 
 
-    // US-B22: Search and Filter
+    // Search and Filter
 
 
 

@@ -5,7 +5,7 @@ using RenreLin.Domain.ValueObjects;
 namespace RenreLin.ViewModels;
 
 /// <summary>
-/// One row of the lokale Scan-Statistik (story 1.19): all display strings are pre-formatted so the
+/// One row of the lokale Scan-Statistik: all display strings are pre-formatted so the
 /// statistics page only binds. Durations are a human-readable "—" when the figure is unknown;
 /// the OCR confidence stays "—" for legacy rows whose per-page confidence was never persisted.
 /// </summary>
@@ -68,7 +68,7 @@ public sealed class ScanPerformanceRow
             OcrDurationText = FormatDuration(summary.OcrDurationMs),
             PagesPerMinuteText = summary.PagesPerMinute.ToString("F1", CultureInfo.CurrentCulture),
             // Durchsatz = Summe der ECHTEN Per-Seite-Verarbeitungszeit ÷ Seiten — Worker ist Doppelspur-seriell
-            // (story 1.19 Review-Sprint): die Bandbreite (Seiten/min) liegt um den Faktor 2 darüber.
+            // — die Bandbreite (Seiten/min) liegt um den Faktor 2 darüber.
             AverageProcessingMsText = FormatDuration(summary.PagesReceived > 0
                 ? (summary.ProcessingPageMsTotal > 0
                     ? (double)summary.ProcessingPageMsTotal / summary.PagesReceived

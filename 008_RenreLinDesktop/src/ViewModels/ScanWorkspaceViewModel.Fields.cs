@@ -73,7 +73,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private bool _exportOcrTextFiles;
     [ObservableProperty] private bool _enablePdfSecurity;
 
-    // ── Phase 2: Selection + Preview pipeline ──────────────────────────────
+    // ── Selection + Preview pipeline ──────────────────────────────
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CombinedPreviewRotation))]
     [NotifyPropertyChangedFor(nameof(SelectedPageDisplayName))]
@@ -144,7 +144,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private bool _isScannerDeviceErrorVisible;
     [ObservableProperty] private bool _showDeletedPages;
 
-    // ── Phase 3: Multi-page preview state machine ────────────────────────────
+    // ── Multi-page preview state machine ────────────────────────────
 
     /// <summary>Which layout the preview pane should render.</summary>
     [ObservableProperty]
@@ -188,7 +188,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     private OcrResult? _lastOcrResult;
 
-    // ── Phase 4: Page list + statistics ──────────────────────────────────
+    // ── Page list + statistics ──────────────────────────────────
 
     [ObservableProperty] private int _totalPages;
     [ObservableProperty] private int _needsReviewPagesCount;
@@ -201,7 +201,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     private int _deletedPagesCount;
     [ObservableProperty] private int _averageDpi;
 
-    // ── Phase 5: Image Tools Preview State ────────────────────────────────
+    // ── Image Tools Preview State ────────────────────────────────
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CombinedPreviewRotation))]
@@ -247,7 +247,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsCurrentPageProcessed))]
     private bool _isShowingOriginal;
 
-    // ── Phase 6: Auto Intel + Live Scanning State ──────────────────────────
+    // ── Auto Intel + Live Scanning State ──────────────────────────
     [ObservableProperty] private bool _isAutoProcessEnabled = true;
     [ObservableProperty] private bool _isAutoScanEnabled;
     [ObservableProperty] private int _autoScanIdleTimeoutMinutes = 5;
@@ -365,14 +365,14 @@ public partial class ScanWorkspaceViewModel : ObservableObject
     [ObservableProperty] private bool _isMetadataVisualOverlayVisible;
     private bool _isSynchronizingTemplate;
 
-    // --- Phase 7: Page naming template ---
+    // --- Page naming template ---
     private const string NamingTemplateSettingKey = "ScanWorkspace.PageNamingTemplate";
     private bool _namingTemplateLoaded;
     private bool _suppressNamingTemplatePersist;
     [ObservableProperty] private bool _applyNamingModeToExistingPages;
     private PageViewModel? _inlineRenamingPage;
 
-    // ── Phase 10: Page Ordering & Sort State ──────────────────────────────────
+    // ── Page Ordering & Sort State ──────────────────────────────────
     private Guid _pageOrderBatchId;
     private const string PageOrderScopeBatch = "Batch";
     private const double DefaultPageOrderMinConfidence = 0.5;

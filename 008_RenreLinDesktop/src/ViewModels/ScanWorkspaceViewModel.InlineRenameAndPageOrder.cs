@@ -15,7 +15,7 @@ namespace RenreLin.ViewModels;
 /// </summary>
 public partial class ScanWorkspaceViewModel : ObservableObject
 {
-    // ===== Rename commands (Phase: Bulk panel tĩnh — vùng 3) =====
+    // ===== Rename commands (Bulk panel tĩnh — vùng 3) =====
     //
     // Flow "Áp dụng cho lô":
     //   1) Lặp toàn bộ Pages: trang nào NamingMode == Custom thì GIỮ NGUYÊN tên riêng,

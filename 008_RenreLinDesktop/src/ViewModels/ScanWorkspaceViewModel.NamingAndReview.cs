@@ -317,7 +317,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             StatusText = RenreLin.Application.Services.LocalizationService.Instance.Format("ocrpI.T022", ex.Message);
         }
     }
-    #region Page naming template + page-naming mode (Phase 3)
+    #region Page naming template + page-naming mode
 
     // ---------------------------------------------------------------
     // Inline Toolbar / Template UI Support
@@ -529,7 +529,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 
     #endregion
 
-    #region Auto-name from metadata (Phase 3)
+    #region Auto-name from metadata
 
     /// <summary>
     /// Composes a naming context using the page, its document and the given metadata fields.

@@ -39,7 +39,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             var ct = linkedDeferredCts.Token;
             try
             {
-                // P12: short-circuit when cancellation is already requested before any OCR work.
+                // Short-circuit when cancellation is already requested before any OCR work.
                 ct.ThrowIfCancellationRequested();
                 using var scope = _scopeFactory.CreateScope();
                 var ocr = scope.ServiceProvider.GetRequiredService<OcrService>();
@@ -57,7 +57,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                 for (var pageIdx = 0; pageIdx < pagesForOcr.Count; pageIdx++)
                 {
                     ct.ThrowIfCancellationRequested();
-                    // P9: Fetch a fresh page entity from THIS scope to avoid
+                    // Fetch a fresh page entity from THIS scope to avoid
                     // stale-tracking, context re-creation, and double-processing.
                     var pageInScope = await pages.GetByIdAsync(pagesForOcr[pageIdx].Id, ct);
                     if (pageInScope is null) continue;
@@ -121,7 +121,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
                     }
                     catch (Exception ex)
                     {
-                        // P8: Record a failed OCR attempt so the page status moves
+                        // Record a failed OCR attempt so the page status moves
                         // from Queued -> Failed and the running percent advances.
                         if (pageSequences.TryGetValue(pageInScope.Id, out var failSeq))
                         {

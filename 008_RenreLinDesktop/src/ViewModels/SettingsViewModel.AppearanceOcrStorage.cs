@@ -472,7 +472,7 @@ public partial class SettingsViewModel : ObservableObject
 
     #endregion Scanner Settings
 
-    #region Storage Analysis (SDD-v2 Mục 7.17)
+    #region Storage Analysis
 
     [RelayCommand]
     private async Task AnalyzeStorageAsync()

@@ -77,7 +77,7 @@ namespace RenreLin.ViewModels
                 else
                     OcrConfidenceThreshold = 80;
 
-                // Load Hardware Profile Details (v3.9.8)
+                // Load Hardware Profile Details
                 LoadHardwareProfile();
 
                 // AI Extraction Engine
@@ -190,10 +190,10 @@ namespace RenreLin.ViewModels
                 OnPropertyChanged(nameof(ReleaseChannel));
                 CurrentAppVersion = UpdateService.GetCurrentAppVersion();
 
-                // Load Digital Signature Settings (v5.2.0)
+                // Load Digital Signature Settings
                 await LoadDigitalSignatureSettingsAsync();
 
-                // Load Auto-Backup Settings (v7.1.0)
+                // Load Auto-Backup Settings
                 await LoadAutoBackupSettingsAsync();
 
                 // Auto-refresh expiration date, remaining days, and device limits from online server in background
@@ -475,7 +475,7 @@ namespace RenreLin.ViewModels
                 var timeoutStr = await _appSettingsService.GetValueAsync($"DigitalSigning:CA:{targetProviderKey}:TimeoutMinutes");
                 CaTimeoutMinutes = int.TryParse(timeoutStr, out int tm) ? tm : 15;
 
-                // 3. Tự động đăng ký thiết bị lên Server (v3.1.9)
+                // 3. Tự động đăng ký thiết bị lên Server
                 ReportSigningStatusToServer();
             }
             catch { /* Ignore settings load errors */ }
@@ -656,7 +656,7 @@ namespace RenreLin.ViewModels
                     HasSavedCaSecret = true;
                 }
 
-                // 4. Đồng bộ trạng thái thiết bị ký số lên Server Quản Trị (v3.1.9)
+                // 4. Đồng bộ trạng thái thiết bị ký số lên Server Quản Trị
                 ReportSigningStatusToServer();
 
                 SetSigningStatus(LocalizationService.Instance["SetV.S178"], false);

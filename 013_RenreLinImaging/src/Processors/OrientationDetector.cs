@@ -42,7 +42,7 @@ public class OrientationDetector : IImageProcessingStep
     {
         var sw = Stopwatch.StartNew();
         var result = input.Clone();
-        LastGeometryHint = null; // 2026-05-03 v2 Gap 8: reset hint qua từng call
+        LastGeometryHint = null; // reset hint qua từng call
 
         try
         {
@@ -167,7 +167,7 @@ public class OrientationDetector : IImageProcessingStep
             }
             int correction = rotate ? detected : 0;
 
-            // Gap 8 (2026-05-03 v2): có trọng tài OCR thì kết quả đủ tin cậy của trọng tài thay
+            // Có trọng tài OCR thì kết quả đủ tin cậy của trọng tài thay
             // dự đoán từ lược đồ chiếu; không đủ tin cậy thì bỏ lượt xoay cưỡng bức trục dọc.
             bool oracleVerified = false;
             string oracleEvidence = string.Empty;
@@ -176,7 +176,7 @@ public class OrientationDetector : IImageProcessingStep
                 var hint = TryOracle(small, unknownAxis ? PageAxisHint.Unknown :
                     (vertical ? PageAxisHint.Vertical : PageAxisHint.Horizontal));
                 LastGeometryHint = hint;
-                const double OracleRotationMinConfidence = 0.55; // 2026-05-03 v2 F3 soft: 0.70→0.55
+                const double OracleRotationMinConfidence = 0.55; // softened: 0.70→0.55
                 if (hint != null && hint.RotationConfidence >= OracleRotationMinConfidence)
                 {
                     correction = hint.Rotation;
@@ -257,7 +257,7 @@ public class OrientationDetector : IImageProcessingStep
         return result;
     }
 
-    // ===== Oracle integration (Gap 8, 2026-05-03 v2) =====
+    // ===== Oracle integration =====
     private readonly IPageGeometryOracle? _oracle;
     public PageGeometryHint? LastGeometryHint { get; private set; }
 

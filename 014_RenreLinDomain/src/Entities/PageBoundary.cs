@@ -22,7 +22,7 @@ public class PageBoundary : BaseEntity
     public bool? PreviousDecision { get; set; }      // For undo: original IsSplit
     public BoundaryStatus? PreviousStatus { get; set; } // For undo: original Status
     
-    // Phase 6: Deep Analysis
+    // Deep Analysis
     public bool SecondaryAnalysisCompleted { get; set; }
     public string? SecondaryAnalysisJson { get; set; }
 

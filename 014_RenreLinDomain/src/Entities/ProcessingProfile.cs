@@ -50,7 +50,7 @@ public class ProcessingProfile : BaseEntity
     /// <summary>Min red-pixel ratio required to accept a 180° rotation decision (Python: 0.85).</summary>
     public double OrientationMinConfidence { get; set; } = 0.85;
 
-    // === Despeckle / §9 salt-and-pepper (match Python salt_pepper_fix.py) ===
+    // === Despeckle / salt-and-pepper (match Python salt_pepper_fix.py) ===
     /// <summary>Max connected-component area (px) at 300 DPI eligible for removal (Python: 25).</summary>
     public int DespeckleMaxAreaAt300Dpi { get; set; } = 25;
     /// <summary>Max component width/height (px) at 300 DPI eligible for removal (Python: 7).</summary>

@@ -56,7 +56,7 @@ public class RawPage : BaseEntity
     public double? OcrConfidence { get; set; }
 
     /// <summary>
-    /// Profile-driven Phase 6: hash of the header/footer ROI layout, computed from the
+    /// Hash of the header/footer ROI layout, computed from the
     /// fast-pass OCR positions. Same layout => same source document => strong SplitConflict.
     /// Null when OCR is disabled or no text words were detected.
     /// </summary>

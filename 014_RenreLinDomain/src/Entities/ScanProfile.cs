@@ -57,12 +57,12 @@ public class ScanProfile : BaseEntity
     public SeparationProfile? SeparationProfile { get; set; }
 
     /// <summary>
-    /// Phase 15: Configuration for post-scan processing timing.
+    /// Configuration for post-scan processing timing.
     /// Controls the "thinking gap" between captures to prevent UI hammering.
     /// </summary>
     public int InterPageDelayMs { get; set; } = 500;
     /// <summary>
-    /// Phase 15: Time for hardware/driver to settle after a scan stop.
+    /// Time for hardware/driver to settle after a scan stop.
     /// </summary>
     public int StabilizationDelayMs { get; set; } = 500;
 }

@@ -33,7 +33,7 @@ public class SeparationProfile : BaseEntity
     public int FixedPageCount { get; set; }
     public SeparatorDisposition SeparatorDisposition { get; set; } = SeparatorDisposition.Discard;
 
-    // Profile-driven Phase 1: typed Updated Code 128 separator infrastructure
+    // Typed Updated Code 128 separator infrastructure
     public string? SeparatorHmacKey { get; set; }
     public string? SeparatorRoiJson { get; set; }
     public bool BlankPageAsSeparator { get; set; } = false;

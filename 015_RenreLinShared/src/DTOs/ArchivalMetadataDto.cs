@@ -1,6 +1,6 @@
 namespace RenreLin.Shared.DTOs;
 
-/// <summary>حجم بيانات الحفظ الأرشيفي لمستند (QL-AR-02). قراءة فقط.</summary>
+/// <summary>حجم بيانات الحفظ الأرشيفي لمستند. قراءة فقط.</summary>
 public record ArchivalMetadataDto
 {
     public Guid Id { get; init; }
