@@ -281,7 +281,7 @@ public class PdfGenerator
     private static XImage ConvertWithImageSharp(string imagePath, List<string> tempFiles)
     {
         string filename = Path.GetFileName(imagePath);
-        Exception? error = null;
+        Exception? error;
 
         // Try converting to JPEG first
         try

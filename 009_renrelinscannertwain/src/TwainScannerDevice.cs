@@ -111,8 +111,8 @@ public class TwainScannerDevice : IScannerDevice
                     // Cancel then close in quick succession — modal dialogs
                     // ignore WM_CLOSE until the user dismisses them but
                     // standard task dialogs map IDCANCEL/IDOK.
-                    PostMessage(hWnd, WM_COMMAND, (nint)2, 0);
-                    PostMessage(hWnd, WM_COMMAND, (nint)1, 0);
+                    PostMessage(hWnd, WM_COMMAND, 2, 0);
+                    PostMessage(hWnd, WM_COMMAND, 1, 0);
                     PostMessage(hWnd, WM_CLOSE, 0, 0);
                     closed++;
                 }

@@ -92,7 +92,7 @@ public partial class WiaScannerDevice : IScannerDevice, IDisposable
                         }
                     }
                     catch { }
-                    ((dynamic)prop).Value = value;
+                    prop.Value = value;
                     return true;
                 }
             }

@@ -74,7 +74,7 @@ public class WiaScannerProvider : IScannerProvider
                             if ((int)((dynamic)info!).Type == WIA_DEVICE_TYPE_SCANNER)
                             {
                                 var deviceId = (string?)((dynamic)info).DeviceID;
-                                var friendly = (string?)GetDeviceName(info) ?? deviceId;
+                                var friendly = GetDeviceName(info) ?? deviceId;
                                 var pnpDeviceId = GetDevicePnpId(info);
                                 devices.Add((deviceId, friendly, pnpDeviceId));
                             }

@@ -142,7 +142,7 @@ namespace RenreLin.Ocr.Tesseract
 
             // Render 0° first; its PNG also keys the cache, so a repeat with identical inputs
             // skips the pool wait, engine rent, and OCR passes.
-            byte[]? basePng = null;
+            byte[]? basePng;
             try
             {
                 basePng = rotationPng(0);

@@ -180,7 +180,7 @@ namespace RenreLin.Imaging
                 if (rect.Width >= minSize && rect.Width <= maxSize &&
                     rect.Height >= minSize && rect.Height <= maxSize)
                 {
-                    double ratio = (double)rect.Width / (double)rect.Height;
+                    double ratio = (double)rect.Width / rect.Height;
                     if (ratio >= 0.8 && ratio <= 1.2)
                     {
                         detectedRects.Add(rect);

@@ -21,8 +21,8 @@ public record ExtractionBoundingBox(
     /// </summary>
     public static ExtractionBoundingBox FromPixels(int x, int y, int width, int height, int pageWidth, int pageHeight)
     {
-        var pw = pageWidth > 0 ? (double)pageWidth : 1.0;
-        var ph = pageHeight > 0 ? (double)pageHeight : 1.0;
+        var pw = pageWidth > 0 ? pageWidth : 1.0;
+        var ph = pageHeight > 0 ? pageHeight : 1.0;
 
         return new ExtractionBoundingBox(
             x,

@@ -236,7 +236,7 @@ namespace RenreLin.Application.Services
                         if (op.Type == "AutoRotate")
                         {
                             op.Type = "Rotate";
-                            ((Dictionary<string, object?>)op.Parameters!)["Angle"] = (double)(result.RotationAngle ?? 0);
+                            ((Dictionary<string, object?>)op.Parameters!)["Angle"] = result.RotationAngle ?? 0;
                         }
                         else if (op.Type == "Deskew")
                         {
@@ -357,7 +357,7 @@ namespace RenreLin.Application.Services
             ct.ThrowIfCancellationRequested();
             var thumbsDir = _storageService.GetThumbnailsPath(projectPath, batchCode);
 
-            double appliedRotation = 0;
+            double appliedRotation;
             if (autoRotate)
             {
                 var rotateOps = new List<PipelineOperation>
@@ -553,7 +553,7 @@ namespace RenreLin.Application.Services
                         if (op.Type == "AutoRotate")
                         {
                             op.Type = "Rotate";
-                            ((Dictionary<string, object?>)op.Parameters!)["Angle"] = (double)(result.RotationAngle ?? 0);
+                            ((Dictionary<string, object?>)op.Parameters!)["Angle"] = result.RotationAngle ?? 0;
                         }
                         else if (op.Type == "Deskew")
                         {

@@ -83,7 +83,7 @@ public class BatchProgressConverter : IValueConverter
             };
         }
 
-        return mode == "text" ? "0%" : (object)0d;
+        return mode == "text" ? "0%" : 0d;
     }
 
     private static string GetBatchScanStatusText(Batch batch)

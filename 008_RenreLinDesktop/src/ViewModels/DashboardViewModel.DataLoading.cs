@@ -241,7 +241,7 @@ namespace RenreLin.ViewModels
                 })
                 .ToListAsync();
             var maxProjectPages = recentProj.Select(x => x.PageCount).DefaultIfEmpty(0).Max();
-            var projTemp = recentProj.Select(x => DashboardStatisticsService.CreateProjectItem((decimal)x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, (decimal)x.PageCount, (decimal)x.QcApprovedPageCount)).ToList();
+            var projTemp = recentProj.Select(x => DashboardStatisticsService.CreateProjectItem(x.PageCount, Math.Max(1, maxProjectPages), x.Id, x.Code, x.Name, x.Client, x.Status, x.CreatedAt, x.BatchCount, x.CompletedBatchCount, x.UnexportedBatchCount, x.DocumentCount, x.ArchivedDocumentCount, x.PageCount, x.QcApprovedPageCount)).ToList();
             RecentProjects = new ObservableCollection<DashboardProjectItem>(projTemp);
 
             var recentBat = await batchesQuery

@@ -436,11 +436,11 @@ public partial class ScanWorkspaceViewModel
 
         // Xác định kích thước gốc của ảnh trang
         double originalRasterWidth = SelectedPage.Page.Width > 0
-            ? (double)SelectedPage.Page.Width
+            ? SelectedPage.Page.Width
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelWidth ?? PreviewImageSource?.Width ?? 1000.0;
 
         double originalRasterHeight = SelectedPage.Page.Height > 0
-            ? (double)SelectedPage.Page.Height
+            ? SelectedPage.Page.Height
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelHeight ?? PreviewImageSource?.Height ?? 1414.0;
 
         var newBadges = new List<MetadataVisualBadge>();
@@ -495,11 +495,11 @@ public partial class ScanWorkspaceViewModel
         if (MetadataVisualBadges.Count == 0 || SelectedPage == null) return;
 
         double originalRasterWidth = SelectedPage.Page.Width > 0
-            ? (double)SelectedPage.Page.Width
+            ? SelectedPage.Page.Width
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelWidth ?? PreviewImageSource?.Width ?? 1000.0;
 
         double originalRasterHeight = SelectedPage.Page.Height > 0
-            ? (double)SelectedPage.Page.Height
+            ? SelectedPage.Page.Height
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelHeight ?? PreviewImageSource?.Height ?? 1414.0;
 
         foreach (var badge in MetadataVisualBadges)
@@ -541,11 +541,11 @@ public partial class ScanWorkspaceViewModel
         if (currentOcr == null || currentOcr.Blocks.Count == 0) return;
 
         double originalRasterWidth = SelectedPage.Page.Width > 0
-            ? (double)SelectedPage.Page.Width
+            ? SelectedPage.Page.Width
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelWidth ?? PreviewImageSource?.Width ?? 1000.0;
 
         double originalRasterHeight = SelectedPage.Page.Height > 0
-            ? (double)SelectedPage.Page.Height
+            ? SelectedPage.Page.Height
             : (PreviewImageSource as System.Windows.Media.Imaging.BitmapSource)?.PixelHeight ?? PreviewImageSource?.Height ?? 1414.0;
 
         var matchedBoxes = new List<(int x, int y, int width, int height, string text)>();

@@ -439,7 +439,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
             return;
         }
 
-        int left = 0, right = 0, top = 0, bottom = 0;
+        int left, right, top, bottom;
         switch (ExpandAlignment)
         {
             case "TopLeft":

@@ -260,7 +260,7 @@ public partial class SignDocumentDialogViewModel : ObservableObject
             _ => null
         };
 
-        float x = 380f, y = 700f, w = 190f, h = 65f;
+        float x, y, w = 190f, h = 65f;
         switch (SelectedPositionIndex)
         {
             case 1: // Góc d??i trái

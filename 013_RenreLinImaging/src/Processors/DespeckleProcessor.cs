@@ -32,7 +32,7 @@ public class DespeckleProcessor : IImageProcessingStep
 	public DespeckleProcessor(int maxSpeckleArea = 0, int maxDimension = 0, int dpi = 300)
 	{
 		_dpi = Math.Clamp(dpi, 75, 1200);
-		double scale = (double)_dpi / 25.4;
+		double scale = _dpi / 25.4;
 		_maxSpeckleArea = ((maxSpeckleArea <= 0 || maxSpeckleArea == LegacyDefaultArea) ? Math.Max(4, (int)Math.Round(1.2 * scale * scale)) : Math.Max(2, maxSpeckleArea));
 		_maxDimension = ((maxDimension <= 0 || maxDimension == LegacyDefaultDimension) ? Math.Max(4, (int)Math.Round(2.0 * scale)) : Math.Max(2, maxDimension));
 	}
@@ -46,10 +46,10 @@ public class DespeckleProcessor : IImageProcessingStep
 		double scale = Math.Max(0.05, workScale);
 		foreach (Rect zone in _protectedZones)
 		{
-			double x0 = (double)zone.X * scale;
-			double y0 = (double)zone.Y * scale;
-			double x2 = ((double)zone.X + (double)zone.Width) * scale;
-			double y2 = ((double)zone.Y + (double)zone.Height) * scale;
+			double x0 = zone.X * scale;
+			double y0 = zone.Y * scale;
+			double x2 = ((double)zone.X + zone.Width) * scale;
+			double y2 = ((double)zone.Y + zone.Height) * scale;
 			if (xWork >= x0 && xWork <= x2 && yWork >= y0 && yWork <= y2)
 			{
 				return true;
@@ -94,18 +94,18 @@ public class DespeckleProcessor : IImageProcessingStep
 				};
 				return output;
 			}
-			double effectiveDpi = (double)_dpi * workScale;
+			double effectiveDpi = _dpi * workScale;
 			double pixelsPerMm = effectiveDpi / 25.4;
 			using Mat textMask = BuildTextProtectionMask(binary, effectiveDpi);
-			double textScaleX = ((textMask.Width > 0) ? ((double)binary.Width / (double)textMask.Width) : 1.0);
+			double textScaleX = ((textMask.Width > 0) ? ((double)binary.Width / textMask.Width) : 1.0);
 			using Mat integral = new Mat();
 			Cv2.Integral(binary, integral, MatType.CV_32S);
 			using Mat labels = new Mat();
 			using Mat stats = new Mat();
 			using Mat centroids = new Mat();
 			int labelCount = Cv2.ConnectedComponentsWithStats(binary, labels, stats, centroids);
-			long maxArea = Math.Max(2L, (long)Math.Round((double)_maxSpeckleArea * workScale * workScale));
-			int maxDim = Math.Max(2, (int)Math.Round((double)_maxDimension * workScale));
+			long maxArea = Math.Max(2L, (long)Math.Round(_maxSpeckleArea * workScale * workScale));
+			int maxDim = Math.Max(2, (int)Math.Round(_maxDimension * workScale));
 			int isolationRadius = Math.Max(6, (int)Math.Round(IsolationRadiusMm * pixelsPerMm));
 			using Mat prunedMask = new Mat(binary.Size(), MatType.CV_8UC1, Scalar.All(0.0));
 			int removed = 0;
@@ -124,14 +124,14 @@ public class DespeckleProcessor : IImageProcessingStep
 				{
 					continue;
 				}
-				double fillRatio = (double)area / ((double)Math.Max(width, 1) * (double)Math.Max(height, 1));
+				double fillRatio = area / ((double)Math.Max(width, 1) * Math.Max(height, 1));
 				if (fillRatio < 0.35)
 				{
 					protectedBroken++;
 					continue;
 				}
-				double cxWork = (double)left + (double)width / 2.0;
-				double cyWork = (double)top + (double)height / 2.0;
+				double cxWork = left + width / 2.0;
+				double cyWork = top + height / 2.0;
 				int textX = (int)Math.Round((left + width / 2) / textScaleX);
 				int textY = (int)Math.Round((top + height / 2) / textScaleX);
 				if (textX >= 0 && textX < textMask.Width && textY >= 0 && textY < textMask.Height && textMask.At<byte>(textY, textX) > 0)
@@ -231,7 +231,7 @@ public class DespeckleProcessor : IImageProcessingStep
 				}
 				if (workScale < 1.0)
 				{
-					Size ws = new Size(Math.Max(8, (int)((double)dark.Width * workScale)), Math.Max(8, (int)((double)dark.Height * workScale)));
+					Size ws = new Size(Math.Max(8, (int)(dark.Width * workScale)), Math.Max(8, (int)(dark.Height * workScale)));
 					using Mat darkSmall = new Mat();
 					Cv2.Resize(dark, darkSmall, ws, 0.0, 0.0, InterpolationFlags.Area);
 					Cv2.Threshold(darkSmall, darkSmall, 0.0, 255.0, ThresholdTypes.Binary);
@@ -319,7 +319,7 @@ public class DespeckleProcessor : IImageProcessingStep
 			Mat source = binary;
 			if (textScale < 1.0)
 			{
-				Size ts = new Size(Math.Max(8, (int)((double)binary.Width * textScale)), Math.Max(8, (int)((double)binary.Height * textScale)));
+				Size ts = new Size(Math.Max(8, (int)(binary.Width * textScale)), Math.Max(8, (int)(binary.Height * textScale)));
 				Cv2.Resize(binary, smallForText, ts, 0.0, 0.0, InterpolationFlags.Area);
 				Cv2.Threshold(smallForText, smallForText, 0.0, 255.0, ThresholdTypes.Binary);
 				source = smallForText;
@@ -375,7 +375,7 @@ public class DespeckleProcessor : IImageProcessingStep
 		{
 			estimatedTextHeight = Math.Max(6, (int)Math.Round(18.0 * effectiveDpi / 300.0));
 		}
-		int expandV = (int)((double)estimatedTextHeight * 1.5);
+		int expandV = (int)(estimatedTextHeight * 1.5);
 		foreach (Point[] contour in contours)
 		{
 			Rect r = Cv2.BoundingRect(contour);

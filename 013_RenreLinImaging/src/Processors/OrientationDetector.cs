@@ -551,7 +551,7 @@ public class OrientationDetector : IImageProcessingStep
     private static double MedianArea(List<Comp> comps)
     {
         if (comps.Count == 0) return 1;
-        var sorted = comps.Select(c => (long)c.Area).OrderBy(a => a).ToList();
+        var sorted = comps.Select(c => c.Area).OrderBy(a => a).ToList();
         return Math.Max(1, sorted[sorted.Count / 2]);
     }
 

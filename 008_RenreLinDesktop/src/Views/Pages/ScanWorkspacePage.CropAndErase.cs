@@ -141,7 +141,7 @@ public partial class ScanWorkspacePage : Page
             "A3" => 0.7071135624381276,
             "Letter" => 0.7727272727272728,
             "Legal" => 0.6071428571428571,
-            "Original" => imgRect.Height > 0 ? (imgRect.Width / imgRect.Height) : (double?)null,
+            "Original" => imgRect.Height > 0 ? (imgRect.Width / imgRect.Height) : null,
             _ => null
         };
 
