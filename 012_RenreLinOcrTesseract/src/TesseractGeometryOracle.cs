@@ -189,7 +189,11 @@ namespace RenreLin.Ocr.Tesseract
                 }
                 finally
                 {
-                    _enginePool.Add(engine);
+                    lock (_gate) // an engine rented before a config change goes, not back into the new pool
+                    {
+                        if (ReferenceEquals(poolGate, _poolGate)) _enginePool.Add(engine);
+                        else engine.Dispose();
+                    }
                 }
 
                 if (cacheKey != null)
@@ -485,7 +489,8 @@ namespace RenreLin.Ocr.Tesseract
             }
         }
 
-        /// <summary>Disposes the pooled engines and the pool gate; both are recreated on demand.</summary>
+        /// <summary>Disposes the pooled engines and drops the pool gate; both are recreated on demand.
+        /// The old gate is not disposed: callers still inside Analyze release it (it holds no wait handle).</summary>
         private void DisposePool()
         {
             while (_enginePool.TryTake(out var engine))
@@ -493,7 +498,6 @@ namespace RenreLin.Ocr.Tesseract
                 try { engine.Dispose(); } catch { }
             }
 
-            _poolGate?.Dispose();
             _poolGate = null;
         }
 

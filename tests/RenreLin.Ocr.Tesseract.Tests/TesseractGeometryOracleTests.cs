@@ -30,6 +30,23 @@ public class TesseractGeometryOracleTests
     }
 
     [Fact]
+    public void SettingChangedDuringAnalysisLeavesItAndTheNextOneWorking()
+    {
+        var turned = TestPages.Rotate(TestPages.Draw(1100, 560, Paragraph), 270);
+        using var oracle = new TesseractGeometryOracle { DataPath = TestPages.Tessdata, Languages = "eng" };
+
+        // The passes after 0° run while the analysis holds the pool gate.
+        var hint = oracle.Analyze(degrees =>
+        {
+            if (degrees != 0) oracle.DataPath = TestPages.Tessdata + "/";
+            return TestPages.Rotate(turned, degrees);
+        });
+
+        Assert.Equal(90, hint?.Rotation);
+        Assert.Equal(90, oracle.Analyze(degrees => TestPages.Rotate(TestPages.Rotate(TestPages.Draw(1100, 561, Paragraph), 270), degrees))?.Rotation);
+    }
+
+    [Fact]
     public void WithoutTessdataGivesNoHint()
     {
         using var oracle = new TesseractGeometryOracle();
