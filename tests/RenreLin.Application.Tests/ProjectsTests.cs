@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using RenreLin.Application.Services;
 using RenreLin.Domain.Entities;
+using RenreLin.Domain.Interfaces;
 using RenreLin.Infrastructure;
 using RenreLin.Persistence;
 using RenreLin.Shared.Enums;
@@ -82,6 +83,26 @@ public sealed class ProjectsTests : IDisposable
         var moved = await Get<ProjectService>().ChangeProjectStoragePathAsync(project.Id, Path.Combine(project.StoragePath, "moved"));
 
         Assert.True(File.Exists(Path.Combine(moved.StoragePath, "batches", "BATCH-001", "originals", "p1.tif")));
+    }
+
+    [Fact]
+    public async Task Storage_move_leaves_the_packages_in_another_projects_folder()
+    {
+        var moving = await Get<ProjectService>().CreateProjectAsync("HS-001", "Một", Path.Combine(_dir, "projects"));
+        var other = await Get<ProjectService>().CreateProjectAsync("HS-002", "Hai", Path.Combine(_dir, "projects"));
+        var oldRoot = Path.Combine(_dir, "old", "HS-001");
+        var db = Get<AppDbContext>();
+        db.ArchivalPackages.AddRange(
+            new ArchivalPackage { PackageIdentifier = "SIP_1", PackagePath = Path.Combine(oldRoot, "exports", "SIP_1") },
+            new ArchivalPackage { PackageIdentifier = "SIP_2", PackagePath = Path.Combine(other.StoragePath, "exports", "SIP_2") });
+        await db.SaveChangesAsync();
+
+        // The other project now stands where this one once did, so its folder is among this one's old roots.
+        var newRoot = Path.Combine(_dir, "new");
+        await Get<IProjectRepository>().MigrateProjectFilePathsAsync(moving.Id, [oldRoot, other.StoragePath], newRoot);
+
+        Assert.Equal([Path.Combine(newRoot, "exports", "SIP_1"), Path.Combine(other.StoragePath, "exports", "SIP_2")],
+            Get<AppDbContext>().ArchivalPackages.OrderBy(p => p.PackageIdentifier).Select(p => p.PackagePath).ToList());
     }
 
     [Fact]

@@ -340,9 +340,16 @@ public class ProjectRepository : Repository<Project>, IProjectRepository
             }
         }
 
+        // Packages and fixity logs name no project: those under another project's folder are that project's.
+        var otherProjectRoots = await _context.Projects.IgnoreQueryFilters()
+            .Where(p => p.Id != projectId)
+            .Select(p => p.StoragePath)
+            .ToListAsync(ct);
+        bool IsOtherProjects(string path) => otherProjectRoots.Any(root => StoragePathValidator.IsSubPathOf(path, root));
+
         foreach (var package in await _context.ArchivalPackages.IgnoreQueryFilters().ToListAsync(ct))
         {
-            if (TryRewritePath(package.PackagePath, prefixes, normalizedNewPath, out var newPackagePath))
+            if (!IsOtherProjects(package.PackagePath) && TryRewritePath(package.PackagePath, prefixes, normalizedNewPath, out var newPackagePath))
             {
                 package.PackagePath = newPackagePath;
                 _context.Entry(package).State = EntityState.Modified;
@@ -352,7 +359,7 @@ public class ProjectRepository : Repository<Project>, IProjectRepository
 
         foreach (var fixityCheckLog in await _context.FixityCheckLogs.IgnoreQueryFilters().ToListAsync(ct))
         {
-            if (TryRewritePath(fixityCheckLog.FilePath, prefixes, normalizedNewPath, out var newFixityPath))
+            if (!IsOtherProjects(fixityCheckLog.FilePath) && TryRewritePath(fixityCheckLog.FilePath, prefixes, normalizedNewPath, out var newFixityPath))
             {
                 fixityCheckLog.FilePath = newFixityPath;
                 _context.Entry(fixityCheckLog).State = EntityState.Modified;
