@@ -206,7 +206,7 @@ public partial class ScanWorkspaceViewModel : ObservableObject
 	private void BackfillImportedPageUi(PageViewModel pageVm, Document doc, bool selectPage, bool preserveOriginal, ref bool batchActualPagesChanged)
 	{
 		Pages.Add(pageVm);
-		TotalPagesCount = Pages.Count(p => p.DocumentId == doc.Id);
+		TotalPagesCount = Pages.Count(p => !p.IsDeleted);
 
 		var node = Documents.FirstOrDefault(d => d.Document.Id == doc.Id);
 		if (node != null)
