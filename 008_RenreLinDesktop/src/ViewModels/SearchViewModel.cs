@@ -189,7 +189,11 @@ public partial class SearchViewModel : ObservableObject
         try
         {
             await _searchService.InitializeFtsAsync();
-            var searchResults = await _searchService.SearchAsync(Query, 200);
+            // The filters below run on the results, so the top-200 cap is taken after them.
+            bool filtered = SelectedProject is { } project && project.Id != Guid.Empty
+                || SelectedBatch is { } batch && batch.Id != Guid.Empty
+                || !string.IsNullOrWhiteSpace(DocumentCodeFilter);
+            var searchResults = await _searchService.SearchAsync(Query, filtered ? int.MaxValue : 200);
             if (searchResults.Count == 0) return;
 
             var pageIds = searchResults.Select(r => r.PageId).ToList();
@@ -204,6 +208,7 @@ public partial class SearchViewModel : ObservableObject
             var uiResults = new List<SearchResultUi>();
             foreach (var res in searchResults)
             {
+                if (uiResults.Count == 200) break;
                 if (!pages.TryGetValue(res.PageId, out var page)) continue;
 
                 if (SelectedProject != null && SelectedProject.Id != Guid.Empty && page.Document.Batch.ProjectId != SelectedProject.Id) continue;
