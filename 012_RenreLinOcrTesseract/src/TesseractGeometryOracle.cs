@@ -189,10 +189,10 @@ namespace RenreLin.Ocr.Tesseract
                 }
                 finally
                 {
-                    lock (_gate) // an engine rented before a config change goes, not back into the new pool
+                    lock (_gate) // an engine rented before a config change is disposed, not pooled again
                     {
                         if (ReferenceEquals(poolGate, _poolGate)) _enginePool.Add(engine);
-                        else engine.Dispose();
+                        else try { engine.Dispose(); } catch { }
                     }
                 }
 

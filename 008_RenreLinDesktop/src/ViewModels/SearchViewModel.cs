@@ -189,11 +189,12 @@ public partial class SearchViewModel : ObservableObject
         try
         {
             await _searchService.InitializeFtsAsync();
-            // The filters below run on the results, so the top-200 cap is taken after them.
+            // The filters below run on the results, so the cap is taken after them.
+            const int maxResults = 200;
             bool filtered = SelectedProject is { } project && project.Id != Guid.Empty
                 || SelectedBatch is { } batch && batch.Id != Guid.Empty
                 || !string.IsNullOrWhiteSpace(DocumentCodeFilter);
-            var searchResults = await _searchService.SearchAsync(Query, filtered ? int.MaxValue : 200);
+            var searchResults = await _searchService.SearchAsync(Query, filtered ? int.MaxValue : maxResults);
             if (searchResults.Count == 0) return;
 
             var pageIds = searchResults.Select(r => r.PageId).ToList();
@@ -208,7 +209,7 @@ public partial class SearchViewModel : ObservableObject
             var uiResults = new List<SearchResultUi>();
             foreach (var res in searchResults)
             {
-                if (uiResults.Count == 200) break;
+                if (uiResults.Count == maxResults) break;
                 if (!pages.TryGetValue(res.PageId, out var page)) continue;
 
                 if (SelectedProject != null && SelectedProject.Id != Guid.Empty && page.Document.Batch.ProjectId != SelectedProject.Id) continue;
